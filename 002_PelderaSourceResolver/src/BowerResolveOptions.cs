@@ -1,0 +1,20 @@
+using Peldera.SourceResolver.Model.Internal;
+using DependencyType = Peldera.SourceResolver.Model.External.DependencyType;
+
+namespace Peldera.SourceResolver
+{
+    public sealed class BowerResolveOptions : ResolveOptions
+    {
+        /// <summary>
+        /// Never null; an empty string means no configuration file was found.
+        /// </summary>
+        public string ConfigFilePath { get; }
+
+        public BowerResolveOptions(string configFilePath = null) : base(DependencyType.Bower)
+        {
+            // A null argument is stored as an empty string so callers can test with IsNullOrEmpty
+            // alone.
+            ConfigFilePath = configFilePath ?? "";
+        }
+    }
+}

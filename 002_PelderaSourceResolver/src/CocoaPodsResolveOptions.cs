@@ -1,0 +1,24 @@
+using Peldera.SourceResolver.Model.Internal;
+using DependencyType = Peldera.SourceResolver.Model.External.DependencyType;
+
+namespace Peldera.SourceResolver
+{
+    public sealed class CocoaPodsResolveOptions : ResolveOptions, ICocoaPodsResolveOptions
+    {
+        /// <summary>
+        /// Full path, not relative to the base directory.
+        /// </summary>
+        public string ManifestFile { get; }
+
+        /// <summary>
+        /// Full path, or an empty string when no lock file sits next to the manifest.
+        /// </summary>
+        public string LockFile { get; }
+
+        public CocoaPodsResolveOptions(string manifestFile, string lockFile) : base(DependencyType.CocoaPods)
+        {
+            ManifestFile = manifestFile;
+            LockFile = lockFile;
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using Peldera.SourceResolver.Model.Internal;
+using SourceResolver.Core.Common;
+
+namespace Peldera.SourceResolver
+{
+    public sealed class IvyResolveOptions : ResolveOptions, IIvyResolveOptions
+    {
+        public string BuildFileRelativePath { get; }
+        /// <summary>
+        /// The directory resolved from the build file, stored relative to the base directory.
+        /// </summary>
+        public String ReportFilesDir { get; }
+
+        public IvyResolveOptions(string buildFileRelativePath, String reportFilesDir)
+            : base(DependencyType.Ivy)
+        {
+            BuildFileRelativePath = buildFileRelativePath;
+            ReportFilesDir = reportFilesDir;
+        }
+    }
+}

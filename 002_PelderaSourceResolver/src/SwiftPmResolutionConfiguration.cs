@@ -1,0 +1,14 @@
+using Peldera.SourceResolver.Common.Extensions;
+
+namespace Peldera.SourceResolver
+{
+    /// <summary>
+    /// Only supplies the file pattern and type for Swift manifests; no resolver is part of it.
+    /// </summary>
+    public sealed class SwiftPmResolutionConfiguration : IDependencyResolutionConfiguration
+    {
+        public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Peldera.Common.SwiftPm.ManifestFileName);
+
+        public DependencyType DependencyType => DependencyType.SwiftPm;
+    }
+}

@@ -1,0 +1,12 @@
+namespace Peldera.ScaAppClient
+{
+  /// <summary>
+  /// Serialized by name in CreateScanDto.
+  /// </summary>
+  public enum ScanOrigin
+  {
+    Zip,
+    Github,
+    Cli
+  }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using ScaAppClient.ServiceClients.ReportExporter.Enums;
+
+namespace ScaAppClient.FileSystem
+{
+    /// <summary>
+    /// Resolves report folders and file names on disk.
+    /// </summary>
+    public class RiskReportFileSystemHelper : IRiskReportFileSystemHelper
+    {
+        public string GetPath(string path, string projectName)
+        {
+            // A fully qualified path is used as is, without the project name; a relative one is
+            // placed under the executable's folder with the project name appended.
+            string fullPath = Path.IsPathFullyQualified(path)
+                ? path
+                : Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule?.FileName) ?? string.Empty, path, projectName);
+
+            return fullPath;
+        }
+
+        public string ResolveReportName(Guid scanId, ReportType reportType, ReportExtension reportExtension)
+        {
+            // For example, Risk and Pdf give "SCA_RiskReport_{scanId}.pdf".
+            string reportName = $"SCA_{reportType}Report_{scanId}.{ResolveExtension(reportExtension)}";
+
+            return reportName;
+        }
+
+        public void CreateFolder(string outputPath)
+        {
+            if (Directory.Exists(outputPath))
+            {
+                return;
+            }
+
+            Directory.CreateDirectory(outputPath);
+        }
+
+        private string ResolveExtension(ReportExtension extension)
+        {
+            return extension switch
+            {
+                ReportExtension.Json => "json",
+                ReportExtension.Xml => "xml",
+                ReportExtension.Csv => "zip",
+                ReportExtension.Pdf => "pdf",
+                _ => throw new ArgumentOutOfRangeException(nameof(extension), extension, "Unknown report extension")
+            };
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Peldera.MicroserviceCommunication.Mvc
+{
+    public interface IAuthorizationTokenAccessor
+    {
+        string GetClaimValue(string claimName);
+        bool HasToken();
+    }
+}

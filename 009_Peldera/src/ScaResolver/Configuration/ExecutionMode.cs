@@ -1,0 +1,12 @@
+namespace ScaResolver.Configuration
+{
+	/// <summary>
+	/// Upload needs server credentials, while Online and Offline go through source resolution.
+	/// </summary>
+	public enum ExecutionMode
+	{
+		Online,
+		Offline,
+		Upload
+	}
+}

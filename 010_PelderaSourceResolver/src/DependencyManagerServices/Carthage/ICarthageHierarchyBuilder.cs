@@ -1,0 +1,10 @@
+namespace Peldera.SourceResolver.DependencyManagerServices.Carthage
+{
+    /// <summary>
+    /// Builds the Carthage dependency hierarchy into the resolution service.
+    /// </summary>
+    public interface ICarthageHierarchyBuilder
+    {
+        void HierarchyBuilder(IDependencyResolutionService dependencyResolution, CarthageProjectFilesContent projectFilesContent);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver
+{
+    public sealed class FileArchive
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace Peldera.SourceResolver
+{
+    /// <summary>
+    /// Proxy builder for npm that yields a pair of strings.
+    /// </summary>
+    public interface INpmProxyBuilder: IProxyBuilder<(string, string)>
+    {
+        public Proxy GetProxyForRegistry(IDictionary<ProxyType, Proxy> scanArgumentsProxies);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Peldera.Common
+{
+    public static class SwiftPm
+    {
+        /// <summary>
+        /// Swift package manifest.
+        /// </summary>
+        public static readonly string ManifestFileName = "Package.swift";
+    }
+}

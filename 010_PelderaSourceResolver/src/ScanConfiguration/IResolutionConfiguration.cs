@@ -1,0 +1,31 @@
+using Peldera.Infra;
+
+namespace Peldera.SourceResolver.ScanConfiguration
+{
+    public interface IResolutionConfiguration
+    {
+        /// <summary>
+        /// Defaults to false, which leaves package manager proxies enabled.
+        /// </summary>
+        [ConfigurationOptions(
+            AllowDefault = true,
+            DefaultValue = false)]
+        bool DisablePackageManagersProxy { get; }
+
+        /// <summary>
+        /// The default is an empty string.
+        /// </summary>
+        [ConfigurationOptions(
+            AllowDefault = true,
+            DefaultValue = "")]
+        string ExtractArchives { get; set; }
+
+        /// <summary>
+        /// The default depth is 1.
+        /// </summary>
+        [ConfigurationOptions(
+            AllowDefault = true,
+            DefaultValue = 1)]
+        int ExtractDepth { get; set; }
+    }
+}
