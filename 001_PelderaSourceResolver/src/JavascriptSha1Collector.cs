@@ -10,7 +10,7 @@ namespace Peldera.SourceResolver
     /// </summary>
     public sealed class JavascriptSha1Collector : FingerprintCollectorBase
     {
-        public JavascriptSha1Collector() : base(new ScanFilePattern("*.js"), FingerprintType.Sha1Js)
+        public JavascriptSha1Collector() : base(new ScanFilePattern("*.js"), FingerprintType.JavascriptSha1)
         {
         }
 

@@ -1,14 +1,12 @@
 using System;
 using System.IO;
 using Peldera.Common;
-using Peldera.Common.Diagnostics;
 using Peldera.Infra;
-using Peldera.Logging;
+using Peldera.Logging.Logger;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Exceptions;
 using Peldera.SourceResolver.Model.Internal;
 using Peldera.SourceResolver.Pipeline.Common.Diagnostics;
-using DependencyType = Peldera.SourceResolver.Model.External.DependencyType;
 
 namespace Peldera.SourceResolver
 {
@@ -42,7 +40,7 @@ namespace Peldera.SourceResolver
                 var result = (DependencyResolutionResultV1) CheckPreRequisites(baseDirectory, relativeFilePath);
                 // A missing Bower install comes back as Disabled and is returned as is, so the
                 // package manager is never called.
-                if (result == null || result.DependencyResolverStatus == DependencyResolverStatus.Disabled)
+                if (result == null || result.DependencyResolverStatus == DependencyResolverStatus.BowerNotAvailable)
                 {
                     return result;
                 }
@@ -57,7 +55,7 @@ namespace Peldera.SourceResolver
                     // Bower runs in the folder holding the manifest, not in the scan base
                     // directory.
                     var baseDirPath = Path.GetDirectoryName(fullFilePath);
-                    var treeRows = _bowerService.ResolveDependencyTree(dependencyFolderPath: baseDirPath, configFilePath: bowerResolveOptions?.ConfigFilePath);
+                    var treeRows = _bowerService.ResolveDependencyTree(workingDirectory: baseDirPath, bowerrcFilePath: bowerResolveOptions?.ConfigFilePath);
 
                     var rootDependencyTree = TextTreeDependencyResolver<BowerTextTreeRow>.ResolveTreeDependencies(treeRows);
                     // A null tree adds nothing, leaving the result Success with no dependencies.
@@ -65,7 +63,7 @@ namespace Peldera.SourceResolver
 
                     // The partial flag is read after the tree call, since that call is what sets
                     // it.
-                    var status = _bowerService.IsPartialResults() ? DependencyResolverStatus.PartialSuccess : DependencyResolverStatus.Success;
+                    var status = _bowerService.IsPartialResults() ? DependencyResolverStatus.PartialResults : DependencyResolverStatus.FullResults;
                     result.DependencyResolverStatus = status;
                 }
                 catch (PackageManagerException e)
@@ -77,7 +75,7 @@ namespace Peldera.SourceResolver
                 catch (Exception ex)
                 {
                     Logger.Error("BowerDependencyResolver failed.", ex);
-                    result.DependencyResolverStatus = DependencyResolverStatus.Failed;
+                    result.DependencyResolverStatus = DependencyResolverStatus.FailedToResolve;
                     result.Message = $"BowerDependencyResolver failed - {ex.Message}";
                 }
 
@@ -112,11 +110,11 @@ namespace Peldera.SourceResolver
                 dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Bower);
                 // Failed is the starting status, so any path that does not set another one ends as
                 // Failed.
-                dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Failed);
+                dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
 
-                if (result == null || result.DependencyResolverStatus == DependencyResolverStatus.Disabled)
+                if (result == null || result.DependencyResolverStatus == DependencyResolverStatus.BowerNotAvailable)
                 {
-                    dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Disabled);
+                    dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.BowerNotAvailable);
 
                     return dependencyResolutionService.EndDependencyResolution();
                 }
@@ -127,11 +125,11 @@ namespace Peldera.SourceResolver
                 try
                 {
                     var baseDirPath = Path.GetDirectoryName(fullFilePath);
-                    var treeRows = _bowerService.ResolveDependencyTree(dependencyFolderPath: baseDirPath, configFilePath: bowerResolveOptions?.ConfigFilePath);
+                    var treeRows = _bowerService.ResolveDependencyTree(workingDirectory: baseDirPath, bowerrcFilePath: bowerResolveOptions?.ConfigFilePath);
 
                     // The status is set before the tree is built, because the V2 tree builder
                     // returns the finished result itself.
-                    var status = _bowerService.IsPartialResults() ? DependencyResolverStatus.PartialSuccess : DependencyResolverStatus.Success;
+                    var status = _bowerService.IsPartialResults() ? DependencyResolverStatus.PartialResults : DependencyResolverStatus.FullResults;
                     dependencyResolutionService.SetDependencyResolverStatus(status);
 
                     return TextTreeDependencyResolverV2<BowerTextTreeRow>.ResolveTreeDependencies(treeRows, dependencyResolutionService);
@@ -145,7 +143,7 @@ namespace Peldera.SourceResolver
                 catch (Exception ex)
                 {
                     Logger.Error("BowerDependencyResolver failed.", ex);
-                    dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Failed);
+                    dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
                     dependencyResolutionService.SetMessage($"BowerDependencyResolver failed - {ex.Message}");
                 }
 
@@ -166,7 +164,7 @@ namespace Peldera.SourceResolver
         public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Peldera.Common.Bower.ManifestFileName);
 
         /// <inheritdoc />
-        public DependencyType DependencyType => DependencyType.Bower;
+        public DependencyType DependencyType => DependencyType.BOWER;
 
         #endregion
 
@@ -183,13 +181,13 @@ namespace Peldera.SourceResolver
             DependencyResolutionResult result;
             if (v1)
             {
-                result = new DependencyResolutionResultV1(null) {PackageManagerFile = relativeFilePath, ResolvingModuleType = ResolvingModuleType.Bower, DependencyResolverStatus = DependencyResolverStatus.Disabled};
+                result = new DependencyResolutionResultV1() {PackageManagerFile = relativeFilePath, ResolvingModuleType = ResolvingModuleType.Bower, DependencyResolverStatus = DependencyResolverStatus.BowerNotAvailable};
             }
             else
             {
                 result = new DependencyResolutionResultV2(null, null)
                 {
-                    PackageManagerFile = relativeFilePath, ResolvingModuleType = ResolvingModuleType.Bower, DependencyResolverStatus = DependencyResolverStatus.Disabled
+                    PackageManagerFile = relativeFilePath, ResolvingModuleType = ResolvingModuleType.Bower, DependencyResolverStatus = DependencyResolverStatus.BowerNotAvailable
                 };
             }
 
@@ -202,7 +200,7 @@ namespace Peldera.SourceResolver
 
             // Success here only means the prerequisites are met; callers replace it once
             // resolution runs.
-            result.DependencyResolverStatus = DependencyResolverStatus.Success;
+            result.DependencyResolverStatus = DependencyResolverStatus.FullResults;
 
             return result;
         }

@@ -1,5 +1,4 @@
 using Peldera.SourceResolver.Model.Internal;
-using DependencyType = Peldera.SourceResolver.Model.External.DependencyType;
 
 namespace Peldera.SourceResolver
 {
@@ -10,7 +9,7 @@ namespace Peldera.SourceResolver
         /// </summary>
         public string ConfigFilePath { get; }
 
-        public BowerResolveOptions(string configFilePath = null) : base(DependencyType.Bower)
+        public BowerResolveOptions(string configFilePath = null) : base(DependencyType.BOWER)
         {
             // A null argument is stored as an empty string so callers can test with IsNullOrEmpty
             // alone.

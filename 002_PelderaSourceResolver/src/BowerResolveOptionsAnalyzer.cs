@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using Peldera.Common;
 using Peldera.Infra;
-using Peldera.Logging;
+using Peldera.Logging.Logger;
 using Peldera.Logging.Abstractions.Interfaces;
 
 namespace Peldera.SourceResolver

@@ -1,6 +1,5 @@
 using Peldera.Common;
 using Peldera.SourceResolver.Model.Internal;
-using DependencyType = Peldera.SourceResolver.Model.External.DependencyType;
 
 namespace Peldera.SourceResolver
 {
@@ -9,8 +8,8 @@ namespace Peldera.SourceResolver
         /// <summary>
         /// A null manifest name becomes an empty pattern.
         /// </summary>
-        public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Carthage.ManifestFileName ?? "");
+        public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Common.Carthage.ManifestFileName ?? "");
 
-        public DependencyType DependencyType => DependencyType.Carthage;
+        public DependencyType DependencyType => DependencyType.CARTHAGE;
     }
 }

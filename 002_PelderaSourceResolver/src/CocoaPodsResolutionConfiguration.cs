@@ -1,6 +1,5 @@
 using Peldera.Common;
 using Peldera.SourceResolver.Model.Internal;
-using DependencyType = Peldera.SourceResolver.Model.External.DependencyType;
 
 namespace Peldera.SourceResolver
 {
@@ -12,6 +11,6 @@ namespace Peldera.SourceResolver
         /// </summary>
         public ScanFilePattern SupportedFilePatterns => new ScanFilePattern($"{CocoaPods.ManifestFileName}, {CocoaPods.LockFileName}");
 
-        public DependencyType DependencyType => DependencyType.CocoaPods;
+        public DependencyType DependencyType => DependencyType.COCOAPODS;
     }
 }

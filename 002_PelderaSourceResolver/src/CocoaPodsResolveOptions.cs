@@ -1,5 +1,4 @@
 using Peldera.SourceResolver.Model.Internal;
-using DependencyType = Peldera.SourceResolver.Model.External.DependencyType;
 
 namespace Peldera.SourceResolver
 {
@@ -15,7 +14,7 @@ namespace Peldera.SourceResolver
         /// </summary>
         public string LockFile { get; }
 
-        public CocoaPodsResolveOptions(string manifestFile, string lockFile) : base(DependencyType.CocoaPods)
+        public CocoaPodsResolveOptions(string manifestFile, string lockFile) : base(DependencyType.COCOAPODS)
         {
             ManifestFile = manifestFile;
             LockFile = lockFile;

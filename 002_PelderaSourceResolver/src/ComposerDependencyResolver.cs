@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Peldera.Common;
-using Peldera.Common.Diagnostics;
 using Peldera.Infra;
-using Peldera.Logging;
+using Peldera.Logging.Logger;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Exceptions;
 using Peldera.SourceResolver.Model.Internal;
 using Peldera.SourceResolver.Pipeline.Common.Diagnostics;
-using DependencyType = Peldera.SourceResolver.Model.External.DependencyType;
 
 namespace Peldera.SourceResolver
 {
@@ -65,7 +63,7 @@ namespace Peldera.SourceResolver
 
                         // Success after an earlier failure is reported as PartialSuccess; success
                         // after an empty result stays Success.
-                        if (hasFailure && result.DependencyResolverStatus == DependencyResolverStatus.Success)
+                        if (hasFailure && result.DependencyResolverStatus == DependencyResolverStatus.FullResults)
                         {
                             MarkAsPartialResult(result);
                         }
@@ -120,7 +118,7 @@ namespace Peldera.SourceResolver
 
                 result = TryResolveDependenciesNewTree(_composerPartialResultFallbackService.Value, relativeFilePath, fullFilePath);
 
-                if (hasFailure && result.DependencyResolverStatus == DependencyResolverStatus.Success)
+                if (hasFailure && result.DependencyResolverStatus == DependencyResolverStatus.FullResults)
                 {
                     MarkAsPartialResult(result);
                 }
@@ -137,7 +135,7 @@ namespace Peldera.SourceResolver
         {
             // Only Failed and UnexpectedFailure count; Unknown and PackageManagerNotInstalled do
             // not bring in the fallback.
-            return result.DependencyResolverStatus is DependencyResolverStatus.Failed or DependencyResolverStatus.UnexpectedFailure;
+            return result.DependencyResolverStatus is DependencyResolverStatus.FailedToResolve or DependencyResolverStatus.FailedToResolve;
         }
 
         private static bool EmptyDependencies(DependencyResolutionResult result)
@@ -148,18 +146,18 @@ namespace Peldera.SourceResolver
 
         private static void MarkAsPartialResult(DependencyResolutionResult result)
         {
-            result.DependencyResolverStatus = DependencyResolverStatus.PartialSuccess;
+            result.DependencyResolverStatus = DependencyResolverStatus.PartialResults;
         }
 
         private DependencyResolutionResult TryResolveDependencies(IComposerService service, string relativeFilePath, string fullFilePath)
         {
-            var result = new DependencyResolutionResultV1(null) {PackageManagerFile = relativeFilePath, ResolvingModuleType = ResolvingModuleType.Composer, DependencyResolverStatus = DependencyResolverStatus.PackageManagerNotInstalled};
+            var result = new DependencyResolutionResultV1() {PackageManagerFile = relativeFilePath, ResolvingModuleType = ResolvingModuleType.Composer, DependencyResolverStatus = DependencyResolverStatus.ComposerNotAvailable};
 
             // Lock files match the supported patterns but are skipped here and reported as
             // Unknown.
             if (!ShouldResolveFile(fullFilePath))
             {
-                result.DependencyResolverStatus = DependencyResolverStatus.Unknown;
+                result.DependencyResolverStatus = DependencyResolverStatus.ShouldNotBeResolved;
                 return result;
             }
 
@@ -175,7 +173,7 @@ namespace Peldera.SourceResolver
             try
             {
                 result.Dependencies.AddRange(ResolveFileDependencies(service, fullFilePath));
-                result.DependencyResolverStatus = DependencyResolverStatus.Success;
+                result.DependencyResolverStatus = DependencyResolverStatus.FullResults;
             }
             catch (PackageManagerException e)
             {
@@ -186,7 +184,7 @@ namespace Peldera.SourceResolver
             catch (Exception ex)
             {
                 Logger.Error("ComposerDependencyResolver failed.", ex);
-                result.DependencyResolverStatus = DependencyResolverStatus.Failed;
+                result.DependencyResolverStatus = DependencyResolverStatus.FailedToResolve;
                 result.Message = $"ComposerDependencyResolver failed - {ex.Message}";
             }
 
@@ -201,11 +199,11 @@ namespace Peldera.SourceResolver
             _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
             _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Composer);
             // PackageManagerNotInstalled is the default kept when the install check fails.
-            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.PackageManagerNotInstalled);
+            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.ComposerNotAvailable);
 
             if (!ShouldResolveFile(fullFilePath))
             {
-                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Unknown);
+                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.ShouldNotBeResolved);
 
                 return _dependencyResolutionService.EndDependencyResolution();
             }
@@ -220,7 +218,7 @@ namespace Peldera.SourceResolver
             try
             {
                 composerService.ResolveDependencies(_dependencyResolutionService, fullFilePath);
-                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Success);
+                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
             }
             catch (PackageManagerException e)
             {
@@ -231,7 +229,7 @@ namespace Peldera.SourceResolver
             catch (Exception ex)
             {
                 Logger.Error("ComposerDependencyResolver failed.", ex);
-                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Failed);
+                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
                 _dependencyResolutionService.SetMessage($"ComposerDependencyResolver failed - {ex.Message}");
             }
 
@@ -246,7 +244,7 @@ namespace Peldera.SourceResolver
         public ScanFilePattern SupportedFilePatterns => new ScanFilePattern($"{Composer.ManifestFileName}, {Composer.LockFileName}");
 
         /// <inheritdoc />
-        public DependencyType DependencyType => DependencyType.Composer;
+        public DependencyType DependencyType => DependencyType.COMPOSER;
 
         #endregion
 

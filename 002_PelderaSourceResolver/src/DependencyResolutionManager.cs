@@ -2,7 +2,6 @@ using Peldera.Logging;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Model.Internal;
 using MoreLinq.Extensions;
-using SourceResolver.Common.Models;
 using System;
 using System.Collections.Generic;
 using System.IO;

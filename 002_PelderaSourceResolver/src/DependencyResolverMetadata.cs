@@ -1,10 +1,21 @@
 namespace Peldera.SourceResolver
 {
     /// <summary>
-    /// Carries the dependency type associated with a resolver.
+    /// Carries the kind of dependencies a resolver handles.
     /// </summary>
     public sealed class DependencyResolverMetadata
     {
-        public DependencyType DependencyType { get; set; }
+        public DependencyUsage DependencyType { get; set; }
+    }
+
+    /// <summary>
+    /// Whether a resolver handles the dependencies a project runs with, those of its tooling, or
+    /// both.
+    /// </summary>
+    public enum DependencyUsage
+    {
+        Runtime,
+        Tooling,
+        RuntimeAndTooling
     }
 }

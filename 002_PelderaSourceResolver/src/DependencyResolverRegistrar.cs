@@ -4,31 +4,13 @@ using Peldera.CommandLineExecution.Autofac;
 using Peldera.CommandLineExecution.Implementations;
 using Peldera.Infra;
 using Peldera.SourceResolver.Carthage;
-using Peldera.SourceResolver.DependencyManagers;
-using Peldera.SourceResolver.DependencyManagerServices.CocoaPods.Fallback;
-using Peldera.SourceResolver.DependencyManagerServices.CocoaPods.Proxy;
-using Peldera.SourceResolver.DependencyManagerServices.Common;
-using Peldera.SourceResolver.DependencyManagerServices.Composer.Fallback;
-using Peldera.SourceResolver.DependencyManagerServices.Composer.Proxy;
 using Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback;
 using Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Parser;
 using Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templates;
 using Peldera.SourceResolver.DependencyManagerServices.GoModules;
-using Peldera.SourceResolver.DependencyManagerServices.Maven.AuxFile;
-using Peldera.SourceResolver.DependencyManagerServices.Maven.Proxy;
-using Peldera.SourceResolver.DependencyManagerServices.Npm;
-using Peldera.SourceResolver.DependencyManagerServices.Npm.LernaNpmFallback;
-using Peldera.SourceResolver.DependencyManagerServices.Pip;
-using Peldera.SourceResolver.DependencyManagerServices.Pip.Proxy;
-using Peldera.SourceResolver.DependencyManagerServices.PreProcessors;
 using Peldera.SourceResolver.DependencyManagerServices.Sbt;
-using Peldera.SourceResolver.DependencyManagerServices.Sbt.Proxy;
 using Peldera.SourceResolver.DI;
-using Peldera.SourceResolver.DotsConfigFile;
 using Peldera.SourceResolver.Pip;
-using Peldera.SourceResolver.Pip.Proxy;
-using Peldera.SourceResolver.ResolveOptions;
-using Peldera.SourceResolver.ResolveOptions.DependencyManagersConfiguration;
 using Peldera.SourceResolver.ScanConfiguration;
 using Peldera.SourceResolver.UserManagement;
 using Peldera.SourceResolver.Yarn;
@@ -84,43 +66,43 @@ namespace Peldera.SourceResolver
             // resolvers by that metadata picks them up from these values.
             builder.RegisterType<NpmDependencyResolver>().AsImplementedInterfaces().WithMetadata<DependencyResolverMetadata>(cfg =>
             {
-                cfg.For(drm => drm.DependencyType, DependencyType.RuntimeAndTooling);
+                cfg.For(drm => drm.DependencyType, DependencyUsage.RuntimeAndTooling);
             });
             builder.RegisterType<Peldera.SourceResolver.Pip.PipDependencyResolver>().AsImplementedInterfaces()
                 .WithMetadata<DependencyResolverMetadata>(cfg =>
                 {
-                    cfg.For(drm => drm.DependencyType, DependencyType.Tooling);
+                    cfg.For(drm => drm.DependencyType, DependencyUsage.Tooling);
                 });
             builder.RegisterType<NugetDependencyResolver>().AsImplementedInterfaces().WithMetadata<DependencyResolverMetadata>(cfg =>
             {
-                cfg.For(drm => drm.DependencyType, DependencyType.Runtime);
+                cfg.For(drm => drm.DependencyType, DependencyUsage.Runtime);
             });
             builder.RegisterType<NugetLegacyDependencyResolver>().AsImplementedInterfaces().WithMetadata<DependencyResolverMetadata>(cfg =>
             {
-                cfg.For(drm => drm.DependencyType, DependencyType.Runtime);
+                cfg.For(drm => drm.DependencyType, DependencyUsage.Runtime);
             });
             builder.RegisterType<BowerDependencyResolver>().AsImplementedInterfaces().WithMetadata<DependencyResolverMetadata>(cfg =>
             {
-                cfg.For(drm => drm.DependencyType, DependencyType.RuntimeAndTooling);
+                cfg.For(drm => drm.DependencyType, DependencyUsage.RuntimeAndTooling);
             });
             builder.RegisterType<GradleDependencyResolver>().AsImplementedInterfaces().WithMetadata<DependencyResolverMetadata>(cfg =>
             {
-                cfg.For(drm => drm.DependencyType, DependencyType.RuntimeAndTooling);
+                cfg.For(drm => drm.DependencyType, DependencyUsage.RuntimeAndTooling);
             });
             // This Yarn resolver is also registered AsSelf, so it can be resolved by its concrete
             // type as well as through its interfaces.
-            builder.RegisterType<Peldera.SourceResolver.DependencyManagerServices.Yarn.YarnDependencyResolver>().AsSelf().AsImplementedInterfaces().WithMetadata<DependencyResolverMetadata>(drc =>
+            builder.RegisterType<YarnDependencyResolver>().AsSelf().AsImplementedInterfaces().WithMetadata<DependencyResolverMetadata>(drc =>
             {
-                drc.For(drm => drm.DependencyType, DependencyType.RuntimeAndTooling);
+                drc.For(drm => drm.DependencyType, DependencyUsage.RuntimeAndTooling);
             });
-            builder.RegisterType<Peldera.SourceResolver.DependencyManagerServices.Composer.ComposerDependencyResolver>().AsImplementedInterfaces()
+            builder.RegisterType<ComposerDependencyResolver>().AsImplementedInterfaces()
                 .WithMetadata<DependencyResolverMetadata>(cfg =>
                 {
-                    cfg.For(drm => drm.DependencyType, DependencyType.RuntimeAndTooling);
+                    cfg.For(drm => drm.DependencyType, DependencyUsage.RuntimeAndTooling);
                 });
             builder.RegisterType<SbtDependencyResolver>().AsImplementedInterfaces().WithMetadata<DependencyResolverMetadata>(cfg =>
             {
-                cfg.For(drm => drm.DependencyType, DependencyType.RuntimeAndTooling);
+                cfg.For(drm => drm.DependencyType, DependencyUsage.RuntimeAndTooling);
             });
             // These configuration types are registered under all their interfaces with the default
             // per-dependency lifetime, so each consumer gets its own instance.
@@ -131,7 +113,7 @@ namespace Peldera.SourceResolver
             builder.RegisterType<CocoaPodsResolutionConfiguration>().AsImplementedInterfaces();
             builder.RegisterType<CarthageResolutionConfiguration>().AsImplementedInterfaces();
             builder.RegisterType<GoModulesResolutionConfiguration>().AsImplementedInterfaces();
-            builder.RegisterType<global::Peldera.SourceResolver.DependencyManagers.GradleResolveOptions>().AsSelf();
+            builder.RegisterType<GradleResolveOptions>().AsSelf();
             // Every analyzer is added under the same IResolveOptionsAnalyzer service. Resolving
             // the collection returns all of them, while resolving a single one returns the last
             // registered, which is the Pip analyzer.
@@ -167,7 +149,7 @@ namespace Peldera.SourceResolver
                     context.Resolve<IPipExtraArgumentsProvider>(),
                     context.Resolve<IScanArguments>(),
                     context.Resolve<IPipProxyBuilder>());
-            }).Keyed<IPipServiceFactory>(PythonVersion.Python2);
+            }).Keyed<IPipServiceFactory>(PythonVersion.V2);
             builder.Register(context =>
             {
                 return new PipServiceFactory(
@@ -176,7 +158,7 @@ namespace Peldera.SourceResolver
                     context.Resolve<IPipExtraArgumentsProvider>(),
                     context.Resolve<IScanArguments>(),
                     context.Resolve<IPipProxyBuilder>());
-            }).Keyed<IPipServiceFactory>(PythonVersion.Python3);
+            }).Keyed<IPipServiceFactory>(PythonVersion.V3);
             builder.RegisterType<PipResolveOptionsAnalyzer>().As<IResolveOptionsAnalyzer>();
 
             // The command-line service is shared within one lifetime scope, unlike the singletons
@@ -222,7 +204,7 @@ namespace Peldera.SourceResolver
             builder.RegisterType<ComposerProxyBuilder>().As<IComposerProxyBuilder>().InstancePerDependency();
             builder.RegisterType<BowerProxyBuilder>().As<IBowerProxyBuilder>().InstancePerDependency();
             builder.RegisterType<IvyProxyBuilder>().As<IIvyProxyBuilder>().InstancePerDependency();
-            builder.RegisterType<NpmProxyBuilder>().As<INpmProxyBuilder>().InstancePerDependency();
+            builder.RegisterType<BowerProxyBuilder>().As<INpmProxyBuilder>().InstancePerDependency();
             builder.RegisterType<YarnProxyBuilder>().As<IYarnProxyBuilder>().InstancePerDependency();
             builder.RegisterType<SbtProxyBuilder>().As<ISbtProxyBuilder>().InstancePerDependency();
             builder.RegisterType<PipProxyBuilder>().As<IPipProxyBuilder>().InstancePerDependency();

@@ -31,11 +31,11 @@ namespace Peldera.SourceResolver
             _outputPort = outputPort;
             _scanArguments = scanArguments;
             _logger = logger;
-            // Resolvers are grouped by the DependencyType in their metadata, keeping registration
+            // Resolvers are grouped by the package manager they resolve, keeping registration
             // order, so that the first one whose patterns match wins later on. A type with no
             // registered resolver has no key at all, and lookup then yields null.
             _dependencyResolverImports =
-                dependencyResolverImports.GroupBy(lazy => lazy.Metadata.DependencyType)
+                dependencyResolverImports.GroupBy(lazy => lazy.Value.DependencyType)
                     .ToDictionary(group => group.Key, group => (IList<Lazy<IDependencyResolver>>) group.Cast<Lazy<IDependencyResolver>>().ToImmutableList());
         }
 
@@ -66,7 +66,7 @@ namespace Peldera.SourceResolver
                 {
                     PackageManagerFile = config.ManifestFileRelativePath,
                     ResolvingModuleType = AbsentResolverTypeToModuleType(config.ResolveOptions.DependencyType),
-                    DependencyResolverStatus = DependencyResolverStatus.Ignored
+                    DependencyResolverStatus = DependencyResolverStatus.UserExcluded
                 };
 
                 return new ResolutionResults(results).AsOptional();
@@ -86,20 +86,20 @@ namespace Peldera.SourceResolver
         }
 
         /// <summary>
-        /// Gradle, Docker, Composer, Cargo, RubyGems, Cocoapods and GoModules are never resolved in
-        /// this step, even if a resolver is registered for them.
+        /// Maven, Docker, Ivy, Carthage, SwiftPM, CocoaPods and GoModules are never resolved in
+        /// this step: their own pipeline branches resolve them.
         /// </summary>
         private static bool IsIgnored(ManifestResolvingConfiguration config)
         {
             switch (config.ResolveOptions.DependencyType)
             {
-                case DependencyType.Gradle:
-                case DependencyType.Docker:
-                case DependencyType.Composer:
-                case DependencyType.Cargo:
-                case DependencyType.RubyGems:
-                case DependencyType.Cocoapods:
-                case DependencyType.GoModules:
+                case DependencyType.MAVEN:
+                case DependencyType.DOCKER:
+                case DependencyType.IVY:
+                case DependencyType.CARTHAGE:
+                case DependencyType.SWIFTPM:
+                case DependencyType.COCOAPODS:
+                case DependencyType.GOMODULES:
                     return true;
                 default:
                     return false;
@@ -108,30 +108,22 @@ namespace Peldera.SourceResolver
 
         /// <summary>
         /// Gives the status reported when no resolver matches a manifest. Types not listed here
-        /// report UnsupportedPackageManager.
+        /// report ShouldNotBeResolved.
         /// </summary>
         private DependencyResolverStatus AbsentResolverTypeToStatus(DependencyType type)
         {
             switch (type)
             {
-                case DependencyType.Maven:
-                    return DependencyResolverStatus.BuildToolsNotExist;
-                case DependencyType.Npm:
-                    return DependencyResolverStatus.NotSet;
-                case DependencyType.PyPi:
-                    return DependencyResolverStatus.UnknownStatus;
-                case DependencyType.Unknown:
-                    return DependencyResolverStatus.ManifestFileNull;
-                case DependencyType.Container:
-                    return DependencyResolverStatus.Success;
-                case DependencyType.PackageLock:
-                    return DependencyResolverStatus.LockFileNotFound;
-                case DependencyType.Nuget:
-                    return DependencyResolverStatus.ManifestFileNotFound;
-                case DependencyType.OSSDependency:
-                    return DependencyResolverStatus.PackageManagerNotFound;
+                case DependencyType.MAVEN:
+                    return DependencyResolverStatus.MavenNotAvailable;
+                case DependencyType.NPM:
+                    return DependencyResolverStatus.NpmNotAvailable;
+                case DependencyType.PYTHON:
+                    return DependencyResolverStatus.PipNotAvailable;
+                case DependencyType.NUGET:
+                    return DependencyResolverStatus.NugetNotAvailable;
                 default:
-                    return DependencyResolverStatus.UnsupportedPackageManager;
+                    return DependencyResolverStatus.ShouldNotBeResolved;
             }
         }
 
@@ -143,22 +135,14 @@ namespace Peldera.SourceResolver
         {
             switch (type)
             {
-                case DependencyType.Maven:
+                case DependencyType.MAVEN:
                     return ResolvingModuleType.Maven;
-                case DependencyType.Npm:
+                case DependencyType.NPM:
                     return ResolvingModuleType.Npm;
-                case DependencyType.PyPi:
-                    return ResolvingModuleType.PyPi;
-                case DependencyType.Unknown:
-                    return ResolvingModuleType.Unknown;
-                case DependencyType.Container:
-                    return ResolvingModuleType.Container;
-                case DependencyType.PackageLock:
-                    return ResolvingModuleType.PackageLock;
-                case DependencyType.Nuget:
+                case DependencyType.PYTHON:
+                    return ResolvingModuleType.Pip;
+                case DependencyType.NUGET:
                     return ResolvingModuleType.Nuget;
-                case DependencyType.OSSDependency:
-                    return ResolvingModuleType.OSS;
                 default:
                     return default;
             }
@@ -170,15 +154,7 @@ namespace Peldera.SourceResolver
                 out var resolverImports))
                 return null;
 
-            // For container-scans there might be both a container-analysis resolver and a syft resolver.
-            // In this case we decide based on config.
-            if (DependencyType.Container.Equals(config.ResolveOptions.DependencyType))
-            {
-                return resolverImports.FirstOrDefault(dr => dr.Value.DependencyType.Equals(DependencyType.Container))
-                    ?.Value;
-            }
-
-            // For all other cases we find the resolver with the correct supported file pattern.
+            // The resolver with the correct supported file pattern is taken.
             return resolverImports.FirstOrDefault(dr =>
                 dr.Value.SupportedFilePatterns.IsMatchingAnyPattern(config.ManifestFileRelativePath))?.Value;
         }

@@ -8,6 +8,6 @@ namespace Peldera.SourceResolver
         /// </summary>
         public ScanFilePattern SupportedFilePatterns => Common.Docker.ContainerScanFilePattern;
 
-        public DependencyType DependencyType => DependencyType.Docker;
+        public DependencyType DependencyType => DependencyType.DOCKER;
     }
 }

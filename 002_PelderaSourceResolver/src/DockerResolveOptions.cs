@@ -11,7 +11,7 @@ namespace Peldera.SourceResolver
         public string ContainerFile { get; }
 
         public DockerResolveOptions(string containerFile)
-            : base(DependencyType.Docker)
+            : base(DependencyType.DOCKER)
         {
             ContainerFile = containerFile;
         }

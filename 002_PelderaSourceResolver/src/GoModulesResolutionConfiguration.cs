@@ -7,6 +7,6 @@ namespace Peldera.SourceResolver
         /// not the lock file.
         /// </summary>
         public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Common.GoModules.ManifestFileName);
-        public DependencyType DependencyType => DependencyType.GoModules;
+        public DependencyType DependencyType => DependencyType.GOMODULES;
     }
 }

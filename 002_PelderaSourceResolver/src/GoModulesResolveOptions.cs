@@ -17,7 +17,7 @@ namespace Peldera.SourceResolver
         /// <summary>
         /// lockFile stays null when no lock file exists next to the manifest.
         /// </summary>
-        public GoModulesResolveOptions(string manifestFile, string lockFile = null, bool fileShouldNotBeResolved = false) : base(DependencyType.GoModules)
+        public GoModulesResolveOptions(string manifestFile, string lockFile = null, bool fileShouldNotBeResolved = false) : base(DependencyType.GOMODULES)
         {
             FileShouldNotBeResolved = fileShouldNotBeResolved;
             ManifestFile = manifestFile;

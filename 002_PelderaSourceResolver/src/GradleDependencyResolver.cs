@@ -6,7 +6,6 @@ using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.DependencyManagerServices.Gradle;
 using Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback;
 using Peldera.SourceResolver.Exceptions;
-using Peldera.SourceResolver.Model.External;
 using Peldera.SourceResolver.Model.Internal;
 using Peldera.SourceResolver.Pipeline.Common.Diagnostics;
 using MoreLinq;
@@ -50,7 +49,7 @@ namespace Peldera.SourceResolver
         /// </summary>
         public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Gradle.ManifestFileName+ "," + Peldera.Common.Gradle.ManifestExtensionFileName);
 
-        public DependencyType DependencyType => DependencyType.Gradle;
+        public DependencyType DependencyType => DependencyType.GRADLE;
 
         /// <summary>
         /// Saves the build file, rewrites its deprecated task syntax, runs Gradle, and on a general
@@ -90,7 +89,7 @@ namespace Peldera.SourceResolver
                 
                 // Only GeneralError starts the fallback. Failures such as GradleNotFound or a
                 // package manager status are returned as they are.
-                var partialResult = result.DependencyResolverStatus == DependencyResolverStatus.GeneralError;
+                var partialResult = result.DependencyResolverStatus == DependencyResolverStatus.FailedToResolve;
                 if (_scanArguments.ShouldResolvePartialResults && partialResult)
                 {
                     // Module manifests are saved before GenerateFallbackProject changes them, so
@@ -100,8 +99,8 @@ namespace Peldera.SourceResolver
                     result = TryResolveDependencies(relativeFilePath, useGradleWrapper, workingDirectory, ignoreFailedPackages, modules);
                     // A fallback run that succeeds is still reported as PartialFallBack. Any other
                     // status from the retry is passed through unchanged.
-                    result.DependencyResolverStatus = result.DependencyResolverStatus == DependencyResolverStatus.Success
-                        ? DependencyResolverStatus.PartialFallBack
+                    result.DependencyResolverStatus = result.DependencyResolverStatus == DependencyResolverStatus.FullResults
+                        ? DependencyResolverStatus.PartialResults
                         : result.DependencyResolverStatus;
                 }
 
@@ -154,7 +153,7 @@ namespace Peldera.SourceResolver
             // CheckPreRequisites builds a V1 result by default, so the cast only gives null if
             // that default changes. A null result is returned to the caller as it is.
             var result = CheckPreRequisites(workingDirectory, relativeFilePath, useGradleWrapper) as DependencyResolutionResultV1;
-            if (result == null || result.DependencyResolverStatus == DependencyResolverStatus.GradleNotFound)
+            if (result == null || result.DependencyResolverStatus == DependencyResolverStatus.GradleNotAvailable)
             {
                 Logger.Error("Gradle package manager is not installed");
                 return result;
@@ -190,8 +189,8 @@ namespace Peldera.SourceResolver
                 }
 
                 result.DependencyResolverStatus = allIsPartialResult
-                    ? DependencyResolverStatus.PartialFallBack
-                    : DependencyResolverStatus.Success;
+                    ? DependencyResolverStatus.PartialResults
+                    : DependencyResolverStatus.FullResults;
             }
             catch (PackageManagerException ex)
             {
@@ -202,7 +201,7 @@ namespace Peldera.SourceResolver
             catch (Exception ex)
             {
                 Logger.Error($"{nameof(GradleDependencyResolver)} failed.", ex);
-                result.DependencyResolverStatus = DependencyResolverStatus.GeneralError;
+                result.DependencyResolverStatus = DependencyResolverStatus.FailedToResolve;
                 result.Message = $"GradleDependencyResolver failed - {ex.Message}";
             }
 
@@ -213,15 +212,15 @@ namespace Peldera.SourceResolver
         {
             _dependencyResolutionService.ResetDependencyResolution();
             _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
-            _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.gradle);
+            _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Gradle);
             // The status is preset to GradleNotFound so that an early return still reports that
             // status through the service.
-            _dependencyResolutionService.SetDependencyResolverStatus(Model.DependencyResolverStatus.GradleNotFound);
+            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.GradleNotAvailable);
 
             // Passing false makes CheckPreRequisites build a V2 result, and the cast depends on
             // it.
             var result = CheckPreRequisites(workingDirectory, relativeFilePath, useGradleWrapper, false) as DependencyResolutionResultV2;
-            if (result == null || result.DependencyResolverStatus == Model.DependencyResolverStatus.GradleNotFound)
+            if (result == null || result.DependencyResolverStatus == DependencyResolverStatus.GradleNotAvailable)
             {
                 Logger.Error("Gradle package manager is not installed");
                 return result;
@@ -233,8 +232,8 @@ namespace Peldera.SourceResolver
                 TextTreeDependencyResolverV2<GradleTextTreeRow>.ResolveTreeDependencies(dependenciesRows, _dependencyResolutionService);
 
                 var dependencyResolverStatus = isPartialResult
-                    ? Model.DependencyResolverStatus.PartialFallBack
-                    : Model.DependencyResolverStatus.Success;
+                    ? DependencyResolverStatus.PartialResults
+                    : DependencyResolverStatus.FullResults;
 
                 _dependencyResolutionService.SetDependencyResolverStatus(dependencyResolverStatus);
             }
@@ -247,7 +246,7 @@ namespace Peldera.SourceResolver
             catch (Exception ex)
             {
                 Logger.Error($"{nameof(GradleDependencyResolver)} failed.", ex);
-                _dependencyResolutionService.SetDependencyResolverStatus(Model.DependencyResolverStatus.GeneralError);
+                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
                 _dependencyResolutionService.SetMessage($"GradleDependencyResolver failed - {ex.Message}");
             }
 
@@ -374,8 +373,8 @@ namespace Peldera.SourceResolver
                 result = new DependencyResolutionResultV1()
                 {
                     PackageManagerFile = relativeFilePath,
-                    ResolvingModuleType = ResolvingModuleType.gradle,
-                    DependencyResolverStatus = DependencyResolverStatus.GradleNotFound
+                    ResolvingModuleType = ResolvingModuleType.Gradle,
+                    DependencyResolverStatus = DependencyResolverStatus.GradleNotAvailable
                 };
             }
             else
@@ -383,8 +382,8 @@ namespace Peldera.SourceResolver
                 result = new DependencyResolutionResultV2()
                 {
                     PackageManagerFile = relativeFilePath,
-                    ResolvingModuleType = ResolvingModuleType.gradle,
-                    DependencyResolverStatus = Model.DependencyResolverStatus.GradleNotFound
+                    ResolvingModuleType = ResolvingModuleType.Gradle,
+                    DependencyResolverStatus = DependencyResolverStatus.GradleNotAvailable
                 };
             }
 
@@ -397,7 +396,7 @@ namespace Peldera.SourceResolver
             }
 
             // This sets the base property with the V1 status enum, even for a V2 result.
-            result.DependencyResolverStatus = DependencyResolverStatus.Success;
+            result.DependencyResolverStatus = DependencyResolverStatus.FullResults;
 
             return result;
         }

@@ -2,7 +2,6 @@ namespace Peldera.SourceResolver
 {
     using System.Collections.Generic;
     using System.Linq;
-    using Peldera.SourceResolver.Model.External;
     using Peldera.SourceResolver.Model.Internal;
 
     public sealed class GradleResolveOptions : ResolveOptions
@@ -17,7 +16,7 @@ namespace Peldera.SourceResolver
         public bool IgnoreFailedPackages { get; } = true;
 
         public GradleResolveOptions(bool useGradleWrapper, IEnumerable<string> modules)
-            : base(DependencyType.Gradle)
+            : base(DependencyType.GRADLE)
         {
             UseGradleWrapper = useGradleWrapper;
             // A null module list turns into an empty list, so callers can enumerate Modules

@@ -8,9 +8,8 @@ using Autofac.Features.Indexed;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Logger;
+using Microsoft.Extensions.Logging;
 using MoreLinq;
-using SourceResolver.Common.Pipeline.Common;
-using SourceResolver.Core.Common;
 
 namespace Peldera.SourceResolver
 {

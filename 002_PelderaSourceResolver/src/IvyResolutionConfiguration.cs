@@ -1,5 +1,4 @@
 using Peldera.Common;
-using SourceResolver.Core.Common;
 
 namespace Peldera.SourceResolver
 {
@@ -10,6 +9,6 @@ namespace Peldera.SourceResolver
         /// needed to resolve the manifest.
         /// </summary>
         public ScanFilePattern SupportedFilePatterns => new ScanFilePattern($"{Ivy.ManifestFileName}, {Ivy.BuildFileName}");
-        public DependencyType DependencyType => DependencyType.Ivy;
+        public DependencyType DependencyType => DependencyType.IVY;
     }
 }

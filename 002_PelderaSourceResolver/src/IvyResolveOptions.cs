@@ -1,6 +1,5 @@
 using System;
 using Peldera.SourceResolver.Model.Internal;
-using SourceResolver.Core.Common;
 
 namespace Peldera.SourceResolver
 {
@@ -13,7 +12,7 @@ namespace Peldera.SourceResolver
         public String ReportFilesDir { get; }
 
         public IvyResolveOptions(string buildFileRelativePath, String reportFilesDir)
-            : base(DependencyType.Ivy)
+            : base(DependencyType.IVY)
         {
             BuildFileRelativePath = buildFileRelativePath;
             ReportFilesDir = reportFilesDir;

@@ -5,8 +5,6 @@ using System.Xml;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Logger;
-using SourceResolver.Common.Pipeline.Common;
-using SourceResolver.Core.Common;
 
 namespace Peldera.SourceResolver
 {

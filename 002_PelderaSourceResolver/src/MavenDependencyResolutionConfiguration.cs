@@ -1,5 +1,4 @@
 using Peldera.Common;
-using SourceResolver.Core.Common;
 
 namespace Peldera.SourceResolver
 {
@@ -9,6 +8,6 @@ namespace Peldera.SourceResolver
         /// Maven scans pick up only the manifest file.
         /// </summary>
         public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Maven.ManifestFileName);
-        public DependencyType DependencyType => DependencyType.Maven;
+        public DependencyType DependencyType => DependencyType.MAVEN;
     }
 }

@@ -13,7 +13,7 @@ namespace Peldera.SourceResolver
     /// Pipeline step that turns one Maven resolution result into a ResolutionResults report, one
     /// report per input payload.
     /// </summary>
-    public sealed class MavenResolutionResultsConvertor<TContext> : IPipelineStep<SourceResolver.DependencyManagerServices.Maven.MavenDependencyServiceResolutionResult, TContext> where TContext : IScanContext
+    public sealed class MavenResolutionResultsConvertor<TContext> : IPipelineStep<DependencyManagerServices.Maven.MavenDependencyServiceResolutionResult, TContext> where TContext : IScanContext
     {
         private readonly IOutputPort<ResolutionResults, TContext> _outputPort;
         private readonly IExtendedLogger _logger;
@@ -27,23 +27,23 @@ namespace Peldera.SourceResolver
             _scanArguments = scanArguments;
         }
 
-        public Task Init(IInputPort<SourceResolver.DependencyManagerServices.Maven.MavenDependencyServiceResolutionResult, TContext> inputPort)
+        public Task Init(IInputPort<DependencyManagerServices.Maven.MavenDependencyServiceResolutionResult, TContext> inputPort)
         {
             return inputPort.SubscribeAsync(HandleInputPayload);
         }
 
-        private Task HandleInputPayload(IContextualPayload<SourceResolver.DependencyManagerServices.Maven.MavenDependencyServiceResolutionResult, TContext> payload)
+        private Task HandleInputPayload(IContextualPayload<DependencyManagerServices.Maven.MavenDependencyServiceResolutionResult, TContext> payload)
         {
             return _logger.CaptureSpan(nameof(MavenResolutionResultsConvertor<TContext>), () =>
             {
                 return _outputPort.SendAsync(payload.Process<ResolutionResults>((results, context) =>
                 {
                     return ConvertMavenResultsToDependencyResolutionResult(payload, results, context).AsOptional();
-                }, ProcessOptions.PreventStackOverflow));
+                }, ProcessOptions.WithFaulty));
             });
         }
 
-        private ResolutionResults ConvertMavenResultsToDependencyResolutionResult(IContextualPayload<SourceResolver.DependencyManagerServices.Maven.MavenDependencyServiceResolutionResult, TContext> payload, SourceResolver.DependencyManagerServices.Maven.MavenDependencyServiceResolutionResult results, TContext context)
+        private ResolutionResults ConvertMavenResultsToDependencyResolutionResult(IContextualPayload<DependencyManagerServices.Maven.MavenDependencyServiceResolutionResult, TContext> payload, DependencyManagerServices.Maven.MavenDependencyServiceResolutionResult results, TContext context)
         {
             // The tree-structure flag picks the report shape; V2 is later replaced by the
             // resolution service's own result, so only V1 is filled here.
@@ -54,11 +54,11 @@ namespace Peldera.SourceResolver
             // Falls back to the manifest stored in the context when the result is null, so even an
             // error report names the file it came from.
             resolutionResult.PackageManagerFile = results?.ManifestFileRelativePath
-                ?? context.GetManifestFile(SourceResolver.DependencyManagerServices.Maven.MavenResolution.ManifestFileContextKey);
-            resolutionResult.ResolvingModuleType = ResolvingModuleType.package_management;
+                ?? context.GetManifestFile(DependencyManagerServices.Maven.MavenResolution.ManifestFileContextKey);
+            resolutionResult.ResolvingModuleType = ResolvingModuleType.Maven;
             // Default status, kept when the payload carries an error that HandleError does not
             // overwrite.
-            resolutionResult.DependencyResolverStatus = DependencyResolverStatus.failed_with_no_dependencies;
+            resolutionResult.DependencyResolverStatus = DependencyResolverStatus.FailedToResolve;
 
             // When the payload holds an error, HandleError sets status and message and the success
             // branch below is skipped.
@@ -93,8 +93,8 @@ namespace Peldera.SourceResolver
                 // A run that did not fully succeed still counts as success, with warnings, since
                 // it got this far without an error.
                 resolutionResult.DependencyResolverStatus = wasSucceeded
-                    ? DependencyResolverStatus.success
-                    : DependencyResolverStatus.success_with_warnings;
+                    ? DependencyResolverStatus.FullResults
+                    : DependencyResolverStatus.PartialResults;
             }
 
             return new ResolutionResults(resolutionResult);
@@ -113,7 +113,7 @@ namespace Peldera.SourceResolver
             else
             {
                 _logger.Error("MavenResolutionResultsConvertor failed.", e);
-                resolutionResult.DependencyResolverStatus = DependencyResolverStatus.failed;
+                resolutionResult.DependencyResolverStatus = DependencyResolverStatus.FailedToResolve;
                 resolutionResult.Message = "MavenResolutionResultsConvertor failed - " + e.Message;
             }
         }

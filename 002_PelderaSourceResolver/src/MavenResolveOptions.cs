@@ -14,7 +14,7 @@ namespace Peldera.SourceResolver
 		public string ConfigFileFullPath { get; }
 
 		public MavenResolveOptions(string manifestFile, string configFullPath = null)
-			: base(DependencyType.maven)
+			: base(DependencyType.MAVEN)
 		{
 			ManifestFile = manifestFile;
 			ConfigFileFullPath = configFullPath;

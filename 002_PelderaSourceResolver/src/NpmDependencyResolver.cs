@@ -63,7 +63,7 @@ namespace Peldera.SourceResolver
         public ScanFilePattern SupportedFilePatterns => new ScanFilePattern($"{Common.Npm.ManifestFileName}, {Common.Npm.LockFileName}, {Common.Npm.ShrinkwrapFileName}");
 
         /// <inheritdoc/>
-        public DependencyType DependencyType => DependencyType.Npm;
+        public DependencyType DependencyType => DependencyType.NPM;
 
         /// <inheritdoc/>
         public DependencyResolutionResult ResolveDependencies(
@@ -75,12 +75,12 @@ namespace Peldera.SourceResolver
             using (scope.StartNewScope(nameof(NpmDependencyResolver)))
             {
                 var preRequisitesStatus = CheckPreRequisitesStatus(baseDirectory, relativeFilePath);
-                if (preRequisitesStatus != DependencyResolverStatus.Ok)
+                if (preRequisitesStatus != DependencyResolverStatus.FullResults)
                 {
-                    return new DependencyResolutionResultV1(null)
+                    return new DependencyResolutionResultV1()
                     {
                         PackageManagerFile = relativeFilePath,
-                        ResolvingModuleType = ResolvingModuleType.Module,
+                        ResolvingModuleType = ResolvingModuleType.Npm,
                         DependencyResolverStatus = preRequisitesStatus,
                     };
                 }
@@ -106,8 +106,8 @@ namespace Peldera.SourceResolver
                 DependencyResolutionResult result = TryResolveDependencies(_npmService, baseDirectory, relativeFilePath, resolveOptions);
                 // Only ResolverFailed and FailedRuntimeError trigger a retry. Statuses such as
                 // LernaNotInstalled, MissingPrerequisite or PartialResult keep the first result.
-                var shouldAttemptFallback = result.DependencyResolverStatus == DependencyResolverStatus.ResolverFailed ||
-                                            result.DependencyResolverStatus == DependencyResolverStatus.FailedRuntimeError;
+                var shouldAttemptFallback = result.DependencyResolverStatus == DependencyResolverStatus.FailedToResolve ||
+                                            result.DependencyResolverStatus == DependencyResolverStatus.FailedToResolve;
                 if (_scanArguments.ShouldResolvePartialResults && _npmPartialResultsFallbackService.HasValue && shouldAttemptFallback)
                 {
                     Logger.Warning($"Could not resolve {relativeFilePath} in standard way, working with fallback logic");
@@ -115,8 +115,8 @@ namespace Peldera.SourceResolver
                     // A fallback run that succeeds is downgraded to PartialResult, so callers can
                     // tell its output from a standard resolution. Any failure status from the
                     // fallback is passed through unchanged.
-                    result.DependencyResolverStatus = result.DependencyResolverStatus == DependencyResolverStatus.Ok
-                        ? DependencyResolverStatus.PartialResult
+                    result.DependencyResolverStatus = result.DependencyResolverStatus == DependencyResolverStatus.FullResults
+                        ? DependencyResolverStatus.PartialResults
                         : result.DependencyResolverStatus;
                 }
 
@@ -147,10 +147,10 @@ namespace Peldera.SourceResolver
                 // each file. EndDependencyResolution then returns the accumulated result.
                 _dependencyResolutionService.ResetDependencyResolution();
                 _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
-                _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Module);
+                _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Npm);
 
                 var preRequisitesStatus = CheckPreRequisitesStatus(baseDirectory, relativeFilePath);
-                if (preRequisitesStatus != DependencyResolverStatus.Ok)
+                if (preRequisitesStatus != DependencyResolverStatus.FullResults)
                 {
                     _dependencyResolutionService.SetDependencyResolverStatus(preRequisitesStatus);
                     return _dependencyResolutionService.EndDependencyResolution();
@@ -171,16 +171,16 @@ namespace Peldera.SourceResolver
 
                 TryResolveDependenciesNewTree(_npmService, baseDirectory, relativeFilePath, resolveOptions);
                 var shouldAttemptFallback =
-                    _dependencyResolutionService.GetDependencyResolverStatus() == DependencyResolverStatus.ResolverFailed ||
-                    _dependencyResolutionService.GetDependencyResolverStatus() == DependencyResolverStatus.FailedRuntimeError;
+                    _dependencyResolutionService.GetDependencyResolverStatus() == DependencyResolverStatus.FailedToResolve ||
+                    _dependencyResolutionService.GetDependencyResolverStatus() == DependencyResolverStatus.FailedToResolve;
                 if (_scanArguments.ShouldResolvePartialResults && _npmPartialResultsFallbackService.HasValue && shouldAttemptFallback)
                 {
                     Logger.Warning($"Could not resolve {relativeFilePath} in standard way, working with fallback logic");
                     TryResolveDependenciesNewTree(_npmPartialResultsFallbackService.Value, baseDirectory, relativeFilePath, resolveOptions);
                     // The same rule as the flat path. Ok from the fallback becomes PartialResult,
                     // and any other status stays as the fallback reported it.
-                    _dependencyResolutionService.SetDependencyResolverStatus(_dependencyResolutionService.GetDependencyResolverStatus() == DependencyResolverStatus.Ok
-                        ? DependencyResolverStatus.PartialResult
+                    _dependencyResolutionService.SetDependencyResolverStatus(_dependencyResolutionService.GetDependencyResolverStatus() == DependencyResolverStatus.FullResults
+                        ? DependencyResolverStatus.PartialResults
                         : _dependencyResolutionService.GetDependencyResolverStatus());
                 }
 
@@ -206,11 +206,11 @@ namespace Peldera.SourceResolver
             Ensure.NotNullOrWhitespace(nameof(relativeFilePath), relativeFilePath);
 
             var packageJsonFilePath = Path.Combine(baseDirectory, relativeFilePath);
-            DependencyResolutionResultV1 result = new DependencyResolutionResultV1(null)
+            DependencyResolutionResultV1 result = new DependencyResolutionResultV1()
             {
                 PackageManagerFile = relativeFilePath,
-                ResolvingModuleType = ResolvingModuleType.Module,
-                DependencyResolverStatus = DependencyResolverStatus.MissingPrerequisite,
+                ResolvingModuleType = ResolvingModuleType.Npm,
+                DependencyResolverStatus = DependencyResolverStatus.PrerequisiteFailed,
             };
 
             // The options must be NpmResolveOptions. The null-conditional reads below fall back to
@@ -229,7 +229,7 @@ namespace Peldera.SourceResolver
                 {
                     if (!_lernaService.IsInstalled())
                     {
-                        result.DependencyResolverStatus = DependencyResolverStatus.LernaNotInstalled;
+                        result.DependencyResolverStatus = DependencyResolverStatus.LernaNotAvailable;
                         return result;
                     }
 
@@ -249,11 +249,11 @@ namespace Peldera.SourceResolver
                 if (dependencyTree.Dependencies.Count > result.Dependencies.Count)
                 {
                     // NPM fails silently, which may cause us to get incomplete results without being able to detect it. The results list is shorter than the output of 'npm list --all'
-                    result.DependencyResolverStatus = DependencyResolverStatus.PartialResult;
+                    result.DependencyResolverStatus = DependencyResolverStatus.PartialResults;
                 }
                 else
                 {
-                    result.DependencyResolverStatus = DependencyResolverStatus.Ok;
+                    result.DependencyResolverStatus = DependencyResolverStatus.FullResults;
                 }
             }
             catch (Exceptions.PackageManagerException exception)
@@ -265,7 +265,7 @@ namespace Peldera.SourceResolver
             catch (Exception exception)
             {
                 Logger.Error($"{nameof(NpmDependencyResolver)} failed.", exception);
-                result.DependencyResolverStatus = DependencyResolverStatus.ResolverFailed;
+                result.DependencyResolverStatus = DependencyResolverStatus.FailedToResolve;
                 result.Message = $"{nameof(NpmDependencyResolver)} failed - " + exception.Message;
             }
 
@@ -283,7 +283,7 @@ namespace Peldera.SourceResolver
 
             // The status is reset to Ok here so that a status left by the first attempt does not
             // carry into a fallback run.
-            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Ok);
+            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
             var packageJsonFilePath = Path.Combine(baseDirectory, relativeFilePath);
 
             Ensure.That($"{nameof(resolveOptions)} is not {nameof(NpmResolveOptions)}", resolveOptions is NpmResolveOptions);
@@ -297,7 +297,7 @@ namespace Peldera.SourceResolver
                 {
                     if (!_lernaService.IsInstalled())
                     {
-                        _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.LernaNotInstalled);
+                        _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.LernaNotAvailable);
                         return;
                     }
 
@@ -313,11 +313,11 @@ namespace Peldera.SourceResolver
                 if (dependencyTree.Dependencies.Count > allDependencies.Count)
                 {
                     // NPM fails silently, which may cause us to get incomplete results without being able to detect it. The results list is shorter than the output of 'npm list --all'
-                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.PartialResult);
+                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.PartialResults);
                 }
                 else
                 {
-                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Ok);
+                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
                 }
             }
             catch (Exceptions.PackageManagerException exception)
@@ -329,7 +329,7 @@ namespace Peldera.SourceResolver
             catch (Exception exception)
             {
                 Logger.Error($"{nameof(NpmDependencyResolver)} failed.", exception);
-                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.ResolverFailed);
+                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
                 _dependencyResolutionService.SetMessage($"{nameof(NpmDependencyResolver)} failed - " + exception.Message);
             }
         }
@@ -403,16 +403,16 @@ namespace Peldera.SourceResolver
             if (!ShouldResolveFile(Path.Combine(baseDirectory, relativeFilePath)))
             {
                 // Files this resolver skips report FileDependencies rather than a failure.
-                return DependencyResolverStatus.FileDependencies;
+                return DependencyResolverStatus.ShouldNotBeResolved;
             }
 
             if (!_npmService.IsInstalled())
             {
                 Logger.Error("Npm package manager is not installed");
-                return DependencyResolverStatus.MissingPrerequisite;
+                return DependencyResolverStatus.PrerequisiteFailed;
             }
 
-            return DependencyResolverStatus.Ok;
+            return DependencyResolverStatus.FullResults;
         }
 
         private static bool ShouldResolveFile(string fullFilePath)
@@ -536,7 +536,7 @@ namespace Peldera.SourceResolver
                 name: dependencyName,
                 version: dependency.Version,
                 isDirect: isDirect,
-                isDev: isDev,
+                isDevelopment: isDev,
                 dependency.Resolved);
 
             // Children are added before recursing. Their ids carry no extra data, so they match
@@ -590,12 +590,12 @@ namespace Peldera.SourceResolver
             // Each visit creates a fresh Guid. Only the first instance stored under a name:version
             // key survives; later visits only merge into it.
             var result = ResolvedDependencyCreatorV2.CreateNpm(
-                id: Guid.NewGuid(),
+                nodeId: Guid.NewGuid(),
                 name: dependencyName,
                 version: dependency.Version,
                 isDirect: isDirect,
-                isDev: isDev,
-                resolved: dependency.Resolved);
+                isDevelopment: isDev,
+                resolvedUrl: dependency.Resolved);
 
             // The key has the form name:version, for example "lodash:4.17.21". Children are looked
             // up later by ChildDependencyId.ToString(), so the two formats must match.

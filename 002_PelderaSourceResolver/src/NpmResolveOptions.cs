@@ -17,7 +17,7 @@ namespace Peldera.SourceResolver
         public string ConfigFileFullPath { get; }
 
         public NpmResolveOptions(bool installDependencies, bool useLerna, bool lernaHoist, string configFileFullPath = null)
-            : base(DependencyType.Npm)
+            : base(DependencyType.NPM)
         {
             InstallDependencies = installDependencies;
             UseLerna = useLerna;

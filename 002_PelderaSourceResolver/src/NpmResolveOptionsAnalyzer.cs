@@ -99,8 +99,8 @@ namespace Peldera.SourceResolver
 
         private (bool shouldUseYarnResolver, bool isYarnWorkSpacesRootProject) ShouldUseYarnDependencyResolver(IReadOnlyCollection<string> relativeFilePaths, string relativeDirectory, string basePackageJsonPath)
         {
-            var hasYarnLock = FileExitsInSameRelativeDirectoryInList(relativeFilePaths, relativeDirectory, Yarn.LockFileName);
-            var hasYarnConfiguration = FileExitsInSameRelativeDirectoryInList(relativeFilePaths, relativeDirectory, Yarn.ConfigurationFileName);
+            var hasYarnLock = FileExitsInSameRelativeDirectoryInList(relativeFilePaths, relativeDirectory, Common.Yarn.LockFileName);
+            var hasYarnConfiguration = FileExitsInSameRelativeDirectoryInList(relativeFilePaths, relativeDirectory, Common.Yarn.ConfigurationFileName);
             var hasNpmLock = FileExitsInSameRelativeDirectoryInList(relativeFilePaths, relativeDirectory, Npm.LockFileName);
             var hasNpmShrinkwrap = FileExitsInSameRelativeDirectoryInList(relativeFilePaths, relativeDirectory, Npm.ShrinkwrapFileName);
 

@@ -33,7 +33,7 @@ namespace Peldera.SourceResolver
 
         public ScanFilePattern SupportedFilePatterns { get { return Nuget.ManifestFilePattern; } }
 
-        public DependencyType DependencyType { get { return DependencyType.Nuget; } }
+        public DependencyType DependencyType { get { return DependencyType.NUGET; } }
 
         public DependencyResolutionResult ResolveDependencies(string baseDirectory, string relativeFilePath, Model.Internal.ResolveOptions resolveOptions, IScanMetadataCollectionScope scope)
         {
@@ -48,7 +48,7 @@ namespace Peldera.SourceResolver
                 {
                     PackageManagerFile = relativeFilePath,
                     ResolvingModuleType = ResolvingModuleType.Nuget,
-                    DependencyResolverStatus = DependencyResolverStatus.Default
+                    DependencyResolverStatus = DependencyResolverStatus.ShouldNotBeResolved
                 };
 
                 // A missing NuGet tool yields the Default status with no dependencies, not a
@@ -71,7 +71,7 @@ namespace Peldera.SourceResolver
 
                     // Success is set before the lock data is read; an empty lock file therefore
                     // still reports Success.
-                    result.DependencyResolverStatus = DependencyResolverStatus.Success;
+                    result.DependencyResolverStatus = DependencyResolverStatus.FullResults;
                     if (lockFile.HasValue)
                     {
                         if (lockFile.Value?.TargetFrameWorks != null)
@@ -106,7 +106,7 @@ namespace Peldera.SourceResolver
                 catch (Exception ex)
                 {
                     Logger.Error("NugetDependencyResolver failed.", ex);
-                    result.DependencyResolverStatus = DependencyResolverStatus.Failed;
+                    result.DependencyResolverStatus = DependencyResolverStatus.FailedToResolve;
                     result.Message = "NugetDependencyResolver failed - " + ex.Message;
                 }
 
@@ -127,7 +127,7 @@ namespace Peldera.SourceResolver
                 var absoluteFilePath = Path.Combine(baseDirectory, relativeFilePath);
                 _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
                 _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Nuget);
-                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Default);
+                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.ShouldNotBeResolved);
 
                 if (!_nugetService.IsInstalled())
                 {
@@ -145,7 +145,7 @@ namespace Peldera.SourceResolver
 
                     var lockFile = _nugetService.ResolveDependencies(absoluteFilePath, internalScope, configFile);
 
-                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Success);
+                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
                     // Keyed by "name:version" so that one package seen under several target
                     // frameworks becomes a single node.
                     var allDependencies = new Dictionary<string, (ResolvedDependencyId Id, ResolvedDependencyV2 dependency)>();
@@ -166,7 +166,7 @@ namespace Peldera.SourceResolver
                             CreateRelationshipBetweenResolvedDependenciesV2(allDependencies);
                             // This repeats the earlier Success, so the V2 path never takes the
                             // lock file's status as the V1 path does.
-                            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Success);
+                            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
                         }
                         else
                         {
@@ -183,7 +183,7 @@ namespace Peldera.SourceResolver
                 catch (Exception ex)
                 {
                     Logger.Error($"Exception was thrown while trying to resolve file {relativeFilePath} with Resolver {typeof(NugetDependencyResolver)}", ex);
-                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Failed);
+                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
                     _dependencyResolutionService.SetMessage("NugetDependencyResolver failed - " + ex.Message);
                 }
 

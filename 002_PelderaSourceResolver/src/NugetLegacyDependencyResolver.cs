@@ -43,10 +43,10 @@ namespace Peldera.SourceResolver
             {
                 // The status is only set inside the try or the catch, so every path through this
                 // method returns a result with a status.
-                var dependencyResolutionResult = new DependencyResolutionResultV1(null)
+                var dependencyResolutionResult = new DependencyResolutionResultV1()
                 {
                     PackageManagerFile = relativeFilePath,
-                    ResolvingModuleType = ResolvingModuleType.NugetLegacy
+                    ResolvingModuleType = ResolvingModuleType.Nuget
                 };
 
                 try
@@ -64,7 +64,7 @@ namespace Peldera.SourceResolver
                             e.Version,
                             true,
                             e.IsDevelopment,
-                            ResolvingModuleType.NugetLegacy,
+                            ResolvingModuleType.Nuget,
                             false,
                             false,
                             null,
@@ -75,12 +75,12 @@ namespace Peldera.SourceResolver
                     // is why the status is PartialTreeResolved rather than FullTreeResolved.
                     dependencyResolutionResult.Dependencies.AddRange(ResolveDependenciesWithMultipleTargetFrameworksV1(directDependencies));
 
-                    dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.PartialTreeResolved;
+                    dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.PartialResults;
                 }
                 catch (Exception e)
                 {
                     Logger.Error($"{nameof(NugetLegacyDependencyResolver)} failed.", e, new { relativeFilePath });
-                    dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.UnexpectedError;
+                    dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.FailedToResolve;
                     dependencyResolutionResult.Message = $"{nameof(NugetLegacyDependencyResolver)} failed - {e.Message}";
                 }
 
@@ -100,11 +100,11 @@ namespace Peldera.SourceResolver
                 // are written into it.
                 _dependencyResolutionService.ResetDependencyResolution();
                 _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
-                _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.NugetLegacy);
+                _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Nuget);
                 // The status starts at UnexpectedError and only moves to PartialTreeResolved after
                 // all dependencies are added, so a failure partway still ends with an error
                 // status.
-                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.UnexpectedError);
+                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
 
                 try
                 {
@@ -117,7 +117,7 @@ namespace Peldera.SourceResolver
                             e.Version,
                             true,
                             e.IsDevelopment,
-                            ResolvingModuleType.NugetLegacy,
+                            ResolvingModuleType.Nuget,
                             false,
                             false,
                             null,
@@ -131,12 +131,12 @@ namespace Peldera.SourceResolver
                         _dependencyResolutionService.AddDependency(directDependency);
                     }
 
-                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.PartialTreeResolved);
+                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.PartialResults);
                 }
                 catch (Exception e)
                 {
                     Logger.Error($"{nameof(NugetLegacyDependencyResolver)} failed.", e, new { relativeFilePath });
-                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.UnexpectedError);
+                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
                     _dependencyResolutionService.SetMessage($"{nameof(NugetLegacyDependencyResolver)} failed - {e.Message}");
                 }
 
@@ -225,6 +225,6 @@ namespace Peldera.SourceResolver
 
         public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Peldera.Common.Nuget.LegacyManifestFileName);
 
-        public DependencyType DependencyType => DependencyType.Nuget;
+        public DependencyType DependencyType => DependencyType.NUGET;
     }
 }

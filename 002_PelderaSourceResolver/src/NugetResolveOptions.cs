@@ -11,7 +11,7 @@ namespace Peldera.SourceResolver
     {
         public Maybe<string> NugetConfigFullPath { get; }
 
-        public NugetResolveOptions(Maybe<string> nugetConfigFullPath) : base(DependencyType.Nuget)
+        public NugetResolveOptions(Maybe<string> nugetConfigFullPath) : base(DependencyType.NUGET)
         {
             NugetConfigFullPath = nugetConfigFullPath;
         }

@@ -37,7 +37,7 @@ namespace Peldera.SourceResolver
 
         public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Peldera.Common.Sbt.ManifestFileName);
 
-        public DependencyType DependencyType => DependencyType.Sbt;
+        public DependencyType DependencyType => DependencyType.SBT;
 
         public DependencyResolutionResult ResolveDependencies(string baseDirectory, string relativeFilePath, ResolveOptions resolveOptions, IScanMetadataCollectionScope scope)
         {
@@ -104,11 +104,11 @@ namespace Peldera.SourceResolver
 
         private DependencyResolutionResult TryResolveDependenciesOldTree(string relativeFilePath, string fullFilePath)
         {
-            var dependencyResolutionResult = new DependencyResolutionResultV1(null)
+            var dependencyResolutionResult = new DependencyResolutionResultV1()
             {
                 PackageManagerFile = relativeFilePath,
                 ResolvingModuleType = ResolvingModuleType.Sbt,
-                DependencyResolverStatus = DependencyResolverStatus.NoDependenciesEntityFound
+                DependencyResolverStatus = DependencyResolverStatus.FailedToResolve
             };
 
             // If sbt is not available for the file's directory, the result keeps the
@@ -125,7 +125,7 @@ namespace Peldera.SourceResolver
                 dependencyResolutionResult.Dependencies.AddRange(TextTreeDependencyResolver<SbtTextTreeRow>.ResolveTreeDependencies(rows));
                 // The success flag from the tree result decides between a full tree and a partial
                 // tree.
-                dependencyResolutionResult.DependencyResolverStatus = success ? DependencyResolverStatus.FullTreeResolved : DependencyResolverStatus.PartialTreeResolved;
+                dependencyResolutionResult.DependencyResolverStatus = success ? DependencyResolverStatus.FullResults : DependencyResolverStatus.PartialResults;
                 return dependencyResolutionResult;
             }
             catch (PackageManagerException e)
@@ -137,7 +137,7 @@ namespace Peldera.SourceResolver
             catch (Exception e)
             {
                 Logger.Error($"{nameof(SbtDependencyResolver)} failed.", e);
-                dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.UnexpectedError;
+                dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.FailedToResolve;
                 dependencyResolutionResult.Message = $"{nameof(SbtDependencyResolver)} failed - {e.Message}";
             }
 
@@ -151,7 +151,7 @@ namespace Peldera.SourceResolver
             _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Sbt);
             // NoDependenciesEntityFound is the status returned when sbt is not installed; a
             // resolution that runs replaces it.
-            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.NoDependenciesEntityFound);
+            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
 
             if (!_sbtService.IsInstalled(new FileInfo(fullFilePath).DirectoryName))
             {
@@ -165,8 +165,8 @@ namespace Peldera.SourceResolver
                 TextTreeDependencyResolverV2<SbtTextTreeRow>.ResolveTreeDependencies(rows, _dependencyResolutionService);
 
                 DependencyResolverStatus status = success
-                    ? DependencyResolverStatus.FullTreeResolved
-                    : DependencyResolverStatus.PartialTreeResolved;
+                    ? DependencyResolverStatus.FullResults
+                    : DependencyResolverStatus.PartialResults;
 
                 _dependencyResolutionService.SetDependencyResolverStatus(status);
             }
@@ -179,7 +179,7 @@ namespace Peldera.SourceResolver
             catch (Exception e)
             {
                 Logger.Error($"{nameof(SbtDependencyResolver)} failed.", e);
-                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.UnexpectedError);
+                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
                 _dependencyResolutionService.SetMessage($"{nameof(SbtDependencyResolver)} failed - {e.Message}");
             }
 

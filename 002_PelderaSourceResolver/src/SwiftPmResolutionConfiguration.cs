@@ -1,4 +1,3 @@
-using Peldera.SourceResolver.Common.Extensions;
 
 namespace Peldera.SourceResolver
 {
@@ -9,6 +8,6 @@ namespace Peldera.SourceResolver
     {
         public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Peldera.Common.SwiftPm.ManifestFileName);
 
-        public DependencyType DependencyType => DependencyType.SwiftPm;
+        public DependencyType DependencyType => DependencyType.SWIFTPM;
     }
 }

@@ -9,7 +9,7 @@ namespace Peldera.SourceResolver
     {
         public string ManifestFile { get; }
 
-        public SwiftPmResolveOptions(string manifestFile) : base(DependencyType.SwiftPm)
+        public SwiftPmResolveOptions(string manifestFile) : base(DependencyType.SWIFTPM)
         {
             ManifestFile = manifestFile;
         }

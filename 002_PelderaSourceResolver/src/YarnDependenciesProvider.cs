@@ -6,7 +6,7 @@ using Peldera.Common;
 using Peldera.Infra;
 using Peldera.SourceResolver.Yarn;
 using Microsoft.Extensions.Logging;
-using ResolvedDependencyId = Peldera.SourceResolver.Yarn.ResolvedDependencyId;
+using ResolvedDependencyId = Peldera.SourceResolver.ResolvedDependencyId;
 
 namespace Peldera.SourceResolver
 {

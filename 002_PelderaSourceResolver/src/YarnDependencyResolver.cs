@@ -36,7 +36,7 @@ namespace Peldera.SourceResolver
         /// </summary>
         public ScanFilePattern SupportedFilePatterns => new("package.json, yarn.lock");
 
-        public DependencyType DependencyType => DependencyType.NodeJs;
+        public DependencyType DependencyType => DependencyType.YARN;
 
         private const string YarnLockFileName = "yarn.lock";
         private const string PackageJsonFileName = "package.json";
@@ -91,12 +91,12 @@ namespace Peldera.SourceResolver
             {
                 PackageManagerFile = relativeFilePath,
                 ResolvingModuleType = ResolvingModuleType.Yarn,
-                DependencyResolverStatus = DependencyResolverStatus.PackageManagerNotInstalled
+                DependencyResolverStatus = DependencyResolverStatus.YarnNotAvailable
             };
 
             if (!_yarnService.IsInstalled())
             {
-                dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.PackageManagerNotInstalled;
+                dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.YarnNotAvailable;
                 Logger.Error("Yarn package manager is not installed");
                 return dependencyResolutionResult;
             }
@@ -133,7 +133,7 @@ namespace Peldera.SourceResolver
             catch (Exception ex)
             {
                 Logger.Error($"Exception was thrown while trying to resolve file {relativeFilePath} with Resolver {typeof(YarnDependencyResolver)}", ex);
-                dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.DependenciesResolveFailed;
+                dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.FailedToResolve;
                 dependencyResolutionResult.Message = $"{nameof(YarnDependencyResolver)} failed - {ex.Message}";
             }
             finally
@@ -170,7 +170,7 @@ namespace Peldera.SourceResolver
             _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Yarn);
             // Starts as PackageManagerNotInstalled, so the early return below reports that status
             // without setting it again.
-            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.PackageManagerNotInstalled);
+            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.YarnNotAvailable);
 
             var manifestFileLocation = Path.GetDirectoryName(fullManifestFilePath) ?? string.Empty;
             var yarnrcFileContent = string.Empty;
@@ -210,7 +210,7 @@ namespace Peldera.SourceResolver
             catch (Exception ex)
             {
                 Logger.Error($"Exception was thrown while trying to resolve file {relativeFilePath} with Resolver {typeof(YarnDependencyResolver)}", ex);
-                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.DependenciesResolveFailed);
+                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
                 _dependencyResolutionService.SetMessage($"{nameof(YarnDependencyResolver)} failed - {ex.Message}");
             }
             finally
@@ -234,7 +234,7 @@ namespace Peldera.SourceResolver
             // An existing yarn.lock is parsed as is, unless partial results are wanted; then yarn
             // always runs so the fallback stays available on failure.
             if (File.Exists(lockFilePath) && !_scanArguments.ShouldResolvePartialResults)
-                return (DependencyResolverStatus.Success, _yarnDependenciesProvider.ParseYarnLockFile(workingDirectory).ToList());
+                return (DependencyResolverStatus.FullResults, _yarnDependenciesProvider.ParseYarnLockFile(workingDirectory).ToList());
 
             return ResolveDependenciesWithInstallation(workingDirectory, lockFilePath);
         }
@@ -247,13 +247,13 @@ namespace Peldera.SourceResolver
             var existingLockContent = _fileSystem.ReadFile(lockFilePath);
             try
             {
-                return (DependencyResolverStatus.Success, TryResolveDependencies(workingDirectory));
+                return (DependencyResolverStatus.FullResults, TryResolveDependencies(workingDirectory));
             }
             catch (PackageManagerException ex) when (_scanArguments.ShouldResolvePartialResults)
             {
                 ex.Log(Logger);
 
-                return (DependencyResolverStatus.SuccessPartialDependenciesGraphResolve, UseFallbackSystem(workingDirectory));
+                return (DependencyResolverStatus.PartialResults, UseFallbackSystem(workingDirectory));
             }
             finally
             {
@@ -292,7 +292,7 @@ namespace Peldera.SourceResolver
             // before parsing.
             if (File.Exists(lockFilePath) && !_scanArguments.ShouldResolvePartialResults)
             {
-                dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Success);
+                dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
                 _yarnDependenciesProvider.ParseYarnLockFile(dependencyResolutionService, workingDirectory);
                 return;
             }
@@ -310,7 +310,7 @@ namespace Peldera.SourceResolver
                 _yarnDependenciesProvider.ParseYarnLockFile(dependencyResolutionService, workingDirectory);
                 // Success is set only after parsing, so a throw during the build or parse leaves
                 // the status to the catch blocks.
-                dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Success);
+                dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
 
                 return;
             }
@@ -322,7 +322,7 @@ namespace Peldera.SourceResolver
 
                 _yarnDependenciesProvider.ParseYarnLockFile(dependencyResolutionService, workingDirectory);
 
-                dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.SuccessPartialDependenciesGraphResolve);
+                dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.PartialResults);
                 return;
             }
             finally

@@ -15,11 +15,41 @@ namespace Peldera.SourceResolver.Pipeline.Common
     }
 
     /// <summary>
+    /// Marker of every pipeline step, under which steps are keyed in the container.
+    /// </summary>
+    public interface IPipelineStep
+    {
+    }
+
+    /// <summary>
     /// Init is where a step subscribes to its input port.
     /// </summary>
     public interface IPipelineStep<in TInput, TContext> : IPipelineStep where TContext : IScanContext
     {
         Task Init(IInputPort<TInput, TContext> inputPort);
+    }
+
+    /// <summary>
+    /// A step that takes the whole collection of items aggregated for a scan.
+    /// </summary>
+    public interface IAggregationPipelineStep<TInItem, TContext> : IPipelineStep<ICollection<TInItem>, TContext>
+        where TContext : IScanContext
+    {
+    }
+
+    /// <summary>
+    /// Joins the output of one step to the input of the steps after it.
+    /// </summary>
+    public interface IConnector<T, TContext> : IInputPort<T, TContext>, IOutputPort<T, TContext>
+        where TContext : IScanContext
+    {
+    }
+
+    /// <summary>
+    /// Marker of the values kept in the scan context.
+    /// </summary>
+    public interface IPipelineContextValue
+    {
     }
 
     public interface IContextualPayloadFactory<TContext>

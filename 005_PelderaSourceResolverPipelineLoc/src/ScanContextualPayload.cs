@@ -36,7 +36,7 @@ namespace Peldera.SourceResolver.Pipeline.Local
 
         public IContextualPayload<TOut, TContext> Process<TOut>(
             ContextualPayloadProcessor<T, TContext, TOut> processor, 
-            ProcessOptions processOptions = ProcessOptions.Default)
+            ProcessOptions processOptions = ProcessOptions.Successful)
         {
             // Blocks on the async path; the processor result is already completed, so no real
             // waiting happens.
@@ -49,12 +49,12 @@ namespace Peldera.SourceResolver.Pipeline.Local
         
         public async Task<IContextualPayload<TOut, TContext>> ProcessAsync<TOut>(
             AsyncContextualPayloadProcessor<T, TContext, TOut> processor, 
-            ProcessOptions processOptions = ProcessOptions.Default)
+            ProcessOptions processOptions = ProcessOptions.Successful)
         {
             // Errors pass through untouched unless the caller asks to handle them; the output
             // value is default because there is no input to map.
             if (Current.Exception != null && 
-                !processOptions.HasFlag(ProcessOptions.CatchAndHandleExceptions))
+                !processOptions.HasFlag(ProcessOptions.WithFaulty))
             {
                 LogDebug($"Propagating the exception {Current.Exception} for: input type {typeof(T)}, output type {typeof(TOut)}");
                 
@@ -68,7 +68,7 @@ namespace Peldera.SourceResolver.Pipeline.Local
             
             // Checked after the error branch, so a payload that is both failed and ignored follows
             // the error rules first.
-            if (Current.IsIgnored && !processOptions.HasFlag(ProcessOptions.CatchAndHandleIgnored))
+            if (Current.IsIgnored && !processOptions.HasFlag(ProcessOptions.WithIgnored))
             {
                 LogDebug($"Propagating the ignored payload for: input type {typeof(T)}, output type {typeof(TOut)}");
                 

@@ -62,7 +62,7 @@ namespace Peldera.MicroserviceCommunication.Mvc
         private string ExtractTokenString()
         {
             var authorizationHeader = _httpContextAccessor.HttpContext?.Request?.Headers?["Authorization"];
-            if (authorizationHeader == null || authorizationHeader.Value.Count == 0)
+            if (authorizationHeader is null || authorizationHeader.Value.Count == 0)
             {
                 return null;
             }

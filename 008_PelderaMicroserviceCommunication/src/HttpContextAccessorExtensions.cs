@@ -14,7 +14,7 @@ namespace Peldera.MicroserviceCommunication.Mvc
         public static string GetRequestAuthenticationHeaderValue(this IHttpContextAccessor httpContextAccessor, string headerName)
         {
             var values = httpContextAccessor.HttpContext?.Request?.Headers?[headerName];
-            if (values != null)
+            if (values is not null)
             {
                 if (values.Value.Count > 1)
                 {

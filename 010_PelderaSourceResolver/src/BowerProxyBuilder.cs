@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Peldera.SourceResolver
 {
-    public sealed class BowerProxyBuilder : IBowerProxyBuilder
+    public sealed class BowerProxyBuilder : IBowerProxyBuilder, INpmProxyBuilder
     {
         private const string ProxyNoAuth = "http://{0}:{1}/";
         /// <summary>

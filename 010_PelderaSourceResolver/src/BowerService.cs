@@ -270,7 +270,7 @@ namespace Peldera.SourceResolver
             if (Regex.Match(processOutput.Error, BowerPrivateArtifactoryRegexError).Success)
             {
                 return new PrivateArtifactoryInaccessibleException("Failed to resolve bower dependencies - URL sources can't resolve targets",
-                    resolvingModuleType: ResolvingModuleType.Bower, BowerDependencyTreeRunCommand, processOutput.Error, standardOutput: processOutput.Output)
+                    resolvingModuleType: ResolvingModuleType.Bower, BowerDependencyTreeRunCommand, processOutput.Error, output: processOutput.Output)
                 {
                     Command = BowerDependencyTreeRunCommand,
                     Error = processOutput.Error,
@@ -278,7 +278,7 @@ namespace Peldera.SourceResolver
                 };
             }
 
-            return new InstallDependenciesFailureException("Failed to resolve bower dependencies", resolvingModuleType: ResolvingModuleType.Bower, BowerDependencyTreeRunCommand, processOutput.Error, standardOutput: processOutput.Output);
+            return new InstallDependenciesFailureException("Failed to resolve bower dependencies", resolvingModuleType: ResolvingModuleType.Bower, BowerDependencyTreeRunCommand, processOutput.Error, output: processOutput.Output);
         }
 
         /// <summary>

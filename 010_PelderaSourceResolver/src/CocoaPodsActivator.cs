@@ -1,13 +1,10 @@
 using System.IO;
 using System.Threading.Tasks;
-using Peldera.Common.CommandLine.Command;
 using Peldera.Infra;
 using Peldera.Logging.Apm.Extensions;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Exceptions;
-using Peldera.SourceResolver.Extensions;
 using Peldera.SourceResolver.Model;
-using Peldera.SourceResolver.Model.Diagnostics;
 using Peldera.SourceResolver.Model.Internal;
 using Peldera.SourceResolver.Pipeline.Common;
 using Peldera.SourceResolver.Pipeline.Common.Diagnostics;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Peldera.Common.CommandLine.Command;
 using Peldera.SourceResolver.Exceptions;
 using Peldera.SourceResolver.Model;
 using Peldera.SourceResolver.Pipeline.Common.Diagnostics;

@@ -11,6 +11,15 @@ namespace Peldera.SourceResolver
     {
         public Guid Id { get; }
 
+        public DependencyCommandArguments(string workingDirectory, string command, string outputFilePath, string manifestFileRelativePath)
+        {
+            Id = Guid.NewGuid();
+            WorkingDirectory = workingDirectory;
+            Command = command;
+            OutputFilePath = outputFilePath;
+            ManifestFileRelativePath = manifestFileRelativePath;
+        }
+
         public string WorkingDirectory { get; }
 
         public string Command { get; }

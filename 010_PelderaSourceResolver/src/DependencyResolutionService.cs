@@ -177,7 +177,7 @@ namespace Peldera.SourceResolver
                     DependencyResolverStatus = _dependencyResolverStatus,
                     Message = _message
                 } :
-                new DependencyResolutionResultV1(null)
+                new DependencyResolutionResultV1()
                 {
                     PackageManagerFile = _packageManagerFile,
                     ResolvingModuleType = _resolvingModuleType,

@@ -4,7 +4,7 @@ namespace Peldera.SourceResolver
 {
     public static class FileFolderUtils
     {
-        public static bool DoesFileExistInSameFolder(string file1FullPath, string file2Name)
+        public static bool DoesFileExistInSameFolder(this string file1FullPath, string file2Name)
         {
             // A path without a folder part gives null here; the empty string then checks the
             // current directory.

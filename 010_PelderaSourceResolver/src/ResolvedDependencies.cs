@@ -206,7 +206,7 @@ namespace Peldera.SourceResolver
             return sbtParent.Id;
         }
 
-        public static ResolvedDependencyV1 CreateIvy(string organization, string name, string version, bool isDirect, bool isDevelopment)
+        public static ResolvedDependencyV1 CreateIvy(string organization, string name, string version, bool isDirect, bool isDevelopment = false)
         {
             var resolvedDependency = new ResolvedDependencyV1(organization + ":" + name, version, isDirect,
                 isDevelopment, ResolvingModuleType.Ivy, false, false);
@@ -237,7 +237,7 @@ namespace Peldera.SourceResolver
             return resolvedDependency;
         }
 
-        public static ResolvedDependencyV2 CreateIvy(Guid nodeId, string organization, string name, string version, bool isDirect, bool isDevelopment)
+        public static ResolvedDependencyV2 CreateIvy(Guid nodeId, string organization, string name, string version, bool isDirect, bool isDevelopment = false)
         {
             var resolvedDependency = new ResolvedDependencyV2(nodeId, organization + ":" + name, version, isDirect,
                 isDevelopment, ResolvingModuleType.Ivy, false, false, null);

@@ -58,7 +58,7 @@ namespace Peldera.SourceResolver
         {
             Logger.Debug("Looking for dependency" + reportFile.Name);
 
-            var parent = ResolvedDependencyCreatorV2.CreateSwiftPm(Guid.NewGuid(), BuildName(reportFile.Url), reportFile.Version, isDev: false, isDirect: reportFile.IsDirect, reportFile.Url);
+            var parent = ResolvedDependencyCreatorV2.CreateSwiftPm(Guid.NewGuid(), BuildName(reportFile.Url), reportFile.Version, isDevelopment: false, isDirect: reportFile.IsDirect, reportFile.Url);
             var childrenDependency = new List<ResolvedDependencyV2>();
             foreach (var dependency in reportFile.Dependencies.EmptyIfNull())
             {

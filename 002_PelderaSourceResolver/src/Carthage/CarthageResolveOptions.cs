@@ -1,6 +1,5 @@
 using Peldera.SourceResolver.DependencyManagerServices.Carthage;
 using Peldera.SourceResolver.Model.Internal;
-using Peldera.SourceResolver.Utilities;
 
 namespace Peldera.SourceResolver.Carthage
 {
@@ -14,7 +13,7 @@ namespace Peldera.SourceResolver.Carthage
         public string PrivateManifestFile { get; }
         public string ResolvedManifestFile { get; }
 
-        public CarthageResolveOptions(string manifestFile, string privateManifestFile, string resolvedManifestFile) : base(DependencyType.CarthageDependency)
+        public CarthageResolveOptions(string manifestFile, string privateManifestFile, string resolvedManifestFile) : base(DependencyType.CARTHAGE)
         {
             this.ManifestFile = manifestFile;
             this.PrivateManifestFile = privateManifestFile;

@@ -5,7 +5,6 @@ using Peldera.Common;
 using Peldera.Infra;
 using Peldera.Logging;
 using Peldera.Logging.Abstractions.Interfaces;
-using Peldera.SourceResolver.Utilities;
 
 namespace Peldera.SourceResolver.Carthage
 {

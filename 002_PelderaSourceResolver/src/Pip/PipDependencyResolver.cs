@@ -10,7 +10,7 @@ using ResolveOptions = Peldera.SourceResolver.Model.Internal.ResolveOptions;
 using Peldera.SourceResolver.Exceptions;
 using Peldera.SourceResolver.Pip;
 
-using ResolveResult = Peldera.SourceResolver.DependencyServiceResolutionResult<Peldera.SourceResolver.Pip.PipTextTreeRow>;
+using ResolveResult = Peldera.SourceResolver.DependencyServiceResolutionResult<Peldera.SourceResolver.PipTextTreeRow>;
 
 namespace Peldera.SourceResolver.Pip
 {
@@ -35,7 +35,7 @@ namespace Peldera.SourceResolver.Pip
         /// <inheritdoc />
         public ScanFilePattern SupportedFilePatterns => Common.Pip.PipRequirementsScanPattern;
 
-        public DependencyType DependencyType => DependencyType.Pip;
+        public DependencyType DependencyType => DependencyType.PYTHON;
 
         public PipDependencyResolver(
             Autofac.Features.Indexed.IIndex<PythonVersion, IPipServiceFactory> pipServiceFactories,
@@ -55,8 +55,8 @@ namespace Peldera.SourceResolver.Pip
             var dependencyResolutionResult = new DependencyResolutionResultV1
             {
                 PackageManagerFile = relativeFilePath,
-                ResolvingModuleType = ResolvingModuleType.PyPi,
-                DependencyResolverStatus = DependencyResolverStatus.None
+                ResolvingModuleType = ResolvingModuleType.Pip,
+                DependencyResolverStatus = DependencyResolverStatus.ShouldNotBeResolved
             };
 
             ResolveResult resolvedDependencies = null;
@@ -82,7 +82,7 @@ namespace Peldera.SourceResolver.Pip
                 catch (Exception e)
                 {
                     Logger.Error("PipDependencyResolver failed.", e);
-                    dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.DependenciesResolveFailed;
+                    dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.FailedToResolve;
                     dependencyResolutionResult.Message = "PipDependencyResolver failed - " + e.Message;
                 }
             }
@@ -121,8 +121,8 @@ namespace Peldera.SourceResolver.Pip
             // Reset first, so values from a previously resolved file do not leak into this result.
             _dependencyResolutionService.ResetDependencyResolution();
             _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
-            _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.PyPi);
-            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.None);
+            _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Pip);
+            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.ShouldNotBeResolved);
 
             var (dependencyManager, selectedVersion) = GetPipConfigs(internalScope, resolveOptions);
             if (dependencyManager == null)
@@ -141,8 +141,8 @@ namespace Peldera.SourceResolver.Pip
 
                     TextTreeDependencyResolverV2<PipTextTreeRow>.ResolveTreeDependencies(resolvedDependencies, _dependencyResolutionService);
                     _dependencyResolutionService.SetDependencyResolverStatus(isSuccessPartialDependenciesGraphResolve
-                        ? DependencyResolverStatus.SuccessPartialDependenciesGraphResolve
-                        : DependencyResolverStatus.Success);
+                        ? DependencyResolverStatus.PartialResults
+                        : DependencyResolverStatus.FullResults);
 
                     // A package is direct when its name is listed in the requirements file itself;
                     // the set gives constant-time lookups.
@@ -160,7 +160,7 @@ namespace Peldera.SourceResolver.Pip
                 catch (Exception e)
                 {
                     Logger.Error("PipDependencyResolver failed.", e);
-                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.DependenciesResolveFailed);
+                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
                     _dependencyResolutionService.SetMessage("Pip package manager failed - " + e.Message);
                 }
                 finally
@@ -216,8 +216,8 @@ namespace Peldera.SourceResolver.Pip
 
             dependencyResolutionResult.Dependencies.AddRange(root);
             dependencyResolutionResult.DependencyResolverStatus = isSuccessPartialDependenciesGraphResolve
-                ? DependencyResolverStatus.SuccessPartialDependenciesGraphResolve
-                : DependencyResolverStatus.Success;
+                ? DependencyResolverStatus.PartialResults
+                : DependencyResolverStatus.FullResults;
 
             return dependencyResolutionResult;
         }

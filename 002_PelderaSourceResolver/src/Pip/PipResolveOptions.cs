@@ -13,12 +13,12 @@ namespace Peldera.SourceResolver.Pip
         /// <summary>
         /// The default Python version to use.
         /// </summary>
-        public static readonly PythonVersion DefaultPythonVersion = PythonVersion.Flexible;
+        public static readonly PythonVersion DefaultPythonVersion = PythonVersion.V3;
 
         /// <summary>
         /// The default Python version to use if re-detection is needed (more exactly, during detection fallback).
         /// </summary>
-        public static readonly PythonVersion FallbackPythonVersion = PythonVersion.None;
+        public static readonly PythonVersion FallbackPythonVersion = PythonVersion.V2;
         
         /// <summary>
         /// Default python versions, ordered by priority (first = highest priority).
@@ -29,7 +29,7 @@ namespace Peldera.SourceResolver.Pip
         /// <summary>
         ///     Ctor
         /// </summary>
-        public PipResolveOptions() : base(DependencyType.Pip)
+        public PipResolveOptions() : base(DependencyType.PYTHON)
         {
         }
 

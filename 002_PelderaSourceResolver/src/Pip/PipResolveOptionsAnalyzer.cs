@@ -60,7 +60,7 @@ namespace Peldera.SourceResolver.Pip
             IReadOnlyDictionary<string, PythonVersion> projectRelativePathsToPythonVersionsMapping, out PythonVersion configuredValue)
         {
             // Go from given file path and up until first wildcard is found
-            configuredValue = PythonVersion.Unknown;
+            configuredValue = default;
             while (configProjectPath != RootConfigProjectPath)
             {
                 if (projectRelativePathsToPythonVersionsMapping.TryGetValue(

@@ -25,8 +25,8 @@ namespace ScaAppClient
             // With no proxy entry for either scheme the caller gets null, which leaves the client
             // on its default connection.
             if (_clientConfiguration.Proxies == null ||
-                !_clientConfiguration.Proxies.ContainsKey(ProxyType.Http) &&
-                !_clientConfiguration.Proxies.ContainsKey(ProxyType.Https))
+                !_clientConfiguration.Proxies.ContainsKey(ProxyType.HTTP) &&
+                !_clientConfiguration.Proxies.ContainsKey(ProxyType.HTTPS))
             {
                 return null;
             }
@@ -58,9 +58,9 @@ namespace ScaAppClient
         /// </summary>
         private Proxy GetProxyVariables()
         {
-            return _clientConfiguration.Proxies.ContainsKey(ProxyType.Https)
-                ? _clientConfiguration.Proxies[ProxyType.Https]
-                : _clientConfiguration.Proxies[ProxyType.Http];
+            return _clientConfiguration.Proxies.ContainsKey(ProxyType.HTTPS)
+                ? _clientConfiguration.Proxies[ProxyType.HTTPS]
+                : _clientConfiguration.Proxies[ProxyType.HTTP];
         }
     }
 }

@@ -25,6 +25,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Peldera.Infra;
 using Serilog.Core;
+using Serilog.Events;
 using ExecutionMode = ScaResolver.Configuration.ExecutionMode;
 using System.IO;
 using ScaAppClient.Exceptions;
@@ -174,7 +175,7 @@ namespace ScaResolver
             _logger.Info($"Scan Id: {result.ScanId}");
             // BypassExitCode exits the process, so the summary is printed only for finished scans
             // unless the process is still running.
-            if (result.ScanStatusCode != ScanStatusCode.Finished)
+            if (result.ScanStatusCode != ScanStatusCode.Done)
             {
                 _logger.Info($"Scan was not successful with status: {result.ScanStatusCode}");
                 BypassExitCode(opts, 4);
@@ -214,7 +215,7 @@ namespace ScaResolver
         {
             _logger.Info($"Scan Id: {reportResult.ScanId}");
             // An unfinished scan exits with 4 before any report is downloaded.
-            if (reportResult.ScanStatusCode != ScanStatusCode.Finished)
+            if (reportResult.ScanStatusCode != ScanStatusCode.Done)
             {
                 _logger.Info($"Scan was not successful with status: {reportResult.ScanStatusCode}");
                 BypassExitCode(opts, 4);
@@ -434,7 +435,7 @@ namespace ScaResolver
             _logger.Info("Tool version: " + CliConfigurationProvider.GetScaResolverVersion());
 
             // Arguments are logged only at Debug level or more verbose.
-            if (options.LogLevel <= LogLevel.Debug)
+            if (options.LogLevel <= LogEventLevel.Debug)
             {
                 // Short and long names of every password option, taken from the flag attributes,
                 // so renamed flags stay masked.

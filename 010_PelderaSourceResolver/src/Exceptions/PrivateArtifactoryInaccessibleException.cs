@@ -13,5 +13,10 @@ namespace Peldera.SourceResolver.Exceptions
         {
             
         }
+
+        public PrivateArtifactoryInaccessibleException(string message, ResolvingModuleType resolvingModuleType) : base(message)
+        {
+            ResolvingModuleType = resolvingModuleType;
+        }
     }
 }

@@ -46,7 +46,7 @@ namespace Peldera.SourceResolver.Services
         private DependencyCommandOutput<TServiceMarker> InvokeCliService(
             DependencyCommandArguments<TServiceMarker> args)
         {
-            (string command, string arguments, bool captureError, bool captureOutput, 
+            (string command, string arguments, bool captureOutput, bool captureError, 
                         IDictionary<string, string> environmentVariable, string outputFileName, string manifestFileRelativePath) = args;
             ProcessOutput cliOutput = _cliService.ExecuteCommand(command, arguments,
                 new ProcessCapture(captureOutput, captureError), environmentVariable);

@@ -12,7 +12,7 @@ namespace Peldera.SourceResolver.Services
     /// <summary>
     /// Per-scan bag of named values; disposing it disposes every stored IDisposable value once.
     /// </summary>
-    public sealed class ProjectContext : IProjectContext
+    public sealed class ProjectContext : IProjectContext, IDisposable
     {
         private readonly ConcurrentDictionary<string, object> _contextValues = new();
         private int _isDisposedWhenNotZero = 0;

@@ -4,7 +4,6 @@ using System.Net;
 using System.Text.RegularExpressions;
 using Peldera.CommandLineExecution.Abstractions;
 using Peldera.Logging.Abstractions.Interfaces;
-using Peldera.SourceResolver.Yarn.Dtos;
 
 namespace Peldera.SourceResolver.Yarn
 {

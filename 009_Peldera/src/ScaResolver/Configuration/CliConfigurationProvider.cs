@@ -124,6 +124,14 @@ namespace ScaResolver.Configuration
                 return;
             }
             var scaResolverVersion = GetScaResolverVersion();
+
+            // "help <verb>" shows the options of that verb; a help request without a verb lists
+            // the verbs.
+            var helpVerb = errorList.OfType<HelpVerbRequestedError>().FirstOrDefault();
+            if (helpVerb is {Matched: true})
+            {
+                parserResult = GetParsedArgs(new[] {helpVerb.Verb, "--help"});
+            }
             
             var helpText = HelpText.AutoBuild(parserResult, ht =>
             {
@@ -133,7 +141,7 @@ namespace ScaResolver.Configuration
                 ht.AdditionalNewLineAfterOption = false;
                 ht.AddDashesToOption = true; // Ensuring compatibility with previous scaResolver versions
                 return HelpText.DefaultParsingErrorsHandler(parserResult, ht);
-            }, e => e);
+            }, e => e, verbsIndex: helpVerb is {Matched: false});
 
             // Real parse errors are thrown as an ArgumentException carrying the help text; an
             // explicit help request prints it and exits with 0.

@@ -57,7 +57,7 @@ namespace ScaResolver.ScanExecutor
 
                 return new ScaAppResult
                 {
-                    ScanStatusCode = ScanStatusCode.ScanSucceeded,
+                    ScanStatusCode = ScanStatusCode.Done,
                 };
             }
 
@@ -82,7 +82,7 @@ namespace ScaResolver.ScanExecutor
             }
 
             // A failed scan returns without summary, warnings, link or policies.
-            if (scaAppResult.ScanStatusCode != ScanStatusCode.ScanSucceeded)
+            if (scaAppResult.ScanStatusCode != ScanStatusCode.Done)
             {
                 return scaAppResult;
             }
@@ -128,7 +128,7 @@ namespace ScaResolver.ScanExecutor
                 await _scaAppClient.UploadManifestFilesAsync(GetManifestFiles(sourceResolverResult, manifestsPath), manifestsPath, scanId);
             }
 
-            if (scaAppResult.ScanStatusCode != ScanStatusCode.ScanSucceeded)
+            if (scaAppResult.ScanStatusCode != ScanStatusCode.Done)
             {
                 return scaAppResult;
             }

@@ -34,7 +34,7 @@ namespace ScaResolver.ScanExecutor
             return new ScaAppResult
             {
                 ScanId = sourceResolverResult.ScanMetadata.ScanArguments.ScanId,
-                ScanStatusCode = ScanStatusCode.ScanSucceeded
+                ScanStatusCode = ScanStatusCode.Done
             };
         }
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Apm.Extensions;
-using Peldera.SourceResolver.Common;
 using Peldera.SourceResolver.Model.Internal;
 using Peldera.SourceResolver.Pipeline.Common;
 using Peldera.SourceResolver.Pipeline.Common.Diagnostics;

@@ -7,16 +7,9 @@ using Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO.Enum;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.Extensions;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownloader.PackageServices;
-using Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownloader.PackageServices.Dependencies;
 
 namespace Peldera.SourceResolver.DependencyManagerServices.Carthage
 {
-    public interface ICarthageHierarchyBuilder
-    {
-        void HierarchyBuilder(IDependencyResolutionService dependencyResolutionService,
-            CarthageProjectFilesContent projectFilesContent);
-    }
-
     /// <summary>
     /// Walks Carthage manifests depth first, reading nested manifests from local checkouts or
     /// through the package downloader.

@@ -116,7 +116,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.GoModules
             GetShouldNotBeResolvedResult(string workingDirectory, string manifestFileRelativePath)
         {
             return new OptionalValue<DependencyCommandArguments<GoModulesResolution.GoModulesCli>>(
-                new (workingDirectory, string.Empty, string.Empty, manifestFileRelativePath){RetrieveAllOutput = true});
+                new (workingDirectory, string.Empty, string.Empty, manifestFileRelativePath){RetrieveAllOutput = true}, null, false);
         }
     }
 }

@@ -98,7 +98,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.GoModules
 
             // A manifest ending in the lock file name is reported as ShouldNotBeResolved and its
             // output is never parsed.
-            if (value.ManifestFileRelativePath.EndsWith(GoModules.LockFileName))
+            if (value.ManifestFileRelativePath.EndsWith(Common.GoModules.LockFileName))
             {
                 _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.ShouldNotBeResolved);
                 return;

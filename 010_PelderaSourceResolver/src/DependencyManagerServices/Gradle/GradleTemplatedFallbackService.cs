@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Peldera.SourceResolver.DependencyManagerServices.Common;
 
 namespace Peldera.SourceResolver.DependencyManagerServices.Gradle
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Peldera.Infra;
-using Peldera.Logging;
+using Peldera.Logging.Apm.Extensions;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Pipeline.Common;
 using Peldera.SourceResolver.Pipeline.Common.Diagnostics;
@@ -40,7 +40,7 @@ public sealed class MavenAnalyzer<TContext> : IPipelineStep<DependencyCommandOut
       using var diagnosticsScope = payload.Context.GetCurrentDiagnosticsScope();
       return _logger.CaptureSpan(nameof(MavenAnalyzer<TContext>), () =>
          _outputPort.SendAsync(
-            payload.Process<MavenDependencyServiceResolutionResult>((value, _) => ConvertMavenCliOutputToResolutionResults(value, diagnosticsScope))));
+            payload.Process<MavenDependencyServiceResolutionResult>((value, _) => ConvertMavenCliOutputToResolutionResults(value, diagnosticsScope).AsOptional())));
    }
 
    private MavenDependencyServiceResolutionResult ConvertMavenCliOutputToResolutionResults(

@@ -19,6 +19,12 @@ namespace Peldera.SourceResolver.Utils.EmbeddedResources
             ResourceName = resourceName;
             ResourceNamespaceType = resourceNamespaceType;
         }
+
+        /// <summary>
+        /// The key of a resource that lies in the namespace of the provider type.
+        /// </summary>
+        public static EmbeddedResourceKey<TNamespaceProvider> Create<TNamespaceProvider>(string resourceName) =>
+            new EmbeddedResourceKey<TNamespaceProvider>(resourceName);
     }
 
     public sealed class EmbeddedResourceKey<TNamespaceProvider>

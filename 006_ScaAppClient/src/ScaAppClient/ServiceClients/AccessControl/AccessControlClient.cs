@@ -27,8 +27,8 @@ namespace ScaAppClient.ServiceClients.AccessControl
             // Token requests go to the authentication server, not the service URL.
             _restClient = new RestClient(clientConfiguration.AuthenticationServerUrl);
 
-            // A proxy is applied only when a System or Http proxy is configured.
-            if (clientConfiguration.Proxies != null && (clientConfiguration.Proxies.ContainsKey(Peldera.SourceResolver.ProxyType.System) || clientConfiguration.Proxies.ContainsKey(Peldera.SourceResolver.ProxyType.Http)))
+            // A proxy is applied only when an Https or Http proxy is configured.
+            if (clientConfiguration.Proxies != null && (clientConfiguration.Proxies.ContainsKey(Peldera.SourceResolver.ProxyType.HTTPS) || clientConfiguration.Proxies.ContainsKey(Peldera.SourceResolver.ProxyType.HTTP)))
             {
                 _restClient.Proxy = clientProxyService.GetClientProxy();
             }

@@ -36,9 +36,9 @@ namespace ScaAppClient.ServiceClients.ReportExporter
 
             foreach (ReportType reportType in reportTypes)
             {
-                // Unknown is skipped with a warning; any other type apart from Risk aborts the
+                // None is skipped with a warning; any other type apart from Risk aborts the
                 // loop by throwing.
-                if (reportType == ReportType.Unknown)
+                if (reportType == ReportType.None)
                 {
                     Logger.Warning("Report type was not configured, reports won't be exported.");
                     continue;

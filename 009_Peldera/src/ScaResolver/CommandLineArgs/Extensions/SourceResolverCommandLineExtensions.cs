@@ -31,18 +31,18 @@ namespace ScaResolver.CommandLineArgs.Extensions
 			// The dictionary must exist before the per-manager calls below, since each of them
 			// adds its own entry to it.
 			scaResolverConfiguration.AdditionalScanArguments = new Dictionary<DependencyType, string>();
-			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.BowerAdditionalParameters, DependencyType.Bower);
-			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.ComposerAdditionalParameters, DependencyType.Composer);
-			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.GradleAdditionalParameters, DependencyType.Gradle);
-			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.LernaAdditionalParameters, DependencyType.Lerna);
-			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.MavenAdditionalParameters, DependencyType.Maven);
+			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.BowerAdditionalParameters, DependencyType.BOWER);
+			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.ComposerAdditionalParameters, DependencyType.COMPOSER);
+			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.GradleAdditionalParameters, DependencyType.GRADLE);
+			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.LernaAdditionalParameters, DependencyType.LERNA);
+			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.MavenAdditionalParameters, DependencyType.MAVEN);
 			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.NpmAdditionalParameters, DependencyType.NPM);
-			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.NugetAdditionalParameters, DependencyType.NuGet);
-			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.PipAdditionalParameters, DependencyType.PIP);
+			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.NugetAdditionalParameters, DependencyType.NUGET);
+			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.PipAdditionalParameters, DependencyType.PYTHON);
 			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.SbtAdditionalParameters, DependencyType.SBT);
-			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.YarnAdditionalParameters, DependencyType.Yarn);
-			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.IvyAdditionalParameters, DependencyType.Ivy);
-			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.CocoaPodsAdditionalParameters, DependencyType.CocoaPods);
+			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.YarnAdditionalParameters, DependencyType.YARN);
+			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.IvyAdditionalParameters, DependencyType.IVY);
+			scaResolverConfiguration.AdditionalPackageManagerParameters(flags.CocoaPodsAdditionalParameters, DependencyType.COCOAPODS);
 			scaResolverConfiguration.GradleDevDependenciesScopes = flags.GradleDevDependenciesScopes.Trim().EmptyIfNull().ToList();
 			scaResolverConfiguration.GradlePluginDependenciesScopes = flags.GradlePluginDependenciesScopes.Trim().EmptyIfNull().ToList();
 			scaResolverConfiguration.GradleIncludeScopes = flags.GradleIncludeScopes.Trim().EmptyIfNull().ToList();

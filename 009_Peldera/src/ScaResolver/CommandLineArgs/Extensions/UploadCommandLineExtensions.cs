@@ -54,9 +54,9 @@ namespace ScaResolver.CommandLineArgs.Extensions
 			//When "no scan" is requested together with other types, "no scan" is dropped and the other types are generated
 			if (reportTypes.Count > 1)
 			{
-				if (reportTypes.Any(x => x == ReportType.NoScan))
+				if (reportTypes.Any(x => x == ReportType.None))
 				{
-					reportTypes.RemoveAll(x => x == ReportType.NoScan);
+					reportTypes.RemoveAll(x => x == ReportType.None);
 				}
 			}
 			scaResolverConfiguration.ReportType = reportTypes;

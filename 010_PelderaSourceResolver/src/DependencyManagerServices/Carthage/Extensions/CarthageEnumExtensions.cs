@@ -22,7 +22,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.Extensions
 
             return constraint switch
             {
-                "==" => new ExactlyVersion(version, explicitCheck: true), // double equal
+                "==" => new ExactlyVersion(version, constrained: true), // double equal
                 ">=" => new AtLeastVersion(version), // at least
                 "~>" => new CompatibleWithVersion(version), // compatible with
                 _ => !string.IsNullOrEmpty(version)

@@ -17,7 +17,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.Extensions
                                                         PackageOrigin origin)
         {
             return PackageFactory.LoadPackage(origin: origin,
-                                              data: packageEntry);
+                                              packageSpecLine: packageEntry);
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.Extensions
             var (_, versionTag) = package.VersionConstraint;
             return package.RepositoryType switch
             {
-                PackageRepositoryType.Binary => new CarthageBinaryPackageService().GetUrlForVersion(url: package.Url,
+                PackageRepositoryType.Binary => new CarthageBinaryPackageService().GetUrlForVersion(binaryPackageListUrl: package.Url,
                                                                                                     version: versionTag),
                 PackageRepositoryType.Github => package.Url,
                 PackageRepositoryType.Git => package.Url,
@@ -100,7 +100,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.Extensions
             var resolvedUrl = package.ToResolvedUrl().Trim('"').Replace("/", ":");
             // Each call makes a fresh Guid, so the same package gives a different id every time it
             // is converted.
-            return ResolvedDependencyCreatorV2.CreateCarthage(id: Guid.NewGuid(),
+            return ResolvedDependencyCreatorV2.CreateCarthage(nodeId: Guid.NewGuid(),
                                                               name: resolvedUrl,
                                                               version: constraint,
                                                               isDirect: isDirect,

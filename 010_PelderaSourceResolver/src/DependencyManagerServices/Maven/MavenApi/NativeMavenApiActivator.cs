@@ -1,12 +1,13 @@
 using System.IO;
 using System.Threading.Tasks;
 using Peldera.SourceResolver.Pipeline.Common;
+using Peldera.SourceResolver.Pipeline.Common.Diagnostics;
 using Peldera.SourceResolver.Pipeline.Common.Extensions;
 using Peldera.SourceResolver.Exceptions;
 using Peldera.SourceResolver.Model.Internal;
 using Peldera.SourceResolver.Services;
 using Peldera.SourceResolver.UserManagement;
-using Peldera.Logging;
+using Peldera.Logging.Apm.Extensions;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.CommandLineExecution.Abstractions;
 
@@ -88,7 +89,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Maven.MavenApi
                 localRepositoryFolder} -o {outputFilePath}";
 
             return new DependencyCommandArguments<MavenResolution.NativeMavenApi>(context.ProjectPath, commandArgs, outputFilePath,
-                value.ManifestFileRelativePath) { CaptureError = true };
+                value.ManifestFileRelativePath) { CaptureError = true }.AsOptional();
         }
     }
 }

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Peldera.Infra;
-using Peldera.Logging;
+using Peldera.Logging.Apm.Extensions;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Pipeline.Common;
 using Peldera.SourceResolver.Pipeline.Common.Diagnostics;
@@ -50,7 +50,7 @@ public sealed class NativeMavenApiAnalyzer<TContext>
       return _logger.CaptureSpan(nameof(NativeMavenApiAnalyzer<TContext>), () =>
          _outputPort.SendAsync(
             payload.Process<MavenDependencyServiceResolutionResult>((value, _) =>
-               ConvertNativeMavenCliOutputToResolutionResults(diagnosticsScope, value))));
+               ConvertNativeMavenCliOutputToResolutionResults(diagnosticsScope, value).AsOptional())));
    }
 
    private MavenDependencyServiceResolutionResult ConvertNativeMavenCliOutputToResolutionResults(

@@ -8,9 +8,9 @@ using System.Text.RegularExpressions;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.Extensions;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO.Enum;
-using Peldera.SourceResolver.DependencyManagerServices.Carthage.Helpers;
 using Microsoft.Extensions.Caching.Memory;
 using Octokit;
+using Octokit.Internal;
 
 namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownloader.PackageServices
 {

@@ -136,5 +136,98 @@ namespace Peldera.Common.DTO.MavenSettingsXmlDTO
         [XmlElement(ElementName = "activeProfile")]
         public List<string> ActiveProfile { get; set; }
     }
+
+    public sealed class Proxy
+    {
+        [XmlElement(ElementName = "id")]
+        public string Id { get; set; }
+
+        [XmlElement(ElementName = "active")]
+        public string Active { get; set; }
+
+        [XmlElement(ElementName = "protocol")]
+        public string Protocol { get; set; }
+
+        [XmlElement(ElementName = "host")]
+        public string Host { get; set; }
+
+        [XmlElement(ElementName = "port")]
+        public string Port { get; set; }
+
+        [XmlElement(ElementName = "username")]
+        public string Username { get; set; }
+
+        [XmlElement(ElementName = "password")]
+        public string Password { get; set; }
+
+        [XmlElement(ElementName = "nonProxyHosts")]
+        public string NonProxyHosts { get; set; }
+    }
+
+    public sealed class Server
+    {
+        [XmlElement(ElementName = "id")]
+        public string Id { get; set; }
+
+        [XmlElement(ElementName = "username")]
+        public string Username { get; set; }
+
+        [XmlElement(ElementName = "password")]
+        public string Password { get; set; }
+    }
+
+    public sealed class Mirror
+    {
+        [XmlElement(ElementName = "id")]
+        public string Id { get; set; }
+
+        [XmlElement(ElementName = "name")]
+        public string Name { get; set; }
+
+        [XmlElement(ElementName = "url")]
+        public string Url { get; set; }
+
+        [XmlElement(ElementName = "mirrorOf")]
+        public string MirrorOf { get; set; }
+    }
+
+    public sealed class Property
+    {
+        [XmlElement(ElementName = "name")]
+        public string Name { get; set; }
+
+        [XmlElement(ElementName = "value")]
+        public string Value { get; set; }
+    }
+
+    public sealed class Repository
+    {
+        [XmlElement(ElementName = "id")]
+        public string Id { get; set; }
+
+        [XmlElement(ElementName = "name")]
+        public string Name { get; set; }
+
+        [XmlElement(ElementName = "url")]
+        public string Url { get; set; }
+
+        [XmlElement(ElementName = "snapshots")]
+        public Snapshots Snapshots { get; set; }
+    }
+
+    public sealed class PluginRepository
+    {
+        [XmlElement(ElementName = "id")]
+        public string Id { get; set; }
+
+        [XmlElement(ElementName = "name")]
+        public string Name { get; set; }
+
+        [XmlElement(ElementName = "url")]
+        public string Url { get; set; }
+
+        [XmlElement(ElementName = "snapshots")]
+        public Snapshots Snapshots { get; set; }
+    }
 }
 #pragma warning restore 1591

@@ -1,0 +1,9 @@
+namespace Peldera.SourceResolver
+{
+    /// <summary>
+    /// Proxy builder for gradle.
+    /// </summary>
+    public interface IGradleProxyBuilder : IProxyBuilder<string>
+    {
+    }
+}

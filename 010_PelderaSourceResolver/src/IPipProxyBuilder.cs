@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Peldera.SourceResolver
+{
+    /// <summary>
+    /// Proxy builder for pip.
+    /// </summary>
+    public interface IPipProxyBuilder : IProxyBuilder<IDictionary<string, string>>
+    {
+    }
+}

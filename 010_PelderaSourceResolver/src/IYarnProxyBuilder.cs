@@ -1,0 +1,9 @@
+namespace Peldera.SourceResolver
+{
+    /// <summary>
+    /// Proxy builder for yarn.
+    /// </summary>
+    public interface IYarnProxyBuilder : IProxyBuilder<(string, string)>
+    {
+    }
+}

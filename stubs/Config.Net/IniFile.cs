@@ -1,0 +1,66 @@
+// Stand-in for the Config.Net library, written for this project; covers only what the callers use.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Config.Net
+{
+    /// <summary>
+    /// Minimal INI reader: "key=value" lines, whole-line ';' and '#' comments, whitespace trimmed.
+    /// Keys before any "[section]" header are stored as is; keys inside a section are stored as
+    /// "Section.Key". Keys compare case-insensitively and the last occurrence of a key wins.
+    /// </summary>
+    internal static class IniFile
+    {
+        public static Dictionary<string, string> Read(string path, bool parseInlineComments)
+        {
+            var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            if (!File.Exists(path))
+            {
+                return values;
+            }
+
+            var section = string.Empty;
+            foreach (var rawLine in File.ReadAllLines(path))
+            {
+                var line = rawLine.Trim();
+                if (line.Length == 0 || line[0] == ';' || line[0] == '#')
+                {
+                    continue;
+                }
+
+                if (line[0] == '[' && line[line.Length - 1] == ']')
+                {
+                    section = line.Substring(1, line.Length - 2).Trim();
+                    continue;
+                }
+
+                var separator = line.IndexOf('=');
+                if (separator <= 0)
+                {
+                    continue;
+                }
+
+                var key = line.Substring(0, separator).Trim();
+                var value = line.Substring(separator + 1);
+                if (parseInlineComments)
+                {
+                    var comment = value.IndexOfAny(new[] { ';', '#' });
+                    if (comment >= 0)
+                    {
+                        value = value.Substring(0, comment);
+                    }
+                }
+
+                if (key.Length == 0)
+                {
+                    continue;
+                }
+
+                values[section.Length == 0 ? key : section + "." + key] = value.Trim();
+            }
+
+            return values;
+        }
+    }
+}
