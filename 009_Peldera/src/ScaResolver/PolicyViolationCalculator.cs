@@ -11,11 +11,11 @@ namespace ScaResolver
     {
         /// <summary>
         /// True only if some policy is violated and its actions ask to break the build; null
-        /// Actions counts as no.
+        /// Actions, and no evaluation at all (a run without cloud analysis), count as no.
         /// </summary>
         public static bool ShouldBreakBuild(IEnumerable<PolicyDto> policies)
         {
-            return policies.Any(p => p.IsViolated && (p.Actions?.BreakBuild ?? false));
+            return policies?.Any(p => p.IsViolated && (p.Actions?.BreakBuild ?? false)) ?? false;
         }
     }
 }

@@ -192,9 +192,9 @@ namespace ScaResolver.ScanExecutor
             {
                 var folderName = Path.GetDirectoryName(saveEvidencePath);
 
-                // A bare file name has an empty directory part, which is not null, so the Exists
-                // check runs on an empty string.
-                if (folderName != null && !Directory.Exists(folderName))
+                // A bare file name has an empty directory part: the file goes to the working
+                // directory and no folder is created.
+                if (!string.IsNullOrEmpty(folderName) && !Directory.Exists(folderName))
                 {
                     Directory.CreateDirectory(folderName);
                 }

@@ -170,7 +170,7 @@ namespace ScaAppClient.ServiceClients.RiskReport
             // is not told.
             try
             {
-                await restClient.Post<string>(_baseUrl, $"manifests/{scanId}");
+                await restClient.Post<string>(_baseUrl, $"manifests/{scanId}", null);
             }
             catch (MicroserviceRestClientException ex)
             {
