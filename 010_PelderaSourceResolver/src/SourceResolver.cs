@@ -75,7 +75,7 @@ namespace Peldera.SourceResolver
                     },
                     AnalyzedFiles = analyzedFiles.ToList(),
                     DependencyResolutionResults = resolutionResults.Select(r => r.DependencyResolutionResult)
-                        .Where(r => r != null).ToList(),
+                        .Where(r => r != null).Select(r => WithoutDevelopmentDependencies(r, scanArguments)).ToList(),
                     ContainerResolutionResults = resolutionResults.Select(r => r.ContainerResolutionResult)
                         .Where(r => r != null).ToList()
                 };
@@ -102,10 +102,21 @@ namespace Peldera.SourceResolver
                 projectPath, scanArguments);
 
             return configuration.FileResolveConfigurations
-                .Select(file => new ManifestResolvingConfiguration(file.Key, file.Value.ResolveOptions,
+                .Select(file => new ManifestResolvingConfiguration(file.Key, OptionsOfTheChosenResolver(file.Value),
                     scanArguments.ExcludePatterns.IsMatchingAnyPattern(Path.Combine(projectPath, file.Key))))
                 .ToList();
         }
+
+        /// <summary>
+        /// The resolving service picks a resolver by the package manager of the options, so a
+        /// resolver that an analyzer chose for another package manager (yarn for a package.json)
+        /// gets options of its own.
+        /// </summary>
+        private static ResolveOptions OptionsOfTheChosenResolver(ResolvingConfiguration configuration) =>
+            configuration.DependencyResolver != null &&
+            configuration.DependencyResolver.DependencyType != configuration.ResolveOptions.DependencyType
+                ? new ResolveOptions(configuration.DependencyResolver.DependencyType)
+                : configuration.ResolveOptions;
 
         private async Task<ICollection<FileMetadata>> AnalyzeFolderAsync(ILifetimeScope scanScope,
             IScanContextualPayloadFactory payloadFactory, IProjectContext context, ScanFilePattern manifestsPattern,
@@ -169,6 +180,20 @@ namespace Peldera.SourceResolver
             }
 
             return (await aggregated.Task).Select(ToResolutionResults).ToList();
+        }
+
+        /// <summary>
+        /// With IgnoreDevDependencies set, the development dependencies are left out of the result.
+        /// </summary>
+        private static DependencyResolutionResult WithoutDevelopmentDependencies(DependencyResolutionResult result,
+            ScanArguments scanArguments)
+        {
+            if (scanArguments.IgnoreDevDependencies && result is DependencyResolutionResultV1 resultV1)
+            {
+                resultV1.Dependencies.RemoveAll(dependency => dependency.IsDevelopment);
+            }
+
+            return result;
         }
 
         /// <summary>
