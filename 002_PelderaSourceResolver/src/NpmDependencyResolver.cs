@@ -222,6 +222,7 @@ namespace Peldera.SourceResolver
             {
                 // Thrown package-manager errors keep their own status. Any other exception maps to
                 // ResolverFailed, which makes the run eligible for the fallback.
+                BootstrapLernaProject(packageJsonFilePath, npmResolveOptions);
                 var dependencyTree = GenerateDependencyTree(packageJsonFilePath, npmResolveOptions?.InstallDependencies ?? false, service, npmResolveOptions?.ConfigFileFullPath);
                 // The tree is generated before the Lerna check. Its count is needed by the
                 // completeness check below.
@@ -292,6 +293,7 @@ namespace Peldera.SourceResolver
             var allDependencies = new Dictionary<string, (ResolvedDependencyId, ResolvedDependencyV2)>();
             try
             {
+                BootstrapLernaProject(packageJsonFilePath, npmResolveOptions);
                 var dependencyTree = GenerateDependencyTree(packageJsonFilePath, npmResolveOptions?.InstallDependencies ?? false, service, npmResolveOptions?.ConfigFileFullPath);
                 if (npmResolveOptions?.UseLerna == true)
                 {
@@ -431,6 +433,20 @@ namespace Peldera.SourceResolver
             }
 
             return resolveNpm;
+        }
+
+        /// <summary>
+        /// A lerna project is bootstrapped before its tree is generated, since the lock file that
+        /// the generation writes would keep the bootstrap below from running.
+        /// </summary>
+        private void BootstrapLernaProject(string packageJsonFileFullPath, NpmResolveOptions npmResolveOptions)
+        {
+            if (npmResolveOptions?.UseLerna == true && _lernaService.IsInstalled() &&
+                !packageJsonFileFullPath.DoesFileExistInSameFolder(Common.Npm.LockFileName) &&
+                !packageJsonFileFullPath.DoesFileExistInSameFolder(Common.Npm.ShrinkwrapFileName))
+            {
+                _lernaService.RunBootstrapCommand(Path.GetDirectoryName(packageJsonFileFullPath)!, npmResolveOptions.LernaHoist);
+            }
         }
 
         private IReadOnlyCollection<global::ResolvedDependencyV1> ResolveFileDependencies(string packageJsonFileFullPath, bool useHoistFlag, ILernaService lernaService, NpmListResult npmListResult = null)

@@ -69,9 +69,7 @@ namespace ScaResolver.Tests
         }
 
         private static string[] Dependencies(string resultFile) =>
-            JObject.Parse(File.ReadAllText(resultFile))["DependencyResolutionResults"]!.Single(r => (string) r["PackageManagerFile"] == "package.json")["Dependencies"]!
-                .Select(d => $"{d["Id"]!["Name"]}@{d["Id"]!["Version"]} {((bool) d["IsDirect"] ? "direct" : "")}{((bool) d["IsDevelopment"] ? " dev" : "")} " +
-                             $"[{string.Join(",", d["Children"]!.Select(c => (string) c["Name"]))}]")
-                .OrderBy(d => d).ToArray();
+            JavascriptManagersTests.Dependencies(JObject.Parse(File.ReadAllText(resultFile))["DependencyResolutionResults"]!
+                .Single(r => (string) r["PackageManagerFile"] == "package.json"));
     }
 }
