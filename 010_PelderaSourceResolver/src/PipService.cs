@@ -71,7 +71,12 @@ namespace Peldera.SourceResolver
                         out var additionalParameters);
                     string installCommand = _commandsProvider.BuildInstallRequirementFileCommand(_envName, requirementsFilePath) + " " + additionalParameters;
                     Logger.Info($"Executing `{installCommand}` in _workingFolder={_workingFolder}");
-                    _commandLineService.ExecuteCommand(_workingFolder, installCommand, true, proxyEnvVars);
+                    var processOutput = _commandLineService.ExecuteCommand(_workingFolder, installCommand, true, proxyEnvVars);
+                    if (processOutput.ExitCode != 0)
+                    {
+                        throw new InstallDependenciesFailureException("Failed to install pip dependencies", ResolvingModuleType.Pip,
+                            installCommand, processOutput.Error, processOutput.Output);
+                    }
                 }
                 IReadOnlyCollection<PipTextTreeRow> dependencies = ResolveDependencies();
                 return new DependencyServiceResolutionResult<PipTextTreeRow>

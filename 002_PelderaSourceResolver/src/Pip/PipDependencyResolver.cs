@@ -56,7 +56,7 @@ namespace Peldera.SourceResolver.Pip
             {
                 PackageManagerFile = relativeFilePath,
                 ResolvingModuleType = ResolvingModuleType.Pip,
-                DependencyResolverStatus = DependencyResolverStatus.ShouldNotBeResolved
+                DependencyResolverStatus = DependencyResolverStatus.PipNotAvailable
             };
 
             ResolveResult resolvedDependencies = null;
@@ -122,7 +122,7 @@ namespace Peldera.SourceResolver.Pip
             _dependencyResolutionService.ResetDependencyResolution();
             _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
             _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Pip);
-            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.ShouldNotBeResolved);
+            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.PipNotAvailable);
 
             var (dependencyManager, selectedVersion) = GetPipConfigs(internalScope, resolveOptions);
             if (dependencyManager == null)
