@@ -72,7 +72,7 @@ namespace Peldera.SourceResolver
             if (!handled)
             {
                 // Reached only when no error was handled; assumes results is not null here.
-                var (dependencies, wasSucceeded) = results;
+                var (dependencies, isPartialResult) = results;
 
                 if (resolutionResult is DependencyResolutionResultV2 v2)
                 {
@@ -90,11 +90,11 @@ namespace Peldera.SourceResolver
                     resolutionResult = v1;
                 }
 
-                // A run that did not fully succeed still counts as success, with warnings, since
-                // it got this far without an error.
-                resolutionResult.DependencyResolverStatus = wasSucceeded
-                    ? DependencyResolverStatus.FullResults
-                    : DependencyResolverStatus.PartialResults;
+                // A partial run still counts as success, with warnings, since it got this far
+                // without an error.
+                resolutionResult.DependencyResolverStatus = isPartialResult
+                    ? DependencyResolverStatus.PartialResults
+                    : DependencyResolverStatus.FullResults;
             }
 
             return new ResolutionResults(resolutionResult);

@@ -25,8 +25,12 @@ public static class MavenResolution
     /// </summary>
     private const string LocalRepositoryPathKey = nameof(MavenResolution) + "_LOCAL_REPOSITORY";
     private const string MavenDependencyTreeOutputFile = "dependency_tree.txt";
+    /// <summary>
+    /// Every pom.xml is resolved on its own, so the tree of an aggregator pom is not run over its
+    /// modules (-N), whose trees would overwrite one another in the one output file.
+    /// </summary>
     private const string MavenDependencyTreeCommandFormat =
-        "mvn dependency:tree {0} -DoutputType=text -DoutputFile={1} {2}";
+        "mvn dependency:tree -N {0} -DoutputType=text -DoutputFile={1} {2}";
 
     // Example:
     // Failed to execute goal on project xxx: Could not resolve dependencies for project xxx: \nCould not transfer artifact com.foo:bar:jar:x.y.z from/to myrepo (<repository url>): The following artifacts could not be resolved: com.foo:bar:jar:x.y.z, com.foo:bar:pom:x.y.z: Failed to transfer file: <artifact url>. Return code is: 400, ReasonPhrase: Bad Request.
