@@ -112,7 +112,7 @@ namespace Peldera.SourceResolver
             };
 
             // If sbt is not available for the file's directory, the result keeps the
-            // NoDependenciesEntityFound status and no error is reported.
+            // FailedToResolve status and no error is reported.
             if (!_sbtService.IsInstalled(new FileInfo(fullFilePath).DirectoryName))
             {
                 return dependencyResolutionResult;
@@ -120,12 +120,12 @@ namespace Peldera.SourceResolver
 
             try
             {
-                (IReadOnlyCollection<SbtTextTreeRow> rows, bool success) = GenerateDependencyTree(fullFilePath);
+                (IReadOnlyCollection<SbtTextTreeRow> rows, bool isPartialResult) = GenerateDependencyTree(fullFilePath);
 
                 dependencyResolutionResult.Dependencies.AddRange(TextTreeDependencyResolver<SbtTextTreeRow>.ResolveTreeDependencies(rows));
-                // The success flag from the tree result decides between a full tree and a partial
+                // The partial flag from the tree result decides between a full tree and a partial
                 // tree.
-                dependencyResolutionResult.DependencyResolverStatus = success ? DependencyResolverStatus.FullResults : DependencyResolverStatus.PartialResults;
+                dependencyResolutionResult.DependencyResolverStatus = isPartialResult ? DependencyResolverStatus.PartialResults : DependencyResolverStatus.FullResults;
                 return dependencyResolutionResult;
             }
             catch (PackageManagerException e)
@@ -149,7 +149,7 @@ namespace Peldera.SourceResolver
             _dependencyResolutionService.ResetDependencyResolution();
             _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
             _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Sbt);
-            // NoDependenciesEntityFound is the status returned when sbt is not installed; a
+            // FailedToResolve is the status returned when sbt is not installed; a
             // resolution that runs replaces it.
             _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
 
@@ -160,13 +160,13 @@ namespace Peldera.SourceResolver
 
             try
             {
-                (IReadOnlyCollection<SbtTextTreeRow> rows, bool success) = GenerateDependencyTree(fullFilePath);
+                (IReadOnlyCollection<SbtTextTreeRow> rows, bool isPartialResult) = GenerateDependencyTree(fullFilePath);
 
                 TextTreeDependencyResolverV2<SbtTextTreeRow>.ResolveTreeDependencies(rows, _dependencyResolutionService);
 
-                DependencyResolverStatus status = success
-                    ? DependencyResolverStatus.FullResults
-                    : DependencyResolverStatus.PartialResults;
+                DependencyResolverStatus status = isPartialResult
+                    ? DependencyResolverStatus.PartialResults
+                    : DependencyResolverStatus.FullResults;
 
                 _dependencyResolutionService.SetDependencyResolverStatus(status);
             }

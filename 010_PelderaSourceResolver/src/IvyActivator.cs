@@ -122,7 +122,8 @@ namespace Peldera.SourceResolver
                 ivyReportsFolderDir,
                 _userContext, _permissionsManager, _logger);
 
-            context.AddOrUpdateContextValue(IvyResolution.IvyReportFilesFolderKey,
+            // One key per manifest, so the end of the scan removes the report folder of each.
+            context.AddOrUpdateContextValue(IvyResolution.IvyReportFilesFolderKey + value.ManifestFileRelativePath,
                 () => ivyReportsFolder,
                 _ => ivyReportsFolder);
 

@@ -182,7 +182,7 @@ namespace Peldera.SourceResolver
                 pluginsFile.Directory?.Create();
             }
 
-            File.AppendAllText(pluginsFile.FullName, "addSbtPlugin(\"net.virtual-void\" % \"sbt-dependency-graph\" % \"0.10.0-RC1\")");
+            File.AppendAllText(pluginsFile.FullName, Environment.NewLine + "addSbtPlugin(\"net.virtual-void\" % \"sbt-dependency-graph\" % \"0.10.0-RC1\")");
         }
 
         /// <summary>

@@ -26,9 +26,7 @@ namespace Peldera.SourceResolver.UserManagement
 
         public string GetUserFilePath()
         {
-            return OperatingSystem.IsWindows()
-                ? System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile)
-                : $"/home/{Username}";
+            return System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
         }
 
         private static IDictionary<string, string> GetDefaultEnvironmentVariables()
