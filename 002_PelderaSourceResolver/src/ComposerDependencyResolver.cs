@@ -273,9 +273,9 @@ namespace Peldera.SourceResolver
         /// </summary>
         private static IReadOnlyCollection<global::ResolvedDependencyV1> ResolveDependenciesRecursively(IComposerService service, string projectDirectory)
         {
-            // Keyed by name and version, so a package reached through several parents is stored
-            // once.
-            var allDependencies = new Dictionary<ResolvedDependencyId, global::ResolvedDependencyV1>();
+            // Keyed by name and version ("name:version", as every id gets a node id of its own),
+            // so a package reached through several parents is stored once.
+            var allDependencies = new Dictionary<string, global::ResolvedDependencyV1>();
             var fullComposerFilePath = Path.Combine(projectDirectory, Composer.ManifestFileName);
 
             service.RemoveBomEncode(fullComposerFilePath);
@@ -293,7 +293,7 @@ namespace Peldera.SourceResolver
 
         private static void ExtractDependenciesRecursive(
             ComposerDependency dependency,
-            Dictionary<ResolvedDependencyId, global::ResolvedDependencyV1> extractedDependencies,
+            Dictionary<string, global::ResolvedDependencyV1> extractedDependencies,
             ComposerListResult composerAllList,
             ComposerListResult composerProdList,
             bool isDirect)
@@ -326,12 +326,12 @@ namespace Peldera.SourceResolver
 
             // An entry that is already stored is not overwritten by a later leaf copy, which keeps
             // child links recorded from a fuller occurrence.
-            if (extractedDependencies.ContainsKey(resolvedDependency.Id) && dependency.Dependencies.None())
+            if (extractedDependencies.ContainsKey(resolvedDependency.Id.ToString()) && dependency.Dependencies.None())
             {
                 return;
             }
 
-            extractedDependencies[resolvedDependency.Id] = resolvedDependency;
+            extractedDependencies[resolvedDependency.Id.ToString()] = resolvedDependency;
         }
 
         private static bool ShouldResolveFile(string fullFilePath)

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using Peldera.CommandLineExecution.Abstractions;
 using Peldera.Infra;
@@ -148,12 +149,12 @@ public sealed class ComposerService : IComposerService
 
     public void RemoveBomEncode(string composerJsonPath)
     {
-        // Trim removes whitespace and also a leading U+FEFF mark, which char.IsWhiteSpace treats
-        // as whitespace. The file is rewritten only when something was stripped, leaving its
-        // timestamp alone otherwise.
+        // ReadAllText drops a leading U+FEFF mark from the text it returns, so the mark is looked
+        // for in the bytes; Trim removes whitespace. The file is rewritten only when something was
+        // stripped, leaving its timestamp alone otherwise.
         var fileContent = File.ReadAllText(composerJsonPath);
         var trimmedContent = fileContent.Trim();
-        if (fileContent != trimmedContent)
+        if (fileContent != trimmedContent || File.ReadAllBytes(composerJsonPath).AsSpan().StartsWith(Encoding.UTF8.Preamble))
         {
             File.WriteAllText(composerJsonPath, trimmedContent);
         }
