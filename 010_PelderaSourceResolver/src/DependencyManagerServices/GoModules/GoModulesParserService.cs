@@ -62,7 +62,8 @@ namespace Peldera.SourceResolver.DependencyManagerServices.GoModules
                 }
 
                 var isDirect = !splitList[0].Contains("@");
-                var parentKey = GetElementAtOrDefault(splitList, 0);
+                // Both keys are cleaned alike, so a module seen as a child and as a parent is one node.
+                var parentKey = CleanChildKey(GetElementAtOrDefault(splitList, 0));
                 var childKey = GetElementAtOrDefault(splitList, 1);
                 childKey = CleanChildKey(childKey);
 
