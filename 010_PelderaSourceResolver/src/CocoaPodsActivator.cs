@@ -82,9 +82,9 @@ namespace Peldera.SourceResolver
 
             if (!string.IsNullOrEmpty(options.LockFile))
             {
-                // The supplied lock file is stored under the shared key, so the analyzer reads it
-                // instead of the Podfile.lock next to the manifest.
-                context.AddOrUpdateContextValue(CocoaPodsLockfile, () => options.LockFile,
+                // The supplied lock file is stored under the manifest's key, so the analyzer reads
+                // it instead of the Podfile.lock next to the manifest.
+                context.AddOrUpdateContextValue(CocoaPodsLockfile + value.ManifestFileRelativePath, () => options.LockFile,
                     (_) => options.LockFile);
             }
 

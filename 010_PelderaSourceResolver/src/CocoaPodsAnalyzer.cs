@@ -111,8 +111,8 @@ namespace Peldera.SourceResolver
                 Path.GetDirectoryName(value.ManifestFileRelativePath) ?? "",
                 "Podfile.lock");
             // GetOrAdd returns a lock file path stored earlier by the activator when one was
-            // supplied; the computed path is only used when none exists.
-            var resultFile = context.GetOrAddContextValue(CocoaPodsLockfile, () => lockFilePath);
+            // supplied for this manifest; the computed path is only used when none exists.
+            var resultFile = context.GetOrAddContextValue(CocoaPodsLockfile + value.ManifestFileRelativePath, () => lockFilePath);
 
             // Read and parse failures are turned into a FailedToResolve status with a message
             // instead of propagating.

@@ -58,7 +58,7 @@ namespace Peldera.SourceResolver
         {
             Logger.Debug("Looking for dependency" + reportFile.Name);
 
-            var parent = ResolvedDependencyCreatorV2.CreateSwiftPm(Guid.NewGuid(), BuildName(reportFile.Url), reportFile.Version, isDevelopment: false, isDirect: reportFile.IsDirect, reportFile.Url);
+            var parent = ResolvedDependencyCreatorV2.CreateSwiftPm(Guid.NewGuid(), BuildName(reportFile.Url, reportFile.Name), reportFile.Version, isDevelopment: false, isDirect: reportFile.IsDirect, reportFile.Url);
             var childrenDependency = new List<ResolvedDependencyV2>();
             foreach (var dependency in reportFile.Dependencies.EmptyIfNull())
             {
@@ -76,11 +76,12 @@ namespace Peldera.SourceResolver
             return parent;
         }
 
-        private static string BuildName(string reportFileUrl)
+        private static string BuildName(string reportFileUrl, string reportFileName)
         {
             // The slash becomes a colon, so "owner/repo" becomes "owner:repo". A URL that is not
-            // on GitHub gives an empty name.
-            return rgx.Match(reportFileUrl).Value.Replace("/", ":");
+            // on GitHub (a local package) gives the package's name.
+            var name = rgx.Match(reportFileUrl).Value.Replace("/", ":");
+            return string.IsNullOrEmpty(name) ? reportFileName : name;
         }
     }
 }

@@ -113,6 +113,16 @@ namespace ScaResolver.Tests
     }
 
     /// <summary>
+    /// The GitHub API stand-in with its shipped sample repositories.
+    /// </summary>
+    public sealed class GitHubApi : StandIn
+    {
+        public GitHubApi() : base("GitHubApi", "github-data.json", _ => { })
+        {
+        }
+    }
+
+    /// <summary>
     /// The SAST server stand-in with its shipped projects and scans; the results of the flaky
     /// project's scan fail twice before they are served.
     /// </summary>

@@ -27,5 +27,13 @@ namespace Peldera.SourceResolver.ScanConfiguration
             AllowDefault = true,
             DefaultValue = 1)]
         int ExtractDepth { get; set; }
+
+        /// <summary>
+        /// The GitHub API that Carthage packages are looked up in; the default is the public API.
+        /// </summary>
+        [ConfigurationOptions(
+            AllowDefault = true,
+            DefaultValue = "https://api.github.com/")]
+        string GithubApiUrl { get; }
     }
 }

@@ -25,7 +25,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage
         
         /// <summary>
         /// Keyed by repository type plus URL, so a package reached along several paths maps to one
-        /// node. Entries are never removed, so they stay across calls on the same instance.
+        /// node. It is emptied for each manifest, whose nodes alone it holds.
         /// </summary>
         private readonly IDictionary<string, ResolvedDependencyV2> _resolvedDeps =
             new ConcurrentDictionary<string, ResolvedDependencyV2>();
@@ -39,6 +39,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage
             CarthageProjectFilesContent projectFilesContent)
         {
             _dependencyResolutionService = dependencyResolutionService;
+            _resolvedDeps.Clear();
             var projectPath = projectFilesContent.ProjectPath;
             var cartFileContent = projectFilesContent.CartfileContent;
             var cartfilePrivateContent = projectFilesContent.CartfilePrivateContent;
@@ -67,9 +68,8 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage
         private bool PackageAlreadyDownloaded(string projectPath, CarthagePackage package, out string downloadedPath)
         {
             downloadedPath = Path.Combine(projectPath, CarthageCheckouts, package.FolderPath());
-            // This checks File.Exists on a checkout path; a checkout stored as a directory returns
-            // false here, so the package goes to the downloader.
-            return File.Exists(downloadedPath);
+            // A checkout is a directory; without one the package goes to the downloader.
+            return Directory.Exists(downloadedPath);
         }
 
         private CarthageProjectFilesContent GetProjectFilesContent(string localPath)

@@ -53,7 +53,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.Extensions
             var (_, versionTag) = package.VersionConstraint;
             return package.RepositoryType switch
             {
-                PackageRepositoryType.Binary => new CarthageBinaryPackageService().GetUrlForVersion(binaryPackageListUrl: package.Url,
+                PackageRepositoryType.Binary => new CarthageBinaryPackageService().GetUrlForVersion(binaryPackageListUrl: package.Url.Trim('"'),
                                                                                                     version: versionTag),
                 PackageRepositoryType.Github => package.Url,
                 PackageRepositoryType.Git => package.Url,

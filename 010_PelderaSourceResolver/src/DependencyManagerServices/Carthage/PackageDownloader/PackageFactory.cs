@@ -25,6 +25,9 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
         /// <returns>An object within the Carthage namespace understanding of packages</returns>
         public static CarthagePackage LoadPackage(PackageOrigin origin, string packageSpecLine)
         {
+            // A comment line names no package; the manifest drops the null.
+            if (packageSpecLine.TrimStart().StartsWith('#')) return null;
+
             // A line that does not match is not rejected: every group then comes back as an empty
             // string and the package is built from those empty values.
             var match = PackageLineMatcher.Match(packageSpecLine);

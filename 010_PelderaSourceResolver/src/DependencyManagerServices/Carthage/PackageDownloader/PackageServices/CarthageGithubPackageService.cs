@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.Extensions;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO.Enum;
+using Peldera.SourceResolver.ScanConfiguration;
 using Microsoft.Extensions.Caching.Memory;
 using Octokit;
 using Octokit.Internal;
@@ -52,20 +53,24 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
         private readonly MemoryCache           _tagsCache     = new MemoryCache(new MemoryCacheOptions());
 
 
-        public CarthageGithubPackageService() { Client = new GitHubClient(GetConnection()); }
+        public CarthageGithubPackageService(IResolutionConfiguration resolutionConfiguration)
+        {
+            Client = new GitHubClient(GetConnection(new Uri(resolutionConfiguration.GithubApiUrl)));
+        }
 
         /// <summary>
         /// Without the environment variable set, the connection is anonymous and subject to the
         /// lower unauthenticated rate limit.
         /// </summary>
-        private IConnection GetConnection()
+        private IConnection GetConnection(Uri apiUrl)
         {
             var clientHandler = new HttpClientHandler();
             var httpClient = new HttpClientAdapter(ClientFactory);
 
             HttpMessageHandler ClientFactory() => clientHandler;
 
-            var connection = new Connection(new ProductHeaderValue("CarthageSourceResolver"), httpClient);
+            var connection = new Connection(new ProductHeaderValue("CarthageSourceResolver"), apiUrl,
+                new InMemoryCredentialStore(Credentials.Anonymous), httpClient, new SimpleJsonSerializer());
 
             if (TryGetGithubCredentials(out var credentials)) connection.Credentials = credentials;
 
@@ -119,7 +124,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
 
             (string owner, string name) = GetRepositoryNameParts(package.Url);
 
-            return new Repository(GetGithubRepositoryId(owner, name));
+            return Client.Repository.Get(owner, name).Result;
         }
 
         /// <summary>
@@ -280,9 +285,8 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
 
             if (selectedRelease != null) return selectedRelease.TagName;
 
-            // Passes the constraint without the added "v"; the matcher strips a leading "v"
-            // itself.
-            if (TryGetReleaseTagInBetweenExistingVersions(originalCommitHash, releases, out string closestTagName))
+            // Passes the constraint without its quotes; the matcher strips a leading "v" itself.
+            if (TryGetReleaseTagInBetweenExistingVersions(commitHash, releases, out string closestTagName))
                 return closestTagName;
 
             var branch = GetAllBranchesFromRepository(repositoryId)
@@ -310,8 +314,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
 
             if (tags.Count > 0) return tags[0].Name;
 
-            // Repository here holds only an Id, so DefaultBranch is normally empty and the
-            // fallback is "master".
+            // "master" stands in when the repository names no default branch.
             return string.IsNullOrWhiteSpace(repository.DefaultBranch) ? "master" : repository.DefaultBranch;
         }
 
