@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using Newtonsoft.Json;
+using Peldera.SourceResolver.DependencyManagerServices.Docker.Dtos;
 
 namespace Peldera.SourceResolver
 {
@@ -19,6 +21,16 @@ namespace Peldera.SourceResolver
         public string Tag { get; }
 
         public string Alias { get; }
+
+        /// <summary>
+        /// "name:version" of the image's distribution; empty when none was found.
+        /// </summary>
+        public string Distribution { get; set; }
+
+        /// <summary>
+        /// The OS packages installed in the image.
+        /// </summary>
+        public IEnumerable<SystemPackageDto> Packages { get; set; }
 
         public bool Equals(ResolvedContainerImage other)
         {

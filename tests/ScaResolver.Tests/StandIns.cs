@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -12,7 +13,7 @@ namespace ScaResolver.Tests
 {
     /// <summary>
     /// A stand-in server built beside the tests, started on a free port of 127.0.0.1 with its
-    /// shipped data file changed as the test asks.
+    /// shipped data file, if it has one, changed as the test asks.
     /// </summary>
     public abstract class StandIn : IDisposable
     {
@@ -27,14 +28,19 @@ namespace ScaResolver.Tests
             Url = $"http://127.0.0.1:{((IPEndPoint) listener.LocalEndpoint).Port}";
             listener.Stop();
 
-            var data = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, dataFileName)),
-                new JsonLoadSettings {CommentHandling = CommentHandling.Ignore});
-            changeData(data);
-            var dataFile = Path.Combine(ProgramRun.NewFolder(), dataFileName);
-            File.WriteAllText(dataFile, data.ToString());
+            var args = new List<string> {"--urls", Url};
+            if (dataFileName != null)
+            {
+                var data = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, dataFileName)),
+                    new JsonLoadSettings {CommentHandling = CommentHandling.Ignore});
+                changeData(data);
+                var dataFile = Path.Combine(ProgramRun.NewFolder(), dataFileName);
+                File.WriteAllText(dataFile, data.ToString());
+                args.AddRange(new[] {"--data", dataFile});
+            }
 
             var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, program)) {RedirectStandardOutput = true};
-            foreach (var arg in new[] {"--urls", Url, "--data", dataFile})
+            foreach (var arg in args)
             {
                 startInfo.ArgumentList.Add(arg);
             }
@@ -130,6 +136,16 @@ namespace ScaResolver.Tests
     {
         public SastServer() : base("SastServer", "sast-data.json",
             data => data["scans"]!.First(scan => (int) scan["id"] == 4001)["failFirst"] = 2)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The Docker registry stand-in with the images kept beside it (debian:12, alpine:3.19).
+    /// </summary>
+    public sealed class DockerRegistry : StandIn
+    {
+        public DockerRegistry() : base("DockerRegistry", null, null)
         {
         }
     }

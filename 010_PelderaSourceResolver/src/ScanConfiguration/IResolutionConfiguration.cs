@@ -35,5 +35,13 @@ namespace Peldera.SourceResolver.ScanConfiguration
             AllowDefault = true,
             DefaultValue = "https://api.github.com/")]
         string GithubApiUrl { get; }
+
+        /// <summary>
+        /// The address of the image registry and its token service; empty, the default, means Docker Hub.
+        /// </summary>
+        [ConfigurationOptions(
+            AllowDefault = true,
+            DefaultValue = "")]
+        string DockerRegistryUrl { get; }
     }
 }

@@ -89,14 +89,17 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker
 
             _logger.Info("Dockerfile Path: " + containerResolutionResultGuid.DockerFilePath);
 
-            var convertedResults = _imageExtractor.GetImageNames(containerFile);
+            var convertedResults = _imageExtractor.GetImageNames(containerFile).ToList();
             // Blocks on the async download; the step itself runs synchronously inside Process.
             var layersPerImage = DownloadLayers(context, convertedResults).Result;
 
-            // The package and distribution results are not used below; only the image list goes
-            // into the result.
-            AnalyzeLayers(layersPerImage);
-            ExtractDistributions(layersPerImage);
+            var packages = AnalyzeLayers(layersPerImage);
+            var distributions = ExtractDistributions(layersPerImage);
+            foreach (var image in convertedResults)
+            {
+                image.Packages = packages[ImageKey(image)];
+                image.Distribution = distributions[ImageKey(image)];
+            }
 
             containerResolutionResultGuid.Images.AddRange(convertedResults);
 
@@ -112,18 +115,18 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker
         {
             var downloadedLayers = new Dictionary<string, IEnumerable<string>>();
 
-            // Layers are downloaded into an "images" folder next to the container file; a
-            // root-level file uses the project path.
+            // Layers are downloaded into an "images-*" folder of this scan next to the container
+            // file (a root-level file uses the project path); the scan context removes it at the end.
             var scope = Path.GetDirectoryName(context.GetContextValue<string>(DockerResolution.ManifestFileContextKey)) ??
                         string.Empty;
 
-            var tempDirectory = Path.Combine(context.ProjectPath, scope, ImageFolder);
-            var imagesPath = new DisposableFolder(tempDirectory, _logger).Create();
+            var tempDirectory = Path.Combine(context.ProjectPath, scope, ImageFolder + "-" + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()));
+            var imagesPath = context.GetOrAddContextValue(tempDirectory, () => new DisposableFolder(tempDirectory, _logger)).Create();
 
             foreach (var image in convertedResults)
             {
                 var layers = await _layerDownloader.DownloadLayers(image, imagesPath.Path);
-                downloadedLayers.TryAdd(image.ImageName + "@" + image.Tag + "-" + image.Alias, layers!);
+                downloadedLayers.TryAdd(ImageKey(image), layers!);
             }
 
             return downloadedLayers;
@@ -136,19 +139,16 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker
 
             foreach (var (image, layers) in layersPerImage)
             {
-                var systemPackagesAll = new List<Dtos.SystemPackageDto>();
-                foreach (var layerPath in layers)
-                {
-                    // The layers of one image are concatenated in order into a single package
-                    // list.
-                    systemPackagesAll.AddRange(_layerAnalyzer.GetPackages(layerPath)!);
-                }
-
-                result.Add(image, systemPackagesAll);
+                // A layer that changes the packages holds the whole package database, and the
+                // manifest lists the newest layer first, so the first database found is the image's.
+                result.Add(image, layers.Select(_layerAnalyzer.GetPackages).FirstOrDefault(packages => packages.Any())
+                                  ?? Enumerable.Empty<Dtos.SystemPackageDto>());
             }
 
             return result;
         }
+
+        private static string ImageKey(ResolvedContainerImage image) => image.ImageName + "@" + image.Tag + "-" + image.Alias;
 
         private Dictionary<string, string> ExtractDistributions(IDictionary<string, IEnumerable<string>> layersPerImage)
         {

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Web;
 using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.SourceResolver.ScanConfiguration;
 using System.Threading.Tasks;
 
 namespace Peldera.SourceResolver.DependencyManagerServices.Docker.DockerHub
@@ -12,11 +13,19 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.DockerHub
     {
         private readonly HttpClient.IHttpClient _httpClient;
         private readonly Peldera.Logging.Abstractions.Interfaces.IExtendedLogger _logger;
+        private readonly string _tokenUrl;
+        private readonly string _registryUrl;
 
-        public DockerHubInteractor(HttpClient.IHttpClient httpClient, IExtendedLogger logger)
+        /// <summary>
+        /// A registry address in the configuration serves both the tokens and the images.
+        /// </summary>
+        public DockerHubInteractor(HttpClient.IHttpClient httpClient, IExtendedLogger logger, IResolutionConfiguration configuration)
         {
             _httpClient = httpClient;
             _logger = logger;
+            var registryUrl = configuration.DockerRegistryUrl?.TrimEnd('/');
+            _tokenUrl = string.IsNullOrEmpty(registryUrl) ? "https://auth.docker.io" : registryUrl;
+            _registryUrl = string.IsNullOrEmpty(registryUrl) ? "https://registry.hub.docker.com" : registryUrl;
         }
 
         /// <summary>
@@ -27,7 +36,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.DockerHub
         {
             var scope = string.Join(':', "repository", imageName, action);
             var query = $"service={service}&scope={HttpUtility.UrlEncode(scope)}";
-            var url = new Uri("https://auth.docker.io/token?" + query);
+            var url = new Uri(_tokenUrl + "/token?" + query);
             _logger.Debug("Get access token for " + imageName);
 
             var response = await _httpClient.GetAsync(url);
@@ -41,7 +50,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.DockerHub
 
         public async Task<string> DownloadManifest(string imageName, string imageTag, string token)
         {
-            var url = new Uri($"https://registry.hub.docker.com/v2/{imageName}/manifests/{imageTag}");
+            var url = new Uri($"{_registryUrl}/v2/{imageName}/manifests/{imageTag}");
             // The token is set on the shared client's default headers, so it applies to every
             // later request through that client until replaced.
             _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token);
@@ -56,7 +65,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.DockerHub
 
         public async Task<Stream> DownloadLayer(string imageName, string layerDigest, string token)
         {
-            var url = new Uri($"https://registry.hub.docker.com/v2/{imageName}/blobs/{layerDigest}");
+            var url = new Uri($"{_registryUrl}/v2/{imageName}/blobs/{layerDigest}");
             _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token);
 
             _logger.Debug("Downloading layer " + layerDigest + " for " + imageName);

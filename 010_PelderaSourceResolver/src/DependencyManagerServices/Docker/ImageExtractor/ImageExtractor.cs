@@ -35,15 +35,15 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.ImageExtractor
         }
 
         /// <summary>
-        /// Drops duplicates and any aliased stage whose image name is itself another stage's alias,
-        /// keeping only real external images.
+        /// Drops duplicates and any stage whose image name is another stage's alias, keeping only
+        /// real external images.
         /// </summary>
         private IEnumerable<ResolvedContainerImage> FilterResults(
             IEnumerable<ResolvedContainerImage> resolutionResults)
         {
             return resolutionResults
                 .Distinct()
-                .Where(r => string.IsNullOrEmpty(r.Alias) || resolutionResults.All(x => r.ImageName != x.Alias))
+                .Where(r => resolutionResults.All(x => r.ImageName != x.Alias))
                 .Select(x => new ResolvedContainerImage(x.ImageName, x.Tag, x.Alias));
         }
     }

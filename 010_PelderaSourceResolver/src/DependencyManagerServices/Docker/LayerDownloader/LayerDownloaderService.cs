@@ -39,7 +39,9 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.LayerDownloade
             var downloadedLayers = new List<string>();
             try
             {
-                var rawToken = await _dockerHubInteractor.GetBearerToken(image.ImageName);
+                // Official images ("debian") live under "library/" in the registry.
+                var imageName = image.ImageName.Contains('/') ? image.ImageName : "library/" + image.ImageName;
+                var rawToken = await _dockerHubInteractor.GetBearerToken(imageName);
                 var token = JsonConvert.DeserializeObject<BearerTokenDto>(rawToken);
 
                 // The folder is created before the manifest is written into it, so the manifest
@@ -47,7 +49,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.LayerDownloade
                 var imagePath = CreateImageFolder(image, imagesPath);
 
                 var manifestPath = Path.Combine(imagePath.Path, ImageManifestFileName);
-                var manifestFileContent = await _dockerHubInteractor.DownloadManifest(image.ImageName, image.Tag, token.AccessToken);
+                var manifestFileContent = await _dockerHubInteractor.DownloadManifest(imageName, image.Tag, token.AccessToken);
                 _fileSystem.WriteFile(manifestPath, manifestFileContent);
 
                 var manifestLayers = JsonConvert.DeserializeObject<ManifestDto>(manifestFileContent);
@@ -58,7 +60,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.LayerDownloade
                     var layerFilePath = GetLayerFilePath(layer, imagePath);
 
                     // One token serves the manifest and every layer of this image.
-                    var rawLayerContent = await _dockerHubInteractor.DownloadLayer(image.ImageName, layer.BlobSum, token.AccessToken);
+                    var rawLayerContent = await _dockerHubInteractor.DownloadLayer(imageName, layer.BlobSum, token.AccessToken);
                     await _fileSystem.DecompressStream(rawLayerContent, layerFilePath);
                     downloadedLayers.Add(layerFilePath);
                 }

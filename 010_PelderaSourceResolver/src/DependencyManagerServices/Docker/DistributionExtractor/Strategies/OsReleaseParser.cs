@@ -6,11 +6,11 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.DistributionEx
     public sealed class OsReleaseParser : AbstractParser
     {
         /// <summary>
-        /// ID is anchored to line start so it does not match inside VERSION_ID; the version must be
-        /// quoted, so an unquoted VERSION_ID counts as invalid.
+        /// ID is anchored to line start so it does not match inside VERSION_ID; the version may be
+        /// quoted or not.
         /// </summary>
         protected override Regex DistributionRegex => new(@"^ID=(.+)", RegexOptions.Multiline | RegexOptions.Compiled);
-        protected override Regex VersionRegex => new(@"VERSION_ID=""(.+)""", RegexOptions.Compiled);
+        protected override Regex VersionRegex => new(@"VERSION_ID=""?([^""\r\n]+)", RegexOptions.Compiled);
 
         protected override string TargetFile => "/etc/os-release";
 
