@@ -109,7 +109,7 @@ namespace ScaResolver.Tests
         [Fact]
         public void AnExpiredTokenIsRenewedWhileTheScanRuns()
         {
-            using var cloud = new CloudService(tokenLifetimeSeconds: 1, scanDurationSeconds: 3);
+            using var cloud = new CloudService(tokenLifetimeSeconds: 3, scanDurationSeconds: 7);
             var folder = ProgramRun.NewFolder();
             var args = new[] {"upload", "-n", "demo", "-a", "acct", "-u", "user", "-p", "pass", "--server-url", cloud.Url,
                 "--authentication-server-url", cloud.Url, "-r", WriteResult(folder), "-c", cloud.WriteConfiguration(folder)};
