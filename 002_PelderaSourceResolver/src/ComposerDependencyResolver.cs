@@ -135,7 +135,7 @@ namespace Peldera.SourceResolver
         {
             // Only Failed and UnexpectedFailure count; Unknown and PackageManagerNotInstalled do
             // not bring in the fallback.
-            return result.DependencyResolverStatus is DependencyResolverStatus.FailedToResolve or DependencyResolverStatus.FailedToResolve;
+            return result.DependencyResolverStatus is DependencyResolverStatus.FailedToResolve;
         }
 
         private static bool EmptyDependencies(DependencyResolutionResult result)

@@ -106,8 +106,7 @@ namespace Peldera.SourceResolver
                 DependencyResolutionResult result = TryResolveDependencies(_npmService, baseDirectory, relativeFilePath, resolveOptions);
                 // Only ResolverFailed and FailedRuntimeError trigger a retry. Statuses such as
                 // LernaNotInstalled, MissingPrerequisite or PartialResult keep the first result.
-                var shouldAttemptFallback = result.DependencyResolverStatus == DependencyResolverStatus.FailedToResolve ||
-                                            result.DependencyResolverStatus == DependencyResolverStatus.FailedToResolve;
+                var shouldAttemptFallback = result.DependencyResolverStatus == DependencyResolverStatus.FailedToResolve;
                 if (_scanArguments.ShouldResolvePartialResults && _npmPartialResultsFallbackService.HasValue && shouldAttemptFallback)
                 {
                     Logger.Warning($"Could not resolve {relativeFilePath} in standard way, working with fallback logic");
@@ -171,7 +170,6 @@ namespace Peldera.SourceResolver
 
                 TryResolveDependenciesNewTree(_npmService, baseDirectory, relativeFilePath, resolveOptions);
                 var shouldAttemptFallback =
-                    _dependencyResolutionService.GetDependencyResolverStatus() == DependencyResolverStatus.FailedToResolve ||
                     _dependencyResolutionService.GetDependencyResolverStatus() == DependencyResolverStatus.FailedToResolve;
                 if (_scanArguments.ShouldResolvePartialResults && _npmPartialResultsFallbackService.HasValue && shouldAttemptFallback)
                 {

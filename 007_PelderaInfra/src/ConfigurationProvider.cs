@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using JetBrains.Annotations;
-using Newtonsoft.Json;
 
 namespace Peldera.Infra
 {
@@ -20,23 +18,16 @@ namespace Peldera.Infra
         /// property ("ExtractDepth"), or else from its upper-case underscore form ("EXTRACT_DEPTH").
         /// </summary>
         /// <remarks>
-        /// For an interface, an object implementing it is created; its properties hold the loaded values and any
-        /// setter replaces them. For a class, a new instance is made with its parameterless constructor and its
-        /// settable properties are filled; a missing property that allows a default keeps the instance's own value
-        /// unless <see cref="ConfigurationOptionsAttribute.DefaultValue"/> gives one.
+        /// An object implementing the interface is created; its properties hold the loaded values and any
+        /// setter replaces them.
         /// A property without <see cref="ConfigurationOptionsAttribute"/>, or whose attribute does not allow a
         /// default, must have its variable set.
         /// </remarks>
-        /// <typeparam name="T">The configuration type, an interface or a class</typeparam>
+        /// <typeparam name="T">The configuration interface</typeparam>
         /// <returns>The loaded configuration</returns>
         /// <exception cref="InvalidOperationException">A required variable is missing, or a value cannot be converted to its property's type</exception>
         [NotNull]
         public T LoadFromEnvironmentVariables<T>() where T : class
-        {
-            return typeof(T).IsInterface ? LoadInterface<T>() : LoadClass<T>();
-        }
-
-        private static T LoadInterface<T>() where T : class
         {
             var values = new Dictionary<string, object>();
             foreach (var property in GetInterfaceProperties(typeof(T)))
@@ -50,28 +41,6 @@ namespace Peldera.Infra
             var proxy = DispatchProxy.Create<T, ConfigurationProxy>();
             ((ConfigurationProxy)(object)proxy).Initialize(typeof(T), values);
             return proxy;
-        }
-
-        private static T LoadClass<T>() where T : class
-        {
-            var configuration = Activator.CreateInstance<T>();
-            var properties = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                .Where(_ => _.CanWrite && _.SetMethod.IsPublic && _.GetIndexParameters().Length == 0);
-
-            foreach (var property in properties)
-            {
-                var attribute = property.GetCustomAttribute<ConfigurationOptionsAttribute>();
-                if (TryReadProperty(property, attribute, out var value))
-                {
-                    property.SetValue(configuration, value);
-                }
-                else if (attribute?.DefaultValue != null)
-                {
-                    property.SetValue(configuration, ConvertDefault(property, attribute.DefaultValue));
-                }
-            }
-
-            return configuration;
         }
 
         /// <summary>
@@ -122,7 +91,7 @@ namespace Peldera.Infra
             }
 
             // Attribute arguments are constants, so a default may be given in another type than the
-            // property's, for example an int for a long or a string for an enum.
+            // property's, for example an int for a long.
             return ConvertValue(Convert.ToString(defaultValue, CultureInfo.InvariantCulture), type);
         }
 
@@ -131,12 +100,6 @@ namespace Peldera.Infra
             if (type == typeof(string) || type == typeof(object))
             {
                 return rawValue;
-            }
-
-            var underlyingType = Nullable.GetUnderlyingType(type);
-            if (underlyingType != null)
-            {
-                return rawValue.IsNullOrWhitespace() ? null : ConvertValue(rawValue, underlyingType);
             }
 
             var trimmed = rawValue.Trim();
@@ -151,39 +114,7 @@ namespace Peldera.Infra
                 }
             }
 
-            if (type.IsEnum)
-            {
-                return Enum.Parse(type, trimmed, ignoreCase: true);
-            }
-
-            if (type == typeof(TimeSpan))
-            {
-                return TimeSpan.Parse(trimmed, CultureInfo.InvariantCulture);
-            }
-
-            if (type == typeof(Guid))
-            {
-                return Guid.Parse(trimmed);
-            }
-
-            if (type == typeof(Uri))
-            {
-                return new Uri(trimmed, UriKind.RelativeOrAbsolute);
-            }
-
-            if (typeof(IConvertible).IsAssignableFrom(type))
-            {
-                return Convert.ChangeType(trimmed, type, CultureInfo.InvariantCulture);
-            }
-
-            var converter = TypeDescriptor.GetConverter(type);
-            if (converter.CanConvertFrom(typeof(string)))
-            {
-                return converter.ConvertFromInvariantString(trimmed);
-            }
-
-            // Anything else (lists, dictionaries, objects) is read as JSON.
-            return JsonConvert.DeserializeObject(rawValue, type);
+            return Convert.ChangeType(trimmed, type, CultureInfo.InvariantCulture);
         }
 
         private static IEnumerable<PropertyInfo> GetInterfaceProperties(Type interfaceType)

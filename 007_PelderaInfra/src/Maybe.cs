@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using JetBrains.Annotations;
 
@@ -10,7 +9,7 @@ namespace Peldera.Infra
     /// </summary>
     /// <typeparam name="T">The type of the value</typeparam>
     [PublicAPI]
-    public readonly struct Maybe<T> : IEquatable<Maybe<T>>
+    public readonly struct Maybe<T>
     {
         private readonly T _value;
 
@@ -87,24 +86,6 @@ namespace Peldera.Infra
         }
 
         /// <inheritdoc />
-        public bool Equals(Maybe<T> other)
-        {
-            // Two empty instances are equal; otherwise both must hold equal values.
-            return HasValue == other.HasValue
-                   && (!HasValue || EqualityComparer<T>.Default.Equals(_value, other._value));
-        }
-
-        /// <inheritdoc />
-        public override bool Equals(object obj) => obj is Maybe<T> other && Equals(other);
-
-        /// <inheritdoc />
-        public override int GetHashCode() => HasValue ? EqualityComparer<T>.Default.GetHashCode(_value) : 0;
-
-        /// <inheritdoc />
         public override string ToString() => HasValue ? $"Some({_value})" : "None";
-
-        public static bool operator ==(Maybe<T> left, Maybe<T> right) => left.Equals(right);
-
-        public static bool operator !=(Maybe<T> left, Maybe<T> right) => !left.Equals(right);
     }
 }

@@ -25,19 +25,6 @@ namespace Peldera.Infra
         }
 
         /// <summary>
-        /// Blocks until the task ends and returns its result. A failure is rethrown as the original exception, not
-        /// wrapped in an <see cref="AggregateException"/>.
-        /// </summary>
-        /// <param name="task">The task to wait for</param>
-        /// <returns>The result of the task</returns>
-        public static T Await<T>([NotNull] this Task<T> task)
-        {
-            Ensure.NotNull(nameof(task), task);
-
-            return task.GetAwaiter().GetResult();
-        }
-
-        /// <summary>
         /// Creates a task that ends when all the tasks have ended.
         /// </summary>
         /// <param name="tasks">The tasks to wait for</param>

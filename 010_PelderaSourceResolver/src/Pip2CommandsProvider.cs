@@ -16,7 +16,7 @@ namespace Peldera.SourceResolver
 
         public string BuildInstallationTestCommand() => "python2 --version && virtualenv --version";
 
-        public string BuildCreateVirtualEnvCommand(string envName) => $"virtualenv -p python2 {Quote(envName)}";
+        public string BuildCreateVirtualEnvCommand(string envName) => $"virtualenv -p python2 {Pip3CommandsProvider.Quote(envName)}";
 
         public string BuildInstallRequirementCommand(string envName, string requirementId, IPipExtraArgumentsProvider extraArgumentsProvider) =>
             Pip3CommandsProvider.InstallRequirementCommand(envName, requirementId, extraArgumentsProvider);
@@ -25,7 +25,7 @@ namespace Peldera.SourceResolver
             Pip3CommandsProvider.InstallRequirementFileCommand(envName, requirementsFile);
 
         public string BuildInstallDependencyTreeCommand(string envName) =>
-            $"pipdeptree --python {EnvironmentPython(envName)} > /dev/null 2>&1 || {PipInstall(envName)} 'pipdeptree<2'";
+            $"pipdeptree --python {Pip3CommandsProvider.EnvironmentPython(envName)} > /dev/null 2>&1 || {Pip3CommandsProvider.PipInstall(envName)} 'pipdeptree<2'";
 
         /// <summary>
         /// Prints the tree in pipdeptree's text form on standard output; warnings go to standard
@@ -33,15 +33,9 @@ namespace Peldera.SourceResolver
         /// </summary>
         public string BuildResolveDependenciesCommand(string envName)
         {
-            var environmentPipdeptree = Quote(envName + "/bin/pipdeptree");
+            var environmentPipdeptree = Pip3CommandsProvider.Quote(envName + "/bin/pipdeptree");
             return $"set -o pipefail; if [ -x {environmentPipdeptree} ]; then {environmentPipdeptree} --exclude pipdeptree; " +
-                   $"else pipdeptree --python {EnvironmentPython(envName)}; fi | {{ grep -v -i -E '{EnvironmentPackagesPattern}' || true; }}";
+                   $"else pipdeptree --python {Pip3CommandsProvider.EnvironmentPython(envName)}; fi | {{ grep -v -i -E '{EnvironmentPackagesPattern}' || true; }}";
         }
-
-        private static string PipInstall(string envName) => Pip3CommandsProvider.PipInstall(envName);
-
-        private static string EnvironmentPython(string envName) => Pip3CommandsProvider.EnvironmentPython(envName);
-
-        private static string Quote(string value) => Pip3CommandsProvider.Quote(value);
     }
 }

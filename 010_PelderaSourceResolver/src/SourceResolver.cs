@@ -58,10 +58,11 @@ namespace Peldera.SourceResolver
                 builder.RegisterExtendedLoggerModule();
                 await using var scanScope = builder.Build();
                 var payloadFactory = scanScope.Resolve<IScanContextualPayloadFactory>();
-                var manifests = GetManifests(scanScope.Resolve<IDependencyResolutionManager>(), projectPath, scanArguments);
+                var resolutionManager = scanScope.Resolve<IDependencyResolutionManager>();
+                var manifests = GetManifests(resolutionManager, projectPath, scanArguments);
 
                 var analyzedFiles = await AnalyzeFolderAsync(scanScope, payloadFactory, context,
-                    scanScope.Resolve<IDependencyResolutionManager>().GetAllResolverRequiredFilesPattern(), scanArguments);
+                    resolutionManager.GetAllResolverRequiredFilesPattern(), scanArguments);
                 var resolutionResults = await ResolveManifestsAsync(scanScope, payloadFactory, context, manifests);
 
                 return new SourceResolverResult

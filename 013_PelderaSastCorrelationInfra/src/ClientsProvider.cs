@@ -12,22 +12,6 @@ namespace Peldera.SastCorrelationInfra
     public sealed class ClientsProvider : IClientsProvider, IDisposable
     {
         private readonly ConcurrentDictionary<string, Lazy<HttpClient>> _clients = new ConcurrentDictionary<string, Lazy<HttpClient>>(StringComparer.OrdinalIgnoreCase);
-        private readonly Func<HttpMessageHandler> _handlerFactory;
-
-        public ClientsProvider()
-            : this(() => new HttpClientHandler())
-        {
-        }
-
-        /// <summary>
-        /// Builds each client over a handler from <paramref name="handlerFactory"/>.
-        /// </summary>
-        public ClientsProvider(Func<HttpMessageHandler> handlerFactory)
-        {
-            Ensure.NotNull(nameof(handlerFactory), handlerFactory);
-
-            _handlerFactory = handlerFactory;
-        }
 
         public HttpClient GetClient(Uri serverUrl)
         {
@@ -72,9 +56,9 @@ namespace Peldera.SastCorrelationInfra
             return builder.Uri;
         }
 
-        private HttpClient CreateClient(Uri baseAddress)
+        private static HttpClient CreateClient(Uri baseAddress)
         {
-            var client = new HttpClient(_handlerFactory(), disposeHandler: true)
+            var client = new HttpClient
             {
                 BaseAddress = baseAddress
             };

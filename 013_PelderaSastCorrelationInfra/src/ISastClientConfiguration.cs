@@ -6,18 +6,6 @@ namespace Peldera.SastCorrelationInfra
     public interface ISastClientConfiguration
     {
         /// <summary>
-        /// The SAST proxy of a hosted deployment, which would start a newer scan when results are old
-        /// ("http://nohost" when there is none). This library does not call a proxy: it reads the
-        /// latest finished scan from the SAST server directly.
-        /// </summary>
-        string SastProxyHost { get; }
-
-        /// <summary>
-        /// The API version of <see cref="SastProxyHost"/>.
-        /// </summary>
-        string SastProxyApiVersion { get; }
-
-        /// <summary>
         /// How many times a request that failed for a passing reason (server unreachable, timed out,
         /// 5xx, 408, 429) is tried again. Wrong credentials, unknown projects and bad settings are not.
         /// </summary>

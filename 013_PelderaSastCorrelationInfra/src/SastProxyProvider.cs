@@ -53,8 +53,8 @@ namespace Peldera.SastCorrelationInfra
             Ensure.NotNull(nameof(request), request);
 
             var settings = CompleteFromEnvironment(request.ServerSettings);
-            _logger.Debug($"Reading SAST results from server {settings.ServerUrl} directly (proxy host {_configuration.SastProxyHost} " +
-                $"is not used) for project {settings.ProjectId ?? settings.ProjectName}, source path '{settings.ScanPath}'");
+            _logger.Debug($"Reading SAST results from server {settings.ServerUrl} for project {settings.ProjectId ?? settings.ProjectName}, " +
+                $"source path '{settings.ScanPath}'");
 
             using (var timeout = _configuration.ScanTimeoutInMinutes > 0
                 ? new CancellationTokenSource(TimeSpan.FromMinutes(_configuration.ScanTimeoutInMinutes))

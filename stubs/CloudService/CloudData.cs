@@ -214,37 +214,25 @@ namespace CloudService
 
     // ---- In memory -------------------------------------------------------------------------------------
 
-    public sealed record Session(string Token, string Tenant, string Username, DateTimeOffset ExpiresOn);
+    public sealed record Session(string Tenant, DateTimeOffset ExpiresOn);
 
     public sealed class Project
     {
         public Guid Id { get; init; }
         public string Tenant { get; init; }
         public string Name { get; init; }
-        public List<string> AssignedTeams { get; init; } = new List<string>();
-        public DateTimeOffset CreatedOn { get; init; }
     }
 
     public sealed class Upload
     {
-        public Guid Id { get; init; }
         public string Tenant { get; init; }
         public string Url { get; init; }
         public byte[] Content { get; set; }
-        public DateTimeOffset? ReceivedOn { get; set; }
     }
 
     public sealed class Manifest
     {
         public string Filepath { get; init; }
-        public string FileName { get; init; }
-        public long Length { get; init; }
-        public string Content { get; init; }
-        /// <summary>Form fields other than File and Filepath (the client as first written sends a stray one).</summary>
-        public Dictionary<string, string> OtherFields { get; init; } = new Dictionary<string, string>();
-        /// <summary>The path the upload was posted to (the manifests address or the bare risk-management one).</summary>
-        public string ArrivedAt { get; init; }
-        public DateTimeOffset ReceivedOn { get; init; }
     }
 
     public sealed class Scan
@@ -253,12 +241,9 @@ namespace CloudService
         public string Tenant { get; init; }
         public Project Project { get; init; }
         public Upload Upload { get; init; }
-        public string Origin { get; init; }
-        public DateTimeOffset CreatedOn { get; init; }
         public volatile string Status = "Scanning";
         public string Message { get; set; } = "The scan is running";
         public RiskReport Report { get; set; }
-        public byte[] ResolverResults { get; set; }
         public byte[] SastResults { get; set; }
         public ConcurrentQueue<Manifest> Manifests { get; } = new ConcurrentQueue<Manifest>();
     }

@@ -3,8 +3,8 @@
 // uploads and scans in memory; every answer follows from what was uploaded and from the data files.
 //   POST /identity/connect/token                       form grant_type=password, scope=sca_api,
 //        client_id=sca_resource_owner, username, password, acr_values=Tenant:<account>
-//   GET  /risk-management/projects?name=N              {id, name, assignedTeams, createdOn} or 404
-//   POST /risk-management/projects                     {Name, AssignedTeams} → 201 {id, name, assignedTeams}
+//   GET  /risk-management/projects?name=N              {id, name} or 404
+//   POST /risk-management/projects                     {Name, AssignedTeams} → 201 {id, name}
 //   POST /api/uploads                                  {Config:[{Type:"sca"}]} → {url}
 //   PUT  /uploads/{uploadId}                           the zip (raw body) → 200, empty
 //   POST /api/scans                                    {Project:{Id, Type:"upload", Handler:{Url}}} → 201 {id}
@@ -13,22 +13,19 @@
 //   GET  /risk-management/riskReports/{id}/summary     {riskReportId, high/medium/lowVulnerabilityCount,
 //                                                       totalPackages, directPackages, createdOn}
 //   GET  /risk-management/riskReports/{id}/warnings    [{warningCode, affectedFiles}]
-//   POST /risk-management/manifests/{scanId}           multipart File, Filepath (also on POST /risk-management)
+//   POST /risk-management/manifests/{scanId}           multipart File, Filepath
 //   GET  /policy-management/policy-evaluation?reportId=<scanId>   [{id, name, description, isViolated,
 //                                                       rules:[{id, name, isViolated}], actions:{breakBuild}}]
 //   GET  /risk-management/risk-reports/{scanId}/export?format=Json|Xml|Csv|Pdf&dataType[]=All|Packages|...
 //   For tests (no token): GET /stand-in/scans, /stand-in/scans/{scanId}, /stand-in/scans/{scanId}/manifests,
-//   /stand-in/scans/{scanId}/sast, /stand-in/scans/{scanId}/results, /stand-in/requests.
+//   /stand-in/scans/{scanId}/sast, /stand-in/requests.
 // Listens on 127.0.0.1 only: --urls http://127.0.0.1:PORT (default http://127.0.0.1:5080); --data PATH
 // names the data file (default cloud-data.json beside the program).
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using CloudService;
 using Microsoft.AspNetCore.Builder;
@@ -84,12 +81,7 @@ app.Use(async (context, next) =>
     var request = context.Request;
     var line = $"{request.Method} {request.Path}{request.QueryString} -> {context.Response.StatusCode}";
     Console.WriteLine(line);
-    requestLog.Enqueue(new
-    {
-        method = request.Method, path = request.Path.Value, query = request.QueryString.Value,
-        contentType = request.ContentType, authorized = request.Headers.Authorization.Count > 0,
-        status = context.Response.StatusCode, on = DateTimeOffset.UtcNow
-    });
+    requestLog.Enqueue(new { path = request.Path.Value, status = context.Response.StatusCode });
     while (requestLog.Count > 2000 && requestLog.TryDequeue(out _))
     {
     }
@@ -169,7 +161,7 @@ Scan FindScanByReport(string id, Session session)
         : null;
 }
 
-object ProjectWire(Project project) => new { id = project.Id, name = project.Name, assignedTeams = project.AssignedTeams, createdOn = project.CreatedOn };
+object ProjectWire(Project project) => new { id = project.Id, name = project.Name };
 
 async Task RunScan(Scan scan, double durationSeconds, bool fail)
 {
@@ -182,7 +174,6 @@ async Task RunScan(Scan scan, double durationSeconds, bool fail)
         }
 
         var (results, sast) = ScanAnalysis.Unzip(scan.Upload.Content);
-        scan.ResolverResults = results;
         scan.SastResults = sast;
         var data = files.Load();
         scan.Report = ScanAnalysis.Analyse(scan.Id, scan.Project.Name, results, files.LoadVulnerabilities(data), files.LoadLicenses(data));
@@ -196,31 +187,6 @@ async Task RunScan(Scan scan, double durationSeconds, bool fail)
     }
 
     Console.WriteLine($"scan {scan.Id} ({scan.Project.Name}): {scan.Status} - {scan.Message}");
-}
-
-async Task<IResult> ReceiveManifest(HttpRequest request, Scan scan, string arrivedAt)
-{
-    var form = await request.ReadFormAsync();
-    var file = form.Files.GetFile("File");
-    if (file == null)
-    {
-        return Error(StatusCodes.Status400BadRequest, "a multipart part named File is required");
-    }
-
-    var filepath = form["Filepath"].ToString();
-    if (string.IsNullOrWhiteSpace(filepath))
-    {
-        return Error(StatusCodes.Status400BadRequest, "a form field named Filepath is required");
-    }
-
-    using var reader = new StreamReader(file.OpenReadStream(), Encoding.UTF8);
-    scan.Manifests.Enqueue(new Manifest
-    {
-        Filepath = filepath, FileName = file.FileName, Length = file.Length, Content = await reader.ReadToEndAsync(),
-        OtherFields = form.Where(_ => _.Key != "Filepath").ToDictionary(_ => _.Key, _ => _.Value.ToString()),
-        ArrivedAt = arrivedAt, ReceivedOn = DateTimeOffset.UtcNow
-    });
-    return Results.Ok();
 }
 
 // ---- Access control ----------------------------------------------------------------------------------
@@ -265,8 +231,8 @@ app.MapPost("/identity/connect/token", async (HttpRequest request) =>
     }
 
     var token = Guid.NewGuid().ToString("N");
-    sessions[token] = new Session(token, account.Name, user.Username, DateTimeOffset.UtcNow.AddSeconds(data.TokenLifetimeSeconds));
-    return Json(new { access_token = token, token_type = "Bearer", expires_in = data.TokenLifetimeSeconds, scope = "sca_api" });
+    sessions[token] = new Session(account.Name, DateTimeOffset.UtcNow.AddSeconds(data.TokenLifetimeSeconds));
+    return Json(new { access_token = token, token_type = "Bearer", expires_in = data.TokenLifetimeSeconds });
 });
 
 // ---- Projects ----------------------------------------------------------------------------------------
@@ -280,13 +246,7 @@ app.MapGet("/risk-management/projects", (HttpRequest request) =>
     }
 
     var name = request.Query["name"].ToString();
-    var own = projects.Values.Where(_ => _.Tenant == session.Tenant);
-    if (string.IsNullOrEmpty(name))
-    {
-        return Json(own.OrderBy(_ => _.CreatedOn).Select(ProjectWire));
-    }
-
-    var project = own.FirstOrDefault(_ => string.Equals(_.Name, name, StringComparison.OrdinalIgnoreCase));
+    var project = projects.Values.FirstOrDefault(_ => _.Tenant == session.Tenant && string.Equals(_.Name, name, StringComparison.OrdinalIgnoreCase));
     return project == null ? Error(StatusCodes.Status404NotFound, $"no project named '{name}'") : Json(ProjectWire(project));
 });
 
@@ -305,9 +265,6 @@ app.MapPost("/risk-management/projects", async (HttpRequest request) =>
         return Error(StatusCodes.Status400BadRequest, "the body must be {Name, AssignedTeams} with a non-empty Name");
     }
 
-    var teams = Prop(body, "AssignedTeams") is { ValueKind: JsonValueKind.Array } array
-        ? array.EnumerateArray().Select(_ => _.GetString()).Where(_ => !string.IsNullOrEmpty(_)).ToList()
-        : new List<string>();
     lock (projectLock)
     {
         if (projects.Values.Any(_ => _.Tenant == session.Tenant && string.Equals(_.Name, name, StringComparison.OrdinalIgnoreCase)))
@@ -315,7 +272,7 @@ app.MapPost("/risk-management/projects", async (HttpRequest request) =>
             return Error(StatusCodes.Status409Conflict, $"a project named '{name}' exists");
         }
 
-        var project = new Project { Id = Guid.NewGuid(), Tenant = session.Tenant, Name = name, AssignedTeams = teams, CreatedOn = DateTimeOffset.UtcNow };
+        var project = new Project { Id = Guid.NewGuid(), Tenant = session.Tenant, Name = name };
         projects[project.Id] = project;
         return Json(ProjectWire(project), StatusCodes.Status201Created);
     }
@@ -338,7 +295,7 @@ app.MapPost("/api/uploads", async (HttpRequest request) =>
     }
 
     var id = Guid.NewGuid();
-    var upload = new Upload { Id = id, Tenant = session.Tenant, Url = $"{request.Scheme}://{request.Host}/uploads/{id}" };
+    var upload = new Upload { Tenant = session.Tenant, Url = $"{request.Scheme}://{request.Host}/uploads/{id}" };
     uploads[id] = upload;
     return Json(new { url = upload.Url });
 });
@@ -359,7 +316,6 @@ app.MapPut("/uploads/{uploadId}", async (string uploadId, HttpRequest request) =
     }
 
     upload.Content = content.ToArray();
-    upload.ReceivedOn = DateTimeOffset.UtcNow;
     return Results.Ok();
 });
 
@@ -399,11 +355,7 @@ app.MapPost("/api/scans", async (HttpRequest request) =>
     }
 
     var data = files.Load();
-    var scan = new Scan
-    {
-        Id = Guid.NewGuid(), Tenant = session.Tenant, Project = target, Upload = upload,
-        Origin = request.Headers["cxorigin"].ToString(), CreatedOn = DateTimeOffset.UtcNow
-    };
+    var scan = new Scan { Id = Guid.NewGuid(), Tenant = session.Tenant, Project = target, Upload = upload };
     scans[scan.Id] = scan;
     var fail = data.FailScansForProjects.Any(_ => string.Equals(_, target.Name, StringComparison.OrdinalIgnoreCase));
     _ = Task.Run(() => RunScan(scan, data.ScanDurationSeconds, fail));
@@ -481,33 +433,20 @@ app.MapPost("/risk-management/manifests/{scanId}", async (string scanId, HttpReq
     }
 
     var scan = FindScan(scanId, session);
-    return scan == null ? Error(StatusCodes.Status404NotFound, $"no scan '{scanId}'") : await ReceiveManifest(request, scan, request.Path.Value);
-});
-
-// The client as first written posts the manifest here, its intended resource "manifests/<scanId>" riding
-// along as a stray form field; the scan id is taken from there (or from a scanId field).
-app.MapPost("/risk-management", async (HttpRequest request) =>
-{
-    var session = Authorize(request);
-    if (session == null)
+    if (scan == null)
     {
-        return Unauthorized();
-    }
-
-    if (!request.HasFormContentType)
-    {
-        return Error(StatusCodes.Status400BadRequest, "a multipart body with File and Filepath is expected");
+        return Error(StatusCodes.Status404NotFound, $"no scan '{scanId}'");
     }
 
     var form = await request.ReadFormAsync();
-    var scan = form.SelectMany(_ => _.Value.Select(v => v ?? string.Empty))
-        .Select(v => Regex.Match(v, "([0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12})"))
-        .Where(m => m.Success)
-        .Select(m => FindScan(m.Value, session))
-        .FirstOrDefault(_ => _ != null);
-    return scan == null
-        ? Error(StatusCodes.Status400BadRequest, "no scan id in the form (expected a field holding manifests/<scanId> or scanId)")
-        : await ReceiveManifest(request, scan, request.Path.Value);
+    var filepath = form["Filepath"].ToString();
+    if (form.Files.GetFile("File") == null || string.IsNullOrWhiteSpace(filepath))
+    {
+        return Error(StatusCodes.Status400BadRequest, "a multipart part named File and a form field named Filepath are required");
+    }
+
+    scan.Manifests.Enqueue(new Manifest { Filepath = filepath });
+    return Results.Ok();
 });
 
 app.MapGet("/risk-management/risk-reports/{scanId}/export", (string scanId, HttpRequest request) =>
@@ -530,19 +469,7 @@ app.MapGet("/risk-management/risk-reports/{scanId}/export", (string scanId, Http
         return Error(StatusCodes.Status400BadRequest, $"format must be one of {string.Join(", ", ReportRenderer.ContentTypes.Keys)}");
     }
 
-    var requested = request.Query["dataType[]"].Concat(request.Query["dataType"]).Where(_ => !string.IsNullOrEmpty(_)).ToList();
-    var dataTypes = new HashSet<string>();
-    foreach (var value in requested)
-    {
-        var known = ReportRenderer.DataTypes.FirstOrDefault(_ => string.Equals(_, value, StringComparison.OrdinalIgnoreCase));
-        if (known == null)
-        {
-            return Error(StatusCodes.Status400BadRequest, $"dataType '{value}' is not one of {string.Join(", ", ReportRenderer.DataTypes)}");
-        }
-
-        dataTypes.Add(known);
-    }
-
+    var dataTypes = request.Query["dataType[]"].Where(_ => !string.IsNullOrEmpty(_)).ToHashSet(StringComparer.OrdinalIgnoreCase);
     if (dataTypes.Count == 0)
     {
         dataTypes.Add("All");
@@ -562,10 +489,10 @@ app.MapGet("/policy-management/policy-evaluation", (HttpRequest request) =>
     }
 
     var reportId = request.Query["reportId"].ToString();
-    var scan = FindScan(reportId, session) ?? FindScanByReport(reportId, session);
+    var scan = FindScan(reportId, session);
     if (scan?.Report == null)
     {
-        return Error(StatusCodes.Status404NotFound, scan == null ? $"no scan or risk report '{reportId}'" : $"scan {reportId} is {scan.Status} and has no risk report");
+        return Error(StatusCodes.Status404NotFound, scan == null ? $"no scan '{reportId}'" : $"scan {reportId} is {scan.Status} and has no risk report");
     }
 
     var report = scan.Report;
@@ -596,14 +523,9 @@ app.MapGet("/policy-management/policy-evaluation", (HttpRequest request) =>
 
 Scan AnyScan(string id) => Guid.TryParse(id, out var scanId) && scans.TryGetValue(scanId, out var scan) ? scan : null;
 
-object ScanWire(Scan scan) => new
-{
-    id = scan.Id, account = scan.Tenant, projectId = scan.Project.Id, projectName = scan.Project.Name, status = scan.Status,
-    message = scan.Message, riskReportId = scan.Report?.Id, origin = scan.Origin, createdOn = scan.CreatedOn,
-    uploadUrl = scan.Upload.Url, uploadBytes = scan.Upload.Content?.Length ?? 0, manifests = scan.Manifests.Count
-};
+object ScanWire(Scan scan) => new { id = scan.Id, status = scan.Status };
 
-app.MapGet("/stand-in/scans", () => Json(scans.Values.OrderBy(_ => _.CreatedOn).Select(ScanWire)));
+app.MapGet("/stand-in/scans", () => Json(scans.Values.Select(ScanWire)));
 
 app.MapGet("/stand-in/scans/{scanId}", (string scanId) =>
     AnyScan(scanId) is { } scan ? Json(ScanWire(scan)) : Error(StatusCodes.Status404NotFound, $"no scan '{scanId}'"));
@@ -613,9 +535,6 @@ app.MapGet("/stand-in/scans/{scanId}/manifests", (string scanId) =>
 
 app.MapGet("/stand-in/scans/{scanId}/sast", (string scanId) =>
     AnyScan(scanId) is { SastResults: { } sast } ? Results.Bytes(sast, "application/json") : Error(StatusCodes.Status404NotFound, $"no SAST results for scan '{scanId}' (unknown, not finished, or none in the zip)"));
-
-app.MapGet("/stand-in/scans/{scanId}/results", (string scanId) =>
-    AnyScan(scanId) is { ResolverResults: { } results } ? Results.Bytes(results, "application/json") : Error(StatusCodes.Status404NotFound, $"no resolver results for scan '{scanId}' (unknown or not finished)"));
 
 app.MapGet("/stand-in/requests", () => Json(requestLog.ToList()));
 

@@ -15,8 +15,6 @@ namespace CloudService
 {
     public static class ReportRenderer
     {
-        public static readonly string[] DataTypes = { "All", "Packages", "Vulnerabilities", "Licenses" };
-
         /// <summary>Format → the exact content type the client checks.</summary>
         public static readonly Dictionary<string, string> ContentTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {

@@ -65,47 +65,24 @@ namespace Config.Net
         private object Read(PropertyInfo property)
         {
             var option = property.GetCustomAttribute<OptionAttribute>();
-            var key = string.IsNullOrEmpty(option?.Alias) ? property.Name : option.Alias;
             var type = property.PropertyType;
 
-            if (_values.TryGetValue(key, out var text) && text.Length > 0 && TryParse(text, type, out var parsed))
+            if (_values.TryGetValue(property.Name, out var text) && text.Length > 0 && TryParse(text, type, out var parsed))
             {
                 return parsed;
             }
 
             if (option?.DefaultValue != null)
             {
-                return ConvertDefault(option.DefaultValue, type);
+                return option.DefaultValue;
             }
 
             return type.IsValueType ? Activator.CreateInstance(type) : null;
         }
 
-        private static object ConvertDefault(object value, Type type)
-        {
-            var target = Nullable.GetUnderlyingType(type) ?? type;
-            if (target.IsInstanceOfType(value))
-            {
-                return value;
-            }
-
-            if (value is string text)
-            {
-                return TryParse(text, type, out var parsed) ? parsed : throw new FormatException($"Default value '{text}' cannot be converted to {type}.");
-            }
-
-            if (target.IsEnum)
-            {
-                return Enum.ToObject(target, value);
-            }
-
-            return Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
-        }
-
         private static bool TryParse(string text, Type type, out object result)
         {
             var target = Nullable.GetUnderlyingType(type) ?? type;
-            var culture = CultureInfo.InvariantCulture;
             result = null;
             bool ok;
 
@@ -127,22 +104,7 @@ namespace Config.Net
             }
             else if (target == typeof(int))
             {
-                ok = int.TryParse(text, NumberStyles.Integer, culture, out var value);
-                result = value;
-            }
-            else if (target == typeof(long))
-            {
-                ok = long.TryParse(text, NumberStyles.Integer, culture, out var value);
-                result = value;
-            }
-            else if (target == typeof(double))
-            {
-                ok = double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, culture, out var value);
-                result = value;
-            }
-            else if (target == typeof(TimeSpan))
-            {
-                ok = TimeSpan.TryParse(text, culture, out var value);
+                ok = int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value);
                 result = value;
             }
             else
@@ -156,8 +118,7 @@ namespace Config.Net
         private static bool IsSupported(Type type)
         {
             var target = Nullable.GetUnderlyingType(type) ?? type;
-            return target == typeof(string) || target.IsEnum || target == typeof(bool) || target == typeof(int)
-                || target == typeof(long) || target == typeof(double) || target == typeof(TimeSpan);
+            return target == typeof(string) || target.IsEnum || target == typeof(bool) || target == typeof(int);
         }
     }
 }

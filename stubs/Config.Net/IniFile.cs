@@ -7,8 +7,7 @@ namespace Config.Net
 {
     /// <summary>
     /// Minimal INI reader: "key=value" lines, whole-line ';' and '#' comments, whitespace trimmed.
-    /// Keys before any "[section]" header are stored as is; keys inside a section are stored as
-    /// "Section.Key". Keys compare case-insensitively and the last occurrence of a key wins.
+    /// Keys compare case-insensitively and the last occurrence of a key wins.
     /// </summary>
     internal static class IniFile
     {
@@ -20,18 +19,11 @@ namespace Config.Net
                 return values;
             }
 
-            var section = string.Empty;
             foreach (var rawLine in File.ReadAllLines(path))
             {
                 var line = rawLine.Trim();
                 if (line.Length == 0 || line[0] == ';' || line[0] == '#')
                 {
-                    continue;
-                }
-
-                if (line[0] == '[' && line[line.Length - 1] == ']')
-                {
-                    section = line.Substring(1, line.Length - 2).Trim();
                     continue;
                 }
 
@@ -52,12 +44,7 @@ namespace Config.Net
                     }
                 }
 
-                if (key.Length == 0)
-                {
-                    continue;
-                }
-
-                values[section.Length == 0 ? key : section + "." + key] = value.Trim();
+                values[key] = value.Trim();
             }
 
             return values;

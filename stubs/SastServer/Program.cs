@@ -2,8 +2,8 @@
 // Speaks the small JSON protocol that library defines, from the data file beside it (or --data PATH):
 //   POST /auth/token                              form grant_type=password, username, password
 //   GET  /projects?name=N  |  GET /projects/{id}  project {id, name}
-//   GET  /projects/{id}/scans?status=S&last=N     scans, newest first
-//   GET  /scans/{id}/results                      results of a finished scan
+//   GET  /projects/{id}/scans?status=S&last=N     the N newest scans with status S
+//   GET  /scans/{id}/results                      results of a finished scan: {scanId, queries}
 // Listens on 127.0.0.1 only: --urls http://127.0.0.1:PORT (default http://127.0.0.1:5081).
 using System;
 using System.Collections.Concurrent;
@@ -29,7 +29,7 @@ if (string.IsNullOrWhiteSpace(urls))
 
 foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
 {
-    if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Host != "127.0.0.1" && uri.Host != "localhost"))
+    if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Host != "127.0.0.1")
     {
         Console.Error.WriteLine($"The SAST server stand-in listens on 127.0.0.1 only; refused address: {url}");
         return 2;
@@ -102,7 +102,7 @@ app.MapPost("/auth/token", async (HttpRequest request) =>
     var token = Guid.NewGuid().ToString("N");
     tokens[token] = DateTimeOffset.UtcNow.Add(tokenLifetime);
 
-    return Results.Json(new { access_token = token, token_type = "Bearer", expires_in = (int)tokenLifetime.TotalSeconds });
+    return Results.Json(new { access_token = token });
 });
 
 app.MapGet("/projects", (HttpRequest request) =>
@@ -113,11 +113,6 @@ app.MapGet("/projects", (HttpRequest request) =>
     }
 
     var name = request.Query["name"].ToString();
-    if (string.IsNullOrWhiteSpace(name))
-    {
-        return Error(StatusCodes.Status400BadRequest, "the name query parameter is required");
-    }
-
     var project = SastData.Load(dataPath).Projects.FirstOrDefault(_ => string.Equals(_.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
 
     return project == null ? Error(StatusCodes.Status404NotFound, $"no project named '{name}'") : Results.Json(ToWire(project));
@@ -150,20 +145,13 @@ app.MapGet("/projects/{id}/scans", (string id, HttpRequest request) =>
     }
 
     var status = request.Query["status"].ToString();
-    var lastText = request.Query["last"].ToString();
-    var last = int.MaxValue;
-    if (!string.IsNullOrEmpty(lastText) && (!int.TryParse(lastText, out last) || last < 1))
-    {
-        return Error(StatusCodes.Status400BadRequest, "last must be a positive number");
-    }
-
+    var last = int.Parse(request.Query["last"].ToString());
     var scans = data.Scans
-        .Where(_ => _.ProjectId == project.Id)
-        .Where(_ => string.IsNullOrEmpty(status) || string.Equals(_.Status, status, StringComparison.OrdinalIgnoreCase))
-        .OrderByDescending(_ => _.FinishedOn ?? _.StartedOn ?? DateTimeOffset.MaxValue)
+        .Where(_ => _.ProjectId == project.Id && string.Equals(_.Status, status, StringComparison.OrdinalIgnoreCase))
+        .OrderByDescending(_ => _.FinishedOn)
         .ThenByDescending(_ => _.Id)
         .Take(last)
-        .Select(_ => new { id = _.Id, projectId = _.ProjectId, status = _.Status, startedOn = _.StartedOn, finishedOn = _.FinishedOn });
+        .Select(_ => new { id = _.Id, status = _.Status, finishedOn = _.FinishedOn });
 
     return Results.Json(scans);
 });
@@ -182,24 +170,12 @@ app.MapGet("/scans/{id}/results", (string id, HttpRequest request) =>
         return Error(StatusCodes.Status404NotFound, $"no scan with id '{id}'");
     }
 
-    if (!scan.IsFinished)
-    {
-        return Error(StatusCodes.Status409Conflict, $"scan {scan.Id} is {scan.Status}, not Finished");
-    }
-
     if (failuresServed.AddOrUpdate(scan.Id, 1, (_, served) => served + 1) <= scan.FailFirst)
     {
         return Error(StatusCodes.Status503ServiceUnavailable, "results are temporarily unavailable");
     }
 
-    return Results.Json(new
-    {
-        scanId = scan.Id,
-        projectId = scan.ProjectId,
-        projectName = data.FindProject(scan.ProjectId)?.Name,
-        finishedOn = scan.FinishedOn,
-        queries = scan.Queries
-    });
+    return Results.Json(new { scanId = scan.Id, queries = scan.Queries });
 });
 
 await app.RunAsync();

@@ -39,8 +39,6 @@ namespace SastServer
                 {
                     scan.FinishedOn = now.AddMinutes(-scan.FinishedMinutesAgo.Value);
                 }
-
-                scan.StartedOn ??= scan.FinishedOn;
             }
 
             return data;
@@ -77,8 +75,6 @@ namespace SastServer
         /// </summary>
         public string Status { get; set; }
 
-        public DateTimeOffset? StartedOn { get; set; }
-
         public DateTimeOffset? FinishedOn { get; set; }
 
         /// <summary>
@@ -95,7 +91,5 @@ namespace SastServer
         /// The results, one entry per query, sent as they stand in the file.
         /// </summary>
         public List<JsonElement> Queries { get; set; } = new List<JsonElement>();
-
-        public bool IsFinished => string.Equals(Status, "Finished", StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Newtonsoft.Json.Linq;
 using Peldera.SourceResolver;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO.Enum;
@@ -27,23 +26,23 @@ namespace ScaResolver.Tests
         public void PodfilesResolveFromTheirLockOrFromPodInstall()
         {
             var folder = ProgramRun.NewFolder();
-            Write(folder, "project/given/Podfile", "target 'App' do\n  pod 'Alpha', '1.0.0'\n  pod 'Beta', '2.1.0'\nend\n");
-            Write(folder, "project/given/Podfile.lock", PodfileLock);
-            Write(folder, "project/installed/Podfile", "target 'App' do\n  pod 'Alpha', :path => 'Pods/Alpha'\n  pod 'Beta', :path => 'Pods/Beta'\nend\n");
-            Write(folder, "project/installed/Pods/Alpha/Alpha.podspec.json", "{\"name\": \"Alpha\", \"version\": \"1.0.0\", \"dependencies\": {\"Gamma\": [\"~> 0.3\"]}}");
-            Write(folder, "project/installed/Pods/Beta/Beta.podspec.json", "{\"name\": \"Beta\", \"version\": \"2.1.0\"}");
-            Write(folder, "project/installed/Pods/Gamma/Gamma.podspec.json", "{\"name\": \"Gamma\", \"version\": \"0.3.1\"}");
-            Write(folder, "project/unknown/Podfile", "pod 'Delta', :path => 'Pods/Delta'\n");
-            Write(folder, "project/broken/Podfile", "pod 'Alpha'\n");
-            Write(folder, "project/broken/Podfile.lock", "PODS:\n  - Alpha\n");
+            ProgramRun.Write(folder, "project/given/Podfile", "target 'App' do\n  pod 'Alpha', '1.0.0'\n  pod 'Beta', '2.1.0'\nend\n");
+            ProgramRun.Write(folder, "project/given/Podfile.lock", PodfileLock);
+            ProgramRun.Write(folder, "project/installed/Podfile", "target 'App' do\n  pod 'Alpha', :path => 'Pods/Alpha'\n  pod 'Beta', :path => 'Pods/Beta'\nend\n");
+            ProgramRun.Write(folder, "project/installed/Pods/Alpha/Alpha.podspec.json", "{\"name\": \"Alpha\", \"version\": \"1.0.0\", \"dependencies\": {\"Gamma\": [\"~> 0.3\"]}}");
+            ProgramRun.Write(folder, "project/installed/Pods/Beta/Beta.podspec.json", "{\"name\": \"Beta\", \"version\": \"2.1.0\"}");
+            ProgramRun.Write(folder, "project/installed/Pods/Gamma/Gamma.podspec.json", "{\"name\": \"Gamma\", \"version\": \"0.3.1\"}");
+            ProgramRun.Write(folder, "project/unknown/Podfile", "pod 'Delta', :path => 'Pods/Delta'\n");
+            ProgramRun.Write(folder, "project/broken/Podfile", "pod 'Alpha'\n");
+            ProgramRun.Write(folder, "project/broken/Podfile.lock", "PODS:\n  - Alpha\n");
 
-            var results = Scan(folder, "--cocoapods-parameters=--no-repo-update");
+            var results = ProgramRun.Scan(folder, "project", "apple", "--cocoapods-parameters=--no-repo-update");
 
             var tree = new[] {"Alpha:Alpha@1.0.0 direct [Gamma:Gamma]", "Beta:Beta@2.1.0 direct []", "Gamma:Gamma@0.3.1  []"};
             Assert.Equal(tree, JavascriptManagersTests.Dependencies(results["given/Podfile"]));
             Assert.Equal(tree, JavascriptManagersTests.Dependencies(results["installed/Podfile"]));
-            Assert.Equal(("FailedToResolve", "Failed to run pod install --allow-root --no-repo-update command"), Status(results["unknown/Podfile"]));
-            Assert.Equal(("FailedToResolve", "CocoaPodsAnalyzer failed - Index was outside the bounds of the array."), Status(results["broken/Podfile"]));
+            Assert.Equal(("FailedToResolve", "Failed to run pod install --allow-root --no-repo-update command"), ProgramRun.Status(results["unknown/Podfile"]));
+            Assert.Equal(("FailedToResolve", "CocoaPodsAnalyzer failed - Index was outside the bounds of the array."), ProgramRun.Status(results["broken/Podfile"]));
         }
 
         [Fact]
@@ -63,17 +62,17 @@ namespace ScaResolver.Tests
             using var gitHub = new GitHubApi();
             Environment.SetEnvironmentVariable("GITHUB_API_URL", gitHub.Url);
             var folder = ProgramRun.NewFolder();
-            Write(folder, "project/app/Cartfile", "# The sample's libraries\ngithub \"sample/Networking\" ~> 1.0\ngithub \"sample/TestKit\" \"main\"\n");
-            Write(folder, "project/app/Cartfile.resolved", "github \"sample/Networking\" \"v1.0.0\"\ngithub \"sample/TestKit\" \"main\"\n");
-            Write(folder, "project/latest/Cartfile", "github \"sample/TestKit\"\n");
-            Write(folder, "project/broken/Cartfile", "github \"sample/Networking\" ~> one\n");
+            ProgramRun.Write(folder, "project/app/Cartfile", "# The sample's libraries\ngithub \"sample/Networking\" ~> 1.0\ngithub \"sample/TestKit\" \"main\"\n");
+            ProgramRun.Write(folder, "project/app/Cartfile.resolved", "github \"sample/Networking\" \"v1.0.0\"\ngithub \"sample/TestKit\" \"main\"\n");
+            ProgramRun.Write(folder, "project/latest/Cartfile", "github \"sample/TestKit\"\n");
+            ProgramRun.Write(folder, "project/broken/Cartfile", "github \"sample/Networking\" ~> one\n");
 
-            var results = Scan(folder);
+            var results = ProgramRun.Scan(folder, "project", "apple");
 
             Assert.Equal(new[] {"sample:Logging@1.0  []", "sample:Networking@v1.0.0 direct [sample:Logging]", "sample:TestKit@main direct []"},
                 JavascriptManagersTests.Dependencies(results["app/Cartfile"]));
             Assert.Equal(new[] {"sample:TestKit@latest direct []"}, JavascriptManagersTests.Dependencies(results["latest/Cartfile"]));
-            var (status, message) = Status(results["broken/Cartfile"]);
+            var (status, message) = ProgramRun.Status(results["broken/Cartfile"]);
             Assert.Equal("FailedToResolve", status);
             Assert.StartsWith("CarthageAnalyzer failed - ", message);
         }
@@ -103,16 +102,16 @@ namespace ScaResolver.Tests
         public void PackageSwiftResolvesItsLocalPackages()
         {
             var folder = ProgramRun.NewFolder();
-            Write(folder, "project/app/Package.swift", Manifest("App", "../../libs/A", "../../libs/B"));
-            Write(folder, "libs/A/Package.swift", Manifest("A", "../C"));
-            Write(folder, "libs/B/Package.swift", Manifest("B"));
-            Write(folder, "libs/C/Package.swift", Manifest("C"));
-            Write(folder, "project/broken/Package.swift", "// swift-tools-version:5.5\nlet package = Package(name: \"Broken\", dependencies: [\n");
+            ProgramRun.Write(folder, "project/app/Package.swift", Manifest("App", "../../libs/A", "../../libs/B"));
+            ProgramRun.Write(folder, "libs/A/Package.swift", Manifest("A", "../C"));
+            ProgramRun.Write(folder, "libs/B/Package.swift", Manifest("B"));
+            ProgramRun.Write(folder, "libs/C/Package.swift", Manifest("C"));
+            ProgramRun.Write(folder, "project/broken/Package.swift", "// swift-tools-version:5.5\nlet package = Package(name: \"Broken\", dependencies: [\n");
 
-            var results = Scan(folder);
+            var results = ProgramRun.Scan(folder, "project", "apple");
 
             Assert.Equal(new[] {"A@unspecified direct [C]", "B@unspecified direct []", "C@unspecified  []"}, JavascriptManagersTests.Dependencies(results["app/Package.swift"]));
-            Assert.Equal(("FailedToResolve", "Failed to run swift package show-dependencies --format json command"), Status(results["broken/Package.swift"]));
+            Assert.Equal(("FailedToResolve", "Failed to run swift package show-dependencies --format json command"), ProgramRun.Status(results["broken/Package.swift"]));
         }
 
         [Fact]
@@ -141,24 +140,5 @@ namespace ScaResolver.Tests
         private static string Manifest(string name, params string[] localPackages) =>
             $"// swift-tools-version:5.5\nimport PackageDescription\n\nlet package = Package(\n    name: \"{name}\",\n    dependencies: [\n" +
             string.Concat(localPackages.Select(p => $"        .package(path: \"{p}\"),\n")) + "    ]\n)\n";
-
-        private static (string, string) Status(JToken result) => ((string) result["DependencyResolverStatus"], (string) result["Message"]);
-
-        /// <summary>
-        /// Scans the folder's project folder and gives its results by manifest.
-        /// </summary>
-        private static IDictionary<string, JToken> Scan(string folder, params string[] flags)
-        {
-            var (exitCode, _) = ProgramRun.Run(folder, new[] {"offline", "-s", "project", "-n", "apple", "-r", "result.json"}.Concat(flags).ToArray());
-
-            Assert.Equal(0, exitCode);
-            return JObject.Parse(File.ReadAllText(Path.Combine(folder, "result.json")))["DependencyResolutionResults"]!.ToDictionary(r => (string) r["PackageManagerFile"]);
-        }
-
-        private static void Write(string folder, string path, string content)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, path))!);
-            File.WriteAllText(Path.Combine(folder, path), content);
-        }
     }
 }

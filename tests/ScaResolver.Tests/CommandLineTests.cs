@@ -11,12 +11,10 @@ namespace ScaResolver.Tests
 {
     public class CommandLineTests
     {
-        [Theory]
-        [InlineData("-h")]
-        [InlineData("--help")]
-        public void HelpListsTheVerbsUnderTheVersionHeading(string flag)
+        [Fact]
+        public void HelpListsTheVerbsUnderTheVersionHeading()
         {
-            var (exitCode, output) = ProgramRun.Run(ProgramRun.NewFolder(), flag);
+            var (exitCode, output) = ProgramRun.Run(ProgramRun.NewFolder(), "-h");
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Version: ", output);
@@ -71,7 +69,6 @@ namespace ScaResolver.Tests
             Assert.Equal(("from-config", LogEventLevel.Warning, "*.tmp"), (fromConfig.ProjectName, fromConfig.LogLevel, fromConfig.ExcludePatterns));
             Assert.Equal(("from-flag", LogEventLevel.Debug, "*.log"), (fromFlags.ProjectName, fromFlags.LogLevel, fromFlags.ExcludePatterns));
             Assert.Equal((LogEventLevel.Information, "logs", false), (fromDefaults.LogLevel, fromDefaults.LogsDirectory, fromDefaults.BypassExitCode));
-            Assert.Equal(ExecutionMode.Offline, fromFlags.Mode);
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Newtonsoft.Json.Linq;
 using Peldera.SourceResolver;
 using Xunit;
 
@@ -23,19 +22,19 @@ namespace ScaResolver.Tests
             Write(folder, Path.Combine("first", "missing"), "\"require\": {\"demo/alpha\": \"^1.2\", \"demo/nowhere\": \"^1.0\"}", "../..");
             Write(folder, Path.Combine("first", "shared"), "\"require\": {\"demo/alpha\": \"*\", \"demo/epsilon\": \"*\"}", "../..");
 
-            var first = Scan(folder, "first");
+            var first = ProgramRun.Scan(folder, "first", "composer");
             // A lock made by the first scan pins beta where it was; without a lock, the newer one is taken.
             Write(folder, "locked", project, "..");
             File.Copy(Path.Combine(folder, "first", "composer.lock"), Path.Combine(folder, "locked", "composer.lock"));
             WritePackage(folder, "beta", "2.0.2");
-            var locked = Scan(folder, "locked");
+            var locked = ProgramRun.Scan(folder, "locked", "composer");
             Write(folder, "plain", project, "..");
-            var withoutDev = Scan(folder, "plain", "-i");
+            var withoutDev = ProgramRun.Scan(folder, "plain", "composer", "-i");
 
             var tree = new[] {"demo/alpha@1.2.0 direct [demo/gamma]", "demo/beta@2.0.1 direct []", "demo/delta@0.4.0 direct dev []", "demo/gamma@3.1.0  []"};
             Assert.Equal(tree, JavascriptManagersTests.Dependencies(first["composer.json"]));
             Assert.Equal(("FailedToResolve", "Composer package manager failed - Failed to install Composer dependencies"),
-                ((string) first[Path.Combine("missing", "composer.json")]["DependencyResolverStatus"], (string) first[Path.Combine("missing", "composer.json")]["Message"]));
+                ProgramRun.Status(first[Path.Combine("missing", "composer.json")]));
             Assert.Equal(new[] {"demo/alpha@1.2.0 direct [demo/gamma]", "demo/epsilon@1.0.0 direct [demo/gamma]", "demo/gamma@3.1.0  []"},
                 JavascriptManagersTests.Dependencies(first[Path.Combine("shared", "composer.json")]));
             Assert.Equal(tree, JavascriptManagersTests.Dependencies(locked["composer.json"]));
@@ -77,14 +76,6 @@ namespace ScaResolver.Tests
             new ComposerService(null, null, null, null, null).RemoveBomEncode(composerJson);
 
             Assert.Equal("{}"u8.ToArray(), File.ReadAllBytes(composerJson));
-        }
-
-        private static Dictionary<string, JToken> Scan(string folder, string project, params string[] flags)
-        {
-            var (exitCode, _) = ProgramRun.Run(folder, new[] {"offline", "-s", project, "-n", "composer", "-r", "result.json"}.Concat(flags).ToArray());
-
-            Assert.Equal(0, exitCode);
-            return JObject.Parse(File.ReadAllText(Path.Combine(folder, "result.json")))["DependencyResolutionResults"]!.ToDictionary(r => (string) r["PackageManagerFile"]);
         }
 
         /// <summary>

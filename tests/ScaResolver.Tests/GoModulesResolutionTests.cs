@@ -19,21 +19,19 @@ namespace ScaResolver.Tests
             WriteModule(folder, "b");
             WriteModule(folder, "c");
             WriteModule(folder, "project", ("a", "v1.0.0"), ("b", "v1.2.0"));
-            Write(folder, Path.Combine("project", "broken", "go.mod"), "module example.com/broken\n\nrequire (\n\texample.com/a v1.0.0\n");
-            Write(folder, Path.Combine("project", "broken", "go.sum"), "");
+            ProgramRun.Write(folder, Path.Combine("project", "broken", "go.mod"), "module example.com/broken\n\nrequire (\n\texample.com/a v1.0.0\n");
+            ProgramRun.Write(folder, Path.Combine("project", "broken", "go.sum"), "");
             // No module proxy is reachable: the modules are found through their replace directives.
             Environment.SetEnvironmentVariable("GOFLAGS", "-mod=mod");
             Environment.SetEnvironmentVariable("GOPROXY", "off");
 
-            var (exitCode, _) = ProgramRun.Run(folder, "offline", "-s", "project", "-n", "go", "-r", "result.json");
+            var results = ProgramRun.Scan(folder, "project", "go");
 
-            Assert.Equal(0, exitCode);
-            var results = JObject.Parse(File.ReadAllText(Path.Combine(folder, "result.json")))["DependencyResolutionResults"]!.ToDictionary(r => (string) r["PackageManagerFile"]);
             Assert.Equal(new[] {"example.com/a@v1.0.0 direct [example.com/c]", "example.com/b@v1.2.0 direct []", "example.com/c@v0.3.0  []"},
                 JavascriptManagersTests.Dependencies(results["go.mod"]));
             Assert.Equal("FullResults", (string) results["go.mod"]["DependencyResolverStatus"]);
             var broken = results[Path.Combine("broken", "go.mod")];
-            Assert.Equal(("FailedToResolve", "Failed to run go mod graph command"), ((string) broken["DependencyResolverStatus"], (string) broken["Message"]));
+            Assert.Equal(("FailedToResolve", "Failed to run go mod graph command"), ProgramRun.Status(broken));
             Assert.Equal("ShouldNotBeResolved", (string) results[Path.Combine("broken", "go.sum")]["DependencyResolverStatus"]);
         }
 
@@ -62,14 +60,8 @@ namespace ScaResolver.Tests
         /// A module in folder/name requiring sibling modules, each joined by a replace directive.
         /// </summary>
         private static void WriteModule(string folder, string name, params (string Module, string Version)[] requires) =>
-            Write(folder, Path.Combine(name, "go.mod"), $"module example.com/{name}\n\ngo 1.19\n" +
+            ProgramRun.Write(folder, Path.Combine(name, "go.mod"), $"module example.com/{name}\n\ngo 1.19\n" +
                 string.Concat(requires.Select(r => $"\nrequire example.com/{r.Module} {r.Version}\n")) +
                 string.Concat(new[] {"a", "b", "c"}.Where(m => m != name).Select(m => $"\nreplace example.com/{m} => ../{m}\n")));
-
-        private static void Write(string folder, string path, string content)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, path))!);
-            File.WriteAllText(Path.Combine(folder, path), content);
-        }
     }
 }

@@ -27,8 +27,8 @@ namespace ScaResolver.Tests
             var folder = ProgramRun.NewFolder();
             WriteProject(folder, Root);
 
-            var all = Scan(folder, "all.json");
-            var libOnly = Scan(folder, "lib.json", "--gradle-ignore-modules", "app", "--gradle-include-scopes", "runtimeClasspath", "--gradle-dev-scopes", "runtimeClasspath");
+            var all = Scan(folder);
+            var libOnly = Scan(folder, "--gradle-ignore-modules", "app", "--gradle-include-scopes", "runtimeClasspath", "--gradle-dev-scopes", "runtimeClasspath");
 
             Assert.Equal(("build.gradle", "FullResults"), ((string) all["PackageManagerFile"], (string) all["DependencyResolverStatus"]));
             Assert.Equal(new[] {"org.demo:alpha@1.0 direct [org.demo:gamma]", "org.demo:beta@1.5 direct []", "org.demo:gamma@2.0 direct []", "org.demo:tester@3.0 direct dev []"},
@@ -43,7 +43,7 @@ namespace ScaResolver.Tests
             var project = WriteProject(folder, BrokenRoot);
             var repository = Path.Combine(folder, "repository");
 
-            var failed = Scan(folder, "result.json");
+            var failed = Scan(folder);
             var resolver = new SourceResolver(new DefaultContextProvider(), new DefaultPermissionsManager(), LogManager.GetLogger(GetType()));
             var fallback = (await resolver.ScanProjectAsync(project, new ScanArguments
             {
@@ -52,7 +52,7 @@ namespace ScaResolver.Tests
             })).DependencyResolutionResults.Single();
 
             Assert.Equal(("FailedToResolve", "Gradle package manager failed - Failed to resolve gradle dependencies"),
-                ((string) failed["DependencyResolverStatus"], (string) failed["Message"]));
+                ProgramRun.Status(failed));
             Assert.Equal(DependencyResolverStatus.PartialResults, fallback.DependencyResolverStatus);
             Assert.Equal(new[] {"org.demo:alpha@1.0 direct [org.demo:gamma]", "org.demo:beta@1.5 direct []", "org.demo:gamma@2.0 direct []", "org.demo:tester@3.0 direct dev []"},
                 JavascriptManagersTests.Dependencies(JObject.FromObject(fallback)));
@@ -72,14 +72,14 @@ namespace ScaResolver.Tests
 
             // The wrapper's own Gradle 4 would need a Java 8 (JAVA_HOME_8) beside Java 17; a
             // distribution that cannot be fetched fails the wrapper check and then the tree.
-            var oldGradle = Scan(folder, "old.json");
+            var oldGradle = Scan(folder);
             File.WriteAllText(properties, "distributionUrl=file\\:///nonexistent/gradle-7.6-bin.zip\n");
-            var missing = Scan(folder, "missing.json");
+            var missing = Scan(folder);
 
             Assert.Equal(("PrerequisiteFailed", "Gradle package manager failed - The Java 8 home path specified by the JAVA_HOME_8 environment variable is not valid: "),
-                ((string) oldGradle["DependencyResolverStatus"], (string) oldGradle["Message"]));
+                ProgramRun.Status(oldGradle));
             Assert.Equal(("FailedToResolve", "Gradle package manager failed - Failed to resolve gradle dependencies"),
-                ((string) missing["DependencyResolverStatus"], (string) missing["Message"]));
+                ProgramRun.Status(missing));
         }
 
         [Fact]
@@ -125,7 +125,6 @@ namespace ScaResolver.Tests
             var ignored = Options(new ScanArguments {GradleModulesToIgnore = new[] {"old", "none"}});
             var included = Options(new ScanArguments {GradleModulesToIgnore = new[] {"app"}, GradleModulesToInclude = new[] {"old", "app", "none"}});
 
-            Assert.False(all.UseGradleWrapper);
             Assert.Equal(new[] {"app", "shared", "libs:base", "old"}, all.Modules);
             Assert.Equal(new[] {"app", "shared", "libs:base"}, ignored.Modules);
             Assert.Equal(new[] {"old", "app"}, included.Modules);
@@ -162,8 +161,8 @@ namespace ScaResolver.Tests
         private static string FillTemplate(string buildFile)
         {
             var folder = ProgramRun.NewFolder();
-            Write(folder, "build.gradle", buildFile);
-            Write(folder, Path.Combine("lib", "build.gradle"), "apply plugin: 'java'\ndependencies {\n    implementation 'org.demo:gamma:2.0'\n}\n");
+            ProgramRun.Write(folder, "build.gradle", buildFile);
+            ProgramRun.Write(folder, Path.Combine("lib", "build.gradle"), "apply plugin: 'java'\ndependencies {\n    implementation 'org.demo:gamma:2.0'\n}\n");
             using var container = Container(_ => { });
 
             container.Resolve<IGradleFallbackService>().GenerateFallbackProject(folder, new[] {"lib"});
@@ -185,13 +184,8 @@ namespace ScaResolver.Tests
                              string.Join(",", d.Children.Select(c => c.Name)))
                 .OrderBy(d => d).ToArray();
 
-        private static JToken Scan(string folder, string result, params string[] flags)
-        {
-            var (exitCode, _) = ProgramRun.Run(folder, new[] {"offline", "-s", "project", "-n", "gradle", "-r", result, "--gradle-parameters=--offline"}.Concat(flags).ToArray());
-
-            Assert.Equal(0, exitCode);
-            return JObject.Parse(File.ReadAllText(Path.Combine(folder, result)))["DependencyResolutionResults"]!.Single();
-        }
+        private static JToken Scan(string folder, params string[] flags) =>
+            ProgramRun.Scan(folder, "project", "gradle", new[] {"--gradle-parameters=--offline"}.Concat(flags).ToArray()).Values.Single();
 
         /// <summary>
         /// Modules app and lib: app depends on lib, on alpha (which depends on gamma) and beta, and
@@ -205,11 +199,11 @@ namespace ScaResolver.Tests
             WriteArtifact(repository, "gamma", "2.0");
             WriteArtifact(repository, "tester", "3.0");
             var project = Path.Combine(folder, "project");
-            Write(project, "settings.gradle", "rootProject.name = 'demo'\ninclude 'app', 'lib'\n");
-            Write(project, "build.gradle", rootBuildFile.Replace("REPOSITORY", new Uri(repository).ToString()));
-            Write(project, Path.Combine("lib", "build.gradle"), "apply plugin: 'java'\n\ndependencies {\n    implementation 'org.demo:gamma:2.0'\n}\n");
-            Write(project, Path.Combine("app", "build.gradle"), "apply plugin: 'java'\n\ndependencies {\n    implementation project(':lib')\n    implementation 'org.demo:alpha:1.0'\n" +
-                                                               "    implementation 'org.demo:beta:1.5'\n    testImplementation 'org.demo:tester:3.0'\n}\n");
+            ProgramRun.Write(project, "settings.gradle", "rootProject.name = 'demo'\ninclude 'app', 'lib'\n");
+            ProgramRun.Write(project, "build.gradle", rootBuildFile.Replace("REPOSITORY", new Uri(repository).ToString()));
+            ProgramRun.Write(project, Path.Combine("lib", "build.gradle"), "apply plugin: 'java'\n\ndependencies {\n    implementation 'org.demo:gamma:2.0'\n}\n");
+            ProgramRun.Write(project, Path.Combine("app", "build.gradle"), "apply plugin: 'java'\n\ndependencies {\n    implementation project(':lib')\n    implementation 'org.demo:alpha:1.0'\n" +
+                                                                          "    implementation 'org.demo:beta:1.5'\n    testImplementation 'org.demo:tester:3.0'\n}\n");
             return project;
         }
 
@@ -217,15 +211,9 @@ namespace ScaResolver.Tests
         {
             var folder = Path.Combine(repository, "org", "demo", artifact, version);
             var dependencies = dependency.Length == 0 ? "" : $"<dependencies><dependency><groupId>org.demo</groupId><artifactId>{dependency[0]}</artifactId><version>{dependency[1]}</version></dependency></dependencies>";
-            Write(folder, $"{artifact}-{version}.pom", $"<project><modelVersion>4.0.0</modelVersion><groupId>org.demo</groupId><artifactId>{artifact}</artifactId><version>{version}</version>{dependencies}</project>");
+            ProgramRun.Write(folder, $"{artifact}-{version}.pom", $"<project><modelVersion>4.0.0</modelVersion><groupId>org.demo</groupId><artifactId>{artifact}</artifactId><version>{version}</version>{dependencies}</project>");
             using var jar = ZipFile.Open(Path.Combine(folder, $"{artifact}-{version}.jar"), ZipArchiveMode.Create);
             jar.CreateEntry("META-INF/MANIFEST.MF");
-        }
-
-        private static void Write(string folder, string path, string content)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, path))!);
-            File.WriteAllText(Path.Combine(folder, path), content);
         }
     }
 }

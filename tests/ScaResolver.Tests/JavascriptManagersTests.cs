@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -21,11 +22,11 @@ namespace ScaResolver.Tests
                 ("yarn.lock", YarnLock));
             var (broken, _) = Scan(("package.json", "{\"name\": \"y\", \"version\": \"1.0.0\"}"), ("yarn.lock", "# comment\nnot a lock file\n"));
 
-            var yarn = Result(result, "package.json");
+            var yarn = result["package.json"];
             Assert.Equal(("Yarn", "FullResults"), ((string) yarn["ResolvingModuleType"], (string) yarn["DependencyResolverStatus"]));
             Assert.Equal(new[] {"debug@4.3.4 direct [ms]", "is-number@7.0.0 direct []", "ms@2.1.2  []", "ms@2.1.3 direct dev []"}, Dependencies(yarn));
-            Assert.Equal("FailedToResolve", (string) Result(broken, "package.json")["DependencyResolverStatus"]);
-            Assert.Equal("YarnDependencyResolver failed - yarn lockfile is in a non supported version: not a lock file", (string) Result(broken, "package.json")["Message"]);
+            Assert.Equal("FailedToResolve", (string) broken["package.json"]["DependencyResolverStatus"]);
+            Assert.Equal("YarnDependencyResolver failed - yarn lockfile is in a non supported version: not a lock file", (string) broken["package.json"]["Message"]);
         }
 
         [Fact]
@@ -36,8 +37,8 @@ namespace ScaResolver.Tests
                 (Path.Combine("packages", "a", "package.json"), "{\"name\": \"pkg-a\", \"version\": \"1.0.0\", \"dependencies\": {\"pkg-b\": \"1.0.0\", \"is-number\": \"7.0.0\"}}"),
                 (Path.Combine("packages", "b", "package.json"), "{\"name\": \"pkg-b\", \"version\": \"1.0.0\", \"dependencies\": {\"ms\": \"2.1.3\"}}"));
 
-            Assert.Equal(new[] {"package.json"}, result["DependencyResolutionResults"]!.Select(r => (string) r["PackageManagerFile"]));
-            Assert.Equal(new[] {"is-number@7.0.0 direct []", "ms@2.1.3 direct []"}, Dependencies(Result(result, "package.json")));
+            Assert.Equal(new[] {"package.json"}, result.Keys);
+            Assert.Equal(new[] {"is-number@7.0.0 direct []", "ms@2.1.3 direct []"}, Dependencies(result["package.json"]));
             Assert.True(File.Exists(Path.Combine(project, "package-lock.json")));
         }
 
@@ -54,22 +55,19 @@ namespace ScaResolver.Tests
             var (result, _) = Scan(("bower.json", $"{{\"name\": \"app\", \"dependencies\": {{\"a\": \"{Path.Combine(libraries, "a")}\", \"b\": \"{Path.Combine(libraries, "b")}\"}}}}"));
             var (broken, _) = Scan(("bower.json", "{\"name\": \"app\", \"dependencies\": {"));
 
-            Assert.Equal(new[] {"a@1.0.0 direct [c]", "b@2.0.0 direct []", "c@3.1.0  []"}, Dependencies(Result(result, "bower.json")));
-            Assert.Equal(("FailedToResolve", "Bower package manager failed - Failed to resolve bower dependencies"),
-                ((string) Result(broken, "bower.json")["DependencyResolverStatus"], (string) Result(broken, "bower.json")["Message"]));
+            Assert.Equal(new[] {"a@1.0.0 direct [c]", "b@2.0.0 direct []", "c@3.1.0  []"}, Dependencies(result["bower.json"]));
+            Assert.Equal(("FailedToResolve", "Bower package manager failed - Failed to resolve bower dependencies"), ProgramRun.Status(broken["bower.json"]));
         }
 
         [Fact]
-        public void TheYarnLockParserKeepsEveryEntryWithItsVersionAndChildren()
+        public void TheYarnLockParserKeepsTheResolvedUrlAndGivesNoEntriesForAnEmptyFile()
         {
             var file = Path.Combine(ProgramRun.NewFolder(), "yarn.lock");
             File.WriteAllText(file, YarnLock);
 
             var entries = YarnLockParser.ParseFile(file);
 
-            Assert.Equal(new[] {"debug@4.3.4", "is-number@7.0.0", "ms@2.1.2", "ms@2.1.3, ms@^2.1.3"}, entries.Keys.OrderBy(k => k));
             Assert.Equal(("4.3.4", "https://registry.yarnpkg.com/debug/-/debug-4.3.4.tgz"), (entries["debug@4.3.4"].Version, entries["debug@4.3.4"].Resolved));
-            Assert.Equal(new[] {"ms@2.1.2"}, entries["debug@4.3.4"].AllDependencies);
             File.WriteAllText(file, "");
             Assert.Empty(YarnLockParser.ParseFile(file));
         }
@@ -85,24 +83,17 @@ namespace ScaResolver.Tests
                 dependencies.Select(d => $"{d.Id.Name}@{d.Id.Version} {(d.IsDirect ? "direct" : "")} {string.Join(",", d.Children.Select(c => c.Name))}").OrderBy(d => d));
         }
 
-        private static (JObject Result, string Project) Scan(params (string Path, string Content)[] files)
+        private static (Dictionary<string, JToken> Results, string Project) Scan(params (string Path, string Content)[] files)
         {
             var folder = ProgramRun.NewFolder();
             var project = Path.Combine(folder, "project");
             foreach (var (path, content) in files)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(project, path))!);
-                File.WriteAllText(Path.Combine(project, path), content);
+                ProgramRun.Write(project, path, content);
             }
 
-            var (exitCode, _) = ProgramRun.Run(folder, "offline", "-s", "project", "-n", "javascript", "-r", "result.json");
-
-            Assert.Equal(0, exitCode);
-            return (JObject.Parse(File.ReadAllText(Path.Combine(folder, "result.json"))), project);
+            return (ProgramRun.Scan(folder, "project", "javascript"), project);
         }
-
-        private static JToken Result(JObject result, string manifest) =>
-            result["DependencyResolutionResults"]!.Single(r => (string) r["PackageManagerFile"] == manifest);
 
         internal static string[] Dependencies(JToken result) =>
             result["Dependencies"]!

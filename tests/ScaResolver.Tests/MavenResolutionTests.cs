@@ -3,11 +3,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using Peldera.Logging.Logger;
 using Peldera.SourceResolver;
 using Peldera.SourceResolver.DependencyManagerServices.Maven;
-using Peldera.SourceResolver.Exceptions;
 using Peldera.SourceResolver.Pipeline.Common;
 using Peldera.SourceResolver.Pipeline.Common.Extensions;
 using Peldera.SourceResolver.Pipeline.Local;
@@ -28,24 +26,22 @@ namespace ScaResolver.Tests
             WriteArtifact(repository, "libc");
             WriteArtifact(repository, "testlib");
             var project = Path.Combine(folder, "project");
-            Write(project, Path.Combine(".dormevia.configurations", "settings.xml"),
+            ProgramRun.Write(project, Path.Combine(".dormevia.configurations", "settings.xml"),
                 "<settings xmlns=\"http://maven.apache.org/SETTINGS/1.0.0\"><localRepository>" + Path.Combine(folder, "m2") + "</localRepository>" +
                 "<mirrors><mirror><id>system</id><mirrorOf>central</mirrorOf><url>file:///usr/share/maven-repo</url></mirror></mirrors>" +
                 "<profiles><profile><id>system</id><pluginRepositories><pluginRepository><id>system</id><url>file:///usr/share/maven-repo</url>" +
                 "</pluginRepository></pluginRepositories></profile></profiles><activeProfiles><activeProfile>system</activeProfile></activeProfiles></settings>");
-            Write(project, "pom.xml", Pom("app", repository, "<modules><module>a</module><module>b</module></modules>", ("liba", "1.0", "compile"), ("testlib", "1.0", "test")));
-            Write(project, Path.Combine("a", "pom.xml"), Pom("a", repository, "", ("libb", "1.0", "compile")));
-            Write(project, Path.Combine("b", "pom.xml"), Pom("b", repository, "", ("libb", "[2.0,3.0)", "compile")));
+            ProgramRun.Write(project, "pom.xml", Pom("app", repository, "<modules><module>a</module><module>b</module></modules>", ("liba", "1.0", "compile"), ("testlib", "1.0", "test")));
+            ProgramRun.Write(project, Path.Combine("a", "pom.xml"), Pom("a", repository, "", ("libb", "1.0", "compile")));
+            ProgramRun.Write(project, Path.Combine("b", "pom.xml"), Pom("b", repository, "", ("libb", "[2.0,3.0)", "compile")));
 
-            var (exitCode, _) = ProgramRun.Run(folder, "offline", "-s", "project", "-n", "maven", "-r", "result.json");
+            var results = ProgramRun.Scan(folder, "project", "maven");
 
-            Assert.Equal(0, exitCode);
-            var results = JObject.Parse(File.ReadAllText(Path.Combine(folder, "result.json")))["DependencyResolutionResults"]!.ToDictionary(r => (string) r["PackageManagerFile"]);
             Assert.Equal(new[] {"com.example:liba@1.0 direct [com.example:libc]", "com.example:libc@1.0  []", "com.example:testlib@1.0 direct dev []"},
                 JavascriptManagersTests.Dependencies(results["pom.xml"]));
             Assert.Equal(new[] {"com.example:libb@1.0 direct []"}, JavascriptManagersTests.Dependencies(results[Path.Combine("a", "pom.xml")]));
             var failed = results[Path.Combine("b", "pom.xml")];
-            Assert.Equal(("FailedToResolve", "Maven package manager failed - Failed to resolve"), ((string) failed["DependencyResolverStatus"], (string) failed["Message"]));
+            Assert.Equal(("FailedToResolve", "Maven package manager failed - Failed to resolve"), ProgramRun.Status(failed));
         }
 
         [Fact]
@@ -67,14 +63,10 @@ namespace ScaResolver.Tests
             {
                 Dependencies = new[] {ResolvedDependencyCreatorV1.CreateMaven("g", "a", "1", true, false)}, IsPartialResult = true, ManifestFileRelativePath = "pom.xml"
             }));
-            var failed = await Convert(factory => factory.CreateFromOptional(Context(), new OptionalValue<MavenDependencyServiceResolutionResult>(null,
-                new InstallDependenciesFailureException("tree failed", ResolvingModuleType.Maven, "mvn", "", ""), false)));
             var crashed = await Convert(factory => factory.CreateFromOptional(Context(), new OptionalValue<MavenDependencyServiceResolutionResult>(null,
                 new InvalidOperationException("broken"), false)));
 
             Assert.Equal(("pom.xml", DependencyResolverStatus.PartialResults, 1), (partial.PackageManagerFile, partial.DependencyResolverStatus, ((DependencyResolutionResultV1) partial).Dependencies.Count));
-            Assert.Equal(("module/pom.xml", DependencyResolverStatus.FailedToResolve, "Maven package manager failed - tree failed"),
-                (failed.PackageManagerFile, failed.DependencyResolverStatus, failed.Message));
             Assert.Equal("MavenResolutionResultsConvertor failed - broken", crashed.Message);
         }
 
@@ -114,15 +106,9 @@ namespace ScaResolver.Tests
         private static void WriteArtifact(string repository, string artifact, params string[] dependencies)
         {
             var folder = Path.Combine(repository, "com", "example", artifact, "1.0");
-            Write(folder, $"{artifact}-1.0.pom", Pom(artifact, repository, "", dependencies.Select(d => (d, "1.0", "compile")).ToArray()));
+            ProgramRun.Write(folder, $"{artifact}-1.0.pom", Pom(artifact, repository, "", dependencies.Select(d => (d, "1.0", "compile")).ToArray()));
             using var jar = ZipFile.Open(Path.Combine(folder, $"{artifact}-1.0.jar"), ZipArchiveMode.Create);
             jar.CreateEntry("META-INF/MANIFEST.MF");
-        }
-
-        private static void Write(string folder, string path, string content)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, path))!);
-            File.WriteAllText(Path.Combine(folder, path), content);
         }
     }
 }

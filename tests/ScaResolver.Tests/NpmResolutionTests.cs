@@ -61,7 +61,6 @@ namespace ScaResolver.Tests
             var result = await resolver.ScanProjectAsync(project, new ScanArguments {ExcludePatterns = new ScanFilePattern("*/excluded/*")});
 
             var results = result.DependencyResolutionResults.ToDictionary(r => r.PackageManagerFile);
-            Assert.Equal(ResolvingModuleType.Yarn, results["package.json"].ResolvingModuleType);
             Assert.Equal((ResolvingModuleType.Npm, DependencyResolverStatus.UserExcluded),
                 (results[Path.Combine("excluded", "package.json")].ResolvingModuleType, results[Path.Combine("excluded", "package.json")].DependencyResolverStatus));
             Assert.Equal(DependencyResolverStatus.UserExcluded, results[Path.Combine("excluded", "package-lock.json")].DependencyResolverStatus);

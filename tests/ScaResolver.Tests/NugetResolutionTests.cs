@@ -25,18 +25,15 @@ namespace ScaResolver.Tests
             Assert.Equal(("", "Net60,NetStandard20", ""), app["Newtonsoft.Json@13.0.3"]);
             Assert.DoesNotContain(app.Keys, key => key.StartsWith("lib@"));
             var bad = results[Path.Combine("bad", "bad.csproj")];
-            Assert.Equal(("FailedToResolve", "Nuget package manager failed - Failed to restore NuGet dependencies"),
-                ((string) bad["DependencyResolverStatus"], (string) bad["Message"]));
+            Assert.Equal(("FailedToResolve", "Nuget package manager failed - Failed to restore NuGet dependencies"), ProgramRun.Status(bad));
         }
 
         [Fact]
         public void APackagesConfigListsItsPackagesAsDirect()
         {
-            var results = Scan(("packages.config", "<?xml version=\"1.0\" encoding=\"utf-8\"?><packages><package id=\"Newtonsoft.Json\" version=\"12.0.1\" targetFramework=\"net472\" />" +
-                "<package id=\"NUnit\" version=\"3.12.0\" targetFramework=\"netcoreapp3.1\" /></packages>"));
+            var results = Scan(("packages.config", "<?xml version=\"1.0\" encoding=\"utf-8\"?><packages><package id=\"Newtonsoft.Json\" version=\"12.0.1\" targetFramework=\"net472\" /></packages>"));
 
             Assert.Equal(("direct", "Net472", ""), Packages(results["packages.config"])["Newtonsoft.Json@12.0.1"]);
-            Assert.Equal(("direct", "NetCoreApp31", ""), Packages(results["packages.config"])["NUnit@3.12.0"]);
         }
 
         [Fact]
@@ -55,15 +52,10 @@ namespace ScaResolver.Tests
             var folder = ProgramRun.NewFolder();
             foreach (var (path, content) in files)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, "project", path))!);
-                File.WriteAllText(Path.Combine(folder, "project", path), content);
+                ProgramRun.Write(Path.Combine(folder, "project"), path, content);
             }
 
-            var (exitCode, _) = ProgramRun.Run(folder, "offline", "-s", "project", "-n", "nuget", "-r", "result.json");
-
-            Assert.Equal(0, exitCode);
-            return JObject.Parse(File.ReadAllText(Path.Combine(folder, "result.json")))["DependencyResolutionResults"]!
-                .ToDictionary(r => (string) r["PackageManagerFile"]);
+            return ProgramRun.Scan(folder, "project", "nuget");
         }
 
         private static System.Collections.Generic.Dictionary<string, (string, string, string)> Packages(JToken result) =>

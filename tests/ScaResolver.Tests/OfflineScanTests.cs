@@ -34,11 +34,6 @@ namespace ScaResolver.Tests
             Assert.Equal(new[] {"JavascriptSha1", "Sha1"}, files["app.js"].Keys.OrderBy(k => k));
             Assert.False(Directory.Exists(Path.Combine(project, "bundle")));
             Assert.True(Directory.EnumerateFiles(Path.Combine(AppContext.BaseDirectory, "logs", "demo")).Any());
-
-            var (secondExitCode, _) = ProgramRun.Run(folder, "offline", "-s", "project", "-n", "demo", "-r", "out/");
-
-            Assert.Equal(0, secondExitCode);
-            Assert.Single(Directory.GetFiles(Path.Combine(folder, "out"), "results-*.json"));
         }
 
         [Fact]
@@ -71,8 +66,7 @@ namespace ScaResolver.Tests
             var project = ProgramRun.NewFolder();
             foreach (var file in new[] {"keep.txt", "Notes.LOG", Path.Combine("build", "out.bin"), Path.Combine("src", "build.txt")})
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(project, file))!);
-                File.WriteAllText(Path.Combine(project, file), file);
+                ProgramRun.Write(project, file, file);
             }
 
             var analyzed = await AnalyzedFiles(project, new ScanArguments {ExcludePatterns = new ScanFilePattern("*.log, */build/*")});

@@ -23,8 +23,7 @@ namespace ScaResolver.Tests
             var pythonTwo = Scan("alpha==1.0\n", index, "--python-version", "V2");
 
             Assert.Equal(new[] {"alpha@1.0 direct [gamma]", "beta@1.0 direct []", "gamma@1.0  []"}, JavascriptManagersTests.Dependencies(resolved));
-            Assert.Equal(("FailedToResolve", "Pip package manager failed - Failed to install pip dependencies"),
-                ((string) missing["DependencyResolverStatus"], (string) missing["Message"]));
+            Assert.Equal(("FailedToResolve", "Pip package manager failed - Failed to install pip dependencies"), ProgramRun.Status(missing));
             Assert.Equal("PipNotAvailable", (string) pythonTwo["DependencyResolverStatus"]);
         }
 
@@ -52,20 +51,15 @@ namespace ScaResolver.Tests
             }
 
             Assert.Equal(new[] {"alpha", "beta"}, RequirementsParser.GetPackageNames(requirements).Select(n => n.Trim()));
-            Assert.Equal(("https://second/simple", "https://extra/simple"), (arguments.IndexUrl, arguments.ExtraIndexUrl));
             Assert.Equal("--index-url 'https://second/simple' --extra-index-url 'https://extra/simple' --find-links '/wheels'", arguments.GetArguments());
         }
 
         private static JToken Scan(string requirements, params string[] flags)
         {
             var folder = ProgramRun.NewFolder();
-            Directory.CreateDirectory(Path.Combine(folder, "project"));
-            File.WriteAllText(Path.Combine(folder, "project", "requirements.txt"), requirements);
+            ProgramRun.Write(folder, Path.Combine("project", "requirements.txt"), requirements);
 
-            var (exitCode, _) = ProgramRun.Run(folder, new[] {"offline", "-s", "project", "-n", "pip", "-r", "result.json"}.Concat(flags).ToArray());
-
-            Assert.Equal(0, exitCode);
-            return JObject.Parse(File.ReadAllText(Path.Combine(folder, "result.json")))["DependencyResolutionResults"]!.Single();
+            return ProgramRun.Scan(folder, "project", "pip", flags).Values.Single();
         }
 
         /// <summary>

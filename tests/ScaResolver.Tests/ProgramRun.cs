@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
 
 namespace ScaResolver.Tests
 {
@@ -37,6 +41,31 @@ namespace ScaResolver.Tests
             var path = Path.Combine(Path.GetTempPath(), "scaresolver-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
+        }
+
+        /// <summary>
+        /// Scans the folder's project folder offline and gives its resolution results by manifest.
+        /// </summary>
+        public static Dictionary<string, JToken> Scan(string folder, string project, string name, params string[] flags)
+        {
+            var (exitCode, _) = Run(folder, new[] {"offline", "-s", project, "-n", name, "-r", "result.json"}.Concat(flags).ToArray());
+
+            Assert.Equal(0, exitCode);
+            return JObject.Parse(File.ReadAllText(Path.Combine(folder, "result.json")))["DependencyResolutionResults"]!.ToDictionary(r => (string) r["PackageManagerFile"]);
+        }
+
+        /// <summary>
+        /// A result's status and message.
+        /// </summary>
+        public static (string, string) Status(JToken result) => ((string) result["DependencyResolverStatus"], (string) result["Message"]);
+
+        /// <summary>
+        /// Writes a file under the folder, making the folders on its path.
+        /// </summary>
+        public static void Write(string folder, string path, string content)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, path))!);
+            File.WriteAllText(Path.Combine(folder, path), content);
         }
     }
 }

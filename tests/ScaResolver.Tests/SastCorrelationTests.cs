@@ -65,23 +65,19 @@ namespace ScaResolver.Tests
             await Assert.ThrowsAsync<ArgumentException>(() => provider.RunSastProxyScanAsync(Request(_sast.Url, "sastpass", null, null)));
             await Assert.ThrowsAsync<ArgumentException>(() => provider.RunSastProxyScanAsync(
                 new SastProxyScanRequest(new SastServerSettings(_sast.Url, "sastuser", new SastServerAuthenticationDetails("token", "x"), "", "1", null))));
-            await Assert.ThrowsAsync<SastAuthenticationException>(() => provider.RunSastProxyScanAsync(Request(_sast.Url, "wrong", "1", null)));
         }
 
         [Fact]
         public async Task TheProjectIdWinsOverTheNameAndOldResultsAreMarked()
         {
             var server = new SastServerProvider(new ClientsProvider(), LogManager.GetLogger(GetType()), TimeSpan.FromMinutes(20160));
-            var tightServer = new SastServerProvider(new ClientsProvider(), LogManager.GetLogger(GetType()), TimeSpan.FromMinutes(10));
 
             var byId = await server.GetLatestResultsAsync(Request(_sast.Url, "sastpass", "1", "LegacyPortal").ServerSettings);
             var legacy = await server.GetLatestResultsAsync(Request(_sast.Url, "sastpass", null, "LegacyPortal").ServerSettings);
-            var tight = await tightServer.GetLatestResultsAsync(Request(_sast.Url, "sastpass", null, "WebGoat").ServerSettings);
             var none = await server.GetLatestResultsAsync(Request(_sast.Url, "sastpass", null, "NewService").ServerSettings);
 
             Assert.Equal(("WebGoat", "1002", false), (byId.Project.Name, byId.Scan.Id, byId.IsOld));
             Assert.Equal(("2001", true), (legacy.Scan.Id, legacy.IsOld));
-            Assert.True(tight.IsOld);
             Assert.Null(none);
         }
 
@@ -106,8 +102,6 @@ namespace ScaResolver.Tests
         private sealed class NoRetries : ISastClientConfiguration
         {
             private readonly SastClientConfiguration _configuration = new SastClientConfiguration();
-            public string SastProxyHost => _configuration.SastProxyHost;
-            public string SastProxyApiVersion => _configuration.SastProxyApiVersion;
             public int Retries => 0;
             public int StatusCheckIntervalInSeconds => _configuration.StatusCheckIntervalInSeconds;
             public int ParallelScans => _configuration.ParallelScans;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using Newtonsoft.Json.Linq;
 using Peldera.Logging.Logger;
 using Peldera.SourceResolver;
 using Peldera.SourceResolver.DependencyManagerServices.Sbt;
@@ -21,19 +20,19 @@ namespace ScaResolver.Tests
             var repository = Path.Combine(folder, "repository");
             foreach (var (artifact, dependency) in new[] {("liba", "libc"), ("libb", null), ("libc", null), ("testlib", null)})
             {
-                Write(Path.Combine(repository, "com", "example", artifact, "1.0"), $"{artifact}-1.0.pom",
+                ProgramRun.Write(Path.Combine(repository, "com", "example", artifact, "1.0"), $"{artifact}-1.0.pom",
                     $"<project><groupId>com.example</groupId><artifactId>{artifact}</artifactId><version>1.0</version><dependencies>" +
                     (dependency == null ? "" : $"<dependency><groupId>com.example</groupId><artifactId>{dependency}</artifactId><version>1.0</version></dependency>") +
                     "</dependencies></project>");
             }
             var project = Path.Combine(folder, "project");
-            Write(project, Path.Combine("good", "build.sbt"), $"name := \"app\"\nscalaVersion := \"2.12.10\"\nresolvers += \"local\" at \"{new Uri(repository)}\"\n" +
+            ProgramRun.Write(project, Path.Combine("good", "build.sbt"), $"name := \"app\"\nscalaVersion := \"2.12.10\"\nresolvers += \"local\" at \"{new Uri(repository)}\"\n" +
                 "libraryDependencies ++= Seq(\n  \"com.example\" % \"liba\" % \"1.0\",\n  \"com.example\" % \"libb\" % \"1.0\",\n  \"com.example\" % \"testlib\" % \"1.0\" % Test\n)\n");
             const string plugins = "addSbtPlugin(\"com.example\" % \"other\" % \"1.0\")";
-            Write(project, Path.Combine("good", "project", "plugins.sbt"), plugins);
-            Write(project, Path.Combine("broken", "build.sbt"), "libraryDependencies += scalaTestModule\n");
+            ProgramRun.Write(project, Path.Combine("good", "project", "plugins.sbt"), plugins);
+            ProgramRun.Write(project, Path.Combine("broken", "build.sbt"), "libraryDependencies += scalaTestModule\n");
 
-            var results = Scan(folder, "sbt");
+            var results = ProgramRun.Scan(folder, "project", "sbt");
 
             Assert.Equal(new[]
             {
@@ -44,8 +43,7 @@ namespace ScaResolver.Tests
             Assert.Equal(plugins, File.ReadAllText(Path.Combine(project, "good", "project", "plugins.sbt")));
             Assert.False(File.Exists(Path.Combine(project, "good", ".sbtopts")));
             var broken = results[Path.Combine("broken", "build.sbt")];
-            Assert.Equal(("FailedToResolve", "Sbt package manager failed - Failed to compile sbt at " + Path.Combine(project, "broken")),
-                ((string) broken["DependencyResolverStatus"], (string) broken["Message"]));
+            Assert.Equal(("FailedToResolve", "Sbt package manager failed - Failed to compile sbt at " + Path.Combine(project, "broken")), ProgramRun.Status(broken));
         }
 
         [Fact]
@@ -91,7 +89,7 @@ namespace ScaResolver.Tests
             var repository = Path.Combine(folder, "repository");
             foreach (var (module, dependency) in new[] {("liba", "libc"), ("libb", null), ("libc", null)})
             {
-                Write(Path.Combine(repository, "com.example", module, "1.0"), "ivy.xml", IvyModule(module, dependency));
+                ProgramRun.Write(Path.Combine(repository, "com.example", module, "1.0"), "ivy.xml", IvyModule(module, dependency));
             }
             var settings = $"<ivysettings><settings defaultResolver=\"local\"/><caches defaultCacheDir=\"{Path.Combine(folder, "cache")}\"/>" +
                 $"<resolvers><filesystem name=\"local\"><ivy pattern=\"{repository}/[organisation]/[module]/[revision]/ivy.xml\"/></filesystem></resolvers></ivysettings>";
@@ -99,20 +97,20 @@ namespace ScaResolver.Tests
             var project = Path.Combine(folder, "project");
             foreach (var (module, dependencies) in new[] {("good", new[] {"liba", "libb"}), ("missing", new[] {"liba", "nosuch"})})
             {
-                Write(project, Path.Combine(module, "ivy.xml"), IvyModule("app", dependencies));
-                Write(project, Path.Combine(module, "build.xml"), build);
-                Write(project, Path.Combine(module, "ivysettings.xml"), settings);
+                ProgramRun.Write(project, Path.Combine(module, "ivy.xml"), IvyModule("app", dependencies));
+                ProgramRun.Write(project, Path.Combine(module, "build.xml"), build);
+                ProgramRun.Write(project, Path.Combine(module, "ivysettings.xml"), settings);
             }
 
             // Debian's ivy is not on ant's class path: the additional parameters give it.
-            var results = Scan(folder, "ivy", "--ivy-parameters=-lib /usr/share/java/ivy.jar");
+            var results = ProgramRun.Scan(folder, "project", "ivy", "--ivy-parameters=-lib /usr/share/java/ivy.jar");
 
             Assert.Equal(new[] {"com.example:liba@1.0 direct [com.example:libc]", "com.example:libb@1.0 direct []", "com.example:libc@1.0  []"},
                 JavascriptManagersTests.Dependencies(results[Path.Combine("good", "ivy.xml")]));
             Assert.Equal("FullResults", (string) results[Path.Combine("good", "ivy.xml")]["DependencyResolverStatus"]);
             var missing = results[Path.Combine("missing", "ivy.xml")];
             Assert.Equal(("FailedToResolve", $"Failed to run \"ant -file {Path.Combine("missing", "build.xml")} generateIvyReportsForDependencyScan -lib /usr/share/java/ivy.jar\" command"),
-                ((string) missing["DependencyResolverStatus"], (string) missing["Message"]));
+                ProgramRun.Status(missing));
             foreach (var module in new[] {"good", "missing"})
             {
                 Assert.Equal(build, File.ReadAllText(Path.Combine(project, module, "build.xml")));
@@ -124,7 +122,7 @@ namespace ScaResolver.Tests
         public void IvyReportsGiveTheChosenRevisionsWithTheirCallers()
         {
             var reports = ProgramRun.NewFolder();
-            Write(reports, "com.example-app-default.xml",
+            ProgramRun.Write(reports, "com.example-app-default.xml",
                 "<ivy-report version=\"1.0\"><info organisation=\"com.example\" module=\"app\" revision=\"1.0\"/><dependencies>" +
                 "<module organisation=\"com.example\" name=\"liba\"><revision name=\"1.0\"><caller organisation=\"com.example\" name=\"app\" callerrev=\"1.0\"/></revision></module>" +
                 "<module organisation=\"com.example\" name=\"libc\"><revision name=\"2.0\"><caller organisation=\"com.example\" name=\"liba\" callerrev=\"1.0\"/>" +
@@ -137,15 +135,6 @@ namespace ScaResolver.Tests
             Assert.Equal(new[] {"com.example:liba@1.0 direct [com.example:libc]", "com.example:libc@2.0 direct []"}, Describe(dependencies.Values));
         }
 
-        private static Dictionary<string, JToken> Scan(string folder, string name, params string[] flags)
-        {
-            var (exitCode, _) = ProgramRun.Run(folder, new[] {"offline", "-s", "project", "-n", name, "-r", "result.json"}.Concat(flags).ToArray());
-
-            Assert.Equal(0, exitCode);
-            return JObject.Parse(File.ReadAllText(Path.Combine(folder, "result.json")))["DependencyResolutionResults"]!
-                .ToDictionary(r => (string) r["PackageManagerFile"]);
-        }
-
         private static string[] Describe(IEnumerable<ResolvedDependencyV1> dependencies) =>
             dependencies.Select(d => $"{d.Id.Name}@{d.Id.Version} {(d.IsDirect ? "direct" : "")}{(d.IsDevelopment ? " dev" : "")} [{string.Join(",", d.Children.Select(c => c.Name))}]")
                 .OrderBy(d => d).ToArray();
@@ -154,11 +143,5 @@ namespace ScaResolver.Tests
             $"<ivy-module version=\"2.0\"><info organisation=\"com.example\" module=\"{module}\" revision=\"1.0\"/><publications/><dependencies>" +
             string.Concat(dependencies.Where(d => d != null).Select(d => $"<dependency org=\"com.example\" name=\"{d}\" rev=\"1.0\"/>")) +
             "</dependencies></ivy-module>";
-
-        private static void Write(string folder, string path, string content)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, path))!);
-            File.WriteAllText(Path.Combine(folder, path), content);
-        }
     }
 }

@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Text;
 using System.Threading;
@@ -31,10 +30,7 @@ namespace ScaResolver.Tests
         [Fact]
         public void ExampleHostChecksCallersMapsErrorsSendsMetricsAndStops()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint) listener.LocalEndpoint).Port}";
-            listener.Stop();
+            var url = StandIn.FreeUrl();
             var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "ServiceHost")) {RedirectStandardOutput = true};
             startInfo.ArgumentList.Add("--urls");
             startInfo.ArgumentList.Add(url);

@@ -23,10 +23,7 @@ namespace ScaResolver.Tests
 
         protected StandIn(string program, string dataFileName, Action<JObject> changeData)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint) listener.LocalEndpoint).Port}";
-            listener.Stop();
+            Url = FreeUrl();
 
             var args = new List<string> {"--urls", Url};
             if (dataFileName != null)
@@ -55,6 +52,18 @@ namespace ScaResolver.Tests
                 }
                 Thread.Sleep(100);
             }
+        }
+
+        /// <summary>
+        /// An address of 127.0.0.1 on a port that is free now.
+        /// </summary>
+        public static string FreeUrl()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint) listener.LocalEndpoint).Port}";
+            listener.Stop();
+            return url;
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using Autofac;
 using Microsoft.AspNetCore.Http;
-using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.MicroserviceCommunication.ApiClient;
 using Peldera.MicroserviceCommunication.ApiClient.Internals;
 using Peldera.MicroserviceCommunication.Mvc.ErrorHandling;
@@ -34,7 +33,6 @@ namespace Peldera.MicroserviceCommunication.Mvc.Autofac
             // Who the current request is made by.
             builder.RegisterType<AuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>();
             builder.RegisterType<HttpCurrentAuthenticationProvider>().As<ICurrentAuthenticationProvider>();
-            builder.RegisterType<CurrentTenantDimensionsProvider>().As<ICurrentTenantDimensionsProvider>();
 
             // Middlewares, which ASP.NET Core resolves per request by their own type.
             builder.RegisterType<DefaultErrorsResolver>().As<IErrorsResolver>().SingleInstance()

@@ -76,8 +76,7 @@ namespace Peldera.Logging.Logger
         }
 
         /// <summary>
-        /// Reads a Serilog level name, or the Microsoft.Extensions.Logging names Trace and
-        /// Critical, case-insensitively.
+        /// Reads a Serilog level name, case-insensitively.
         /// </summary>
         private static LogEventLevel ParseLevel(string value)
         {
@@ -91,16 +90,6 @@ namespace Peldera.Logging.Logger
             if (Enum.TryParse(name, ignoreCase: true, out LogEventLevel level) && Enum.IsDefined(level) && !char.IsDigit(name[0]))
             {
                 return level;
-            }
-
-            if (string.Equals(name, "Trace", StringComparison.OrdinalIgnoreCase))
-            {
-                return LogEventLevel.Verbose;
-            }
-
-            if (string.Equals(name, "Critical", StringComparison.OrdinalIgnoreCase))
-            {
-                return LogEventLevel.Fatal;
             }
 
             return LogEventLevel.Information;

@@ -16,17 +16,11 @@ namespace Peldera.SastCorrelationInfra.Model
         [JsonProperty("id")]
         public string Id { get; set; }
 
-        [JsonProperty("projectId")]
-        public string ProjectId { get; set; }
-
         /// <summary>
         /// Finished, Running or Failed.
         /// </summary>
         [JsonProperty("status")]
         public string Status { get; set; }
-
-        [JsonProperty("startedOn")]
-        public DateTimeOffset? StartedOn { get; set; }
 
         [JsonProperty("finishedOn")]
         public DateTimeOffset? FinishedOn { get; set; }
