@@ -18,10 +18,13 @@ namespace Peldera.SourceResolver
         /// <summary>
         /// --ignore-scripts skips the packages' lifecycle scripts and is passed on to npm install.
         /// --hoist comes first so that no following word is taken for its optional glob.
+        /// --no-ci keeps a CI environment from turning the install into npm ci, which writes no
+        /// lock file for the hoisted packages.
         /// </summary>
         private const string LernaBootstrapCommand = "lerna bootstrap";
         private const string HoistFlag = "--hoist";
         private const string IgnoreScriptsFlag = "--ignore-scripts";
+        private const string NoCiFlag = "--no-ci";
 
         private readonly ICommandLineService _commandLineService;
         private readonly IScanArguments _scanArguments;
@@ -46,6 +49,7 @@ namespace Peldera.SourceResolver
                 {
                     LernaBootstrapCommand,
                     useHoistFlag ? HoistFlag : null,
+                    NoCiFlag,
                     IgnoreScriptsFlag,
                     additionalParameters?.Trim(),
                 }
