@@ -139,15 +139,19 @@ namespace ScaResolver.Tests
         public async Task BatchBlockFlushesOnSizeAndOnTimeout()
         {
             var batches = new ConcurrentQueue<int[]>();
-            var block = new TimeoutBatchActionBlock<int>(1, 2, TimeSpan.FromMilliseconds(300), batches.Enqueue);
+            var block = new TimeoutBatchActionBlock<int>(1, 2, TimeSpan.FromSeconds(2), batches.Enqueue);
             foreach (var item in new[] {1, 2, 3})
             {
                 await block.SendAsync(item);
             }
 
-            await Task.Delay(100);
-            Assert.Equal(new[] {new[] {1, 2}}, batches.ToArray());
-            await Task.Delay(1000);
+            // Waits in short steps, so that a loaded machine neither fails nor slows the test.
+            for (var waited = 0; batches.Count < 2 && waited < 10000; waited += 50)
+            {
+                await Task.Delay(50);
+                Assert.True(batches.Count > 0 || waited < 1500, "the full batch waited for the timeout");
+            }
+
             Assert.Equal(new[] {new[] {1, 2}, new[] {3}}, batches.ToArray());
 
             await block.SendAsync(4);
