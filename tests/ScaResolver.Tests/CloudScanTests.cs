@@ -66,18 +66,27 @@ namespace ScaResolver.Tests
         [InlineData("strict", "pass", "", 8)]
         [InlineData("demo", "pass", "--severity-threshold=High", 6)]
         [InlineData("failing", "pass", "", 4)]
-        public void FailuresEndInTheirExitCodesUnlessBypassed(string project, string password, string extraFlag, int expectedExitCode)
+        public void FailuresEndInTheirExitCodes(string project, string password, string extraFlag, int expectedExitCode)
         {
             var folder = ProgramRun.NewFolder();
-            var args = CloudArgs("upload", project, password).Concat(new[] {"-r", WriteResult(folder)})
-                .Concat(extraFlag == "" ? new string[0] : new[] {extraFlag}).ToList();
+            var args = CloudArgs("upload", project, password).Concat(new[] {"-r", WriteResult(folder), "-c", _cloud.WriteConfiguration(folder)})
+                .Concat(extraFlag == "" ? new string[0] : new[] {extraFlag});
 
-            var (exitCode, _) = ProgramRun.Run(folder, args.Concat(new[] {"-c", _cloud.WriteConfiguration(folder)}).ToArray());
-            var (bypassedExitCode, bypassedOutput) = ProgramRun.Run(folder, args.Concat(new[] {"-c", _cloud.WriteConfiguration(folder, "BypassExitCode=true")}).ToArray());
+            var (exitCode, _) = ProgramRun.Run(folder, args.ToArray());
 
             Assert.Equal(expectedExitCode, exitCode);
-            Assert.Equal(0, bypassedExitCode);
-            Assert.Contains("Exit code overriden!", bypassedOutput);
+        }
+
+        [Fact]
+        public void ABypassedFailureExitsWith0()
+        {
+            var folder = ProgramRun.NewFolder();
+
+            var (exitCode, output) = ProgramRun.Run(folder, CloudArgs("upload", "strict", "pass")
+                .Concat(new[] {"-r", WriteResult(folder), "-c", _cloud.WriteConfiguration(folder, "BypassExitCode=true")}).ToArray());
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Exit code overriden!", output);
         }
 
         [Fact]

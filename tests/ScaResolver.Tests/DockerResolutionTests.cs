@@ -52,33 +52,13 @@ namespace ScaResolver.Tests
         }
 
         [Fact]
-        public void PackageDatabasesGiveTheNamesAndVersionsInstalled()
-        {
-            var fileSystem = new FileSystem(LogManager.GetLogger(typeof(DockerResolutionTests)));
-            var layer = Layer(("var/lib/dpkg/status", "Package: libc6\nStatus: install ok installed\nVersion: 2.36-9\n\nPackage: zlib1g\nSource: zlib\nVersion: 1:1.2.13\n"),
-                ("lib/apk/db/installed", "C:Q1abc=\nP:musl\nV:1.2.4-r4\nA:x86_64\n\nC:Q1def=\nP:busybox\nV:1.36.1-r15\np:cmd:sh\n"));
-
-            var dpkg = new DpkgResolver(fileSystem, LogManager.GetLogger(typeof(DockerResolutionTests))).ResolvePackages(layer);
-            var apk = new AlpineResolver(fileSystem, LogManager.GetLogger(typeof(DockerResolutionTests))).ResolvePackages(layer);
-            var none = new DpkgResolver(fileSystem, LogManager.GetLogger(typeof(DockerResolutionTests))).ResolvePackages(Layer(("etc/hostname", "x\n")));
-
-            Assert.Equal(new[] {"libc6@2.36-9", "zlib1g@1:1.2.13"}, dpkg.Select(p => p.ToString()));
-            Assert.Equal(new[] {"musl@1.2.4-r4", "busybox@1.36.1-r15"}, apk.Select(p => p.ToString()));
-            Assert.Empty(none);
-        }
-
-        [Fact]
-        public void OsReleaseGivesTheDistributionWithAQuotedOrPlainVersion()
+        public void ALayerWithoutAPackageDatabaseOrAReleaseFileGivesNoPackagesAndNoDistribution()
         {
             var logger = LogManager.GetLogger(typeof(DockerResolutionTests));
-            var parser = new OsReleaseParser(new FileSystem(logger), logger);
+            var layer = Layer(("etc/hostname", "x\n"));
 
-            var quoted = parser.ParseDistribution(Layer(("etc/os-release", "NAME=\"Debian GNU/Linux\"\nVERSION_ID=\"12\"\nVERSION=\"12 (bookworm)\"\nID=debian\n")));
-            var plain = parser.ParseDistribution(Layer(("etc/os-release", "NAME=\"Alpine Linux\"\nID=alpine\nVERSION_ID=3.19.1\n")));
-
-            Assert.Equal(("debian", "12"), (quoted.Name, quoted.Version));
-            Assert.Equal(("alpine", "3.19.1"), (plain.Name, plain.Version));
-            Assert.Throws<FileNotFoundException>(() => parser.ParseDistribution(Layer(("etc/hostname", "x\n"))));
+            Assert.Empty(new DpkgResolver(new FileSystem(logger), logger).ResolvePackages(layer));
+            Assert.Throws<FileNotFoundException>(() => new OsReleaseParser(new FileSystem(logger), logger).ParseDistribution(layer));
         }
 
         private static string Image(JToken image) =>

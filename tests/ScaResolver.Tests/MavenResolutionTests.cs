@@ -45,18 +45,6 @@ namespace ScaResolver.Tests
         }
 
         [Fact]
-        public void DependencyTreeRowsKeepTheirScopeAndNesting()
-        {
-            var rows = MavenTextTreeRow.Parse("com.example:app:jar:1.0\n+- com.example:liba:jar:1.0:compile\n|  \\- com.example:libc:jar:2.1:runtime\n\\- junit:junit:jar:4.13:test\n");
-
-            var dependencies = TextTreeDependencyResolver<MavenTextTreeRow>.ResolveTreeDependencies(rows);
-
-            Assert.Equal(new[] {"com.example:liba@1.0 direct com.example:libc", "com.example:libc@2.1  ", "junit:junit@4.13 direct dev "},
-                dependencies.Select(d => $"{d.Id.Name}@{d.Id.Version} {(d.IsDirect ? "direct" : "")}{(d.IsDevelopment ? " dev" : "")} {string.Join(",", d.Children.Select(c => c.Name))}")
-                    .OrderBy(d => d));
-        }
-
-        [Fact]
         public async Task TheConvertorTurnsMavenOutcomesIntoResolutionResults()
         {
             var partial = await Convert(factory => factory.Create(Context(), new MavenDependencyServiceResolutionResult

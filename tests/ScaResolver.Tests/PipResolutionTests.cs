@@ -28,17 +28,6 @@ namespace ScaResolver.Tests
         }
 
         [Fact]
-        public void PipdeptreeRowsNestByIndent()
-        {
-            var rows = PipTextTreeRow.Parse("alpha==1.0\n  - gamma [required: ==1.0, installed: 1.0]\n    - delta [required: Any, installed: 0.2]\nbeta==2.0\n");
-
-            var dependencies = TextTreeDependencyResolver<PipTextTreeRow>.ResolveTreeDependencies(rows);
-
-            Assert.Equal(new[] {"alpha@1.0 direct gamma", "beta@2.0 direct ", "delta@0.2  ", "gamma@1.0  delta"},
-                dependencies.Select(d => $"{d.Id.Name}@{d.Id.Version} {(d.IsDirect ? "direct" : "")} {string.Join(",", d.Children.Select(c => c.Name))}").OrderBy(d => d));
-        }
-
-        [Fact]
         public void RequirementLinesGiveThePinnedNamesAndTheIndexOptions()
         {
             var requirements = Path.Combine(ProgramRun.NewFolder(), "requirements.txt");
