@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Xml;
-using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Peldera.CommandLineExecution.Abstractions;
@@ -18,8 +16,7 @@ namespace Peldera.SourceResolver
 {
     /// <summary>
     /// Restores a project with "dotnet restore --use-lock-file" and reads the lock file the
-    /// restore writes beside it. Lock files that the restore creates or changes, in the project
-    /// and in the projects it references, are put back as they were afterwards.
+    /// restore writes beside it. The lock files the restore writes are left beside the projects.
     /// </summary>
     public sealed class NugetService : INugetService
     {
@@ -77,20 +74,10 @@ namespace Peldera.SourceResolver
                 childScope.AddDiagnosticBoolValue("nugetConfigFile", !string.IsNullOrEmpty(nugetConfigPath));
                 childScope.AddDiagnosticBoolValue("existingLockFile", _fileSystem.FileExists(lockFilePath));
 
-                var originalLockFiles = ReadLockFiles(projectFilePath);
                 var command = BuildRestoreCommand(projectFilePath, nugetConfigPath);
-                ProcessOutput processOutput;
-                string lockFileContent;
-                try
-                {
-                    Logger.Info($"Executing `{command}` in workingDirectory={projectDirectory}");
-                    processOutput = _commandLineService.ExecuteCommand(projectDirectory, command, true);
-                    lockFileContent = _fileSystem.FileExists(lockFilePath) ? _fileSystem.ReadFile(lockFilePath) : null;
-                }
-                finally
-                {
-                    RestoreLockFiles(originalLockFiles);
-                }
+                Logger.Info($"Executing `{command}` in workingDirectory={projectDirectory}");
+                var processOutput = _commandLineService.ExecuteCommand(projectDirectory, command, true);
+                var lockFileContent = _fileSystem.FileExists(lockFilePath) ? _fileSystem.ReadFile(lockFilePath) : null;
 
                 childScope.AddDiagnosticNumericValue("restoreExitCode", processOutput.ExitCode);
                 childScope.AddDiagnosticBoolValue("lockFileRead", !string.IsNullOrWhiteSpace(lockFileContent));
@@ -180,84 +167,6 @@ namespace Peldera.SourceResolver
             return _fileSystem.FileExists(projectLockFilePath)
                 ? projectLockFilePath
                 : Path.Combine(projectDirectory, DefaultLockFileName);
-        }
-
-        /// <summary>
-        /// The lock file of the project and of every project it references, with its content
-        /// before the restore (null when absent). The restore writes a lock file for each of them.
-        /// </summary>
-        private Dictionary<string, string> ReadLockFiles(string projectFilePath)
-        {
-            return GetReferencedProjects(projectFilePath)
-                .Select(GetLockFilePath)
-                .Distinct(StringComparer.Ordinal)
-                .ToDictionary(path => path, path => _fileSystem.FileExists(path) ? _fileSystem.ReadFile(path) : null);
-        }
-
-        private void RestoreLockFiles(Dictionary<string, string> originalLockFiles)
-        {
-            foreach (var (path, originalContent) in originalLockFiles)
-            {
-                if (!_fileSystem.FileExists(path))
-                {
-                    continue;
-                }
-
-                if (originalContent == null || _fileSystem.ReadFile(path) != originalContent)
-                {
-                    _fileSystem.RestoreContent(path, originalContent);
-                }
-            }
-        }
-
-        /// <summary>
-        /// The project and the projects its ProjectReference items name, followed from file to
-        /// file. References built from MSBuild properties cannot be followed and are skipped.
-        /// </summary>
-        private static IReadOnlyCollection<string> GetReferencedProjects(string projectFilePath)
-        {
-            var projects = new List<string>();
-            var visited = new HashSet<string>(StringComparer.Ordinal);
-            var pending = new Stack<string>();
-            pending.Push(projectFilePath);
-            while (pending.Count > 0)
-            {
-                var project = pending.Pop();
-                if (!visited.Add(project) || !File.Exists(project))
-                {
-                    continue;
-                }
-
-                projects.Add(project);
-                foreach (var reference in ReadProjectReferences(project))
-                {
-                    pending.Push(reference);
-                }
-            }
-
-            return projects;
-        }
-
-        private static IEnumerable<string> ReadProjectReferences(string projectFilePath)
-        {
-            try
-            {
-                var projectDirectory = Path.GetDirectoryName(projectFilePath) ?? string.Empty;
-                return XDocument.Load(projectFilePath)
-                    .Descendants()
-                    .Where(element => element.Name.LocalName == "ProjectReference")
-                    .Select(element => (string)element.Attribute("Include"))
-                    .Where(include => !string.IsNullOrWhiteSpace(include) && !include.Contains("$(", StringComparison.Ordinal))
-                    .SelectMany(include => include.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                    .Select(include => Path.GetFullPath(Path.Combine(projectDirectory,
-                        include.Replace('\\', Path.DirectorySeparatorChar))))
-                    .ToList();
-            }
-            catch (Exception e) when (e is XmlException || e is IOException || e is UnauthorizedAccessException)
-            {
-                Logger.Warning($"Could not read the project references of {projectFilePath}", e);
-                return Enumerable.Empty<string>();
-            }
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace ScaResolver.Tests
         [Fact]
         public void AnSdkProjectResolvesToItsPackagesPerTargetFramework()
         {
-            var results = Scan(
+            var (project, results) = Scan(
                 (Path.Combine("app", "app.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFrameworks>netstandard2.0;net6.0</TargetFrameworks></PropertyGroup><ItemGroup>" +
                     "<PackageReference Include=\"Serilog.Sinks.Console\" Version=\"6.0.0\" /><ProjectReference Include=\"../lib/lib.csproj\" /></ItemGroup></Project>"),
                 (Path.Combine("lib", "lib.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFrameworks>netstandard2.0;net6.0</TargetFrameworks></PropertyGroup><ItemGroup>" +
@@ -26,12 +26,14 @@ namespace ScaResolver.Tests
             Assert.DoesNotContain(app.Keys, key => key.StartsWith("lib@"));
             var bad = results[Path.Combine("bad", "bad.csproj")];
             Assert.Equal(("FailedToResolve", "Nuget package manager failed - Failed to restore NuGet dependencies"), ProgramRun.Status(bad));
+            Assert.True(File.Exists(Path.Combine(project, "app", "packages.lock.json")));
+            Assert.True(File.Exists(Path.Combine(project, "lib", "packages.lock.json")));
         }
 
         [Fact]
         public void APackagesConfigListsItsPackagesAsDirect()
         {
-            var results = Scan(("packages.config", "<?xml version=\"1.0\" encoding=\"utf-8\"?><packages><package id=\"Newtonsoft.Json\" version=\"12.0.1\" targetFramework=\"net472\" /></packages>"));
+            var (_, results) = Scan(("packages.config", "<?xml version=\"1.0\" encoding=\"utf-8\"?><packages><package id=\"Newtonsoft.Json\" version=\"12.0.1\" targetFramework=\"net472\" /></packages>"));
 
             Assert.Equal(("direct", "Net472", ""), Packages(results["packages.config"])["Newtonsoft.Json@12.0.1"]);
         }
@@ -47,7 +49,7 @@ namespace ScaResolver.Tests
             Assert.ThrowsAny<Exception>(() => NugetTargetFrameworkStandardizer.GetStandard("net6.0"));
         }
 
-        private static System.Collections.Generic.Dictionary<string, JToken> Scan(params (string Path, string Content)[] files)
+        private static (string Project, System.Collections.Generic.Dictionary<string, JToken> Results) Scan(params (string Path, string Content)[] files)
         {
             var folder = ProgramRun.NewFolder();
             foreach (var (path, content) in files)
@@ -55,7 +57,7 @@ namespace ScaResolver.Tests
                 ProgramRun.Write(Path.Combine(folder, "project"), path, content);
             }
 
-            return ProgramRun.Scan(folder, "project", "nuget");
+            return (Path.Combine(folder, "project"), ProgramRun.Scan(folder, "project", "nuget"));
         }
 
         private static System.Collections.Generic.Dictionary<string, (string, string, string)> Packages(JToken result) =>
