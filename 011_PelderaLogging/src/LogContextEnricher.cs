@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 
 namespace Peldera.Logging
@@ -12,7 +13,7 @@ namespace Peldera.Logging
     {
         public IDisposable Enrich(IDictionary<string, object> properties)
         {
-            ArgumentNullException.ThrowIfNull(properties);
+            Ensure.NotNull(nameof(properties), properties);
 
             return LogContextProperties.Push(properties);
         }

@@ -19,7 +19,7 @@ namespace Peldera.Logging
 
         public static IDisposable Push(IEnumerable<KeyValuePair<string, object>> properties)
         {
-            ILogEventEnricher[] enrichers = properties
+            var enrichers = properties
                 .Where(pair => !string.IsNullOrEmpty(pair.Key) && pair.Key != OriginalFormatKey)
                 .Select(pair => (ILogEventEnricher)CreateEnricher(pair.Key, pair.Value))
                 .ToArray();

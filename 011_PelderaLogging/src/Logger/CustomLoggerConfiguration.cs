@@ -23,7 +23,7 @@ namespace Peldera.Logging.Logger
 
         /// <summary>
         /// Name of the minimum Serilog level ("Verbose", "Debug", "Information", "Warning",
-        /// "Error", "Fatal"); "Information" when empty or unknown.
+        /// "Error", "Fatal"); "Information" when it is a number that names no level.
         /// </summary>
         public string LogEventLevel { get; set; }
     }

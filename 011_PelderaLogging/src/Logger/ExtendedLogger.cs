@@ -16,7 +16,6 @@ namespace Peldera.Logging.Logger
     internal sealed class ExtendedLogger : IExtendedLogger
     {
         private const string ExtraDataPropertyName = "ExtraData";
-        private const string EventIdPropertyName = "EventId";
         private const string ScopePropertyName = "Scope";
 
         private readonly string _name;
@@ -64,39 +63,29 @@ namespace Peldera.Logging.Logger
                 return;
             }
 
-            LogEventLevel level = ToSerilogLevel(logLevel);
-            Serilog.ILogger logger = GetSerilogLogger();
+            var level = ToSerilogLevel(logLevel);
+            var logger = GetSerilogLogger();
             if (!logger.IsEnabled(level))
             {
                 return;
             }
 
-            string message = formatter != null ? formatter(state, exception) : state?.ToString();
+            var message = formatter != null ? formatter(state, exception) : state?.ToString();
             var properties = new Dictionary<string, LogEventProperty>();
 
             if (state is IEnumerable<KeyValuePair<string, object>> pairs)
             {
                 foreach (var pair in pairs.Where(pair => !string.IsNullOrEmpty(pair.Key) && pair.Key != LogContextProperties.OriginalFormatKey))
                 {
-                    bool destructure = pair.Key[0] != '$';
-                    string name = pair.Key.Length > 1 && (pair.Key[0] == '@' || pair.Key[0] == '$') ? pair.Key.Substring(1) : pair.Key;
-                    object value = destructure ? pair.Value : pair.Value?.ToString();
+                    var destructure = pair.Key[0] != '$';
+                    var name = pair.Key.Length > 1 && (pair.Key[0] == '@' || pair.Key[0] == '$') ? pair.Key.Substring(1) : pair.Key;
+                    var value = destructure ? pair.Value : pair.Value?.ToString();
 
-                    if (logger.BindProperty(name, value, destructure, out LogEventProperty property))
+                    if (logger.BindProperty(name, value, destructure, out var property))
                     {
                         properties[property.Name] = property;
                     }
                 }
-            }
-
-            if (eventId.Id != 0 || eventId.Name != null)
-            {
-                var eventIdValue = new StructureValue(new[]
-                {
-                    new LogEventProperty("Id", new ScalarValue(eventId.Id)),
-                    new LogEventProperty("Name", new ScalarValue(eventId.Name))
-                });
-                properties[EventIdPropertyName] = new LogEventProperty(EventIdPropertyName, eventIdValue);
             }
 
             logger.Write(CreateEvent(level, message, exception, properties.Values));
@@ -123,7 +112,7 @@ namespace Peldera.Logging.Logger
 
         private void Write(LogEventLevel level, string message, Exception exception, object extraData)
         {
-            Serilog.ILogger logger = GetSerilogLogger();
+            var logger = GetSerilogLogger();
             if (!logger.IsEnabled(level))
             {
                 return;
@@ -138,7 +127,7 @@ namespace Peldera.Logging.Logger
             }
 
             var properties = new List<LogEventProperty>();
-            if (extraData != null && logger.BindProperty(ExtraDataPropertyName, extraData, destructureObjects: true, out LogEventProperty property))
+            if (extraData != null && logger.BindProperty(ExtraDataPropertyName, extraData, destructureObjects: true, out var property))
             {
                 properties.Add(property);
             }
@@ -151,7 +140,7 @@ namespace Peldera.Logging.Logger
         /// </summary>
         private static LogEvent CreateEvent(LogEventLevel level, string message, Exception exception, IEnumerable<LogEventProperty> properties)
         {
-            string text = message ?? string.Empty;
+            var text = message ?? string.Empty;
             var template = new MessageTemplate(text, new MessageTemplateToken[] { new TextToken(text) });
 
             return new LogEvent(DateTimeOffset.Now, level, exception, template, properties);
@@ -159,13 +148,13 @@ namespace Peldera.Logging.Logger
 
         private Serilog.ILogger GetSerilogLogger()
         {
-            ExtendedLoggerFactory factory = LogManager.CurrentFactory;
+            var factory = LogManager.CurrentFactory;
             if (factory == null)
             {
                 return Serilog.Core.Logger.None;
             }
 
-            Target target = _target;
+            var target = _target;
             if (target == null || !ReferenceEquals(target.Factory, factory))
             {
                 target = new Target(factory, factory.CreateSerilogLogger(_name));

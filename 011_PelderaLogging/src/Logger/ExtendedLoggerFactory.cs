@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Peldera.Infra;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -24,9 +25,9 @@ namespace Peldera.Logging.Logger
 
         public ExtendedLoggerFactory(CustomLoggerConfiguration configuration, List<ILogEventEnricher> enrichers)
         {
-            ArgumentNullException.ThrowIfNull(configuration);
+            Ensure.NotNull(nameof(configuration), configuration);
 
-            LoggerConfiguration loggerConfiguration = new LoggerConfiguration()
+            var loggerConfiguration = new LoggerConfiguration()
                 .MinimumLevel.Is(ParseLevel(configuration.LogEventLevel))
                 .Enrich.FromLogContext();
 
@@ -35,8 +36,8 @@ namespace Peldera.Logging.Logger
                 loggerConfiguration.Enrich.With(enrichers.Where(enricher => enricher != null).ToArray());
             }
 
-            ITextFormatter formatter = configuration.Pretty
-                ? new PrettyTextFormatter()
+            var formatter = configuration.Pretty
+                ? (ITextFormatter) new PrettyTextFormatter()
                 : new JsonFormatter(renderMessage: true);
 
             if (configuration.EnableStdout)
@@ -51,7 +52,7 @@ namespace Peldera.Logging.Logger
                 // The rolling sink puts the date between the prefix and the extension, e.g.
                 // ScaResolver-20240131.log. Unbuffered, each event reaches the file before the
                 // call returns, so nothing is lost when the process ends through Environment.Exit.
-                string path = Path.Combine(configuration.LogFileLocation, GetFileNamePrefix() + "-" + FileExtension);
+                var path = Path.Combine(configuration.LogFileLocation, GetFileNamePrefix() + "-" + FileExtension);
                 loggerConfiguration.WriteTo.File(
                     formatter,
                     path,
@@ -76,28 +77,19 @@ namespace Peldera.Logging.Logger
         }
 
         /// <summary>
-        /// Reads a Serilog level name, case-insensitively.
+        /// Reads the name of a Serilog level. A level that Configuration.ini gives as a number
+        /// naming no level (e.g. LogLevel=42) arrives as that number and gives Information.
         /// </summary>
         private static LogEventLevel ParseLevel(string value)
         {
-            if (string.IsNullOrWhiteSpace(value))
-            {
-                return LogEventLevel.Information;
-            }
+            var level = Enum.Parse<LogEventLevel>(value);
 
-            string name = value.Trim();
-
-            if (Enum.TryParse(name, ignoreCase: true, out LogEventLevel level) && Enum.IsDefined(level) && !char.IsDigit(name[0]))
-            {
-                return level;
-            }
-
-            return LogEventLevel.Information;
+            return Enum.IsDefined(level) ? level : LogEventLevel.Information;
         }
 
         private static string GetFileNamePrefix()
         {
-            string name = Assembly.GetEntryAssembly()?.GetName().Name;
+            var name = Assembly.GetEntryAssembly()?.GetName().Name;
 
             return string.IsNullOrWhiteSpace(name) ? DefaultFileNamePrefix : name;
         }

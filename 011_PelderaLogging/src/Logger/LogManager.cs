@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 
 namespace Peldera.Logging.Logger
@@ -26,9 +27,9 @@ namespace Peldera.Logging.Logger
         /// </summary>
         public static void Initialize(ExtendedLoggerFactory factory)
         {
-            ArgumentNullException.ThrowIfNull(factory);
+            Ensure.NotNull(nameof(factory), factory);
 
-            ExtendedLoggerFactory previous = Interlocked.Exchange(ref _factory, factory);
+            var previous = Interlocked.Exchange(ref _factory, factory);
             if (previous != null && !ReferenceEquals(previous, factory))
             {
                 previous.Dispose();
@@ -41,14 +42,14 @@ namespace Peldera.Logging.Logger
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static IExtendedLogger GetCurrentClassLogger()
         {
-            Type callerType = new StackFrame(1, false).GetMethod()?.DeclaringType;
+            var callerType = new StackFrame(1, false).GetMethod()?.DeclaringType;
 
             return GetLogger(callerType == null ? UnknownLoggerName : LoggerNames.For(callerType));
         }
 
         public static IExtendedLogger GetLogger(Type type)
         {
-            ArgumentNullException.ThrowIfNull(type);
+            Ensure.NotNull(nameof(type), type);
 
             return GetLogger(LoggerNames.For(type));
         }

@@ -12,7 +12,7 @@ namespace Peldera.Logging.Logger
     {
         public static string For(Type type)
         {
-            Type named = type;
+            var named = type;
             while (named.DeclaringType != null && IsCompilerGenerated(named))
             {
                 named = named.DeclaringType;
@@ -33,8 +33,8 @@ namespace Peldera.Logging.Logger
                 return type.Name;
             }
 
-            string name = type.Name;
-            int arityMark = name.IndexOf('`');
+            var name = type.Name;
+            var arityMark = name.IndexOf('`');
             if (arityMark >= 0)
             {
                 name = name.Substring(0, arityMark);
@@ -42,9 +42,9 @@ namespace Peldera.Logging.Logger
 
             // Nested generic types carry their outer types' arguments first; only their own are
             // written after their own name.
-            Type[] arguments = type.GetGenericArguments();
-            int outerArgumentCount = type.IsNested ? type.DeclaringType.GetGenericArguments().Length : 0;
-            Type[] ownArguments = arguments.Skip(outerArgumentCount).ToArray();
+            var arguments = type.GetGenericArguments();
+            var outerArgumentCount = type.IsNested ? type.DeclaringType.GetGenericArguments().Length : 0;
+            var ownArguments = arguments.Skip(outerArgumentCount).ToArray();
             if (ownArguments.Length > 0)
             {
                 name += "<" + string.Join(", ", ownArguments.Select(argument => Format(argument, qualified: false))) + ">";

@@ -22,7 +22,7 @@ namespace Peldera.Logging.Logger
         {
             _lineFormatter.Format(logEvent, output);
 
-            bool first = true;
+            var first = true;
             foreach (var property in logEvent.Properties)
             {
                 if (property.Key == Constants.SourceContextPropertyName)

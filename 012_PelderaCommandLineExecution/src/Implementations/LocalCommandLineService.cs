@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Peldera.CommandLineExecution.Abstractions;
+using Peldera.Infra;
 using OperatingSystem = Peldera.CommandLineExecution.Utilities.OperatingSystem;
 
 namespace Peldera.CommandLineExecution.Implementations
@@ -36,9 +37,9 @@ namespace Peldera.CommandLineExecution.Implementations
         public LocalCommandLineService(ILogger logger, ICommandExecutionInterceptor commandExecutionInterceptor,
             IFileSystemUtility fileSystemUtility)
         {
-            ArgumentNullException.ThrowIfNull(logger);
-            ArgumentNullException.ThrowIfNull(commandExecutionInterceptor);
-            ArgumentNullException.ThrowIfNull(fileSystemUtility);
+            Ensure.NotNull(nameof(logger), logger);
+            Ensure.NotNull(nameof(commandExecutionInterceptor), commandExecutionInterceptor);
+            Ensure.NotNull(nameof(fileSystemUtility), fileSystemUtility);
 
             _logger = logger;
             _commandExecutionInterceptor = commandExecutionInterceptor;
@@ -54,15 +55,14 @@ namespace Peldera.CommandLineExecution.Implementations
         public ProcessOutput ExecuteCommand(string workingDirectory, string command, ProcessCapture capture,
             IDictionary<string, string> environmentVariables = null)
         {
-            ArgumentNullException.ThrowIfNull(workingDirectory);
-            ArgumentNullException.ThrowIfNull(command);
-            ArgumentNullException.ThrowIfNull(capture);
+            Ensure.NotNull(nameof(workingDirectory), workingDirectory);
+            Ensure.NotNull(nameof(command), command);
+            Ensure.NotNull(nameof(capture), capture);
 
             var processInfo = _commandExecutionInterceptor.AdaptExecutionParams(
                 GetShell(), GetShellArguments(command), environmentVariables);
 
-            _logger.LogDebug("Executing command '{Command}' in '{WorkingDirectory}' through '{ProcessName}'",
-                command, workingDirectory, processInfo.ProcessName);
+            _logger.LogDebug($"Executing command '{command}' in '{workingDirectory}' through '{processInfo.ProcessName}'");
 
             var startInfo = new ProcessStartInfo
             {
@@ -84,7 +84,7 @@ namespace Peldera.CommandLineExecution.Implementations
             }
             catch (Exception e) when (e is Win32Exception || e is InvalidOperationException || e is PlatformNotSupportedException)
             {
-                _logger.LogError(e, "Command '{Command}' could not be started in '{WorkingDirectory}'", command, workingDirectory);
+                _logger.LogError(e, $"Command '{command}' could not be started in '{workingDirectory}'");
                 return new ProcessOutput(string.Empty, $"Could not start '{processInfo.ProcessName}': {e.Message}",
                     StartFailureExitCode);
             }
@@ -95,14 +95,14 @@ namespace Peldera.CommandLineExecution.Implementations
             process.WaitForExit();
             Task.WaitAll(outputTask, errorTask);
 
-            _logger.LogDebug("Command '{Command}' exited with code {ExitCode}", command, process.ExitCode);
+            _logger.LogDebug($"Command '{command}' exited with code {process.ExitCode}");
 
             return new ProcessOutput(outputTask.Result, errorTask.Result, process.ExitCode);
         }
 
         public ProcessOutput ExecuteCommandAndReadOutputFile(string workingDirectory, string command)
         {
-            ArgumentNullException.ThrowIfNull(command);
+            Ensure.NotNull(nameof(command), command);
 
             var outputFilePath = _fileSystemUtility.GetTempFilePath();
             try
@@ -266,7 +266,7 @@ namespace Peldera.CommandLineExecution.Implementations
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
-                _logger.LogWarning(e, "Could not delete the temporary output file '{Path}'", path);
+                _logger.LogWarning(e, $"Could not delete the temporary output file '{path}'");
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
+using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 
 namespace Peldera.Logging.Apm.Extensions
@@ -19,10 +20,10 @@ namespace Peldera.Logging.Apm.Extensions
         /// </summary>
         public static async Task CaptureSpan(this IExtendedLogger logger, string name, Func<Task> func, string type = null)
         {
-            ArgumentNullException.ThrowIfNull(logger);
-            ArgumentNullException.ThrowIfNull(func);
+            Ensure.NotNull(nameof(logger), logger);
+            Ensure.NotNull(nameof(func), func);
 
-            Stopwatch stopwatch = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             try
             {
                 await func();
@@ -42,10 +43,10 @@ namespace Peldera.Logging.Apm.Extensions
         /// </summary>
         public static async Task<T> CaptureSpan<T>(this IExtendedLogger logger, string name, Func<Task<T>> func, string type = null)
         {
-            ArgumentNullException.ThrowIfNull(logger);
-            ArgumentNullException.ThrowIfNull(func);
+            Ensure.NotNull(nameof(logger), logger);
+            Ensure.NotNull(nameof(func), func);
 
-            Stopwatch stopwatch = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             T result;
             try
             {
@@ -65,9 +66,9 @@ namespace Peldera.Logging.Apm.Extensions
         private static void LogSpan(IExtendedLogger logger, string name, string type, Stopwatch stopwatch, Exception exception)
         {
             stopwatch.Stop();
-            string spanType = type ?? DefaultSpanType;
-            double durationMs = stopwatch.Elapsed.TotalMilliseconds;
-            string outcome = exception == null ? "Success" : "Failure";
+            var spanType = type ?? DefaultSpanType;
+            var durationMs = stopwatch.Elapsed.TotalMilliseconds;
+            var outcome = exception == null ? "Success" : "Failure";
 
             logger.Debug(
                 $"Span {name} ({spanType}) ended: {outcome} after {durationMs:0.###} ms",
