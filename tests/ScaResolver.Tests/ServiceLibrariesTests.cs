@@ -173,7 +173,11 @@ namespace ScaResolver.Tests
             Assert.Throws<ArgumentException>(() => module.RegisterCancellationToken(CancellationToken.None));
 
             module.StartTasks();
-            await Task.Delay(300);
+            for (var waited = 0; Volatile.Read(ref runs) < 2 && waited < 5000; waited += 50)
+            {
+                await Task.Delay(50);
+            }
+
             stop.Cancel();
             Assert.True(module.StopAsync().Wait(5000), "The periodic task did not end");
             Assert.True(runs >= 2);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Microsoft.Extensions.Logging;
 using Peldera.Logging.Abstractions.Interfaces;
 using Serilog.Events;
@@ -63,32 +62,7 @@ namespace Peldera.Logging.Logger
                 return;
             }
 
-            var level = ToSerilogLevel(logLevel);
-            var logger = GetSerilogLogger();
-            if (!logger.IsEnabled(level))
-            {
-                return;
-            }
-
-            var message = formatter != null ? formatter(state, exception) : state?.ToString();
-            var properties = new Dictionary<string, LogEventProperty>();
-
-            if (state is IEnumerable<KeyValuePair<string, object>> pairs)
-            {
-                foreach (var pair in pairs.Where(pair => !string.IsNullOrEmpty(pair.Key) && pair.Key != LogContextProperties.OriginalFormatKey))
-                {
-                    var destructure = pair.Key[0] != '$';
-                    var name = pair.Key.Length > 1 && (pair.Key[0] == '@' || pair.Key[0] == '$') ? pair.Key.Substring(1) : pair.Key;
-                    var value = destructure ? pair.Value : pair.Value?.ToString();
-
-                    if (logger.BindProperty(name, value, destructure, out var property))
-                    {
-                        properties[property.Name] = property;
-                    }
-                }
-            }
-
-            logger.Write(CreateEvent(level, message, exception, properties.Values));
+            Write(ToSerilogLevel(logLevel), formatter != null ? formatter(state, exception) : state?.ToString(), exception, null);
         }
 
         public bool IsEnabled(LogLevel logLevel)
