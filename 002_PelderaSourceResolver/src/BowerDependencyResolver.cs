@@ -38,8 +38,8 @@ namespace Peldera.SourceResolver
                 // The cast is valid because the default v1 argument makes CheckPreRequisites build
                 // a DependencyResolutionResultV1.
                 var result = (DependencyResolutionResultV1) CheckPreRequisites(baseDirectory, relativeFilePath);
-                // A missing Bower install comes back as Disabled and is returned as is, so the
-                // package manager is never called.
+                // A missing Bower install comes back as BowerNotAvailable and is returned as is, so
+                // the package manager is never called.
                 if (result == null || result.DependencyResolverStatus == DependencyResolverStatus.BowerNotAvailable)
                 {
                     return result;
@@ -58,7 +58,7 @@ namespace Peldera.SourceResolver
                     var treeRows = _bowerService.ResolveDependencyTree(workingDirectory: baseDirPath, bowerrcFilePath: bowerResolveOptions?.ConfigFilePath);
 
                     var rootDependencyTree = TextTreeDependencyResolver<BowerTextTreeRow>.ResolveTreeDependencies(treeRows);
-                    // A null tree adds nothing, leaving the result Success with no dependencies.
+                    // A null tree adds nothing, leaving the result with no dependencies.
                     result.Dependencies.AddRange(rootDependencyTree.EmptyIfNull());
 
                     // The partial flag is read after the tree call, since that call is what sets
@@ -108,8 +108,8 @@ namespace Peldera.SourceResolver
                 dependencyResolutionService.ResetDependencyResolution();
                 dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
                 dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Bower);
-                // Failed is the starting status, so any path that does not set another one ends as
-                // Failed.
+                // FailedToResolve is the starting status, so any path that does not set another one
+                // ends as FailedToResolve.
                 dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
 
                 if (result == null || result.DependencyResolverStatus == DependencyResolverStatus.BowerNotAvailable)
@@ -169,8 +169,8 @@ namespace Peldera.SourceResolver
         #endregion
 
         /// <summary>
-        /// Returns Disabled when Bower is not installed and Success otherwise; v1 picks the result
-        /// type, V1 or V2.
+        /// Returns BowerNotAvailable when Bower is not installed and FullResults otherwise; v1 picks
+        /// the result type, V1 or V2.
         /// </summary>
         private DependencyResolutionResult CheckPreRequisites(string baseDirectory, string relativeFilePath, bool v1 = true)
         {
@@ -198,7 +198,7 @@ namespace Peldera.SourceResolver
                 return result;
             }
 
-            // Success here only means the prerequisites are met; callers replace it once
+            // FullResults here only means the prerequisites are met; callers replace it once
             // resolution runs.
             result.DependencyResolverStatus = DependencyResolverStatus.FullResults;
 

@@ -61,8 +61,8 @@ namespace Peldera.SourceResolver
 
                         result = TryResolveDependencies(_composerPartialResultFallbackService.Value, relativeFilePath, fullFilePath);
 
-                        // Success after an earlier failure is reported as PartialSuccess; success
-                        // after an empty result stays Success.
+                        // FullResults after an earlier failure is reported as PartialResults;
+                        // FullResults after an empty result stays FullResults.
                         if (hasFailure && result.DependencyResolverStatus == DependencyResolverStatus.FullResults)
                         {
                             MarkAsPartialResult(result);
@@ -133,8 +133,8 @@ namespace Peldera.SourceResolver
 
         private static bool HasDependencyResolutionFailed(DependencyResolutionResult result)
         {
-            // Only Failed and UnexpectedFailure count; Unknown and PackageManagerNotInstalled do
-            // not bring in the fallback.
+            // Only FailedToResolve counts; ShouldNotBeResolved, ComposerNotAvailable and the
+            // other statuses do not bring in the fallback.
             return result.DependencyResolverStatus is DependencyResolverStatus.FailedToResolve;
         }
 
@@ -154,7 +154,7 @@ namespace Peldera.SourceResolver
             var result = new DependencyResolutionResultV1() {PackageManagerFile = relativeFilePath, ResolvingModuleType = ResolvingModuleType.Composer, DependencyResolverStatus = DependencyResolverStatus.ComposerNotAvailable};
 
             // Lock files match the supported patterns but are skipped here and reported as
-            // Unknown.
+            // ShouldNotBeResolved.
             if (!ShouldResolveFile(fullFilePath))
             {
                 result.DependencyResolverStatus = DependencyResolverStatus.ShouldNotBeResolved;
@@ -198,7 +198,7 @@ namespace Peldera.SourceResolver
             _dependencyResolutionService.ResetDependencyResolution();
             _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
             _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Composer);
-            // PackageManagerNotInstalled is the default kept when the install check fails.
+            // ComposerNotAvailable is the default kept when the install check fails.
             _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.ComposerNotAvailable);
 
             if (!ShouldResolveFile(fullFilePath))

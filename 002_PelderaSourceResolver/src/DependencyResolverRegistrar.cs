@@ -62,8 +62,10 @@ namespace Peldera.SourceResolver
             builder.RegisterType<JsonParser>().As<IJsonFileParser>().SingleInstance();
             
             // Each resolver carries DependencyResolverMetadata whose DependencyType says whether
-            // it handles runtime dependencies, tooling dependencies or both. Code that filters
-            // resolvers by that metadata picks them up from these values.
+            // it handles runtime dependencies, tooling dependencies or both. Nothing reads these
+            // values, but DependencyResolvingService takes the resolvers as
+            // Lazy<IDependencyResolver, DependencyResolverMetadata>, which Autofac builds only for
+            // a registration that has them; it groups the resolvers by their own DependencyType.
             builder.RegisterType<NpmDependencyResolver>().AsImplementedInterfaces().WithMetadata<DependencyResolverMetadata>(cfg =>
             {
                 cfg.For(drm => drm.DependencyType, DependencyUsage.RuntimeAndTooling);

@@ -73,7 +73,7 @@ namespace Peldera.SourceResolver
             }
 
             // These types are dropped without any result at all, unlike config.IsIgnored above,
-            // which still reports an Ignored status for the file.
+            // which still reports the file with the status UserExcluded.
             if (IsIgnored(config))
                 return OptionalValue<ResolutionResults>.Ignored;
 

@@ -52,9 +52,9 @@ namespace Peldera.SourceResolver
         public DependencyType DependencyType => DependencyType.GRADLE;
 
         /// <summary>
-        /// Saves the build file, rewrites its deprecated task syntax, runs Gradle, and on a general
-        /// error may retry against a fallback project. Every saved file is written back in finally,
-        /// including when an exception escapes.
+        /// Saves the build file, rewrites its deprecated task syntax, runs Gradle, and on
+        /// FailedToResolve may retry against a fallback project. Every saved file is written back
+        /// in finally, including when an exception escapes.
         /// </summary>
         public DependencyResolutionResult ResolveDependencies(string baseDirectory, string relativeFilePath, ResolveOptions resolveOptions, IScanMetadataCollectionScope scope)
         {
@@ -87,8 +87,10 @@ namespace Peldera.SourceResolver
                 var workingDirectory = Path.GetDirectoryName(fullFilePath);
                 var result = TryResolveDependencies(relativeFilePath, useGradleWrapper, workingDirectory, ignoreFailedPackages, modules);
                 
-                // Only GeneralError starts the fallback. Failures such as GradleNotFound or a
-                // package manager status are returned as they are.
+                // Only FailedToResolve starts the fallback: a gradle run that exits with an error
+                // (other than the missing gradle.properties) or any unexpected exception. Statuses
+                // such as GradleNotAvailable, PrerequisiteFailed, GradlePropertiesFileMissing or
+                // PrivateArtifactoryInaccessible are returned as they are.
                 var partialResult = result.DependencyResolverStatus == DependencyResolverStatus.FailedToResolve;
                 if (_scanArguments.ShouldResolvePartialResults && partialResult)
                 {
@@ -97,7 +99,7 @@ namespace Peldera.SourceResolver
                     KeepModuleFiles(originalContentOfFiles, workingDirectory, modules);
                     _fallbackService.GenerateFallbackProject(workingDirectory, modules);
                     result = TryResolveDependencies(relativeFilePath, useGradleWrapper, workingDirectory, ignoreFailedPackages, modules);
-                    // A fallback run that succeeds is still reported as PartialFallBack. Any other
+                    // A fallback run that succeeds is still reported as PartialResults. Any other
                     // status from the retry is passed through unchanged.
                     result.DependencyResolverStatus = result.DependencyResolverStatus == DependencyResolverStatus.FullResults
                         ? DependencyResolverStatus.PartialResults
@@ -213,8 +215,8 @@ namespace Peldera.SourceResolver
             _dependencyResolutionService.ResetDependencyResolution();
             _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
             _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Gradle);
-            // The status is preset to GradleNotFound so that an early return still reports that
-            // status through the service.
+            // The status is preset to GradleNotAvailable so that an early return still reports
+            // that status through the service.
             _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.GradleNotAvailable);
 
             // Passing false makes CheckPreRequisites build a V2 result, and the cast depends on
@@ -395,7 +397,8 @@ namespace Peldera.SourceResolver
                 return result;
             }
 
-            // This sets the base property with the V1 status enum, even for a V2 result.
+            // FullResults here only means Gradle is installed; callers replace it once resolution
+            // runs.
             result.DependencyResolverStatus = DependencyResolverStatus.FullResults;
 
             return result;

@@ -104,14 +104,14 @@ namespace Peldera.SourceResolver
                 }
 
                 DependencyResolutionResult result = TryResolveDependencies(_npmService, baseDirectory, relativeFilePath, resolveOptions);
-                // Only ResolverFailed and FailedRuntimeError trigger a retry. Statuses such as
-                // LernaNotInstalled, MissingPrerequisite or PartialResult keep the first result.
+                // Only FailedToResolve triggers a retry. Statuses such as LernaNotAvailable,
+                // PrerequisiteFailed or PartialResults keep the first result.
                 var shouldAttemptFallback = result.DependencyResolverStatus == DependencyResolverStatus.FailedToResolve;
                 if (_scanArguments.ShouldResolvePartialResults && _npmPartialResultsFallbackService.HasValue && shouldAttemptFallback)
                 {
                     Logger.Warning($"Could not resolve {relativeFilePath} in standard way, working with fallback logic");
                     result = TryResolveDependencies(_npmPartialResultsFallbackService.Value, baseDirectory, relativeFilePath, resolveOptions);
-                    // A fallback run that succeeds is downgraded to PartialResult, so callers can
+                    // A fallback run that succeeds is downgraded to PartialResults, so callers can
                     // tell its output from a standard resolution. Any failure status from the
                     // fallback is passed through unchanged.
                     result.DependencyResolverStatus = result.DependencyResolverStatus == DependencyResolverStatus.FullResults
@@ -175,8 +175,8 @@ namespace Peldera.SourceResolver
                 {
                     Logger.Warning($"Could not resolve {relativeFilePath} in standard way, working with fallback logic");
                     TryResolveDependenciesNewTree(_npmPartialResultsFallbackService.Value, baseDirectory, relativeFilePath, resolveOptions);
-                    // The same rule as the flat path. Ok from the fallback becomes PartialResult,
-                    // and any other status stays as the fallback reported it.
+                    // The same rule as the flat path. FullResults from the fallback becomes
+                    // PartialResults, and any other status stays as the fallback reported it.
                     _dependencyResolutionService.SetDependencyResolverStatus(_dependencyResolutionService.GetDependencyResolverStatus() == DependencyResolverStatus.FullResults
                         ? DependencyResolverStatus.PartialResults
                         : _dependencyResolutionService.GetDependencyResolverStatus());
@@ -219,7 +219,7 @@ namespace Peldera.SourceResolver
             try
             {
                 // Thrown package-manager errors keep their own status. Any other exception maps to
-                // ResolverFailed, which makes the run eligible for the fallback.
+                // FailedToResolve, which makes the run eligible for the fallback.
                 BootstrapLernaProject(packageJsonFilePath, npmResolveOptions);
                 var dependencyTree = GenerateDependencyTree(packageJsonFilePath, npmResolveOptions?.InstallDependencies ?? false, service, npmResolveOptions?.ConfigFileFullPath);
                 // The tree is generated before the Lerna check. Its count is needed by the
@@ -242,9 +242,9 @@ namespace Peldera.SourceResolver
                 }
 
                 // The tree from the npm listing and the resolved list are compared by count. A
-                // shorter resolved list is reported as PartialResult rather than Ok, because
-                // entries without a version, or marked missing, are dropped while resolving. For
-                // example, 40 listed against 37 resolved gives PartialResult.
+                // shorter resolved list is reported as PartialResults rather than FullResults,
+                // because entries without a version, or marked missing, are dropped while
+                // resolving. For example, 40 listed against 37 resolved gives PartialResults.
                 if (dependencyTree.Dependencies.Count > result.Dependencies.Count)
                 {
                     // NPM fails silently, which may cause us to get incomplete results without being able to detect it. The results list is shorter than the output of 'npm list --all'
@@ -280,8 +280,8 @@ namespace Peldera.SourceResolver
             Ensure.NotNullOrWhitespace(nameof(baseDirectory), baseDirectory);
             Ensure.NotNullOrWhitespace(nameof(relativeFilePath), relativeFilePath);
 
-            // The status is reset to Ok here so that a status left by the first attempt does not
-            // carry into a fallback run.
+            // The status is reset to FullResults here so that a status left by the first attempt
+            // does not carry into a fallback run.
             _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
             var packageJsonFilePath = Path.Combine(baseDirectory, relativeFilePath);
 
@@ -402,7 +402,7 @@ namespace Peldera.SourceResolver
 
             if (!ShouldResolveFile(Path.Combine(baseDirectory, relativeFilePath)))
             {
-                // Files this resolver skips report FileDependencies rather than a failure.
+                // Files this resolver skips report ShouldNotBeResolved rather than a failure.
                 return DependencyResolverStatus.ShouldNotBeResolved;
             }
 

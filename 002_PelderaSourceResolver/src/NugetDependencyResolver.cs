@@ -51,8 +51,8 @@ namespace Peldera.SourceResolver
                     DependencyResolverStatus = DependencyResolverStatus.ShouldNotBeResolved
                 };
 
-                // A missing NuGet tool yields the Default status with no dependencies, not a
-                // failure.
+                // A missing NuGet tool yields the ShouldNotBeResolved status with no dependencies,
+                // not a failure.
                 if (!_nugetService.IsInstalled())
                 {
                     Logger.Error("Nuget package manager is not installed");
@@ -69,8 +69,8 @@ namespace Peldera.SourceResolver
 
                     var lockFile = _nugetService.ResolveDependencies(absoluteFilePath, internalScope, configFile);
 
-                    // Success is set before the lock data is read; an empty lock file therefore
-                    // still reports Success.
+                    // FullResults is set before the lock data is read; an empty lock file therefore
+                    // still reports FullResults.
                     result.DependencyResolverStatus = DependencyResolverStatus.FullResults;
                     if (lockFile.HasValue)
                     {
@@ -87,7 +87,7 @@ namespace Peldera.SourceResolver
                             });
 
                             result.Dependencies.AddRange(allDependencies.Values.EmptyIfNull());
-                            // The lock file's own status replaces Success only when target
+                            // The lock file's own status replaces FullResults only when target
                             // frameworks were found.
                             result.DependencyResolverStatus = lockFile.Value.DependencyResolverStatus;
                         }
@@ -164,7 +164,7 @@ namespace Peldera.SourceResolver
                             // Relationships are linked only after every framework is collected,
                             // because a child may first appear in a later framework.
                             CreateRelationshipBetweenResolvedDependenciesV2(allDependencies);
-                            // This repeats the earlier Success, so the V2 path never takes the
+                            // This repeats the earlier FullResults, so the V2 path never takes the
                             // lock file's status as the V1 path does.
                             _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
                         }

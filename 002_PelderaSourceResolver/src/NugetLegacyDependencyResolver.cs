@@ -52,7 +52,7 @@ namespace Peldera.SourceResolver
                 try
                 {
                     // The whole read and conversion sits inside the try, so a missing file or
-                    // malformed XML becomes an UnexpectedError result and never throws to the
+                    // malformed XML becomes a FailedToResolve result and never throws to the
                     // caller.
                     string fullFilePath = Path.Combine(baseDirectory, relativeFilePath);
 
@@ -72,7 +72,7 @@ namespace Peldera.SourceResolver
                             new HashSet<string> { NugetTargetFrameworkStandardizer.GetLegacyStandard(e.TargetFramework) }));
 
                     // Only the listed packages are reported and no transitive tree is built, which
-                    // is why the status is PartialTreeResolved rather than FullTreeResolved.
+                    // is why the status is PartialResults rather than FullResults.
                     dependencyResolutionResult.Dependencies.AddRange(ResolveDependenciesWithMultipleTargetFrameworksV1(directDependencies));
 
                     dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.PartialResults;
@@ -101,9 +101,8 @@ namespace Peldera.SourceResolver
                 _dependencyResolutionService.ResetDependencyResolution();
                 _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
                 _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Nuget);
-                // The status starts at UnexpectedError and only moves to PartialTreeResolved after
-                // all dependencies are added, so a failure partway still ends with an error
-                // status.
+                // The status starts at FailedToResolve and only moves to PartialResults after all
+                // dependencies are added, so a failure partway still ends with FailedToResolve.
                 _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailedToResolve);
 
                 try
@@ -147,7 +146,7 @@ namespace Peldera.SourceResolver
         private static IEnumerable<NugetLegacyPackage> GetDirectDependenciesFromFile(IScanMetadataCollectionScope internalScope, string fullFilePath)
         {
             // FileMode.Open throws if the file is missing, and the caller turns that exception
-            // into an UnexpectedError result.
+            // into a FailedToResolve result.
             using (var filestream = new FileStream(fullFilePath, FileMode.Open))
             {
                 var serializer = new XmlSerializer(typeof(NugetLegacyPackages));

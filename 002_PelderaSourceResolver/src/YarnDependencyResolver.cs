@@ -85,8 +85,8 @@ namespace Peldera.SourceResolver
             // afterwards.
             var yarnrcFile = GetYarnrcFile(baseDirectory, manifestFileLocation);
 
-            // The status starts as PackageManagerNotInstalled and only changes once the
-            // installation check passes and resolution runs.
+            // The status starts as YarnNotAvailable and only changes once the installation check
+            // passes and resolution runs.
             var dependencyResolutionResult = new DependencyResolutionResultV1
             {
                 PackageManagerFile = relativeFilePath,
@@ -168,8 +168,8 @@ namespace Peldera.SourceResolver
 
             _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
             _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Yarn);
-            // Starts as PackageManagerNotInstalled, so the early return below reports that status
-            // without setting it again.
+            // Starts as YarnNotAvailable, so the early return below reports that status without
+            // setting it again.
             _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.YarnNotAvailable);
 
             var manifestFileLocation = Path.GetDirectoryName(fullManifestFilePath) ?? string.Empty;
@@ -308,8 +308,8 @@ namespace Peldera.SourceResolver
             {
                 _yarnService.RunBuildCommand(workingDirectory);
                 _yarnDependenciesProvider.ParseYarnLockFile(dependencyResolutionService, workingDirectory);
-                // Success is set only after parsing, so a throw during the build or parse leaves
-                // the status to the catch blocks.
+                // FullResults is set only after parsing, so a throw during the build or parse
+                // leaves the status to the catch blocks.
                 dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
 
                 return;

@@ -11,7 +11,8 @@ namespace ScaResolver.CommandLineArgs.Extensions
     {
         /// <summary>
         /// This builds the offline configuration, with flags taking priority over the settings
-        /// file. Missing required values throw ArgumentException while the object initializer runs.
+        /// file. Missing required values (project name, logs directory, result path) throw
+        /// ArgumentException.
         /// </summary>
         public static ScaResolverConfiguration HandleParsedFlags(this OfflineCommandLineFlags flags, IScaResolverConfiguration configuration)
         {

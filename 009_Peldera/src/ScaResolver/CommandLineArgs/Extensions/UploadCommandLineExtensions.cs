@@ -49,9 +49,9 @@ namespace ScaResolver.CommandLineArgs.Extensions
 
 			scaResolverConfiguration.ReportPath = flags.ReportPath;
 
-			// An absent report type list becomes empty; a single NoScan entry is kept as is.
+			// An absent report type list becomes empty; a single None entry is kept as is.
 			var reportTypes = flags.ReportType.EmptyIfNull().ToList();
-			//When "no scan" is requested together with other types, "no scan" is dropped and the other types are generated
+			//When None is requested together with other types, None is dropped and the other types are generated
 			if (reportTypes.Count > 1)
 			{
 				if (reportTypes.Any(x => x == ReportType.None))
