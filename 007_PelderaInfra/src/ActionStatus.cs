@@ -13,16 +13,6 @@ namespace Peldera.Infra
         /// <summary>
         /// The action finished successfully.
         /// </summary>
-        Succeeded,
-
-        /// <summary>
-        /// The action finished with a failure.
-        /// </summary>
-        Failed,
-
-        /// <summary>
-        /// The action was cancelled before it finished.
-        /// </summary>
-        Cancelled
+        Succeeded
     }
 }

@@ -17,8 +17,8 @@ namespace Peldera.Infra
         public bool AllowDefault { get; set; }
 
         /// <summary>
-        /// Gets or sets the value a missing property takes when <see cref="AllowDefault"/> is set. Null means the
-        /// default of the property's type.
+        /// Gets or sets the value a missing property takes when <see cref="AllowDefault"/> is set. It is used as
+        /// given, so it must have the property's type; null means the default of that type.
         /// </summary>
         [CanBeNull]
         public object DefaultValue { get; set; }

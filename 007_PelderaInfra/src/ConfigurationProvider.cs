@@ -20,6 +20,7 @@ namespace Peldera.Infra
         /// <remarks>
         /// An object implementing the interface is created; its properties hold the loaded values and any
         /// setter replaces them.
+        /// Only the properties the interface declares itself are loaded, not those of interfaces it inherits.
         /// A property without <see cref="ConfigurationOptionsAttribute"/>, or whose attribute does not allow a
         /// default, must have its variable set.
         /// </remarks>
@@ -30,12 +31,12 @@ namespace Peldera.Infra
         public T LoadFromEnvironmentVariables<T>() where T : class
         {
             var values = new Dictionary<string, object>();
-            foreach (var property in GetInterfaceProperties(typeof(T)))
+            foreach (var property in typeof(T).GetProperties())
             {
                 var attribute = property.GetCustomAttribute<ConfigurationOptionsAttribute>();
                 values[property.Name] = TryReadProperty(property, attribute, out var value)
                     ? value
-                    : ConvertDefault(property, attribute?.DefaultValue);
+                    : DefaultOf(property, attribute?.DefaultValue);
             }
 
             var proxy = DispatchProxy.Create<T, ConfigurationProxy>();
@@ -77,22 +78,10 @@ namespace Peldera.Infra
             }
         }
 
-        private static object ConvertDefault(PropertyInfo property, [CanBeNull] object defaultValue)
+        private static object DefaultOf(PropertyInfo property, [CanBeNull] object defaultValue)
         {
             var type = property.PropertyType;
-            if (defaultValue == null)
-            {
-                return type.IsValueType ? Activator.CreateInstance(type) : null;
-            }
-
-            if (type.IsInstanceOfType(defaultValue))
-            {
-                return defaultValue;
-            }
-
-            // Attribute arguments are constants, so a default may be given in another type than the
-            // property's, for example an int for a long.
-            return ConvertValue(Convert.ToString(defaultValue, CultureInfo.InvariantCulture), type);
+            return defaultValue ?? (type.IsValueType ? Activator.CreateInstance(type) : null);
         }
 
         private static object ConvertValue([NotNull] string rawValue, [NotNull] Type type)
@@ -102,30 +91,7 @@ namespace Peldera.Infra
                 return rawValue;
             }
 
-            var trimmed = rawValue.Trim();
-            if (type == typeof(bool))
-            {
-                // Besides true and false, the usual switch spellings 1/0, yes/no and on/off are accepted.
-                switch (trimmed.ToLowerInvariant())
-                {
-                    case "true": case "1": case "yes": case "on": return true;
-                    case "false": case "0": case "no": case "off": return false;
-                    default: throw new FormatException($"Not a boolean: {rawValue}");
-                }
-            }
-
-            return Convert.ChangeType(trimmed, type, CultureInfo.InvariantCulture);
-        }
-
-        private static IEnumerable<PropertyInfo> GetInterfaceProperties(Type interfaceType)
-        {
-            // Properties of inherited interfaces are not returned by GetProperties on an interface.
-            return new[] { interfaceType }
-                .Concat(interfaceType.GetInterfaces())
-                .SelectMany(_ => _.GetProperties(BindingFlags.Public | BindingFlags.Instance))
-                .Where(_ => _.GetIndexParameters().Length == 0)
-                .GroupBy(_ => _.Name)
-                .Select(_ => _.First());
+            return Convert.ChangeType(rawValue.Trim(), type, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -47,12 +47,6 @@ namespace Peldera.Infra
             throw new NotSupportedException($"Only properties are supported by a configuration [interface={_interfaceType?.Name}, member={targetMethod.Name}]");
         }
 
-        /// <inheritdoc />
-        public override string ToString()
-        {
-            return $"{_interfaceType?.Name} {{{string.Join(", ", _values)}}}";
-        }
-
         private static object DefaultOf(Type type) => type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
     }
 }

@@ -84,8 +84,5 @@ namespace Peldera.Infra
 
             return (await map(_value)).ToMaybe();
         }
-
-        /// <inheritdoc />
-        public override string ToString() => HasValue ? $"Some({_value})" : "None";
     }
 }

@@ -1,36 +1,15 @@
 namespace Peldera.Infra
 {
     /// <summary>
-    /// The unit of a metric value
+    /// The unit of a metric value. <see cref="MetricClient"/> writes it as its number.
     /// </summary>
     public enum MetricUnit
     {
+        /// <summary>
+        /// The unit of a metric that sets none.
+        /// </summary>
         None,
         Count,
-        Percent,
-        Seconds,
-        Milliseconds,
-        Microseconds,
-        Bytes,
-        Kilobytes,
-        Megabytes,
-        Gigabytes,
-        Terabytes,
-        Bits,
-        Kilobits,
-        Megabits,
-        Gigabits,
-        Terabits,
-        BytesPerSecond,
-        KilobytesPerSecond,
-        MegabytesPerSecond,
-        GigabytesPerSecond,
-        TerabytesPerSecond,
-        BitsPerSecond,
-        KilobitsPerSecond,
-        MegabitsPerSecond,
-        GigabitsPerSecond,
-        TerabitsPerSecond,
-        CountPerSecond
+        Milliseconds
     }
 }

@@ -9,8 +9,5 @@ namespace Peldera.Infra
         /// The only value of <see cref="VoidResult"/>.
         /// </summary>
         public static readonly VoidResult Instance = default;
-
-        /// <inheritdoc />
-        public override string ToString() => nameof(VoidResult);
     }
 }

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace Peldera.MicroserviceCommunication.Mvc
 {
     /// <summary>
@@ -15,22 +13,5 @@ namespace Peldera.MicroserviceCommunication.Mvc
         string GetTenantId();
 
         string GetUserId();
-
-        /// <summary>
-        /// The permission names; empty when there are none.
-        /// </summary>
-        IReadOnlyCollection<string> GetPermissions();
-
-        /// <summary>
-        /// The team names of the user; empty when there are none.
-        /// </summary>
-        IReadOnlyCollection<string> GetUserTeams();
-
-        string GetUsername();
-
-        /// <summary>
-        /// The client that started the request; empty when not told.
-        /// </summary>
-        string GetRequestOrigin();
     }
 }

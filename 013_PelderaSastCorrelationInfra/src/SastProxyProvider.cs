@@ -121,11 +121,6 @@ namespace Peldera.SastCorrelationInfra
             Ensure.NotNull(nameof(settings), settings);
 
             var names = _configuration.SastEnvironmentVariableNames;
-            if (names == null)
-            {
-                return settings;
-            }
-
             var serverUrl = settings.ServerUrl;
             var userName = settings.UserName;
             var authenticationDetails = settings.AuthenticationDetails;

@@ -63,8 +63,7 @@ namespace Peldera.SastCorrelationInfra
                 $"SAST results of scan {scan.Id}", cancellationToken).ConfigureAwait(false);
             EnsureJson(resultsJson, $"SAST results of scan {scan.Id}");
 
-            var isOld = IsOld(scan);
-            if (isOld)
+            if (IsOld(scan))
             {
                 _logger.Warning($"SAST results of project {project} come from scan {scan.Id}, finished on {scan.FinishedOn:u}, " +
                     $"longer ago than {OldResultsThreshold.TotalMinutes:0.##} minutes; no newer scan is started from here, so these old results are used");
@@ -74,7 +73,7 @@ namespace Peldera.SastCorrelationInfra
                 _logger.Info($"SAST results of project {project} read from scan {scan.Id}, finished on {scan.FinishedOn:u}");
             }
 
-            return new SastScanResults(project, scan, isOld, resultsJson);
+            return new SastScanResults(resultsJson);
         }
 
         /// <summary>

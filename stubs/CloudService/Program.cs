@@ -1,5 +1,5 @@
 // Stand-in for the risk-analysis cloud service that the program's cloud client (ScaAppClient) talks to,
-// written for this project. It speaks the protocol the client sends (PLAN section 6) and keeps projects,
+// written for this project. It answers the requests the client sends, listed below, and keeps projects,
 // uploads and scans in memory; every answer follows from what was uploaded and from the data files.
 //   POST /identity/connect/token                       form grant_type=password, scope=sca_api,
 //        client_id=sca_resource_owner, username, password, acr_values=Tenant:<account>

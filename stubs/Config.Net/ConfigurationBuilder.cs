@@ -11,33 +11,26 @@ namespace Config.Net
     public class ConfigurationBuilder<T> where T : class
     {
         private string _iniFilePath;
-        private bool _parseInlineComments;
 
         /// <summary>
         /// Sets the INI file the values come from. The file is read when <see cref="Build"/> runs; a
-        /// missing file counts as empty. With <paramref name="parseInlineComments"/> set, text after
-        /// ';' or '#' in a value is dropped.
+        /// missing file counts as empty.
         /// </summary>
-        public ConfigurationBuilder<T> UseIniFile(string iniFilePath, bool parseInlineComments = false)
+        public ConfigurationBuilder<T> UseIniFile(string iniFilePath)
         {
             _iniFilePath = iniFilePath ?? throw new ArgumentNullException(nameof(iniFilePath));
-            _parseInlineComments = parseInlineComments;
             return this;
         }
 
         /// <summary>
-        /// Reads the file and returns an instance of <typeparamref name="T"/>, which must be an
-        /// interface made of properties only (inherited interfaces included).
+        /// Reads the file and returns an instance of <typeparamref name="T"/>, an interface made of
+        /// properties only (inherited interfaces included) of type string, int, bool or an enum,
+        /// nullable or not.
         /// </summary>
         public T Build()
         {
-            if (!typeof(T).IsInterface)
-            {
-                throw new InvalidOperationException($"{typeof(T).FullName} is not an interface.");
-            }
-
             var proxy = DispatchProxy.Create<T, ConfigurationProxy>();
-            ((ConfigurationProxy)(object)proxy).Initialize(typeof(T), IniFile.Read(_iniFilePath, _parseInlineComments));
+            ((ConfigurationProxy)(object)proxy).Initialize(typeof(T), IniFile.Read(_iniFilePath));
             return proxy;
         }
     }

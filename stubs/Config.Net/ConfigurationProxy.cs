@@ -28,11 +28,6 @@ namespace Config.Net
             {
                 foreach (var property in type.GetProperties())
                 {
-                    if (!IsSupported(property.PropertyType))
-                    {
-                        throw new NotSupportedException($"Property {type.FullName}.{property.Name} has unsupported type {property.PropertyType}.");
-                    }
-
                     if (property.GetMethod != null)
                     {
                         _getters[property.GetMethod] = property;
@@ -113,12 +108,6 @@ namespace Config.Net
             }
 
             return ok;
-        }
-
-        private static bool IsSupported(Type type)
-        {
-            var target = Nullable.GetUnderlyingType(type) ?? type;
-            return target == typeof(string) || target.IsEnum || target == typeof(bool) || target == typeof(int);
         }
     }
 }

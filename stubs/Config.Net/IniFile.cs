@@ -11,7 +11,7 @@ namespace Config.Net
     /// </summary>
     internal static class IniFile
     {
-        public static Dictionary<string, string> Read(string path, bool parseInlineComments)
+        public static Dictionary<string, string> Read(string path)
         {
             var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (!File.Exists(path))
@@ -34,17 +34,7 @@ namespace Config.Net
                 }
 
                 var key = line.Substring(0, separator).Trim();
-                var value = line.Substring(separator + 1);
-                if (parseInlineComments)
-                {
-                    var comment = value.IndexOfAny(new[] { ';', '#' });
-                    if (comment >= 0)
-                    {
-                        value = value.Substring(0, comment);
-                    }
-                }
-
-                values[key] = value.Trim();
+                values[key] = line.Substring(separator + 1).Trim();
             }
 
             return values;

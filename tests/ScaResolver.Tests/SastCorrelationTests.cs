@@ -68,7 +68,7 @@ namespace ScaResolver.Tests
         }
 
         [Fact]
-        public async Task TheProjectIdWinsOverTheNameAndOldResultsAreMarked()
+        public async Task TheProjectIdWinsOverTheNameAndAProjectWithoutFinishedScanHasNoResults()
         {
             var server = new SastServerProvider(new ClientsProvider(), LogManager.GetLogger(GetType()), TimeSpan.FromMinutes(20160));
 
@@ -76,8 +76,8 @@ namespace ScaResolver.Tests
             var legacy = await server.GetLatestResultsAsync(Request(_sast.Url, "sastpass", null, "LegacyPortal").ServerSettings);
             var none = await server.GetLatestResultsAsync(Request(_sast.Url, "sastpass", null, "NewService").ServerSettings);
 
-            Assert.Equal(("WebGoat", "1002", false), (byId.Project.Name, byId.Scan.Id, byId.IsOld));
-            Assert.Equal(("2001", true), (legacy.Scan.Id, legacy.IsOld));
+            Assert.Equal(1002, (int) JObject.Parse(byId.ResultsJson)["scanId"]);
+            Assert.Equal(2001, (int) JObject.Parse(legacy.ResultsJson)["scanId"]);
             Assert.Null(none);
         }
 

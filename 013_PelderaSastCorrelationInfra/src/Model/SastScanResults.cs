@@ -5,22 +5,10 @@ namespace Peldera.SastCorrelationInfra.Model
     /// </summary>
     public sealed class SastScanResults
     {
-        public SastScanResults(SastProject project, SastScan scan, bool isOld, string resultsJson)
+        public SastScanResults(string resultsJson)
         {
-            Project = project;
-            Scan = scan;
-            IsOld = isOld;
             ResultsJson = resultsJson;
         }
-
-        public SastProject Project { get; }
-
-        public SastScan Scan { get; }
-
-        /// <summary>
-        /// True when the scan finished longer ago than the old-results threshold.
-        /// </summary>
-        public bool IsOld { get; }
 
         public string ResultsJson { get; }
     }

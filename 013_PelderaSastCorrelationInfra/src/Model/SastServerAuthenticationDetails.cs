@@ -19,13 +19,5 @@ namespace Peldera.SastCorrelationInfra.Model
         public string Type { get; }
 
         public string Value { get; }
-
-        /// <summary>
-        /// Names the type only; the value is a secret and never shown.
-        /// </summary>
-        public override string ToString()
-        {
-            return $"{Type} (value hidden)";
-        }
     }
 }
