@@ -64,9 +64,9 @@ namespace Peldera.SourceResolver
                 return extractedPaths;
             }
 
-            // Enumerates every file under path, so at depth greater than one the archives found
-            // include those just unpacked in earlier iterations of a parent call.
-            var filesInPath = _fileSystem.EnumerateFiles(path, "*", System.IO.SearchOption.AllDirectories);
+            // Lists every file under path once, before extracting, so archives unpacked in this
+            // call are only looked at by the recursive call with one level less of depth.
+            var filesInPath = _fileSystem.EnumerateFiles(path, "*", System.IO.SearchOption.AllDirectories).ToList();
             foreach (var archive in ArchivesToExtract(archivesExtensions, filesInPath))
             {
                 // The target folder sits next to the archive and is named after it without its
