@@ -30,6 +30,7 @@ namespace Peldera.SourceResolver
         private readonly IScanArguments _scanArguments;
         private readonly IPreProcessor _deprecatedMethodsPreProcessor;
         private static readonly IExtendedLogger Logger = Peldera.Logging.Logger.LogManager.GetCurrentClassLogger();
+        private bool _isFallingBack;
 
         public GradleDependencyResolver(IGradleService gradleService, IGradleFallbackService fallbackService,
             IIndex<string, IPreProcessor> preProcessors,
@@ -118,8 +119,8 @@ namespace Peldera.SourceResolver
         }
 
         /// <summary>
-        /// Unlike ResolveDependencies, this method does not restore the rewritten build file on its
-        /// normal path. Only TryToFallback writes saved content back.
+        /// Like ResolveDependencies, this method writes every saved file back in finally. TryToFallback
+        /// also writes saved content back.
         /// </summary>
         public DependencyResolutionResult ResolveDependenciesNewTree(IScanMetadataCollectionScope scope, ResolveOptions resolveOptions,
             string baseDirectory, string relativeFilePath)
@@ -146,8 +147,18 @@ namespace Peldera.SourceResolver
             }
 
             var workingDirectory = Path.GetDirectoryName(fullFilePath);
-            var result = TryResolveDependenciesNewTree(relativeFilePath, useGradleWrapper, workingDirectory, ignoreFailedPackages, modules, originalContentOfFiles);
-            return result;
+            try
+            {
+                var result = TryResolveDependenciesNewTree(relativeFilePath, useGradleWrapper, workingDirectory, ignoreFailedPackages, modules, originalContentOfFiles);
+                return result;
+            }
+            finally
+            {
+                foreach (var (path, content) in originalContentOfFiles)
+                {
+                    File.WriteAllText(path, content);
+                }
+            }
         }
 
         private DependencyResolutionResult TryResolveDependencies(string relativeFilePath, bool useGradleWrapper, string workingDirectory, bool ignoreFailedPackages, IEnumerable<string> modules)
@@ -289,13 +300,12 @@ namespace Peldera.SourceResolver
                     IsPartialResult = allIsPartialResult
                 };
             }
-            catch (PackageManagerException ex) when (_scanArguments.ShouldResolvePartialResults)
+            catch (PackageManagerException ex) when (_scanArguments.ShouldResolvePartialResults && !_isFallingBack)
             {
                 Logger.Info($"{nameof(GradleDependencyResolver)} failed while trying to resolve dependencies.", ex);
 
                 // The fallback calls GenerateDependencyTree again. If that call fails with the
-                // same exception, it falls back again, and KeepModuleFiles then tries to add keys
-                // that already exist.
+                // same exception, it does not fall back a second time and the exception escapes.
                 var partialResult = TryToFallback(workingDirectory, ignoreFailedPackages, useGradleWrapper, modules, originalContentOfFiles);
                 // Anything produced by the fallback project is marked partial, even if that run
                 // itself reported a full result.
@@ -309,12 +319,14 @@ namespace Peldera.SourceResolver
         {
             try
             {
+                _isFallingBack = true;
                 KeepModuleFiles(originalContentOfFiles, workingDirectory, modules);
                 _fallbackService.GenerateFallbackProject(workingDirectory, modules);
                 return GenerateDependencyTree(workingDirectory, ignoreFailedPackages, useGradleWrapper, modules, originalContentOfFiles);
             }
             finally
             {
+                _isFallingBack = false;
                 // Writes back every saved file, including the original build file, so the
                 // rewritten build file is undone here as well.
                 foreach (var (path, content) in originalContentOfFiles)
