@@ -56,11 +56,11 @@ namespace Peldera.SourceResolver
                 // since a nested path always carries its parent's directory as a prefix.
                 var mainBuildGradle = gradleFiles.OrderBy(e => e.Length).First();
                 Logger.Debug($"Found main gradle: {mainBuildGradle}");
-                // The match is a plain string prefix, so a sibling directory that shares the
-                // prefix (for example "app" and "app2") is also treated as a sub project. A root
+                // The match needs a whole directory prefix, so a sibling directory that shares a
+                // name prefix (for example "app" and "app2") is not treated as a sub project. A root
                 // at the top level has an empty directory, so every other build file counts as its
                 // sub project.
-                var subProjects = gradleFiles.Where(e => e != mainBuildGradle).Where(e => (Path.GetDirectoryName(e) ?? string.Empty).StartsWith(Path.GetDirectoryName(mainBuildGradle) ?? string.Empty)).ToList();
+                var subProjects = gradleFiles.Where(e => e != mainBuildGradle).Where(e => IsInDirectory(Path.GetDirectoryName(e) ?? string.Empty, Path.GetDirectoryName(mainBuildGradle) ?? string.Empty)).ToList();
                 if (subProjects.Any())
                 {
                     Logger.Debug($"Found sub projects: {string.Join(", ", subProjects)}");
@@ -141,7 +141,7 @@ namespace Peldera.SourceResolver
                     {
                         value,
                         index
-                    }).Where(elem => elem.value.StartsWith("include")).Select(e => e.index);
+                    }).Where(elem => elem.value.StartsWith("include") && !elem.value.StartsWith("includeBuild")).Select(e => e.index);
                     // findProject lines rename modules, for example findProject(':libs:core').name
                     // = 'core-lib'.
                     var findProjectLines = lines.Where(line => line.StartsWith("findProject"));
@@ -170,10 +170,10 @@ namespace Peldera.SourceResolver
 
                                 for (int i = 0; i < names.Count; i++)
                                 {
-                                    // The alias lookup matches by substring, so a short name can
-                                    // pick up the findProject line of a longer name that contains
-                                    // it.
-                                    var findProjectLine = findProjectLines.FirstOrDefault(projectLine => projectLine.Contains(names[i]));
+                                    // The alias lookup matches the whole quoted project path, so a
+                                    // short name does not pick up the findProject line of a longer
+                                    // name that contains it.
+                                    var findProjectLine = findProjectLines.FirstOrDefault(projectLine => projectLine.Contains($"':{names[i]}'") || projectLine.Contains($"'{names[i]}'"));
                                     if (!string.IsNullOrEmpty(findProjectLine))
                                     {
                                         var match = Regex.Match(findProjectLine, RegexModuleAliasExtractor);
@@ -255,6 +255,14 @@ namespace Peldera.SourceResolver
             {
                 modules.Remove(moduleToIgnore);
             });
+        }
+
+        private static bool IsInDirectory(string directory, string rootDirectory)
+        {
+            return rootDirectory.Length == 0
+                || directory == rootDirectory
+                || directory.StartsWith(rootDirectory + Path.DirectorySeparatorChar)
+                || directory.StartsWith(rootDirectory + Path.AltDirectorySeparatorChar);
         }
 
         /// <summary>
