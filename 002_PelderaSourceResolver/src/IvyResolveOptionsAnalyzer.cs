@@ -181,9 +181,9 @@ namespace Peldera.SourceResolver
         /// </summary>
         private static string ResolveDirFromBuildFile(string buildFileParentDir, string dirAtt)
         {
-            // When the build file sits at the root, splitting an empty directory gives one empty
-            // segment, which leaves a leading separator in the joined result.
-            var resolvedDir = new List<string>(buildFileParentDir.Split(Path.DirectorySeparatorChar));
+            // When the build file sits at the root, empty segments are dropped so the joined
+            // result has no leading separator.
+            var resolvedDir = new List<string>(buildFileParentDir.Split(new[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries));
             var dirAttArr = new List<string>(dirAtt.Split(Path.DirectorySeparatorChar));
             foreach (var dirAttItem in dirAttArr)
             {
