@@ -147,7 +147,7 @@ namespace Peldera.SourceResolver
         {
             // FileMode.Open throws if the file is missing, and the caller turns that exception
             // into a FailedToResolve result.
-            using (var filestream = new FileStream(fullFilePath, FileMode.Open))
+            using (var filestream = new FileStream(fullFilePath, FileMode.Open, FileAccess.Read))
             {
                 var serializer = new XmlSerializer(typeof(NugetLegacyPackages));
                 var result = (NugetLegacyPackages)serializer.Deserialize(filestream);
