@@ -28,20 +28,19 @@ namespace Peldera.SourceResolver
             string configurationFilePath = _configurationFileProvider.GetConfigurationFilePath(baseDirectory, Peldera.Common.Nuget.ConfigurationFileName);
 
             // The file name match is exact and case sensitive.
-            foreach (string nugetFile in relativeFilePaths.Where(e => Path.GetFileName(e).Equals(Peldera.Common.Nuget.ConfigurationFileName)))
+            // Shallower settings files are handled first so that a nearer one replaces them.
+            foreach (string nugetFile in relativeFilePaths.Where(e => Path.GetFileName(e).Equals(Peldera.Common.Nuget.ConfigurationFileName)).OrderBy(e => (Path.GetDirectoryName(e) ?? string.Empty).Length))
             {
                 string nugetFileDirectory = Path.GetDirectoryName(nugetFile) ?? string.Empty;
-                // This is a plain string prefix test, so a settings file in "src/A" also matches
-                // manifests in "src/AB". A settings file at the root has an empty directory and
-                // matches every manifest.
-                IEnumerable<string> manifests = GetManifests(relativeFilePaths).Where(e => e.StartsWith(nugetFileDirectory));
+                // A manifest matches when it lies in this directory or below it. A settings file at
+                // the root has an empty directory and matches every manifest.
+                IEnumerable<string> manifests = GetManifests(relativeFilePaths).Where(e => IsUnderDirectory(e, nugetFileDirectory));
                 string fullFilePath = Path.Combine(baseDirectory, nugetFile);
 
                 foreach (string manifest in manifests)
                 {
-                    // Add throws if a manifest was already given a settings file by an earlier
-                    // match, for example by a root settings file and a nested one.
-                    resolveOptions.FileResolveConfigurations.Add(manifest, new ResolvingConfiguration { ResolveOptions = new NugetResolveOptions(Maybe<string>.Set(fullFilePath)) });
+                    // A nearer settings file replaces one assigned by an earlier, shallower match.
+                    resolveOptions.FileResolveConfigurations[manifest] = new ResolvingConfiguration { ResolveOptions = new NugetResolveOptions(Maybe<string>.Set(fullFilePath)) };
                 }
             }
 
@@ -59,6 +58,14 @@ namespace Peldera.SourceResolver
             }
 
             return resolveOptions;
+        }
+
+        private static bool IsUnderDirectory(string filePath, string directory)
+        {
+            string fileDirectory = Path.GetDirectoryName(filePath) ?? string.Empty;
+            return directory.Length == 0
+                || fileDirectory == directory
+                || fileDirectory.StartsWith(directory + Path.DirectorySeparatorChar);
         }
 
         private static IEnumerable<string> GetManifests(IReadOnlyCollection<string> relativeFilePaths)
