@@ -43,9 +43,11 @@ namespace Peldera.SourceResolver.Pip
                 referencedFilesList.AddRange(CheckForReferencedFiles(filePath, baseDirectory));
             }
 
-            // A file referenced by several requirements files appears once here; adding it when it
-            // was already a scanned file would collide in the dictionary Add below.
-            referencedFilesList = referencedFilesList.Distinct().ToList();
+            // A file referenced by several requirements files appears once here; a file that was
+            // already scanned is skipped, since adding it again would collide in the dictionary Add below.
+            referencedFilesList = referencedFilesList.Distinct()
+                .Where(referencedFile => !dependencyResolutionConfiguration.FileResolveConfigurations.ContainsKey(referencedFile))
+                .ToList();
             foreach (var referencedFile in referencedFilesList)
             {
                 AddToDependencyResolutionConfiguration(referencedFile, clientScanArguments, dependencyResolutionConfiguration);
