@@ -136,7 +136,7 @@ namespace Peldera.SourceResolver.Pipeline.Common
         /// <summary>
         /// Propagates the payload error downstream when such error exists, otherwise does not propagate.
         /// </summary>
-        public static Task<bool> PropagateErrorAsync<T, TOutput, TContext>(this IContextualPayload<T, TContext> payload,
+        public static async Task<bool> PropagateErrorAsync<T, TOutput, TContext>(this IContextualPayload<T, TContext> payload,
             IOutputPort<TOutput, TContext> outputPort)
             where TContext : IScanContext
         {
@@ -148,10 +148,10 @@ namespace Peldera.SourceResolver.Pipeline.Common
             {
                 // just push ctx downstream along with the new exception payload
                 // notice we keep the ignore value from the origination payload
-                outputPort.SendAsync(payload.Process<TOutput>((_, _) => new OptionalValue<TOutput>(default, exception, payload.IsIgnored)));
+                await outputPort.SendAsync(payload.Process<TOutput>((_, _) => new OptionalValue<TOutput>(default, exception, payload.IsIgnored)));
             }
 
-            return Task.FromResult(rv);
+            return rv;
         }
     }
 }
