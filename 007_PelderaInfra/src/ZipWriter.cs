@@ -36,10 +36,12 @@ namespace Peldera.Infra
                     }
                 }
 
-                // Returned at position 0 because nothing rewinds it, and the directory is written
-                // when the using block ends; the caller owns the stream.
-                return zipStream;
             }
+
+            // Rewound to position 0 once the directory is written when the using block ends;
+            // the caller owns the stream.
+            zipStream.Position = 0;
+            return zipStream;
         }
     }
 }
