@@ -41,6 +41,11 @@ namespace Peldera.MicroserviceCommunication.Mvc
 
         private JwtSecurityToken GetToken()
         {
+            if (_httpContextAccessor.HttpContext == null)
+            {
+                return null;
+            }
+
             if (_httpContextAccessor.HttpContext.Items.TryGetValue("jwt-security-token", out var cached))
             {
                 return (JwtSecurityToken) cached; 
