@@ -49,8 +49,8 @@ namespace Peldera.MicroserviceCommunication.Mvc
                     .HttpContext
                     .Request
                     .Headers
-                    .Where(x => headerNamesToCopy.Contains(x.Key) && !string.IsNullOrEmpty(x.Value))
-                    .ToDictionary(x => x.Key, x => (string) x.Value);
+                    .Where(x => headerNamesToCopy.Contains(x.Key, StringComparer.OrdinalIgnoreCase) && !string.IsNullOrEmpty(x.Value))
+                    .ToDictionary(x => headerNamesToCopy.First(n => string.Equals(n, x.Key, StringComparison.OrdinalIgnoreCase)), x => (string) x.Value);
             }
 
             if (!headers.ContainsKey(MicroserviceCommunicationHeaders.RequestId))
