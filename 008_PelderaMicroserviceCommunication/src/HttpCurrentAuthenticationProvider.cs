@@ -43,8 +43,8 @@ namespace Peldera.MicroserviceCommunication.Mvc
 
         public IReadOnlyCollection<string> GetPermissions()
         {
-            var permissions = _httpContextAccessor.GetRequestAuthenticationHeaderValue(MicroserviceCommunicationHeaders.Permissions) 
-                    ?? _authorizationTokenAccessor.GetClaimValue(AuthorizationTokenClaims.Permissions);
+            var permissions = _authorizationTokenAccessor.GetClaimValue(AuthorizationTokenClaims.Permissions)
+                    ?? _httpContextAccessor.GetRequestAuthenticationHeaderValue(MicroserviceCommunicationHeaders.Permissions);
             if (permissions != null)
             {
                 return permissions.Split(",");
