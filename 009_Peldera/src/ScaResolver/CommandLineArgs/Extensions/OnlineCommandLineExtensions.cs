@@ -61,8 +61,7 @@ namespace ScaResolver.CommandLineArgs.Extensions
 
         /// <summary>
         /// This adds a timestamped evidence-*.json name when the path ends in a separator, or when
-        /// its parent folder exists. In that second case the name is added even if the path already
-        /// names a file, so "out/e.json" becomes "out/e.json/evidence-....json".
+        /// it names an existing folder.
         /// </summary>
         private static string AdjustEvidencePath(string path)
         {
@@ -72,7 +71,7 @@ namespace ScaResolver.CommandLineArgs.Extensions
             }
 
             if (Path.GetFileName(path).IsNullOrWhitespace() ||
-                Directory.Exists(Path.GetDirectoryName(path)))
+                Directory.Exists(path))
             {
                 var outputFileName = $"evidence-{DateTime.Now:yyyyMMdd-HHmmssfff}.json";
                 return Path.Combine(path, outputFileName);
