@@ -151,7 +151,7 @@ namespace ScaResolver
 
         private static async Task RunOnlineLogic(IComponentContext container, ScaResolverConfiguration opts)
         {
-            var scaCredentials = CreateAccessControlCredentials(opts);
+            var scaCredentials = opts.DisableEvidenceCloudAnalysis ? null : CreateAccessControlCredentials(opts);
             var scanExecutor = container.Resolve<CloudScanExecutor>();
             _logger.Info($"Starting scan from: {opts.ScanPath}");
             var reportResult = await scanExecutor.ScanProjectAsync(opts.ProjectName, opts.ScanPath, GenerateScanArguments(opts),

@@ -58,10 +58,10 @@ namespace Peldera.ScaResolver
         public string Username { get; set; }
 
         /// <summary>
-        /// The parser requires the password even with --disable-cloud-analysis, where no
-        /// authentication call is made.
+        /// Not required by the parser, since --disable-cloud-analysis makes no authentication
+        /// call.
         /// </summary>
-        [Option('p', "password", Required = true, HelpText = "Authentication server password")]
+        [Option('p', "password", HelpText = "Authentication server password")]
         public string Password { get; set; }
 
         /// <summary>

@@ -122,7 +122,7 @@ namespace Peldera.ScaResolver
 
         private static async Task RunOnlineLogic(IComponentContext container, ScaResolverConfiguration opts)
         {
-            var accessControlCredentials = CreateAccessControlCredentials(opts);
+            var accessControlCredentials = opts.DisableEvidenceCloudAnalysis ? null : CreateAccessControlCredentials(opts);
             var scanExecutor = container.Resolve<CloudScanExecutor>();
 
             _logger.Info("Starting scan from: " + opts.ScanPath);

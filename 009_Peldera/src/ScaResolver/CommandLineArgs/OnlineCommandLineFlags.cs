@@ -35,10 +35,10 @@ namespace ScaResolver.CommandLineArgs
         public string Username { get; set; }
 
         /// <summary>
-        /// Required even when cloud analysis is disabled, because the parser checks it before any
-        /// mode is picked.
+        /// Not required by the parser, since a scan with --disable-cloud-analysis signs in to
+        /// nothing; HandleParsedFlags requires it otherwise.
         /// </summary>
-        [Option('p', "password", HelpText = "Authentication server password", Required = true)]
+        [Option('p', "password", HelpText = "Authentication server password")]
         public string Password { get; set; }
 
         [Option('t', "project-teams", HelpText = "Comma separated teams to be assigned to the project", Separator = ',')]

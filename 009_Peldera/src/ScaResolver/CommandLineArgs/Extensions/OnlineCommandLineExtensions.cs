@@ -20,7 +20,9 @@ namespace ScaResolver.CommandLineArgs.Extensions
         {
             var result = flags.HandleSourceResolverParsedFlags(configuration, ExecutionMode.Online);
             result.Account = flags.Account.Or(configuration.Account).ThrowIfNull("Account");
-            result.Password = flags.Password;
+            result.Password = flags.DisableEvidenceCloudAnalysis.Or(configuration.DisableEvidenceCloudAnalysis)
+                ? flags.Password
+                : flags.Password.ThrowIfNull("Password");
             result.Username = flags.Username.Or(configuration.Username).ThrowIfNull("Username");
             result.SeverityThreshold = flags.SeverityThreshold.Or(configuration.SeverityThreshold);
             result.AuthenticationServerUrl = flags.AuthenticationServerUrl.Or(configuration.AuthenticationServerUrl).ThrowIfNull("AuthenticationServerUrl");
