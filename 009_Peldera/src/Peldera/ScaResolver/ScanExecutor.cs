@@ -146,8 +146,8 @@ namespace Peldera.ScaResolver
             {
                 var directoryName = Path.GetDirectoryName(saveEvidencePath);
                 // Missing parent folders are created first. GetDirectoryName returns null for a
-                // root path, so that case skips creation.
-                if (directoryName != null && !Directory.Exists(directoryName))
+                // root path and empty for a bare file name, so those cases skip creation.
+                if (!string.IsNullOrEmpty(directoryName) && !Directory.Exists(directoryName))
                 {
                     Directory.CreateDirectory(directoryName);
                 }
