@@ -209,7 +209,7 @@ namespace Peldera.ScaResolver.ScanExecutor
                 // nothing is created.
                 var directory = Path.GetDirectoryName(saveEvidencePath);
 
-                if (directory != null && !Directory.Exists(directory))
+                if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }
