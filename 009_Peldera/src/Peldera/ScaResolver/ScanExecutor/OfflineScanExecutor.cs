@@ -53,7 +53,7 @@ namespace Peldera.ScaResolver.ScanExecutor
             {
                 var directory = Path.GetDirectoryName(saveEvidencePath);
 
-                if (directory != null && !Directory.Exists(directory))
+                if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }
