@@ -53,9 +53,9 @@ namespace ScaResolver.ScanExecutor
             {
                 var folderName = Path.GetDirectoryName(saveEvidencePath);
 
-                // An empty directory part, from a bare file name, is not null and so still reaches
-                // the Exists check.
-                if (folderName != null && !Directory.Exists(folderName))
+                // An empty directory part, from a bare file name, means the current directory and
+                // is skipped before the Exists check.
+                if (!string.IsNullOrEmpty(folderName) && !Directory.Exists(folderName))
                 {
                     Directory.CreateDirectory(folderName);
                 }
