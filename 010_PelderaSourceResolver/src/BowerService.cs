@@ -67,6 +67,8 @@ namespace Peldera.SourceResolver
         /// </summary>
         public IReadOnlyCollection<BowerTextTreeRow> ResolveDependencyTree(string workingDirectory, string bowerrcFilePath)
         {
+            // The service is a single instance, so the flag is cleared for each manifest.
+            _isPartialResults = false;
             EnsureBowerDependencyTreeIsInstalled(workingDirectory);
 
             string packageJsonPath = Path.Combine(workingDirectory, Bower.ManifestFileName);
@@ -137,6 +139,7 @@ namespace Peldera.SourceResolver
                 catch (Exception ex)
                 {
                     Logger.Error($"Failed to retrieve dependencies from file {packageJsonPath} due to an error", ex);
+                    _isPartialResults = true;
                 }
                 finally
                 {
@@ -290,7 +293,7 @@ namespace Peldera.SourceResolver
         {
             // The registry is probed first. Resolvers are checked only when it answers.
             var registryJson = _jsonFileParser.Parse<BowerRegistryJsonDto>(registryFilePath);
-            if (RegistryIsUnreachable(registryJson.Registry))
+            if (registryJson.Registry != null && RegistryIsUnreachable(registryJson.Registry))
             {
                 return true;
             }
