@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Peldera.SourceResolver.Preprocessing.Manifests.CocoaPods;
 
@@ -55,7 +56,8 @@ namespace Peldera.SourceResolver
                 return string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port);
             }
             
-            return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host,
+            return string.Format(ProxyWithAuth, Uri.EscapeDataString(proxyData.User),
+                Uri.EscapeDataString(proxyData.Password), proxyData.Host,
                 proxyData.Port);
         }
     }
