@@ -15,10 +15,10 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.Extensions
         public static IVersionConstraint ToCarthageVersionConstraint(this string constraint,
                                                                      string version)
         {
-            var startsWithQuote = version.StartsWith('"');
+            var startsWithQuote = version?.StartsWith('"') ?? false;
             // Version.TryParse only accepts plain numeric forms, so "1.2.3" counts as parsed while
             // "1.2-beta" or a branch name does not.
-            var successfulParsed = Version.TryParse(version.Trim('"'), out _);
+            var successfulParsed = Version.TryParse(version?.Trim('"'), out _);
 
             return constraint switch
             {
