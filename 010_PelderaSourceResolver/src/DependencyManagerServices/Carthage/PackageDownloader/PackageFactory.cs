@@ -1,3 +1,4 @@
+using System;
 using System.Text.RegularExpressions;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO;
 using Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO.Enum;
@@ -28,9 +29,12 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
             // A comment line names no package; the manifest drops the null.
             if (packageSpecLine.TrimStart().StartsWith('#')) return null;
 
-            // A line that does not match is not rejected: every group then comes back as an empty
-            // string and the package is built from those empty values.
+            // A line that does not match is rejected rather than built from empty group values.
             var match = PackageLineMatcher.Match(packageSpecLine);
+            if (!match.Success)
+            {
+                throw new FormatException($"Invalid package specification line: {packageSpecLine}");
+            }
 
             // Extract matched values
             string constraint = match.Groups["constraint"].Value;
