@@ -9,7 +9,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.DistributionEx
         /// ID is anchored to line start so it does not match inside VERSION_ID; the version may be
         /// quoted or not.
         /// </summary>
-        protected override Regex DistributionRegex => new(@"^ID=(.+)", RegexOptions.Multiline | RegexOptions.Compiled);
+        protected override Regex DistributionRegex => new(@"^ID=""?([^""\r\n]+)""?", RegexOptions.Multiline | RegexOptions.Compiled);
         protected override Regex VersionRegex => new(@"VERSION_ID=""?([^""\r\n]+)", RegexOptions.Compiled);
 
         protected override string TargetFile => "/etc/os-release";
