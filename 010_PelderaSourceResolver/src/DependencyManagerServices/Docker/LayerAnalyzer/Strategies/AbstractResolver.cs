@@ -7,8 +7,8 @@ using Peldera.SourceResolver.DependencyManagerServices.Docker.Dtos;
 namespace Peldera.SourceResolver.DependencyManagerServices.Docker.LayerAnalyzer.Strategies
 {
     /// <summary>
-    /// Base for resolvers that read one package database file from a layer tar and pair package
-    /// names with versions by match order.
+    /// Base for resolvers that read one package database file from a layer tar and pair each
+    /// package name with the version line of its own entry.
     /// </summary>
     public abstract class AbstractResolver : ILayerPackageResolver
     {
@@ -50,13 +50,15 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.LayerAnalyzer.
 
             var packageMatches = PackageRegex.Matches(statusFileContent);
             var versionMatches = VersionRegex.Matches(statusFileContent);
-            // The i-th name is paired with the i-th version, so every package entry must carry
-            // exactly one version line in the same order; fewer version matches than package
-            // matches throws an index error.
+            // Each name is paired with the first version found between its own match and the next
+            // package match; an entry without a version line gets an empty version.
             for (var i = 0; i < packageMatches.Count; i++)
             {
                 var package = packageMatches[i].Groups[1].Value.Trim();
-                var version = versionMatches[i].Groups[1].Value.Trim();
+                var entryEnd = i + 1 < packageMatches.Count ? packageMatches[i + 1].Index : statusFileContent.Length;
+                var versionMatch = versionMatches
+                    .FirstOrDefault(m => m.Index > packageMatches[i].Index && m.Index < entryEnd);
+                var version = versionMatch?.Groups[1].Value.Trim() ?? "";
                 var systemPackage = new SystemPackageDto(package, version);
 
                 _logger.Debug($"Found package {systemPackage}");
