@@ -8,7 +8,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Parse
 {
     /// <summary>
     /// Builds a tree from the build file text: a line or a '{' starts a node, and '}' closes the
-    /// current block. Quotes are not tracked, so braces inside strings also open and close blocks.
+    /// current block. Braces inside quoted strings are kept as text and do not open or close blocks.
     /// </summary>
     public sealed class GradleParserService : IGradleParserService
     {
@@ -30,6 +30,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Parse
             var root = new GradleNode("RootNode");
             var parent = root;
             var tempBuff = new StringBuilder();
+            var quote = '\0';
 
             // Peek returns -1 at the end of input; a NUL character (0) would also stop the read
             // early.
@@ -45,7 +46,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Parse
                             if (!string.IsNullOrEmpty(str))
                             {
                                 // Content that is not terminated by a newline or brace before EOF
-                                // is lost, because the buffer is only flushed on these characters.
+                                // is flushed after the loop.
                                 parent.AppendChildNode(new GradleNode(str, parent));
                             }
 
@@ -55,6 +56,12 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Parse
 
                     case '{':
                         {
+                            if (quote != '\0')
+                            {
+                                tempBuff.Append(c);
+                                break;
+                            }
+
                             var str = FormatString(tempBuff);
                             if (!string.IsNullOrEmpty(str))
                             {
@@ -72,6 +79,12 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Parse
 
                     case '}':
                         {
+                            if (quote != '\0')
+                            {
+                                tempBuff.Append(c);
+                                break;
+                            }
+
                             var str = FormatString(tempBuff);
 
                             if (!string.IsNullOrEmpty(str))
@@ -86,6 +99,20 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Parse
                             break;
                         }
 
+                    case '"':
+                    case '\'':
+                        if (quote == '\0')
+                        {
+                            quote = c;
+                        }
+                        else if (quote == c)
+                        {
+                            quote = '\0';
+                        }
+
+                        tempBuff.Append(c);
+                        break;
+
                     case '\r':
                     // Tabs are dropped entirely, not turned into spaces, so tab-separated tokens
                     // are merged together.
@@ -96,6 +123,12 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Parse
                         tempBuff.Append(c);
                         break;
                 }
+            }
+
+            var last = FormatString(tempBuff);
+            if (!string.IsNullOrEmpty(last))
+            {
+                parent.AppendChildNode(new GradleNode(last, parent));
             }
 
             return root;
