@@ -79,6 +79,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
             var defVars = new List<string>();
             var innerPlugins = new List<string>();
             var plugins = new List<string>();
+            var buildScriptExtVars = new List<string>();
 
             // The buildscript case substitutes the inner placeholders straight into this text, so
             // the template must be loaded before the loop.
@@ -90,6 +91,8 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
                 {
                     case "buildscript":
                         newFileContent = ExtractBuildScript(node, newFileContent);
+                        foreach (var child in node.Children.Where(c => c.Name != "dependencies" && c.Name.Contains("ext")))
+                            ExtractExtVariables(node: child, extVars: buildScriptExtVars, prefix: DefaultTab);
                         break;
 
                     case "dependencies":
@@ -112,9 +115,10 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
                 }
             }
 
-            // Variables defined inside buildscript are not included here, so root dependencies
-            // that use only those variables are dropped.
-            var variables = GenerateVariablesPairs(extVars, defVars);
+            // Ext variables defined inside buildscript are project properties, so they are also
+            // included here, before the root ones that may set them again; its def variables stay
+            // local to it.
+            var variables = GenerateVariablesPairs(buildScriptExtVars.Concat(extVars), defVars);
             var dependencies = _dependenciesCleaner.RemoveDependenciesWithUndefinedVariables(defaultDependencies, variables);
 
             newFileContent = ReplaceRootPlaceholders(plugins, innerPlugins, dependencies, defVars, extVars, newFileContent);
@@ -227,7 +231,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
 
         /// <summary>
         /// Only entries with exactly one '=' become pairs; values that contain '=' are ignored.
-        /// Nested ext lines such as "{" are skipped. A duplicate name throws on Add.
+        /// Nested ext lines such as "{" are skipped. A repeated name keeps the last value.
         /// </summary>
         private IDictionary<string, string> GenerateVariablesPairs(IEnumerable<string> extVars, IEnumerable<string> defVars)
         {
@@ -242,9 +246,12 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
                 var pair = element.Split('=');
                 if (pair.Length == 2)
                 {
-                    // Def keys keep their "def " prefix here, so they never match a "$name"
-                    // reference; the generic template strips the prefix.
-                    variables.Add(pair[0].Trim(), pair[1].Trim());
+                    // Def keys drop their "def " prefix here, so they match a "$name"
+                    // reference, as in the generic template.
+                    var key = pair[0].Trim();
+                    if (key.StartsWith("def "))
+                        key = key.Substring(4).Trim();
+                    variables[key] = pair[1].Trim();
                 }
             }
 
