@@ -159,8 +159,8 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
 
             foreach (string nestedVariable in nestedVariables)
             {
-                // Only lines with exactly one '=' are recorded; a repeated variable name makes
-                // Dictionary.Add throw.
+                // Only lines with exactly one '=' are recorded; a repeated variable name keeps
+                // the last value.
                 var variable = nestedVariable.Split('=');
 
                 if (variable.Length == 2)
@@ -172,7 +172,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
                         variable[0] = variable[0].Replace("def ", string.Empty);
                     }
 
-                    variablesPair.Add(variable[0].Trim(), variable[1].Trim());
+                    variablesPair[variable[0].Trim()] = variable[1].Trim();
                 }
             }
 
