@@ -200,7 +200,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
                     if (pair[0].Trim().Contains("def "))
                         pair[0] = pair[0].Replace("def ", string.Empty);
 
-                    variables.Add(pair[0].Trim(), pair[1].Trim());
+                    variables[pair[0].Trim()] = pair[1].Trim();
                 }
             }
 
