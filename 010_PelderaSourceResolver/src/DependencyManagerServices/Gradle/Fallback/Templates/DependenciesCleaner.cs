@@ -14,8 +14,8 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
         /// Captures the text after '$' (and an optional '{') up to the first quote or '}', e.g.
         /// "'a:b:$ver'" gives "ver".
         /// </summary>
-        private const string DependencyVariablePattern = @"\$\{?(?<var>(.*?)+)[\'\""\}]";
-        private const string DependencyVariableWithBracketsPattern = @"\$\{(?<var>(.*?)+)\}";
+        private const string DependencyVariablePattern = @"\$\{?(?<var>.*?)[\'\""\}]";
+        private const string DependencyVariableWithBracketsPattern = @"\$\{(?<var>.*?)\}";
 
         public IEnumerable<string> RemoveDependenciesWithUndefinedVariables(IEnumerable<string> dependencies, IDictionary<string, string> variables)
         {
