@@ -13,10 +13,10 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle
     {
         private readonly IGradleService _gradleService;
         /// <summary>
-        /// Multiline mode anchors the match to a line that starts with "dependencies {"; the lazy
-        /// group stops at the first closing brace, so a nested block ends the capture early.
+        /// Multiline mode anchors the match to a line that starts with "dependencies {"; the group
+        /// balances nested braces, so the capture ends at the brace that closes the block.
         /// </summary>
-        private const string dependenciesPattern = @"^dependencies\s*\{(?<deps>(\s*.*?)+)\}";
+        private const string dependenciesPattern = @"^dependencies\s*\{(?<deps>(?>[^{}]+|\{(?<open>)|\}(?<-open>))*(?(open)(?!)))\}";
         private const string template = "apply plugin: 'java'\napply plugin: 'eclipse'\n\nrepositories {\n  mavenCentral()\n}\n\njar {\n  baseName = ''\n}\n\ndependencies {\n@deps\n}";
 
         public delegate GradleTemplatedFallbackService Factory();
@@ -72,10 +72,10 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle
             // Blank lines are dropped so that the last real line is the one whose trailing comma
             // gets removed.
             var dependenciesLines = dependencies?.Split('\n').Where(l => !string.IsNullOrWhiteSpace(l)).ToArray();
-            if (dependenciesLines != null)
+            if (dependenciesLines != null && dependenciesLines.Length > 0)
             {
-                // Throws when the captured block has no non-blank lines, since Last needs at least
-                // one element.
+                // Only reached when the captured block has at least one non-blank line, since Last
+                // needs at least one element.
                 var lastDependency = dependenciesLines.Last();
                 lastDependency = lastDependency?.TrimEnd(',');
                 dependenciesLines[dependenciesLines.Length - 1] = lastDependency;
