@@ -41,6 +41,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Sbt
             // this method returns.
             return failedModules
                 .Select(failedModule => CreateDependencyFolder(failedModule, ivyTemplate))
+                .Where(depFolder => depFolder != null)
                 .ToList();
         }
 
@@ -62,11 +63,16 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Sbt
         private string CreateDependencyFolder(string failedModule, string ivyTemplate)
         {
             // The warning format is tried first and the colon format second. If neither matches,
-            // the groups are empty and the files are written under the bare ".ivy2/local" root.
+            // no files are written and null is returned.
             var match = Regex.Match(failedModule, WarnModuleDataRegex, RegexOptions.Multiline | RegexOptions.IgnoreCase);
             if (!match.Success)
             {
                 match = Regex.Match(failedModule, ErrorModuleDataRegex, RegexOptions.Multiline | RegexOptions.IgnoreCase);
+            }
+
+            if (!match.Success)
+            {
+                return null;
             }
 
             var module = match.Groups["module"].Value;
@@ -77,16 +83,17 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Sbt
             xmlContent = xmlContent.Replace("@revision", revision);
             xmlContent = xmlContent.Replace("@organization", organisation);
 
-            // The organisation folder is returned, not the module folder. RemoveFallbackFiles
-            // later deletes that whole folder, including any sibling modules under it.
             var ivyPath = CreateDependencyFolder(organisation);
             // Layout: ~/.ivy2/local/<org>/<module>/<revision>/{ivys/ivy.xml, jars/<module>.jar}.
             var depPath = Path.Combine(ivyPath, module, revision);
+            // The topmost folder that this call creates is returned, so RemoveFallbackFiles deletes
+            // only what the fallback wrote and never a folder that was already there.
+            var createdPath = new[] { ivyPath, Path.Combine(ivyPath, module), depPath }.FirstOrDefault(path => !Directory.Exists(path));
 
             WriteDependencyXmlFile(depPath, xmlContent);
             WriteDependencyJarFile(depPath, module);
 
-            return ivyPath;
+            return createdPath;
         }
 
         private string CreateDependencyFolder(string organization)
