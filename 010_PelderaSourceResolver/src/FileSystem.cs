@@ -145,7 +145,9 @@ namespace Peldera.SourceResolver
             }
         }
 
-        public string GetFileFromTar(string tarPath, string relativeFilePath)
+        public string GetFileFromTar(string tarPath, string relativeFilePath) => GetFileFromTar(tarPath, relativeFilePath, 0);
+
+        private string GetFileFromTar(string tarPath, string relativeFilePath, int followedLinks)
         {
             if (!TarArchive.IsTarFile(tarPath))
             {
@@ -168,11 +170,45 @@ namespace Peldera.SourceResolver
                 return string.Empty;    
             }
 
-            // A link entry is followed by reading its target from the same archive, recursively; a
-            // link that points back to itself never ends.
-            return string.IsNullOrEmpty(tarArchiveEntry.LinkTarget)
-                ? ReadFile(tarArchiveEntry.OpenEntryStream())
-                : GetFileFromTar(tarPath, tarArchiveEntry.LinkTarget);
+            if (string.IsNullOrEmpty(tarArchiveEntry.LinkTarget))
+            {
+                return ReadFile(tarArchiveEntry.OpenEntryStream());
+            }
+
+            // A link entry is followed by reading its target from the same archive, a relative
+            // target resolved against the link's own folder; after 40 links (a loop) the file
+            // counts as missing.
+            if (followedLinks == 40)
+            {
+                _logger.Debug($"Too many links while reading {relativeFilePath} from {tarPath}.");
+                return string.Empty;
+            }
+
+            return GetFileFromTar(tarPath, ResolveLinkTarget(tarArchiveEntry.Key, tarArchiveEntry.LinkTarget), followedLinks + 1);
+        }
+
+        private static string ResolveLinkTarget(string entryKey, string linkTarget)
+        {
+            var slash = entryKey.LastIndexOf('/');
+            var combined = linkTarget.StartsWith("/") || slash < 0
+                ? linkTarget
+                : entryKey.Substring(0, slash + 1) + linkTarget;
+            var segments = new List<string>();
+            foreach (var part in combined.Split('/', '\\'))
+            {
+                if (part == "..")
+                {
+                    if (segments.Count > 0)
+                    {
+                        segments.RemoveAt(segments.Count - 1);
+                    }
+                }
+                else if (part.Length > 0 && part != ".")
+                {
+                    segments.Add(part);
+                }
+            }
+            return string.Join("/", segments);
         }
     }
 }
