@@ -215,10 +215,8 @@ namespace Peldera.SourceResolver
 
             var gradleVersion = GradleWrapperUtil.EvaluateGradleVersionInUse(baseDirectory);
 
-            var javaVersion = EvaluateJavaVersionInUse(baseDirectory);
-
             //No need to change JAVA_HOME for versions of Gradle greater than or equal to 5, or versions of Java less than or equal to 8
-            if (gradleVersion >= MinGradleVersionForJavaAbove8 || javaVersion <= Java8Version)
+            if (gradleVersion >= MinGradleVersionForJavaAbove8 || EvaluateJavaVersionInUse(baseDirectory) <= Java8Version)
             {
                 return environmentVariables;
             }
@@ -350,14 +348,15 @@ namespace Peldera.SourceResolver
         private DependencyServiceResolutionResult<GradleTextTreeRow> RunGradleDependenciesCommand(string workingDirectory, string command, bool ignoreFailedDependencies, IDictionary<string, string> envVars)
         {
             command = command.Trim();
-            // The proxy password is masked in the log only. The executed command keeps it.
-            Logger.Debug($"Running command: {Regex.Replace(command, @"proxyPassword=\S+", "proxyPassword=***")}");
+            // The proxy password is masked in the log and in the exceptions' command. The executed command keeps it.
+            var maskedCommand = Regex.Replace(command, @"proxyPassword=\S+", "proxyPassword=***");
+            Logger.Debug($"Running command: {maskedCommand}");
 
             var result = _commandLineService.ExecuteCommand(workingDirectory, command, environmentVariables: envVars);
 
             if (result.ExitCode != 0)
             {
-                throw ParseErrorResponse(result, workingDirectory, command);
+                throw ParseErrorResponse(result, workingDirectory, maskedCommand);
             }
 
             try
@@ -368,7 +367,7 @@ namespace Peldera.SourceResolver
             catch (PrivateArtifactoryInaccessibleException ex)
             {
                 ex.Error = result.Error;
-                ex.Command = command;
+                ex.Command = maskedCommand;
                 ex.Output = result.Output;
                 ex.ResolvingModuleType = ResolvingModuleType.Gradle;
                 throw;
