@@ -262,7 +262,8 @@ namespace Peldera.SourceResolver
                 {
                     // Every parent key exists in children because ProcessParentDependency adds an
                     // empty list for each new parent.
-                    children[parentKey].Add(currentNodeKey);
+                    if (!children[parentKey].Contains(currentNodeKey))
+                        children[parentKey].Add(currentNodeKey);
                 }
             }
         }
@@ -278,11 +279,11 @@ namespace Peldera.SourceResolver
             var moduleKey = GetModuleKey(dependencyOrganisation, dependencyName, dependencyVersion);
             var nodeId = GetNodeId(resolvedDependencies, moduleKey);
 
-            // A caller that is already known gets the child added again on each occurrence, so the
-            // same child can appear twice.
+            // A caller that is already known gets the child added only when it is not yet listed.
             if (resolvedDependencies.TryGetValue(moduleKey, out var resolvedDependency))
             {
-                resolvedDependency.Children.Add(child);
+                if (!resolvedDependency.Children.Contains(child))
+                    resolvedDependency.Children.Add(child);
                 return moduleKey;
             }
             
