@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Peldera.SourceResolver
@@ -39,7 +40,7 @@ namespace Peldera.SourceResolver
         {
             return string.IsNullOrEmpty(proxyData.User) || string.IsNullOrEmpty(proxyData.Password)
                 ? string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port)
-                : string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+                : string.Format(ProxyWithAuth, Uri.EscapeDataString(proxyData.User), Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
         }
     }
 }
