@@ -55,18 +55,21 @@ namespace Peldera.SourceResolver
             keyHashCode.Add(item.ResolvingModuleType);
             keyHashCode.Add(item.AdditionalData);
 
-            // Target frameworks and children are hashed in list order, while Equals ignores order,
-            // so equal items can hash differently.
-            foreach (var targetFramework in item.TargetFrameworks.EmptyIfNull())
+            // Target frameworks and children are hashed as sets, ignoring order and duplicates,
+            // to match Equals.
+            var targetFrameworksHash = 0;
+            foreach (var targetFrameworkHash in item.TargetFrameworks.EmptyIfNull().Select(t => t?.GetHashCode() ?? 0).Distinct())
             {
-                keyHashCode.Add(targetFramework);
+                targetFrameworksHash ^= targetFrameworkHash;
             }
+            keyHashCode.Add(targetFrameworksHash);
 
-            foreach (var child in item.Children.EmptyIfNull())
+            var childrenHash = 0;
+            foreach (var childHash in item.Children.EmptyIfNull().Select(child => System.HashCode.Combine(child.Name, child.Version)).Distinct())
             {
-                keyHashCode.Add(child.Name);
-                keyHashCode.Add(child.Version);
+                childrenHash ^= childHash;
             }
+            keyHashCode.Add(childrenHash);
 
             return keyHashCode.ToHashCode();
         }
