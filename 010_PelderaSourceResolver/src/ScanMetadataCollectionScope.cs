@@ -102,9 +102,16 @@ namespace Peldera.SourceResolver
         public IScanMetadataCollectionScope StartNewScope(string name)
         {
             Ensure.NotNullOrWhitespace(nameof(name), name);
-            var newScope = new ScanMetadataCollectionScope(name, null, null);
+            var scopeName = name;
+            var newScope = new ScanMetadataCollectionScope(scopeName, null, null);
 
-            AttachChild(newScope);
+            while (!_childScopes.TryAdd(scopeName, newScope))
+            {
+                scopeName = $"{scopeName}_{DateTime.Now.Millisecond}";
+                newScope = new ScanMetadataCollectionScope(scopeName, null, null);
+            }
+
+            newScope._parent = this;
             return newScope;
         }
 
@@ -144,9 +151,8 @@ namespace Peldera.SourceResolver
         public Dictionary<string, object> GetCollectedMetadata()
         {
             long scopeTime = _timer.ElapsedMilliseconds;
-            // Each call adds the current elapsed time to the stored value, so calling it twice at
-            // 100 ms gives 200, not 100.
-            _scanMetadataCollection.AddOrUpdate("scopeMilliseconds", scopeTime, (_, existingValue) => (long)existingValue + scopeTime);
+            // Each call stores the current elapsed time, so calling it twice at 100 ms gives 100.
+            _scanMetadataCollection.AddOrUpdate("scopeMilliseconds", scopeTime, (_, __) => scopeTime);
 
             return _scanMetadataCollection.ToDictionary(x => x.Key, x => x.Value);
         }
