@@ -26,14 +26,20 @@ namespace Peldera.SourceResolver.Services
         /// </summary>
         public void Schedule(string path)
         {
-            _scheduledScans.AddOrUpdate(path, AddValue, UpdateValue);
+            lock (_scheduledScans)
+            {
+                _scheduledScans.AddOrUpdate(path, AddValue, UpdateValue);
+            }
         }
 
         public void Clean(string path)
         {
             // Cleaning a path that was never scheduled throws, since the add factory refuses to
             // run.
-            _scheduledScans.AddOrUpdate(path, _ => throw new InvalidOperationException($"AddValue cannot be called by {nameof(Clean)}"), ReleaseValue);
+            lock (_scheduledScans)
+            {
+                _scheduledScans.AddOrUpdate(path, _ => throw new InvalidOperationException($"AddValue cannot be called by {nameof(Clean)}"), ReleaseValue);
+            }
         }
         
         private int AddValue(string path)
@@ -66,8 +72,8 @@ namespace Peldera.SourceResolver.Services
             }
             
             _logger.Info("Cleaning environment for " + path);
-            // ConcurrentDictionary may run this update factory more than once under contention, so
-            // the delete can repeat.
+            // Schedule and Clean hold the same lock, so this update factory runs once per Clean and
+            // the delete does not repeat.
             _fileSystem.DeleteDirectory(path, recursive: true);
             return value;
         }
