@@ -181,7 +181,7 @@ namespace Peldera.SourceResolver
 
         private static bool IsTheNextOne(int hierarchy, int currentHierarchy, IEnumerable<int> listHierarchy)
         {
-            return listHierarchy.Where(x => x > hierarchy).Min() == currentHierarchy;
+            return listHierarchy.Where(x => x > hierarchy).Select(x => (int?)x).Min() == currentHierarchy;
         }
     }
 }
