@@ -42,7 +42,7 @@ namespace Peldera.SourceResolver.UserManagement
                 using var sw = new StreamWriter(file);
                 foreach (var (key, value) in _envVars)
                 {
-                    sw.WriteLine($"export {key}={value}");
+                    sw.WriteLine($"export {key}='{value?.Replace("'", "'\\''")}'");
                 }
             }
             catch (Exception e)
