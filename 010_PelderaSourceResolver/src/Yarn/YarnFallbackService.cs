@@ -142,10 +142,12 @@ namespace Peldera.SourceResolver.Yarn
             foreach (var (workspaceFilePath, workspaceFileContent) in workspacesFiles)
             {
                 var packageJson = ParsePackageJsonFile(workspaceFileContent);
-                // The workspace name passed to "yarn workspace" is the name of the folder that
-                // holds the workspace's package.json. For example, "packages/api/package.json"
-                // gives "api".
-                var workspaceFolder = Path.GetFileName(Path.GetDirectoryName(workspaceFilePath));  
+                // The workspace name passed to "yarn workspace" is the "name" field of the
+                // workspace's package.json. When no name is found, the name of the folder that
+                // holds it is used instead. For example, "packages/api/package.json" gives "api".
+                var workspaceFolder = string.IsNullOrEmpty(packageJson.Name)
+                    ? Path.GetFileName(Path.GetDirectoryName(workspaceFilePath))
+                    : packageJson.Name;
                 
                 InstallWorkspaceDependencies(workingDirectory,workspaceFolder, packageJson.Dependencies, useDefaultRegistry);  
                 
