@@ -50,8 +50,8 @@ namespace Peldera.SourceResolver
             {
                 return string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port);
             }
-            // User and password are inserted as given, without escaping.
-            return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+            // User and password are escaped before being inserted.
+            return string.Format(ProxyWithAuth, System.Uri.EscapeDataString(proxyData.User), System.Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
         }
     }
 }
