@@ -6,7 +6,7 @@ namespace Peldera.SourceResolver
     {
         private const string ProxyNoAuth = "http://{0}:{1}/";
         /// <summary>
-        /// Credentials go into the URL unescaped, for example user:pass@host:8080.
+        /// Credentials are escaped before going into the URL, for example user:p%40ss@host:8080.
         /// </summary>
         private const string ProxyWithAuth = "http://{0}:{1}@{2}:{3}/";
 
@@ -63,7 +63,7 @@ namespace Peldera.SourceResolver
                 return string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port);
             }
 
-            return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+            return string.Format(ProxyWithAuth, System.Uri.EscapeDataString(proxyData.User), System.Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
         }
     }
 }

@@ -34,7 +34,7 @@ public sealed class ComposerProxyBuilder : IComposerProxyBuilder
         // no user or password for proxy
         var proxyValue = value.User == null || value.Password == null
             ? $"{scheme}://{value.Host}:{value.Port}"
-            : $"{scheme}://{value.User}:{value.Password}@{value.Host}:{value.Port}";
+            : $"{scheme}://{System.Uri.EscapeDataString(value.User)}:{System.Uri.EscapeDataString(value.Password)}@{value.Host}:{value.Port}";
 
         return ($"{scheme}_proxy", proxyValue.Trim());
     }
