@@ -75,6 +75,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
             var extVars = new List<string>();
             var defVars = new List<string>();
             var plugins = new List<string>();
+            var buildScriptExtVars = new List<string>();
 
             var newFileContent = ReadCommonFallbackTemplate();
 
@@ -84,6 +85,8 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
                 {
                     case "buildscript":
                         newFileContent = ExtractBuildScript(node, newFileContent);
+                        foreach (var child in node.Children.Where(c => c.Name != "dependencies" && c.Name.Contains("ext")))
+                            ExtractExtVariables(node: child, extVars: buildScriptExtVars, prefix: DefaultTab);
                         break;
 
                     case "dependencies":
@@ -103,7 +106,9 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
                 }
             }
 
-            var variables = GenerateVariablesPairs(extVars, defVars);
+            // Ext variables defined inside buildscript are project properties, so they are also
+            // included here, before the root ones that may set them again.
+            var variables = GenerateVariablesPairs(buildScriptExtVars.Concat(extVars), defVars);
             var dependencies = _dependenciesCleaner.RemoveDependenciesWithUndefinedVariables(defaultDependencies, variables);
 
             newFileContent = ReplaceRootPlaceholders(plugins, dependencies, defVars, extVars, newFileContent);
