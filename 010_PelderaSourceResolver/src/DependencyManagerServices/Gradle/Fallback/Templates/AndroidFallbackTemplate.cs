@@ -75,6 +75,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
             List<string> inputDefVars = new List<string>();
             List<string> inputPlugins = new List<string>();
             List<string> inputApplyPlugins = new List<string>();
+            List<string> buildScriptExtVars = new List<string>();
             string newFileContent = ReadAndroidFallbackTemplate();
 
             // Top-level nodes are sorted by name; a name that matches none of the cases below is
@@ -85,6 +86,11 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
                 {
                     case "buildscript":
                         newFileContent = ExtractBuildScript(nestedNode, newFileContent);
+                        foreach (GradleNode child in nestedNode.Children.Where(c => c.Name != "dependencies" && c.Name.Contains("ext")))
+                        {
+                            ExtractExtVariables(child, buildScriptExtVars);
+                        }
+
                         // continue skips the def, apply and plugins checks, so a node handled here
                         // is never also counted as a variable or plugin.
                         continue;
@@ -119,9 +125,9 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
                 }
             }
 
-            var variablesPair = GenerateVariablesPairs(inputExtVars, inputDefVars);
-            // Dependencies whose variables are not defined in this file's ext or def entries are
-            // dropped, so the rewritten file does not reference unknown names.
+            var variablesPair = GenerateVariablesPairs(buildScriptExtVars.Concat(inputExtVars), inputDefVars);
+            // Dependencies whose variables are not defined in this file's ext or def entries, or in
+            // buildscript's ext, are dropped, so the rewritten file does not reference unknown names.
             var filteredDependencies = _dependenciesCleaner.RemoveDependenciesWithUndefinedVariables(inputDependencies, variablesPair);
 
             newFileContent = ReplaceRootPlaceholders(inputPlugins, inputApplyPlugins, filteredDependencies, inputDefVars, inputExtVars, newFileContent);
@@ -232,7 +238,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
 
         /// <summary>
         /// Only lines with exactly one '=' become pairs; "a = b == c" or lines without '=' are
-        /// skipped. A repeated name makes Dictionary.Add throw.
+        /// skipped. A repeated name keeps the last value.
         /// </summary>
         private IDictionary<string, string> GenerateVariablesPairs(IEnumerable<string> extVars, IEnumerable<string> defVars)
         {
@@ -248,9 +254,14 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
 
                 if (variable.Length == 2)
                 {
-                    // Unlike the common template, "def " is not removed from the key, so a def
-                    // line gives the key "def x".
-                    variablesPair.Add(variable[0].Trim(), variable[1].Trim());
+                    // As in the common template, "def " is removed from the key, so a def line
+                    // gives the key "x".
+                    if (variable[0].Trim().Contains("def "))
+                    {
+                        variable[0] = variable[0].Replace("def ", string.Empty);
+                    }
+
+                    variablesPair[variable[0].Trim()] = variable[1].Trim();
                 }
             }
 
