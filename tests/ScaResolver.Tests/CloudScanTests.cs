@@ -116,6 +116,34 @@ namespace ScaResolver.Tests
         }
 
         [Fact]
+        public void WithoutCloudAnalysisNoPasswordIsNeededAndTheEvidenceGoesToTheFileNamed()
+        {
+            var folder = ProgramRun.NewFolder();
+            var evidence = Path.Combine(folder, "evidence.json");
+
+            var (exitCode, _) = ProgramRun.Run(folder, "online", "-n", "demo", "-a", "acct", "-u", "user", "--server-url", _cloud.Url,
+                "--authentication-server-url", _cloud.Url, "-s", ".", "-l", "--save-evidence-path", evidence, "-c", _cloud.WriteConfiguration(folder));
+
+            Assert.Equal(0, exitCode);
+            Assert.True(File.Exists(evidence));
+        }
+
+        [Fact]
+        public void UploadKeepsTheNonAsciiNamesOfTheResult()
+        {
+            var folder = ProgramRun.NewFolder();
+            var result = WriteResult(folder);
+            File.WriteAllText(result, File.ReadAllText(result).Replace("\"ms\"", "\"müsli\""));
+
+            var (exitCode, output) = ProgramRun.Run(folder, CloudArgs("upload", "demo").Concat(new[] {"-r", result,
+                "-c", _cloud.WriteConfiguration(folder), "--report-type", "Risk", "--report-path", Path.Combine(folder, "reports")}).ToArray());
+
+            Assert.Equal(0, exitCode);
+            var scanId = Regex.Match(output, "Scan Id: ([0-9a-f-]{36})").Groups[1].Value;
+            Assert.Contains("müsli", JToken(Path.Combine(folder, "reports", $"SCA_RiskReport_{scanId}.json")).ToString());
+        }
+
+        [Fact]
         public void AnExpiredTokenIsRenewedWhileTheScanRuns()
         {
             using var cloud = new CloudService(tokenLifetimeSeconds: 3, scanDurationSeconds: 7);

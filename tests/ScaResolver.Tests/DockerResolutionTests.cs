@@ -61,6 +61,17 @@ namespace ScaResolver.Tests
             Assert.Throws<FileNotFoundException>(() => new OsReleaseParser(new FileSystem(logger), logger).ParseDistribution(layer));
         }
 
+        [Fact]
+        public void AnEntryWithoutAVersionAndAQuotedIdAreReadAsWritten()
+        {
+            var logger = LogManager.GetLogger(typeof(DockerResolutionTests));
+            var layer = Layer(("var/lib/dpkg/status", "Package: gone\nStatus: purge ok not-installed\n\nPackage: libc6\nStatus: install ok installed\nVersion: 2.36-9\n"),
+                ("etc/os-release", "NAME=\"Red Hat Enterprise Linux\"\nVERSION_ID=\"9.3\"\nID=\"rhel\"\n"));
+
+            Assert.Equal(new[] {"gone@", "libc6@2.36-9"}, new DpkgResolver(new FileSystem(logger), logger).ResolvePackages(layer).Select(p => $"{p.Package}@{p.Version}"));
+            Assert.Equal("rhel:9.3", new OsReleaseParser(new FileSystem(logger), logger).ParseDistribution(layer).ToString());
+        }
+
         private static string Image(JToken image) =>
             $"{image["ImageName"]}:{image["Tag"]} as {image["Alias"]} on {image["Distribution"]} " +
             $"[{string.Join(", ", image["Packages"]!.Select(p => $"{p["Package"]}@{p["Version"]}"))}]";

@@ -131,6 +131,18 @@ namespace ScaResolver.Tests
         }
 
         [Fact]
+        public void ASiblingProjectWhoseNameStartsWithTheOtherIsItsOwnRoot()
+        {
+            var files = new[] {Path.Combine("app", "build.gradle"), Path.Combine("app2", "build.gradle")};
+            using var container = Container(builder => builder.RegisterType<GradleResolveOptionsAnalyzer>().AsSelf());
+
+            var configuration = container.Resolve<GradleResolveOptionsAnalyzer>().GenerateResolveOptions(files, ProgramRun.NewFolder(), new ScanArguments());
+
+            Assert.Equal(files, configuration.FileResolveConfigurations.Keys.OrderBy(k => k));
+            Assert.Empty(configuration.IgnoreFiles);
+        }
+
+        [Fact]
         public void TheFallbackFillsTheTemplateOfTheBuildFiles()
         {
             const string common = "buildscript {\n    ext {\n        pluginVersion = '1.2'\n    }\n\n    repositories {\n        mavenLocal()\n        mavenCentral()\n    }\n" +

@@ -49,6 +49,18 @@ namespace ScaResolver.Tests
             Assert.ThrowsAny<Exception>(() => NugetTargetFrameworkStandardizer.GetStandard("net6.0"));
         }
 
+        [Fact]
+        public void ANestedNugetConfigWinsOverTheRootOneOnlyInsideItsFolder()
+        {
+            var folder = ProgramRun.NewFolder();
+            var configuration = new NugetResolveOptionsAnalyzer(new ConfigurationFileProvider()).GenerateResolveOptions(
+                new[] {"nuget.config", Path.Combine("app", "nuget.config"), Path.Combine("app", "app.csproj"), Path.Combine("app2", "app2.csproj")}, folder, new ScanArguments());
+            string Config(string manifest) => ((NugetResolveOptions) configuration.FileResolveConfigurations[manifest].ResolveOptions).NugetConfigFullPath.Value;
+
+            Assert.Equal(Path.Combine(folder, "app", "nuget.config"), Config(Path.Combine("app", "app.csproj")));
+            Assert.Equal(Path.Combine(folder, "nuget.config"), Config(Path.Combine("app2", "app2.csproj")));
+        }
+
         private static (string Project, System.Collections.Generic.Dictionary<string, JToken> Results) Scan(params (string Path, string Content)[] files)
         {
             var folder = ProgramRun.NewFolder();

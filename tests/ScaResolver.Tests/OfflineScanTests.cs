@@ -51,12 +51,14 @@ namespace ScaResolver.Tests
 
             var depthOne = await AnalyzedFiles(project, new ScanArguments {ExtractArchives = new[] {"war"}, ExtractDepth = 1});
             var depthTwo = await AnalyzedFiles(project, new ScanArguments {ExtractArchives = new[] {"war", "zip"}, ExtractDepth = 2});
+            var depthOneOfBoth = await AnalyzedFiles(project, new ScanArguments {ExtractArchives = new[] {"war", "zip"}, ExtractDepth = 1});
 
             Assert.Contains(Path.Combine("outer", "top.txt"), depthOne);
             Assert.DoesNotContain(Path.Combine("outer", "nested", "deep.txt"), depthOne);
             Assert.DoesNotContain(Path.Combine("nested", "deep.txt"), depthOne);
             Assert.Contains(Path.Combine("outer", "nested", "deep.txt"), depthTwo);
             Assert.Contains(Path.Combine("nested", "deep.txt"), depthTwo);
+            Assert.DoesNotContain(Path.Combine("outer", "nested", "deep.txt"), depthOneOfBoth);
             Assert.Equal(new[] {"nested.zip", "outer.war"}, Directory.GetFileSystemEntries(project).Select(Path.GetFileName).OrderBy(n => n));
         }
 

@@ -83,6 +83,21 @@ namespace ScaResolver.Tests
         }
 
         [Fact]
+        public void TheSbtFallbackLeavesTheOtherModulesOfTheOrganisation()
+        {
+            var organisation = "dormevia.test" + Guid.NewGuid().ToString("N");
+            var local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ivy2", "local", organisation);
+            var kept = Directory.CreateDirectory(Path.Combine(local, "kept", "2.0", "ivys")).FullName;
+            var fallback = new SbtFallbackService(new DefaultUserContext(new ScanArguments()), LogManager.GetLogger(typeof(SbtAndIvyResolutionTests)));
+
+            fallback.RemoveFallbackFiles(fallback.GenerateFallbackFiles($"[warn] \tmodule not found: {organisation}#gone;1.0\n").ToList());
+
+            Assert.True(Directory.Exists(kept));
+            Assert.False(Directory.Exists(Path.Combine(local, "gone")));
+            Directory.Delete(local, true);
+        }
+
+        [Fact]
         public void IvyModulesResolveThroughAntFromALocalFilesystemResolver()
         {
             var folder = ProgramRun.NewFolder();
