@@ -1,5 +1,5 @@
-// Example host of the service libraries: 008's middlewares in front of a health check and one
-// endpoint, and a 007 module whose worker sends a metric at its interval.
+// Example host of the service libraries: the Mvc middlewares in front of a health check and one
+// endpoint, and a Peldera.Infra module whose worker sends a metric at its interval.
 // Start: dotnet run --project examples/ServiceHost -- --urls http://127.0.0.1:5090
 using System;
 using System.Threading.Tasks;

@@ -22,7 +22,7 @@ using Xunit;
 namespace ScaResolver.Tests
 {
     /// <summary>
-    /// The service libraries (004, 007, 008) through the example host under examples/, and the
+    /// The service libraries (Peldera.MicroserviceCommunication, Peldera.Infra and its Mvc library) through the example host under examples/, and the
     /// rules of their pieces through their own classes.
     /// </summary>
     public class ServiceLibrariesTests

@@ -19,7 +19,7 @@ namespace Peldera.MicroserviceCommunication.Mvc.Autofac
         /// </summary>
         public static ContainerBuilder RegisterMicroserviceCommunication(this ContainerBuilder builder)
         {
-            // REST client (004).
+            // REST client (Peldera.MicroserviceCommunication).
             builder.RegisterType<RestSharpClientCreator>().As<IRestSharpClientCreator>().SingleInstance();
             builder.RegisterType<RestSharpRequestFactory>().As<IRestSharpRequestFactory>().SingleInstance();
             builder.RegisterType<RestSharpRequestExecutor>().As<IRestSharpRequestExecutor>().SingleInstance();
