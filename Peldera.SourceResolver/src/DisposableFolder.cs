@@ -64,16 +64,15 @@ namespace Peldera.SourceResolver
         {
             try
             {
-                // Despite the names, subdirectories holds files and files holds directories.
-                var subdirectories = dirInfo.GetFiles();
-                var files = dirInfo.GetDirectories();
+                var files = dirInfo.GetFiles();
+                var subdirectories = dirInfo.GetDirectories();
 
-                foreach (var file in subdirectories)
+                foreach (var file in files)
                 {
                     file.Attributes = FileAttributes.Normal;
                 }
 
-                foreach (var subdirectory in files)
+                foreach (var subdirectory in subdirectories)
                 {
                     ChangeFileAttributes(subdirectory);
                 }
