@@ -78,12 +78,10 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage
             // handle a null argument.
             if (!Directory.Exists(localPath)) return null;
 
-            var cartFileContent = GetContents(Path.Combine(localPath, CartfilePrivate));
-            var cartFileResolvedContent = GetContents(Path.Combine(localPath, CartfileResolved));
-            var cartFileResolvedPrivateContent = GetContents(Path.Combine(localPath, Cartfile));
-            // The constructor takes (path, main, private, resolved); the local names do not match
-            // the files that feed each argument.
-            return new CarthageProjectFilesContent(localPath, cartFileResolvedPrivateContent, cartFileContent, cartFileResolvedContent);
+            var cartfilePrivateContent = GetContents(Path.Combine(localPath, CartfilePrivate));
+            var cartfileResolvedContent = GetContents(Path.Combine(localPath, CartfileResolved));
+            var cartfileContent = GetContents(Path.Combine(localPath, Cartfile));
+            return new CarthageProjectFilesContent(localPath, cartfileContent, cartfilePrivateContent, cartfileResolvedContent);
         }
 
         private static string GetContents(string localPath)
