@@ -97,8 +97,8 @@ namespace Peldera.SourceResolver
                 // transitive link, even if the root shows up again as a source.
                 if ((string.IsNullOrEmpty(currentDependency) || parent == currentDependency))
                 {
-                    var indirectDependency = CreateIfNotExists(allDependencies, child);
-                    directDependencies.Add(indirectDependency);
+                    var directDependency = CreateIfNotExists(allDependencies, child);
+                    directDependencies.Add(directDependency);
                     currentDependency = parent;
                 }
                 else
