@@ -42,10 +42,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
                 @"^(?<version>(?<major>\d+)(\.(?<minor>\d+(?<build>\.\d+)?)?)?)([-+][a-zA-Z](\d+(\.\d+)?)?)?$",
                 RegexOptions.Compiled);
 
-        /// <summary>
-        /// This is the name of the environment variable holding the token, not the token itself.
-        /// </summary>
-        private readonly string                _githubToken   = "GITHUB_TOKEN";
+        private readonly string                _githubTokenVariableName = "GITHUB_TOKEN";
         private readonly MemoryCache           _repositoryIds = new MemoryCache(new MemoryCacheOptions());
         private readonly MemoryCache           _releasesCache = new MemoryCache(new MemoryCacheOptions());
         private readonly MemoryCache           _branchesCache = new MemoryCache(new MemoryCacheOptions());
@@ -79,7 +76,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
 
         private bool TryGetGithubCredentials(out Credentials credentials)
         {
-            var maybeToken = Environment.GetEnvironmentVariable(_githubToken);
+            var maybeToken = Environment.GetEnvironmentVariable(_githubTokenVariableName);
             bool hasCredentials = !string.IsNullOrWhiteSpace(maybeToken);
             credentials = hasCredentials ? new Credentials(maybeToken) : null;
 
@@ -236,8 +233,8 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
 
             CarthageManifestFile ContentTransform(RepositoryContent content)
             {
-                var impl = ContentLessTransform(content);
-                return ToGithubManifestFile(content, impl);
+                var contentLines = ContentLessTransform(content);
+                return ToGithubManifestFile(content, contentLines);
             }
         }
 
@@ -320,7 +317,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
 
         private IReadOnlyList<RepositoryTag> GetAllTagsFromRepository(long repositoryId)
         {
-            if (_tagsCache.TryGetValue(repositoryId.ToString(), out IReadOnlyList<RepositoryTag> releases)) return releases;
+            if (_tagsCache.TryGetValue(repositoryId.ToString(), out IReadOnlyList<RepositoryTag> tags)) return tags;
 
             var allTags = Client.Repository.GetAllTags(repositoryId).Result;
 
@@ -331,7 +328,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
 
         private IReadOnlyList<Branch> GetAllBranchesFromRepository(long repositoryId)
         {
-            if (_branchesCache.TryGetValue(repositoryId.ToString(), out IReadOnlyList<Branch> releases)) return releases;
+            if (_branchesCache.TryGetValue(repositoryId.ToString(), out IReadOnlyList<Branch> branches)) return branches;
 
             var allBranches = Client.Repository.Branch.GetAll(repositoryId).Result;
 
