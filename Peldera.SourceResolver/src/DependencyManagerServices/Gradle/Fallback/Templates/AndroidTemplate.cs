@@ -77,7 +77,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
             var defaultDependencies = new List<string>();
             var extVars = new List<string>();
             var defVars = new List<string>();
-            var innerPlugins = new List<string>();
+            var applyPlugins = new List<string>();
             var plugins = new List<string>();
             var buildScriptExtVars = new List<string>();
 
@@ -108,7 +108,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
                         else if (node.Name.Contains("def"))
                             defVars.Add(node.Name);
                         else if (node.Name.Contains("apply plugin:"))
-                            innerPlugins.Add(node.Name);
+                            applyPlugins.Add(node.Name);
                         else if (node.Name.Contains("plugins"))
                             ExtractPlugins(node: node, plugins: plugins, prefix: DefaultTab);
                         break;
@@ -121,7 +121,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
             var variables = GenerateVariablesPairs(buildScriptExtVars.Concat(extVars), defVars);
             var dependencies = _dependenciesCleaner.RemoveDependenciesWithUndefinedVariables(defaultDependencies, variables);
 
-            newFileContent = ReplaceRootPlaceholders(plugins, innerPlugins, dependencies, defVars, extVars, newFileContent);
+            newFileContent = ReplaceRootPlaceholders(plugins, applyPlugins, dependencies, defVars, extVars, newFileContent);
             // Clears inner placeholders left behind when the file has no buildscript block.
             newFileContent = RemoveInnerPlaceHolders(newFileContent);
 
