@@ -26,10 +26,10 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
 
             foreach (var dependency in dependenciesHasVars)
             {
-                var match = Regex.Match(dependency, DependencyVariablePattern).Groups["var"];
-                var var = match.Success ? match.Value : string.Empty;
+                var variableGroup = Regex.Match(dependency, DependencyVariablePattern).Groups["var"];
+                var variableName = variableGroup.Success ? variableGroup.Value : string.Empty;
                 // Only the first variable reference on each line is checked.
-                if (variables.ContainsKey(var))
+                if (variables.ContainsKey(variableName))
                 {
                     cleanedDependencies.Add(dependency);
                 }
