@@ -83,7 +83,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Sbt
             xmlContent = xmlContent.Replace("@revision", revision);
             xmlContent = xmlContent.Replace("@organization", organisation);
 
-            var ivyPath = CreateDependencyFolder(organisation);
+            var ivyPath = GetOrganisationFolder(organisation);
             // Layout: ~/.ivy2/local/<org>/<module>/<revision>/{ivys/ivy.xml, jars/<module>.jar}.
             var depPath = Path.Combine(ivyPath, module, revision);
             // The topmost folder that this call creates is returned, so RemoveFallbackFiles deletes
@@ -96,7 +96,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Sbt
             return createdPath;
         }
 
-        private string CreateDependencyFolder(string organization)
+        private string GetOrganisationFolder(string organization)
         {
             return Path.Combine(_userContext.GetUserFilePath(), ".ivy2", "local", organization);
         }
@@ -123,8 +123,8 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Sbt
 
         private string ReadIvyDependencyTemplate()
         {
-            using var jarStream = new EmbeddedResourceKey<NamespaceProvider>("Resources.ivy.xml").OpenResourceStream();
-            using var reader = new StreamReader(jarStream);
+            using var templateStream = new EmbeddedResourceKey<NamespaceProvider>("Resources.ivy.xml").OpenResourceStream();
+            using var reader = new StreamReader(templateStream);
             return reader.ReadToEnd();
         }
         
