@@ -82,12 +82,12 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker
                 return OptionalValue<ResolutionResults>.Ignored;
             }
 
-            var containerResolutionResultGuid = new ContainerResolutionResult
+            var containerResolutionResult = new ContainerResolutionResult
             {
                 DockerFilePath = context.GetContextValue<string>(DockerResolution.ManifestFileContextKey)
             };
 
-            _logger.Info("Dockerfile Path: " + containerResolutionResultGuid.DockerFilePath);
+            _logger.Info("Dockerfile Path: " + containerResolutionResult.DockerFilePath);
 
             var convertedResults = _imageExtractor.GetImageNames(containerFile).ToList();
             // Blocks on the async download; the step itself runs synchronously inside Process.
@@ -101,13 +101,13 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker
                 image.Distribution = distributions[ImageKey(image)];
             }
 
-            containerResolutionResultGuid.Images.AddRange(convertedResults);
+            containerResolutionResult.Images.AddRange(convertedResults);
 
-            _logger.Info($"Found {containerResolutionResultGuid.Images.Count} images");
+            _logger.Info($"Found {containerResolutionResult.Images.Count} images");
             _logger.Debug("Resolved images: \n" +
                           string.Join("\n", convertedResults.Select(x => $"Image: {x.ImageName} Version: {x.Tag}")));
 
-            return new ResolutionResults(containerResolutionResultGuid).AsOptional();
+            return new ResolutionResults(containerResolutionResult).AsOptional();
         }
 
         private async Task<IDictionary<string, IEnumerable<string>>> DownloadLayers(TContext context,
@@ -117,10 +117,10 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker
 
             // Layers are downloaded into an "images-*" folder of this scan next to the container
             // file (a root-level file uses the project path); the scan context removes it at the end.
-            var scope = Path.GetDirectoryName(context.GetContextValue<string>(DockerResolution.ManifestFileContextKey)) ??
-                        string.Empty;
+            var manifestDirectory = Path.GetDirectoryName(context.GetContextValue<string>(DockerResolution.ManifestFileContextKey)) ??
+                                    string.Empty;
 
-            var tempDirectory = Path.Combine(context.ProjectPath, scope, ImageFolder + "-" + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()));
+            var tempDirectory = Path.Combine(context.ProjectPath, manifestDirectory, ImageFolder + "-" + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()));
             var imagesPath = context.GetOrAddContextValue(tempDirectory, () => new DisposableFolder(tempDirectory, _logger)).Create();
 
             foreach (var image in convertedResults)
