@@ -87,9 +87,9 @@ namespace Peldera.SourceResolver
             try
             {
                 var manifestContentStr = fileSystem.ReadFile(manifestFileFullPath);
-                var xmlAsString = new XmlDocument();
-                xmlAsString.LoadXml(manifestContentStr);
-                var rootNode = xmlAsString.DocumentElement;
+                var ivyDocument = new XmlDocument();
+                ivyDocument.LoadXml(manifestContentStr);
+                var rootNode = ivyDocument.DocumentElement;
                 // Used when the manifest has no configurations element, so the report covers only
                 // the "default" configuration.
                 var configurationsDefValue = "default";
@@ -143,16 +143,16 @@ namespace Peldera.SourceResolver
                 {
                     // GetElementsByTagName searches all descendants, so the last target in
                     // document order is chosen even if it is nested.
-                    var targetNode = rootNode.GetElementsByTagName("target");
-                    if (targetNode.Count > 0)
+                    var targetNodes = rootNode.GetElementsByTagName("target");
+                    if (targetNodes.Count > 0)
                     {
                         // The new target is placed after the last existing target so it sits
                         // beside the other targets.
-                        var lastDependencyNode = targetNode.Item(targetNode.Count - 1);
+                        var lastTargetNode = targetNodes.Item(targetNodes.Count - 1);
                         var ivyTargetNode = CreateIvyTargetNode(xmlDocument, ivyConfigurations);
-                        if (lastDependencyNode != null && lastDependencyNode.ParentNode != null)
+                        if (lastTargetNode != null && lastTargetNode.ParentNode != null)
                         {
-                            lastDependencyNode.ParentNode.InsertAfter(ivyTargetNode, lastDependencyNode);
+                            lastTargetNode.ParentNode.InsertAfter(ivyTargetNode, lastTargetNode);
                         }
                     }
                     
