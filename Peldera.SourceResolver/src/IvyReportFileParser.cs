@@ -28,10 +28,10 @@ namespace Peldera.SourceResolver
 
             try
             {
-                var ivyReportDependencies = Directory.GetFiles(ivyReportFilesDir);
+                var reportFiles = Directory.GetFiles(ivyReportFilesDir);
                 var flatDependencies = new Dictionary<string, ResolvedDependencyV1>();
 
-                foreach (var xmlFilePath in ivyReportDependencies)
+                foreach (var xmlFilePath in reportFiles)
                 {
                     _logger.Debug($"Found {xmlFilePath} report file to analyze");
                     // Each file is expected to be an Ivy report; a file that fails to deserialize
@@ -80,10 +80,10 @@ namespace Peldera.SourceResolver
             {
                 var resolvedDependencies = new Dictionary<string, ResolvedDependencyV2>();
                 // Unlike the flat path, failures here are logged and rethrown unchanged.
-                var ivyReportDependencies = Directory.GetFiles(ivyReportFilesDir);
+                var reportFiles = Directory.GetFiles(ivyReportFilesDir);
                 var childDeps = new Dictionary<string, List<string>>();
                 
-                foreach (var xmlFilePath in ivyReportDependencies)
+                foreach (var xmlFilePath in reportFiles)
                 {
                     _logger.Debug($"Found {xmlFilePath} report file to analyze");
                     var xmlSerializer = new XmlSerializer(typeof(IvyReportFile));
