@@ -40,7 +40,7 @@ namespace Peldera.SourceResolver
                 throw new Exception($"yarn lockfile is in a non supported version: {line}");
             }
 
-            var sb = new List<string>();
+            var packageRows = new List<string>();
 
             // An entry ends either at a blank line or at the next unindented line. In the second
             // case that line starts no new block and is not kept.
@@ -48,27 +48,27 @@ namespace Peldera.SourceResolver
             {
                 if (line == "")
                 {
-                    if (sb.Count > 0)
+                    if (packageRows.Count > 0)
                     {
-                        ParsePackageString(sb, packageLockDependencies);
+                        ParsePackageString(packageRows, packageLockDependencies);
                     }
 
-                    sb.Clear();
+                    packageRows.Clear();
                 }
-                else if (sb.Count > 0 && !line.StartsWith(" "))
+                else if (packageRows.Count > 0 && !line.StartsWith(" "))
                 {
-                    ParsePackageString(sb, packageLockDependencies);
-                    sb.Clear();
+                    ParsePackageString(packageRows, packageLockDependencies);
+                    packageRows.Clear();
                 }
                 else
                 {
-                    sb.Add(line);
+                    packageRows.Add(line);
                 }
             }
 
-            if (sb.Any())
+            if (packageRows.Any())
             {
-                ParsePackageString(sb, packageLockDependencies);
+                ParsePackageString(packageRows, packageLockDependencies);
             }
 
             return packageLockDependencies;
