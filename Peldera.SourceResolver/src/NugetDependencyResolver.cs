@@ -211,7 +211,7 @@ namespace Peldera.SourceResolver
                     var (name, _) = e;
                     // Child names are matched case-insensitively against the same framework's
                     // entries; a child missing from that framework is skipped rather than failing.
-                    var dependency = projectLockFileDependencies.FirstOrDefault(__ => __.Key.EqualsIgnoreCase(name)).Value;
+                    var dependency = projectLockFileDependencies.FirstOrDefault(entry => entry.Key.EqualsIgnoreCase(name)).Value;
                     if (dependency == null)
                     {
                         return;
@@ -219,9 +219,9 @@ namespace Peldera.SourceResolver
 
                     // Children are recorded as non-direct here; when merged with a direct entry of
                     // the same id, AddOrMergeValue decides the result.
-                    var project = ResolvedDependencyCreatorV1.CreateNuget(name, dependency.Version, false, new HashSet<string> { NugetTargetFrameworkStandardizer.GetStandard(targetFramework) });
-                    resolvedDependency.AddChild(project.Id);
-                    allResolvedDependencies.AddOrMergeValue(project);
+                    var childDependency = ResolvedDependencyCreatorV1.CreateNuget(name, dependency.Version, false, new HashSet<string> { NugetTargetFrameworkStandardizer.GetStandard(targetFramework) });
+                    resolvedDependency.AddChild(childDependency.Id);
+                    allResolvedDependencies.AddOrMergeValue(childDependency);
                 });
 
             allResolvedDependencies.AddOrMergeValue(resolvedDependency);
@@ -263,7 +263,7 @@ namespace Peldera.SourceResolver
                 .ForEach(e =>
                 {
                     var (name, _) = e;
-                    var dependency = projectLockFileDependencies.FirstOrDefault(__ => __.Key.EqualsIgnoreCase(name)).Value;
+                    var dependency = projectLockFileDependencies.FirstOrDefault(entry => entry.Key.EqualsIgnoreCase(name)).Value;
                     if (dependency == null)
                     {
                         return;
