@@ -177,13 +177,13 @@ namespace Peldera.SourceResolver
                 // The key is case sensitive, so the same package written with different casing
                 // stays as two entries.
                 string key = dependency.Id.Name + ":" + dependency.Id.Version;
-                if (dictionary.TryGetValue(key, out ResolvedDependencyV1 dependency2))
+                if (dictionary.TryGetValue(key, out ResolvedDependencyV1 existingDependency))
                 {
                     foreach (string targetFramework in dependency.TargetFrameworks)
                     {
                         // This changes the first entry's set in place; the later duplicate is
                         // dropped.
-                        dependency2.TargetFrameworks.Add(targetFramework);
+                        existingDependency.TargetFrameworks.Add(targetFramework);
                     }
 
                     continue;
@@ -206,11 +206,11 @@ namespace Peldera.SourceResolver
             foreach (ResolvedDependencyV2 dependency in resolvedDependencies)
             {
                 string key = dependency.Id.Name + ":" + dependency.Id.Version;
-                if (dictionary.TryGetValue(key, out ResolvedDependencyV2 dependency2))
+                if (dictionary.TryGetValue(key, out ResolvedDependencyV2 existingDependency))
                 {
                     foreach (string targetFramework in dependency.TargetFrameworks)
                     {
-                        dependency2.TargetFrameworks.Add(targetFramework);
+                        existingDependency.TargetFrameworks.Add(targetFramework);
                     }
 
                     continue;
