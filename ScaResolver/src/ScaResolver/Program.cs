@@ -407,8 +407,8 @@ namespace ScaResolver
             // used as is, without the project name.
             if (!Path.IsPathFullyQualified(opts.LogsDirectory))
             {
-                var logsLocation = Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty;
-                logLocation = Path.Combine(Path.GetDirectoryName(logsLocation) ?? string.Empty, opts.LogsDirectory, opts.ProjectName);
+                var executablePath = Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty;
+                logLocation = Path.Combine(Path.GetDirectoryName(executablePath) ?? string.Empty, opts.LogsDirectory, opts.ProjectName);
             }
             else
             {
@@ -458,7 +458,7 @@ namespace ScaResolver
                 // Folds arguments into one string while carrying whether the previous arg was a
                 // password flag; the value after such a flag is replaced by asterisks. E.g. "-p
                 // secret -n x" logs as "[-p ************* -n x ]".
-                var args2 = args.Aggregate((new StringBuilder("["), false), (aggr, arg) =>
+                var maskedArguments = args.Aggregate((new StringBuilder("["), false), (aggr, arg) =>
                 {
                     var (stringBuilder, previousArgWasPassword) = aggr;
                     if (previousArgWasPassword)
@@ -470,7 +470,7 @@ namespace ScaResolver
                             x.ShortName.EqualsIgnoreCase(arg.Trim().TrimStart('-')) ||
                             x.LongName.EqualsIgnoreCase(arg.Trim().TrimStart('-'))));
                 }).Item1.Append(']').ToString();
-                _logger.Debug($"Command-line arguments: {args2}, " +
+                _logger.Debug($"Command-line arguments: {maskedArguments}, " +
                               $"working directory: {Directory.GetCurrentDirectory()}, " +
                               $"location: {(Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location}");
             }
