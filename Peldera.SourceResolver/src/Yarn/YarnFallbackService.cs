@@ -145,15 +145,15 @@ namespace Peldera.SourceResolver.Yarn
                 // The workspace name passed to "yarn workspace" is the "name" field of the
                 // workspace's package.json. When no name is found, the name of the folder that
                 // holds it is used instead. For example, "packages/api/package.json" gives "api".
-                var workspaceFolder = string.IsNullOrEmpty(packageJson.Name)
+                var workspaceName = string.IsNullOrEmpty(packageJson.Name)
                     ? Path.GetFileName(Path.GetDirectoryName(workspaceFilePath))
                     : packageJson.Name;
                 
-                InstallWorkspaceDependencies(workingDirectory,workspaceFolder, packageJson.Dependencies, useDefaultRegistry);  
+                InstallWorkspaceDependencies(workingDirectory,workspaceName, packageJson.Dependencies, useDefaultRegistry);  
                 
                 if (!ignoreDevDependencies)
                 {
-                    InstallWorkspaceDependencies(workingDirectory, workspaceFolder, packageJson.DevDependencies, useDefaultRegistry, isDev: true );
+                    InstallWorkspaceDependencies(workingDirectory, workspaceName, packageJson.DevDependencies, useDefaultRegistry, isDev: true );
                 }
             }
         }
