@@ -150,19 +150,19 @@ namespace Peldera.SourceResolver
         /// </summary>
         private static void FixSource(string workDir, string executionModule)
         {
-            var batPath = Path.Combine(workDir, executionModule);
+            var scriptPath = Path.Combine(workDir, executionModule);
 
-            if (!File.Exists(batPath))
+            if (!File.Exists(scriptPath))
             {
                 return;
             }
 
-            var text = File.ReadAllText(batPath);
+            var text = File.ReadAllText(scriptPath);
             var fixedLf = text.Replace("\r\n", "\n");
 
             if (text != fixedLf)
             {
-                File.WriteAllText(batPath, fixedLf);
+                File.WriteAllText(scriptPath, fixedLf);
             }
         }
 
