@@ -289,8 +289,8 @@ namespace Peldera.SourceResolver
                 artifactId = splitLine[1].Trim();
                 // With "->", the version after the arrow wins. For example, "{strictly 3.2.0} ->
                 // 3.2.4" yields 3.2.4.
-                var strictlyRangeIndex = splitLine[2].Split("->");
-                version = CleanVersion(strictlyRangeIndex.Last());
+                var versionParts = splitLine[2].Split("->");
+                version = CleanVersion(versionParts.Last());
             }
             else if (splitLine.Length < 2)
             {
@@ -299,12 +299,12 @@ namespace Peldera.SourceResolver
 
             // This check also runs for three-part lines. It can only overwrite the artifact and
             // version when the second part itself contains a single "->".
-            var secondView = splitLine[1].Split("->");
-            if (secondView.Length == 2)
+            var artifactAndVersion = splitLine[1].Split("->");
+            if (artifactAndVersion.Length == 2)
             {
                 // line with no group is presented. e.g.  --- byte-buddy -> 1.9.14
-                artifactId = secondView[0].Trim();
-                version = CleanVersion(secondView[1]);
+                artifactId = artifactAndVersion[0].Trim();
+                version = CleanVersion(artifactAndVersion[1]);
             }
 
             if (splitLine.Length == 2 && splitLine[0].EndsWith("project"))
