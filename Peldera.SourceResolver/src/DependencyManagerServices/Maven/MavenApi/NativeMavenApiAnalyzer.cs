@@ -164,9 +164,9 @@ public sealed class NativeMavenApiAnalyzer<TContext>
             resolvedDependency = nodeDependency;
             dependencyResolutionService.AddDependency(nodeDependency);
          
-            if (parent is ResolvedDependencyV2 parentLegacyDependency)
+            if (parent is ResolvedDependencyV2 parentDependencyV2)
             {
-               dependencyResolutionService.AddChildDependency(parentLegacyDependency, nodeDependency);
+               dependencyResolutionService.AddChildDependency(parentDependencyV2, nodeDependency);
             }
          }
          else
