@@ -86,15 +86,15 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.Extensions
                                                                   bool isDirect,
                                                                   bool isDevelopment)
         {
-            var (_, constraint) = package.VersionConstraint;
+            var (_, version) = package.VersionConstraint;
             // AnyVersion deconstructs to an empty reference, so it is replaced with "latest"
             // before the record is built.
             if (package.VersionConstraint is AnyVersion _)
             {
-                constraint = package.ResolvedVersionTag();
+                version = package.ResolvedVersionTag();
             }
 
-            constraint = constraint.Trim('"');
+            version = version.Trim('"');
             // Slashes are replaced with colons so the URL can be used as a single name, for
             // example "github.com:a:b".
             var resolvedUrl = package.ToResolvedUrl().Trim('"').Replace("/", ":");
@@ -102,7 +102,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.Extensions
             // is converted.
             return ResolvedDependencyCreatorV2.CreateCarthage(nodeId: Guid.NewGuid(),
                                                               name: resolvedUrl,
-                                                              version: constraint,
+                                                              version: version,
                                                               isDirect: isDirect,
                                                               isDevelopment: isDevelopment);
         }
