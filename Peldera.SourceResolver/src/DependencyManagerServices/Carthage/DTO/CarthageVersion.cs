@@ -208,11 +208,11 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO
         {
             // The pre-release numbers are rebuilt as "major.minor" or major alone, so ToString
             // round-trips parsed input.
-            var minor = PreReleaseMinor.HasValue
+            var preReleaseNumber = PreReleaseMinor.HasValue
                 ? $"{PreReleaseMajor}.{PreReleaseMinor}"
                 : $"{PreReleaseMajor}";
 
-            return $"{MainVersion}{PreReleaseModifier}{PreReleaseTag}{PreReleaseNumberSeparator}{minor}";
+            return $"{MainVersion}{PreReleaseModifier}{PreReleaseTag}{PreReleaseNumberSeparator}{preReleaseNumber}";
         }
 
         public static CarthageVersion Parse(string input) => new(input);
