@@ -22,8 +22,8 @@ namespace Peldera.SourceResolver
 
             // Two one-way Except calls compare children as sets, so order and duplicates are
             // ignored.
-            var exceptResult = first.Children.Except(second.Children);
-            var exceptResult2 = second.Children.Except(first.Children);
+            var firstOnlyChildren = first.Children.Except(second.Children);
+            var secondOnlyChildren = second.Children.Except(first.Children);
 
             // Equals writes empty sets into both arguments when their TargetFrameworks are null.
             first.TargetFrameworks ??= new HashSet<string>();
@@ -37,8 +37,8 @@ namespace Peldera.SourceResolver
                    && first.IsTestDependency == second.IsTestDependency
                    && first.ResolvingModuleType == second.ResolvingModuleType
                    && first.AdditionalData.Equals(second.AdditionalData)
-                   && !exceptResult.Any()
-                   && !exceptResult2.Any()
+                   && !firstOnlyChildren.Any()
+                   && !secondOnlyChildren.Any()
                    && first.TargetFrameworks.SetEquals(second.TargetFrameworks);
         }
 
