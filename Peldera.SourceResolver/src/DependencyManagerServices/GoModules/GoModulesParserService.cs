@@ -165,13 +165,13 @@ namespace Peldera.SourceResolver.DependencyManagerServices.GoModules
         /// </summary>
         private static string GetElementAtOrDefault(IEnumerable<string> array, int index)
         {
-            var dependencyKeySplit = array.ElementAtOrDefault(index);
-            if (dependencyKeySplit == null)
+            var element = array.ElementAtOrDefault(index);
+            if (element == null)
             {
                 return string.Empty;
             }
 
-            return dependencyKeySplit.Trim();
+            return element.Trim();
         }
     }
 }
