@@ -50,17 +50,17 @@ namespace Peldera.SourceResolver
             var outputFilePath = Path.Combine(workingDirectory, CocoaPodsOutputFile);
             // The listing command differs between shells, so the operating system picks which one
             // runs.
-            var dum = System.OperatingSystem.IsWindows() ? DummyCommandWindows : DummyCommand;
+            var listLockFileCommand = System.OperatingSystem.IsWindows() ? DummyCommandWindows : DummyCommand;
 
             return new DependencyCommandArguments<TServiceMarker>(workingDirectory,
-                dum, outputFilePath, manifestFile)
+                listLockFileCommand, outputFilePath, manifestFile)
             { RetrieveAllOutput = true };
         }
 
         internal static Exception InstallPodsCommandError(string processOutput, string processError,
-            IScanMetadataCollectionScope diagnosticsScope, string scanArguments)
+            IScanMetadataCollectionScope diagnosticsScope, string additionalArguments)
         {
-            var command = string.Format(InstallCommand, scanArguments);
+            var command = string.Format(InstallCommand, additionalArguments);
             var message = $"Failed to run {command} command";
             // Only a fixed marker is recorded in diagnostics; the raw output and error go into the
             // exception.

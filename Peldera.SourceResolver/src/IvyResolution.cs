@@ -221,11 +221,11 @@ namespace Peldera.SourceResolver
             return target;
         }
         
-        internal static Exception ParseBuildCommandError(string processOutput, string processError, IScanMetadataCollectionScope diagnosticsScope, string buildFilePath, string scanArguments)
+        internal static Exception ParseBuildCommandError(string processOutput, string processError, IScanMetadataCollectionScope diagnosticsScope, string buildFilePath, string additionalArguments)
         {
             // Rebuilds the command line for the message; here the path is used as given, unlike
             // BuildArgs which passes only the file name.
-            var commandLine = string.Format(BuildCommand, buildFilePath, ReportGenerationTargetName, scanArguments);
+            var commandLine = string.Format(BuildCommand, buildFilePath, ReportGenerationTargetName, additionalArguments);
             var message = $"Failed to run \"{commandLine}\" command";
             diagnosticsScope.AddDiagnosticStringValue("processOutput_Failure", "Dependency installation failure");
             return new InstallDependenciesFailureException(message, ResolvingModuleType.Ivy, BuildCommand, processError, processOutput);
