@@ -49,14 +49,14 @@ namespace Peldera.Infra
             Ensure.NotNullOrWhitespace(nameof(certificateThumbprint), certificateThumbprint);
             Ensure.NotNullOrWhitespace(nameof(input), input);
 
-            var getCertificate = GetCertificate(certificateThumbprint);
-            if (!getCertificate.HasValue)
+            var certificate = GetCertificate(certificateThumbprint);
+            if (!certificate.HasValue)
             {
                 return Maybe<string>.None;
             }
 
             // Throws rather than returns None when the certificate has no RSA key.
-            using (var rsa = getCertificate.Value.GetRSAPublicKey())
+            using (var rsa = certificate.Value.GetRSAPublicKey())
             {
                 var inputAsBytes = Encoding.UTF8.GetBytes(input);
                 // OAEP with SHA-1 must match DecryptData; the key size limits the input, so long
@@ -78,21 +78,21 @@ namespace Peldera.Infra
             Ensure.NotNullOrWhitespace(nameof(certificateThumbprint), certificateThumbprint);
             Ensure.NotNullOrWhitespace(nameof(input), input);
 
-            var getCertificate = GetCertificate(certificateThumbprint);
-            if (!getCertificate.HasValue)
+            var certificate = GetCertificate(certificateThumbprint);
+            if (!certificate.HasValue)
             {
                 return Maybe<string>.None;
             }
 
             // Needs the machine certificate's private key and access to it; if either is missing,
             // this throws instead of returning None.
-            using (var rsa = getCertificate.Value.GetRSAPrivateKey())
+            using (var rsa = certificate.Value.GetRSAPrivateKey())
             {
                 // Input that is not valid Base64 throws FormatException.
                 var inputAsBytes = Convert.FromBase64String(input);
-                var decryptedString = rsa.Decrypt(inputAsBytes, RSAEncryptionPadding.OaepSHA1);
+                var decryptedBytes = rsa.Decrypt(inputAsBytes, RSAEncryptionPadding.OaepSHA1);
 
-                return Maybe<string>.Set(Encoding.UTF8.GetString(decryptedString));
+                return Maybe<string>.Set(Encoding.UTF8.GetString(decryptedBytes));
             }
         }
     }
