@@ -84,9 +84,9 @@ namespace Peldera.SourceResolver
             _logger.Info($"Found a total of {filesToAnalyze.Count} files to analyze");
             // SendAsync waits while the block holds 1000 pending items, which applies back
             // pressure to the producer.
-            await filesToAnalyze.ForEachAsync(async (_) =>
+            await filesToAnalyze.ForEachAsync(async (filePath) =>
             {
-                await fileAnalyzingBlock.SendAsync(_);
+                await fileAnalyzingBlock.SendAsync(filePath);
             });
             // Completion must come after every send has finished, otherwise the remaining items
             // would be rejected.
@@ -141,11 +141,11 @@ namespace Peldera.SourceResolver
         private ActionBlock<string> CreateActionBlock(string scanPath,
             ConcurrentBag<FileMetadata> outputBag)
         {
-            async Task _(string filePath) => await AnalyzeFileAsync(filePath, scanPath, outputBag);
+            async Task AnalyzeAsync(string filePath) => await AnalyzeFileAsync(filePath, scanPath, outputBag);
 
             // Up to 8 files are analyzed at once. The bag collects results from these concurrent
             // workers.
-            return new ActionBlock<string>(_,
+            return new ActionBlock<string>(AnalyzeAsync,
                 new ExecutionDataflowBlockOptions {BoundedCapacity = 1000, MaxDegreeOfParallelism = 8});
         }
     }
