@@ -111,11 +111,10 @@ namespace Peldera.SourceResolver.Pipeline.Common
         {
             // WithFaulty lets faulty payloads reach the processor so the error can be read inside
             // it.
-            var rv = await payload.ProcessAsync<bool>(async (e, context) =>
+            var rv = await payload.ProcessAsync<bool>(async (value, context) =>
             {
                 Exception exception = null;
-                // Reads the error from the outer payload; the lambda's first parameter is the
-                // value, and it is shadowed here by the handler parameter.
+                // Reads the error from the outer payload.
                 if (payload.HandleError((e, _) => exception = e))
                 {
                     await handler(exception, context);
