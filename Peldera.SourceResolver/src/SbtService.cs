@@ -56,23 +56,23 @@ namespace Peldera.SourceResolver
             _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.SBT,
                 out var additionalParameters);
             string dirPath = Path.GetDirectoryName(fullFilePath) ?? string.Empty;
-            string sbtOptsDirPath = Path.Combine(dirPath, ".sbtopts");
+            string sbtOptsFilePath = Path.Combine(dirPath, ".sbtopts");
             string pluginsFilePath = Path.Combine(dirPath, "project", "plugins.sbt");
-            string sbtOptsContent = _fileSystem.ReadFile(sbtOptsDirPath);
+            string sbtOptsContent = _fileSystem.ReadFile(sbtOptsFilePath);
             string pluginsFileContent = _fileSystem.ReadFile(pluginsFilePath);
             string proxiesParameters = _proxyBuilder.GetProxy(_scanArguments.Proxies);
 
             try
             {
                 AddDependencyGraphPlugin(pluginsFilePath);
-                CreateFileSbtOpts(sbtOptsDirPath, sbtOptsContent);
+                CreateFileSbtOpts(sbtOptsFilePath, sbtOptsContent);
 
                 ExecuteCommand(dirPath, SbtDependenciesCommand, additionalParameters, proxiesParameters);
                 ExecuteCommand(dirPath, SbtDependenciesTestCommand, additionalParameters, proxiesParameters);
             }
             finally
             {
-                RestorePreviousContent(sbtOptsDirPath, sbtOptsContent);
+                RestorePreviousContent(sbtOptsFilePath, sbtOptsContent);
                 RestorePreviousContent(pluginsFilePath, pluginsFileContent);
             }
 
