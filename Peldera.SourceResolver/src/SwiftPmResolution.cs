@@ -56,9 +56,9 @@ namespace Peldera.SourceResolver
         /// Throws a prerequisite failure unless the manifest exists and every target and test
         /// target it names has its folder under Sources or Tests.
         /// </summary>
-        public static void CheckFolders(string tempDir, string manifestFile)
+        public static void CheckFolders(string projectDirectory, string manifestFile)
         {
-            var filePath = Path.Combine(tempDir, manifestFile);
+            var filePath = Path.Combine(projectDirectory, manifestFile);
             if (!File.Exists(filePath))
             {
                 throw new PrerequisiteException("The necessary manifest file does not exist", ResolvingModuleType.SwiftPm, DependencyResolverStatus.PrerequisiteFailed);
@@ -67,9 +67,9 @@ namespace Peldera.SourceResolver
             using var reader = new StreamReader(filePath);
             var output = reader.ReadToEnd();
             RegexTarget.Matches(output).ForEach(x
-                => CheckPremisses(Path.Combine(tempDir, "Sources", x.Value.TrimStart('\n', '\r', '"'))));
+                => CheckPremisses(Path.Combine(projectDirectory, "Sources", x.Value.TrimStart('\n', '\r', '"'))));
             RegexTargetTest.Matches(output).ForEach(x
-                => CheckPremisses(Path.Combine(tempDir, "Tests", x.Value.TrimStart('\n', '\r', '"'))));
+                => CheckPremisses(Path.Combine(projectDirectory, "Tests", x.Value.TrimStart('\n', '\r', '"'))));
         }
 
         private static void CheckPremisses(string pathFolder)
