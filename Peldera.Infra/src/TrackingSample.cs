@@ -45,16 +45,16 @@ namespace Peldera.Infra
         /// Instantiates a new instance of <see cref="TrackingSample"/>
         /// </summary>
         /// <param name="sampleName">A name of the sample being created. Can be used to identify from where the sample was taken</param>
-        /// <param name="sampleSampleInterval">The time elapsed between the previous taken sample, 
+        /// <param name="sampleInterval">The time elapsed between the previous taken sample, 
         /// or if it's the first sample - since the start of the action tracking</param>
         /// <param name="startTime">The time the operation tracking started</param>
-        public TrackingSample(string sampleName, TimeSpan sampleSampleInterval, DateTime startTime)
+        public TrackingSample(string sampleName, TimeSpan sampleInterval, DateTime startTime)
         {
             // Taken in UTC at construction; startTime must also be UTC for TimeFromStart to be
             // correct.
             SampleTaken = DateTime.UtcNow;
             Name = sampleName;
-            SampleInterval = sampleSampleInterval;
+            SampleInterval = sampleInterval;
             // For example, a start at 10:00:00.000 and a sample at 10:00:01.250 give 1250 ms.
             TimeFromStart = SampleTaken - startTime;
         }
