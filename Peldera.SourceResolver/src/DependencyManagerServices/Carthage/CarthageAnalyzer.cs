@@ -140,7 +140,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage
                 var filesContent =
                     new CarthageProjectFilesContent(projectPath, cartfileContentTask.Result,
                         privateCartfileContentTask.Result, resolvedFileContentTask.Result);
-                _carthageHierarchyBuilder.HierarchyBuilder(_dependencyResolutionService, filesContent);
+                _carthageHierarchyBuilder.BuildHierarchy(_dependencyResolutionService, filesContent);
                 // Sets FullResults after building, which replaces any PartialResults set while
                 // building for sources outside GitHub.
                 _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);

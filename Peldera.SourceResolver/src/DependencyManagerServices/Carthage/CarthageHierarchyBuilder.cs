@@ -35,7 +35,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage
             _packageDownloaderService = packageDownloaderService;
         }
         
-        public void HierarchyBuilder(IDependencyResolutionService dependencyResolutionService,
+        public void BuildHierarchy(IDependencyResolutionService dependencyResolutionService,
             CarthageProjectFilesContent projectFilesContent)
         {
             _dependencyResolutionService = dependencyResolutionService;

@@ -5,6 +5,6 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage
     /// </summary>
     public interface ICarthageHierarchyBuilder
     {
-        void HierarchyBuilder(IDependencyResolutionService dependencyResolution, CarthageProjectFilesContent projectFilesContent);
+        void BuildHierarchy(IDependencyResolutionService dependencyResolution, CarthageProjectFilesContent projectFilesContent);
     }
 }
