@@ -71,8 +71,8 @@ namespace Peldera.SourceResolver
             // Pairs the captures of the two groups by position; with a single match each group
             // holds one capture, giving one message line.
             return captures.ElementAt(0)
-                .Zip(captures.ElementAt(1), (x, y) => new {group1 = x, group2 = y})
-                .Select(x => $"Repository '{x.group1}' not found at {x.group2}");
+                .Zip(captures.ElementAt(1), (x, y) => new {repositoryId = x, url = y})
+                .Select(x => $"Repository '{x.repositoryId}' not found at {x.url}");
         }
 
         public DependencyType DependencyType => DependencyType.MAVEN;

@@ -114,10 +114,10 @@ public static class MavenResolution
         return captureCollectionGroup.ElementAt(0)
             .Zip(captureCollectionGroup.ElementAt(1), (x, y) => new
             {
-                group1 = x,
-                group2 = y
+                repositoryId = x,
+                url = y
             })
-            .Select(x => $"Repository '{x.group1}' not found at {x.group2}");
+            .Select(x => $"Repository '{x.repositoryId}' not found at {x.url}");
     }
 
     /// <summary>
