@@ -67,10 +67,10 @@ namespace Peldera.SourceResolver
             }
 
             // Children go out as Guid-keyed properties, the same shape ReadJson expects.
-            foreach ((Guid key, DependencyPath value1) in ((DependencyPath)value).Children)
+            foreach ((Guid key, DependencyPath childPath) in ((DependencyPath)value).Children)
             {
                 writer.WritePropertyName(key.ToString());
-                serializer.Serialize(writer, value1);
+                serializer.Serialize(writer, childPath);
             }
 
             writer.WriteEndObject();
