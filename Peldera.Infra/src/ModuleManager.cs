@@ -39,14 +39,14 @@ namespace Peldera.Infra
         {
             // All children finish StartAsync before any child's tasks start, so no task runs
             // against a sibling that has not started yet.
-            foreach (var i in _modules)
+            foreach (var module in _modules)
             {
-                await i.StartAsync();
+                await module.StartAsync();
             }
 
-            foreach (var i in _modules)
+            foreach (var module in _modules)
             {
-                i.StartTasks();
+                module.StartTasks();
             }
         }
 
@@ -58,12 +58,12 @@ namespace Peldera.Infra
 
             // Children stop in reverse order of adding, so a module stops before the modules added
             // ahead of it.
-            foreach (var i in Enumerable.Reverse(_modules))
+            foreach (var module in Enumerable.Reverse(_modules))
             {
                 // A failure in one child is swallowed so the remaining children are still stopped.
                 try
                 {
-                    await i.StopAsync();
+                    await module.StopAsync();
                 }
                 catch (Exception)
                 {
@@ -101,11 +101,11 @@ namespace Peldera.Infra
                 e.HandleAndThrow();
             }
 
-            foreach (var i in _modules)
+            foreach (var module in _modules)
             {
                 // Ties each child to this manager's token, which the child accepts only while it
                 // is still Creating.
-                i.RegisterCancellationToken(CancellationToken);
+                module.RegisterCancellationToken(CancellationToken);
             }
         }
 
