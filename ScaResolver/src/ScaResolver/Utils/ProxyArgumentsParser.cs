@@ -55,7 +55,7 @@ namespace ScaResolver.Utils
 
                 // The regex already limits type to http or https, so the throwing arm is reached
                 // only if the pattern changes.
-                var (t, proxy) = type.ToLower() switch
+                var (proxyType, proxy) = type.ToLower() switch
                 {
                     "http" => (ProxyType.HTTP, new Proxy {Host = host, Port = port}),
                     "https" => (ProxyType.HTTPS, new Proxy {Host = host, Port = port}),
@@ -73,13 +73,13 @@ namespace ScaResolver.Utils
 
                 // At most one proxy per type, so two "http:" entries fail the whole parse rather
                 // than one replacing the other.
-                if (proxyDict.ContainsKey(t))
+                if (proxyDict.ContainsKey(proxyType))
                 {
                     throw new ArgumentException(
                         "Proxy type already exists. Please make sure there is only one proxy for each type (HTTP and/or HTTPS).");
                 }
 
-                proxyDict[t] = proxy;
+                proxyDict[proxyType] = proxy;
             }
 
             return proxyDict;
