@@ -96,9 +96,9 @@ namespace Peldera.ScaResolver
                     if (arg == "-h") return "--help";
                     if (arg.StartsWith("-"))
                     {
-                        var og = arg.Split("=", 2);
-                        var param = og[0].Replace("_", "-");
-                        var equalsSign = og.Length == 2 ? "=" + og[1] : string.Empty;
+                        var parts = arg.Split("=", 2);
+                        var param = parts[0].Replace("_", "-");
+                        var equalsSign = parts.Length == 2 ? "=" + parts[1] : string.Empty;
                         return param + equalsSign;
                     }
 
@@ -122,8 +122,8 @@ namespace Peldera.ScaResolver
         /// </summary>
         private static void HandleHelpAndVersionOutput(IEnumerable<Error> errors, ParserResult<object> parserResult)
         {
-            var enumerable = errors.ToList();
-            if (enumerable.IsVersion())
+            var errorList = errors.ToList();
+            if (errorList.IsVersion())
             {
                 HandleVersion();
                 return;
@@ -145,7 +145,7 @@ namespace Peldera.ScaResolver
 
             // Version requests already returned above, so only help reaches the exit here. It
             // exits with code 0 because asking for help is not a failure.
-            if (enumerable.IsHelp() || enumerable.IsVersion())
+            if (errorList.IsHelp() || errorList.IsVersion())
             {
                 Console.Write(helpText);
                 Environment.Exit(0);
