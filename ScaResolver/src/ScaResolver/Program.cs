@@ -54,7 +54,7 @@ namespace ScaResolver
             {
                 // Options are not parsed yet, so a null config means the bypass flag cannot apply
                 // and exit code 5 is always used.
-                BypassExitCode(null, 5);
+                BypassExitCode(null, (int) ErrorCodes.ParsingError);
 
                 return;
             }
@@ -62,7 +62,7 @@ namespace ScaResolver
             {
                 Console.WriteLine(e.Message);
 
-                BypassExitCode(null, 5);
+                BypassExitCode(null, (int) ErrorCodes.ParsingError);
 
                 return;
             }
@@ -79,7 +79,7 @@ namespace ScaResolver
             {
                 Console.WriteLine($"An unexpected error occured: {e.Message}");
                 _logger?.Debug(e.StackTrace);
-                BypassExitCode(options, 4);
+                BypassExitCode(options, (int) ErrorCodes.InternalError);
             }
         }
 
@@ -126,13 +126,13 @@ namespace ScaResolver
             {
                 _logger.Error($"Error while trying to authenticate: {ex.StackTrace}");
                 _logger.Debug(ex.StackTrace);
-                BypassExitCode(opts, 3);
+                BypassExitCode(opts, (int) ErrorCodes.AuthenticationFailure);
             }
             catch (AuthenticationFailedException ex)
             {
                 _logger.Error($"Error while trying to authenticate: {ex.Message}");
                 _logger.Debug(ex.StackTrace);
-                BypassExitCode(opts, 3);
+                BypassExitCode(opts, (int) ErrorCodes.AuthenticationFailure);
             }
             catch (ScanExecutionException ex)
             {
@@ -145,7 +145,7 @@ namespace ScaResolver
             {
                 _logger.Error($"Scan failed: {ex.Message}");
                 _logger.Debug(ex.StackTrace);
-                BypassExitCode(opts, 4);
+                BypassExitCode(opts, (int) ErrorCodes.InternalError);
             }
         }
 
@@ -178,7 +178,7 @@ namespace ScaResolver
             if (result.ScanStatusCode != ScanStatusCode.Done)
             {
                 _logger.Info($"Scan was not successful with status: {result.ScanStatusCode}");
-                BypassExitCode(opts, 4);
+                BypassExitCode(opts, (int) ErrorCodes.InternalError);
             }
 
             PrintScanSummary(result, opts);
@@ -218,7 +218,7 @@ namespace ScaResolver
             if (reportResult.ScanStatusCode != ScanStatusCode.Done)
             {
                 _logger.Info($"Scan was not successful with status: {reportResult.ScanStatusCode}");
-                BypassExitCode(opts, 4);
+                BypassExitCode(opts, (int) ErrorCodes.InternalError);
             }
 
             PrintRiskReportWarnings(reportResult.RiskReportWarnings);
@@ -241,7 +241,7 @@ namespace ScaResolver
                 {
                     _logger.Warning($"{policyViolation.Name} violated!");
                 }
-                BypassExitCode(opts, 8);
+                BypassExitCode(opts, (int) ErrorCodes.BreakBuild);
             }
             
             if (ScanRiskCalculator.IsThresholdExceeded(reportResult.RiskReportSummary, opts.SeverityThreshold))
@@ -250,7 +250,7 @@ namespace ScaResolver
                     $"Threshold exceeded! Scan indicates your project has vulnerabilities with severity {opts.SeverityThreshold}, " +
                     $"exceeding your predefined threshold." +
                     $"Review report for more detailed information");
-                BypassExitCode(opts, 6);
+                BypassExitCode(opts, (int) ErrorCodes.ExceededVulnerabilitySeverityThreshold);
             }
         }
 
