@@ -40,14 +40,14 @@ namespace Peldera.ScaResolver
             }
             catch (OperationCanceledException)
             {
-                Environment.Exit(5);
+                Environment.Exit((int)ErrorCodes.ParsingError);
                 return;
             }
             catch (ArgumentException e)
             {
                 Console.WriteLine(e.Message);
 
-                Environment.Exit(5);
+                Environment.Exit((int)ErrorCodes.ParsingError);
                 return;
             }
 
@@ -64,7 +64,7 @@ namespace Peldera.ScaResolver
             {
                 Console.WriteLine($"An unexpected error occured: {e.Message}");
                 _logger?.Debug(e.StackTrace);
-                Environment.Exit(4);
+                Environment.Exit((int)ErrorCodes.InternalError);
             }
         }
 
@@ -99,13 +99,13 @@ namespace Peldera.ScaResolver
                 // AuthenticationFailedException branch, which logs the message.
                 _logger.Error($"Error while trying to authenticate: {e.StackTrace}");
                 _logger.Debug(e.StackTrace);
-                Environment.Exit(3);
+                Environment.Exit((int)ErrorCodes.AuthenticationFailure);
             }
             catch (AuthenticationFailedException e)
             {
                 _logger.Error($"Error while trying to authenticate: {e.Message}");
                 _logger.Debug(e.StackTrace);
-                Environment.Exit(3);
+                Environment.Exit((int)ErrorCodes.AuthenticationFailure);
             }
             catch (ScanExecutionException e)
             {
@@ -116,7 +116,7 @@ namespace Peldera.ScaResolver
             {
                 _logger.Error($"Scan failed: {e.Message}");
                 _logger.Debug(e.StackTrace);
-                Environment.Exit(4);
+                Environment.Exit((int)ErrorCodes.InternalError);
             }
         }
 
@@ -154,7 +154,7 @@ namespace Peldera.ScaResolver
             if (scanResult.ScanStatusCode != ScanStatusCode.Success)
             {
                 _logger.Info($"Scan was not successful with status: {scanResult.ScanStatusCode}");
-                Environment.Exit(4);
+                Environment.Exit((int)ErrorCodes.InternalError);
             }
 
             PrintScanSummary(scanResult, opts);
@@ -196,7 +196,7 @@ namespace Peldera.ScaResolver
             if (reportResult.ScanStatusCode != ScanStatusCode.Success)
             {
                 _logger.Info($"Scan was not successful with status: {reportResult.ScanStatusCode}");
-                Environment.Exit(4);
+                Environment.Exit((int)ErrorCodes.InternalError);
             }
 
             PrintRiskReportWarnings(reportResult.RiskReportWarnings);
@@ -216,13 +216,13 @@ namespace Peldera.ScaResolver
                 {
                     _logger.Warning(policy.Name + " violated!");
                 }
-                Environment.Exit(8);
+                Environment.Exit((int)ErrorCodes.BreakBuild);
             }
 
             if (ScanRiskCalculator.IsThresholdExceeded(reportResult.RiskReportSummary, opts.SeverityThreshold))
             {
                 _logger.Warning($"Threshold exceeded! Scan indicates your project has vulnerabilities with severity {opts.SeverityThreshold}, exceeding your predefined threshold.Review report for more detailed information");
-                Environment.Exit(6);
+                Environment.Exit((int)ErrorCodes.ExceededVulnerabilitySeverityThreshold);
             }
         }
 
