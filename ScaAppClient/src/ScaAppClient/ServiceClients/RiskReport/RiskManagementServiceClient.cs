@@ -70,9 +70,7 @@ namespace ScaAppClient.ServiceClients.RiskReport
 
             // An unknown or unparsable status name falls back to the enum default value rather
             // than throwing.
-            var resultCode = Enum.TryParse(result.Name, out ScanStatusCode scanStatusCode) ? (int)scanStatusCode : (int)default(ScanStatusCode);
-
-            return (ScanStatusCode)resultCode;
+            return Enum.TryParse(result.Name, out ScanStatusCode scanStatusCode) ? scanStatusCode : default(ScanStatusCode);
         }
 
         public async Task<Guid> GetRiskReportIdAsync(Guid scanId)
