@@ -119,10 +119,8 @@ namespace Peldera.SourceResolver
             var resolvedDependencyId = groupId + ":" + artifactId;
             var additionalData = new ResolvedDependencyAdditionalData() { ArtifactId = artifactId, GroupId = groupId };
 
-            var resolvedDependency = new ResolvedDependencyV1(resolvedDependencyId, version, isDirect, isDevelopment,
+            return new ResolvedDependencyV1(resolvedDependencyId, version, isDirect, isDevelopment,
                 ResolvingModuleType.Gradle, isPluginDependency, false, additionalData);
-
-            return resolvedDependency;
         }
 
         public static ResolvedDependencyV1 CreateMaven(string groupId, string artifactId, string version, bool isDirect, bool isDevelopment)
@@ -130,19 +128,15 @@ namespace Peldera.SourceResolver
             var resolvedDependencyId = groupId + ":" + artifactId;
             var data = new ResolvedDependencyAdditionalData() { ArtifactId = artifactId, GroupId = groupId };
 
-            var resolvedDependency = new ResolvedDependencyV1(resolvedDependencyId, version, isDirect, isDevelopment,
+            return new ResolvedDependencyV1(resolvedDependencyId, version, isDirect, isDevelopment,
                 ResolvingModuleType.Maven, false, false, data);
-
-            return resolvedDependency;
         }
 
         public static ResolvedDependencyV1 CreateBower(string name, string version, bool isDirect)
         {
             // Bower packages are never marked as development dependencies.
-            var resolvedDependency = new ResolvedDependencyV1(name, version, isDirect, false,
+            return new ResolvedDependencyV1(name, version, isDirect, false,
                 ResolvingModuleType.Bower, false, false);
-
-            return resolvedDependency;
         }
 
         public static ResolvedDependencyV1 CreateNpm(string name, string version, bool isDirect, bool isDevelopment, string resolvedUrl = null)
@@ -150,8 +144,7 @@ namespace Peldera.SourceResolver
             // AdditionalData is created even when resolvedUrl is null, so it holds an all-null
             // instance.
             var data = new ResolvedDependencyAdditionalData() { ResolvedUrl = resolvedUrl };
-            var resolvedDependency = new ResolvedDependencyV1(name, version, isDirect, isDevelopment, ResolvingModuleType.Npm, false, false, data);
-            return resolvedDependency;
+            return new ResolvedDependencyV1(name, version, isDirect, isDevelopment, ResolvingModuleType.Npm, false, false, data);
         }
 
         public static ResolvedDependencyV1 CreateYarn(Guid nodeId, string name, string version, bool isDevelopment, bool isDirect, string resolvedUrl = null)
@@ -159,39 +152,30 @@ namespace Peldera.SourceResolver
             var data = new ResolvedDependencyAdditionalData { ResolvedUrl = resolvedUrl };
             // Takes the caller's node id instead of a generated one, so the same Yarn node keeps
             // one identity.
-            var resolvedDependency = new ResolvedDependencyV1(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.Yarn, data);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV1(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.Yarn, data);
         }
 
         public static ResolvedDependencyV1 CreateNuget(string name, string version, bool isDirect, IEnumerable<string> targetFrameworks)
         {
             // No additional data is passed, so the default empty instance is kept; target
             // frameworks are copied into the set.
-            var resolvedDependency = new ResolvedDependencyV1(name, version, isDirect, false, ResolvingModuleType.Nuget, false, false, null, null, targetFrameworks);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV1(name, version, isDirect, false, ResolvingModuleType.Nuget, false, false, null, null, targetFrameworks);
         }
 
         public static ResolvedDependencyV1 CreatePip(string name, string version, bool isDirect)
         {
-            var resolvedDependency = new ResolvedDependencyV1(name, version, isDirect, false, ResolvingModuleType.Pip, false, false);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV1(name, version, isDirect, false, ResolvingModuleType.Pip, false, false);
         }
 
         public static ResolvedDependencyV1 CreateComposer(string name, string version, bool isDirect, bool isDevelopment)
         {
-            var resolvedDependency = new ResolvedDependencyV1(name, version, isDirect, isDevelopment, ResolvingModuleType.Composer, false, false, null);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV1(name, version, isDirect, isDevelopment, ResolvingModuleType.Composer, false, false, null);
         }
 
         public static ResolvedDependencyV1 CreateSbt(string organization, string name, string version, bool isDirect, bool isDevelopment)
         {
-            var resolvedDependency = new ResolvedDependencyV1(organization + ":" + name, version, isDirect,
+            return new ResolvedDependencyV1(organization + ":" + name, version, isDirect,
                 isDevelopment, ResolvingModuleType.Sbt, false, false);
-            return resolvedDependency;
         }
 
         /// <summary>
@@ -208,9 +192,8 @@ namespace Peldera.SourceResolver
 
         public static ResolvedDependencyV1 CreateIvy(string organization, string name, string version, bool isDirect, bool isDevelopment = false)
         {
-            var resolvedDependency = new ResolvedDependencyV1(organization + ":" + name, version, isDirect,
+            return new ResolvedDependencyV1(organization + ":" + name, version, isDirect,
                 isDevelopment, ResolvingModuleType.Ivy, false, false);
-            return resolvedDependency;
         }
     }
 
@@ -223,40 +206,31 @@ namespace Peldera.SourceResolver
         public static ResolvedDependencyV2 CreateYarn(Guid nodeId, string name, string version, bool isDevelopment, bool isDirect, string resolvedUrl = null)
         {
             var data = new ResolvedDependencyAdditionalData { ResolvedUrl = resolvedUrl };
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.Yarn, false, false, data);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV2(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.Yarn, false, false, data);
         }
 
         public static ResolvedDependencyV2 CreateNuget(Guid nodeId, string name, string version, bool isDirect, IEnumerable<string> targetFrameworks)
         {
             // Passed by name because the children parameter comes before targetFrameworks in the
             // constructor.
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, name, version, isDirect, false, ResolvingModuleType.Nuget, false, false, targetFrameworks: targetFrameworks);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV2(nodeId, name, version, isDirect, false, ResolvingModuleType.Nuget, false, false, targetFrameworks: targetFrameworks);
         }
 
         public static ResolvedDependencyV2 CreateIvy(Guid nodeId, string organization, string name, string version, bool isDirect, bool isDevelopment = false)
         {
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, organization + ":" + name, version, isDirect,
+            return new ResolvedDependencyV2(nodeId, organization + ":" + name, version, isDirect,
                 isDevelopment, ResolvingModuleType.Ivy, false, false, null);
-            return resolvedDependency;
         }
 
         public static ResolvedDependencyV2 CreateNpm(Guid nodeId, string name, string version, bool isDirect, bool isDevelopment, string resolvedUrl = null)
         {
             var data = new ResolvedDependencyAdditionalData { ResolvedUrl = resolvedUrl };
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.Npm, false, false, data);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV2(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.Npm, false, false, data);
         }
 
         public static ResolvedDependencyV2 CreateBower(Guid nodeId, string name, string version, bool isDirect)
         {
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, name, version, isDirect, false, ResolvingModuleType.Bower, false, false);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV2(nodeId, name, version, isDirect, false, ResolvingModuleType.Bower, false, false);
         }
 
         public static ResolvedDependencyV2 CreateMaven(Guid nodeId, string groupId, string artifactId, string version, bool isDirect, bool isDevelopment)
@@ -264,31 +238,24 @@ namespace Peldera.SourceResolver
             var resolvedDependencyId = groupId + ":" + artifactId;
             var data = new ResolvedDependencyAdditionalData { ArtifactId = artifactId, GroupId = groupId };
 
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, resolvedDependencyId, version, isDirect, isDevelopment,
+            return new ResolvedDependencyV2(nodeId, resolvedDependencyId, version, isDirect, isDevelopment,
                 ResolvingModuleType.Maven, false, false, data);
-
-            return resolvedDependency;
         }
 
         public static ResolvedDependencyV2 CreateComposer(Guid nodeId, string name, string version, bool isDirect, bool isDevelopment)
         {
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.Composer, false, false);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV2(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.Composer, false, false);
         }
 
         public static ResolvedDependencyV2 CreateSbt(Guid nodeId, string organization, string name, string version, bool isDirect, bool isDevelopment)
         {
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, organization + ":" + name, version, isDirect,
+            return new ResolvedDependencyV2(nodeId, organization + ":" + name, version, isDirect,
                 isDevelopment, ResolvingModuleType.Sbt, false, false);
-            return resolvedDependency;
         }
 
         public static ResolvedDependencyV2 CreatePip(Guid nodeId, string name, string version, bool isDirect)
         {
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, name, version, isDirect, false, ResolvingModuleType.Pip, false, false);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV2(nodeId, name, version, isDirect, false, ResolvingModuleType.Pip, false, false);
         }
 
         /// <summary>
@@ -300,10 +267,8 @@ namespace Peldera.SourceResolver
             var resolvedDependencyId = groupId + ":" + artifactId;
             var additionalData = new ResolvedDependencyAdditionalData() { ArtifactId = artifactId, GroupId = groupId };
 
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, resolvedDependencyId, version, isDirect, isDevelopment,
+            return new ResolvedDependencyV2(nodeId, resolvedDependencyId, version, isDirect, isDevelopment,
                 ResolvingModuleType.Gradle, isPluginDependency, false, additionalData);
-
-            return resolvedDependency;
         }
 
         /// <summary>
@@ -313,23 +278,17 @@ namespace Peldera.SourceResolver
         public static ResolvedDependencyV2 CreateSwiftPm(Guid nodeId, string name, string version, bool isDevelopment, bool isDirect, string resolvedUrl = null)
         {
             var data = new ResolvedDependencyAdditionalData { ResolvedUrl = resolvedUrl };
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.SwiftPm, false, false, data);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV2(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.SwiftPm, false, false, data);
         }
 
         public static ResolvedDependencyV2 CreateCocoaPods(Guid nodeId, string name, string version, bool isDirect)
         {
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, name, version, isDirect, false, ResolvingModuleType.CocoaPods, false, false);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV2(nodeId, name, version, isDirect, false, ResolvingModuleType.CocoaPods, false, false);
         }
 
         public static ResolvedDependencyV2 CreateCarthage(Guid nodeId, string name, string version, bool isDirect, bool isDevelopment)
         {
-            var resolvedDependency = new ResolvedDependencyV2(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.Carthage, false, false);
-
-            return resolvedDependency;
+            return new ResolvedDependencyV2(nodeId, name, version, isDirect, isDevelopment, ResolvingModuleType.Carthage, false, false);
         }
     }
 }
