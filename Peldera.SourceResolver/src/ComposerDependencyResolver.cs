@@ -263,9 +263,7 @@ namespace Peldera.SourceResolver
         {
             var projectDirectory = Path.GetDirectoryName(composerJsonFileFullPath);
 
-            var rootDependencyTree = ResolveDependenciesRecursively(service, projectDirectory);
-
-            return rootDependencyTree;
+            return ResolveDependenciesRecursively(service, projectDirectory);
         }
 
         /// <summary>
