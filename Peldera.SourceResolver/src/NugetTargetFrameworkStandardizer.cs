@@ -81,8 +81,7 @@ namespace Peldera.SourceResolver
 
         private static string GetCleanVersion(string frameworkVersion)
         {
-            string versionWithoutPrefix = frameworkVersion.Replace("Version=v", string.Empty);
-            return versionWithoutPrefix;
+            return frameworkVersion.Replace("Version=v", string.Empty);
         }
 
         private static string HandleNetCoreAppFramework(string frameworkVersion)
