@@ -76,8 +76,7 @@ namespace Peldera.SourceResolver
                 RestorePreviousContent(pluginsFilePath, pluginsFileContent);
             }
 
-            var sbtResult = GenerateSbtTextTree(dirPath);
-            return sbtResult;
+            return GenerateSbtTextTree(dirPath);
         }
 
         private void ExecuteCommand(string dirPath, string sbtCommand, string additionalParameters,
