@@ -71,13 +71,11 @@ namespace Peldera.SourceResolver
             ParseFileOutputToObjects(allDependencies, directDependencies, rawOutput);
 
             var dependencies = BuildSbtTextTree(allDependencies, directDependencies);
-            var dependencyServiceResolutionResult = new DependencyServiceResolutionResult<SbtTextTreeRow>
+            return new DependencyServiceResolutionResult<SbtTextTreeRow>
             {
                 Dependencies = dependencies,
                 IsPartialResult = false
             };
-
-            return dependencyServiceResolutionResult;
         }
 
         private static void ParseFileOutputToObjects(IDictionary<string, SbtDependency> allDependencies,
