@@ -55,10 +55,8 @@ namespace Peldera.SourceResolver
             // Escaping first and then restoring the escaped wildcards keeps other regex characters
             // literal; "*.txt" becomes "^.*\.txt$".
             var regexStringFormat = @"^" + Regex.Escape(filePattern.Trim()).Replace(@"\*", ".*").Replace(@"\?", ".") + "$";
-            var regex = new Regex(regexStringFormat, // starts with, ends with
+            return new Regex(regexStringFormat, // starts with, ends with
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
-
-            return regex;
         }
 
         private static List<Regex> ParseInputPatterns(string filePatterns)
@@ -67,11 +65,9 @@ namespace Peldera.SourceResolver
             if (filePatterns.IsNullOrWhitespace()) return new List<Regex>();
 
             // Empty entries between commas become "^$" patterns, which match only an empty string.
-            var patterns = filePatterns.Split(PatternSeparator)
+            return filePatterns.Split(PatternSeparator)
                 .Select(ConvertFilePatternToRegex)
                 .ToList();
-
-            return patterns;
         }
     }
 }
