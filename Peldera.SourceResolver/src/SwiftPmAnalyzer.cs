@@ -41,9 +41,7 @@ namespace Peldera.SourceResolver
         {
             // The whole conversion, including any exception thrown for a failed command, runs
             // inside the captured span, so its time and failure are recorded there.
-            var task = _logger.CaptureSpan(nameof(SwiftPmAnalyzer<TContext>), () => _outputPort.SendAsync(payload.Process((value, context) => GetResolutionResults(value, context))));
-
-            return task;
+            return _logger.CaptureSpan(nameof(SwiftPmAnalyzer<TContext>), () => _outputPort.SendAsync(payload.Process((value, context) => GetResolutionResults(value, context))));
         }
 
         private OptionalValue<ResolutionResults> GetResolutionResults(DependencyCommandOutput<SwiftPmResolution.SwiftPmCli> value, TContext context)
