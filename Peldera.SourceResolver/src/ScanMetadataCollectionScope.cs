@@ -41,10 +41,9 @@ namespace Peldera.SourceResolver
             {
                 foreach (var (key, value) in childScopes)
                 {
-                    IScanMetadataCollectionScope childScope = value;
                     // Children that are not ScanMetadataCollectionScope become null after the
                     // cast.
-                    AttachChild(childScope as ScanMetadataCollectionScope);
+                    AttachChild(value as ScanMetadataCollectionScope);
                 }
             }
 
