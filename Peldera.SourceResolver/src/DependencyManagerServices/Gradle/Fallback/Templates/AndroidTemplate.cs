@@ -52,9 +52,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
         private string GetFileContent(string buildFile)
         {
             var fileContentArray = File.ReadAllLines(buildFile);
-            var fileContent = string.Join('\n', fileContentArray);
-
-            return fileContent;
+            return string.Join('\n', fileContentArray);
         }
 
         private string ReadAndroidFallbackTemplate()
