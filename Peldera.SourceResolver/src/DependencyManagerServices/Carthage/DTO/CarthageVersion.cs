@@ -90,14 +90,12 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO
 
         public object Clone()
         {
-            var other = new CarthageVersion(main: MainVersion,
-                                            preReleaseModifier: PreReleaseModifier,
-                                            preReleaseTag: PreReleaseTag,
-                                            preReleaseNumberSeparator: PreReleaseNumberSeparator,
-                                            preReleaseMajor: PreReleaseMajor,
-                                            preReleaseMinor: PreReleaseMinor);
-
-            return other;
+            return new CarthageVersion(main: MainVersion,
+                                       preReleaseModifier: PreReleaseModifier,
+                                       preReleaseTag: PreReleaseTag,
+                                       preReleaseNumberSeparator: PreReleaseNumberSeparator,
+                                       preReleaseMajor: PreReleaseMajor,
+                                       preReleaseMinor: PreReleaseMinor);
         }
 
         public int CompareTo(object obj)
