@@ -92,7 +92,7 @@ namespace Peldera.MicroserviceCommunication.ApiClient.Internals
         {
             // The context dictionary hands client, request, logging flag and stopwatch to OnRetry;
             // its keys must match the lookups there.
-            var task = policy.ExecuteAsync(_ =>
+            return policy.ExecuteAsync(_ =>
                     restClient.ExecuteAsync<T>(request),
                 new Dictionary<string, object>
                 {
@@ -101,20 +101,18 @@ namespace Peldera.MicroserviceCommunication.ApiClient.Internals
                     ["logFailures"] = logFailures,
                     ["Stopwatch"] = stopwatch
                 });
-            return task;
         }
 
         private AsyncRetryPolicy<IRestResponse<T>> GetRetryPolicy<T>(MicroserviceRestRequestRetryOptions retryOptions,
             Func<IRestResponse, bool> successVerifier)
         {
             // RetryCount counts extra attempts, so a count of 2 gives up to 3 calls in all.
-            var policy = Policy.Handle<Exception>()
+            return Policy.Handle<Exception>()
                 .OrResult<IRestResponse<T>>(response => !successVerifier(response))
                 .WaitAndRetryAsync(
                     retryOptions.RetryCount,
                     retryOptions.GetAttemptDelay,
                     OnRetry<T>);
-            return policy;
         }
 
         /// <summary>
