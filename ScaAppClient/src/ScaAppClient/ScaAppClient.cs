@@ -64,33 +64,29 @@ namespace ScaAppClient
             // after the scan ends or polling gives up.
             var scanId = await _scanRunnerClient.StartScanAsync(sourceResolverResult, sastResult, projectId, version);
             var scanStatus = await SampleRequestStateUntilFinishedAsync(scanId);
-            var result = new ScaAppResult
+            return new ScaAppResult
             {
                 ScanId = scanId, ScanStatusCode = scanStatus,
                 RiskReportId = scanStatus == ScanStatusCode.Done ? await GetRiskReportIdAsync(scanId) : Guid.Empty
             };
-            return result;
         }
 
         public async Task<ScanStatusCode> GetScanStatusAsync(Guid scanId)
         {
             Ensure.NotNull(nameof(scanId), scanId);
-            var result = await _riskManagementServiceClient.GetScanStatusAsync(scanId);
-            return result;
+            return await _riskManagementServiceClient.GetScanStatusAsync(scanId);
         }
 
         public async Task<RiskReportSummaryDto> GetRiskReportSummaryAsync(Guid riskReportId)
         {
             Ensure.NotNull(nameof(riskReportId), riskReportId);
-            var result = await _riskManagementServiceClient.GetRiskReportSummaryAsync(riskReportId);
-            return result;
+            return await _riskManagementServiceClient.GetRiskReportSummaryAsync(riskReportId);
         }
 
         public async Task<IReadOnlyCollection<RiskReportWarningDto>> GetRiskReportWarningsAsync(Guid riskReportId)
         {
             Ensure.NotNull(nameof(riskReportId), riskReportId);
-            var result = await _riskManagementServiceClient.GetRiskReportWarningsAsync(riskReportId);
-            return result;
+            return await _riskManagementServiceClient.GetRiskReportWarningsAsync(riskReportId);
         }
 
         public async Task UploadManifestFilesAsync(IReadOnlyCollection<FileStream> manifestFiles, string scanPath, Guid scanId)
@@ -110,15 +106,13 @@ namespace ScaAppClient
         public async Task<IReadOnlyCollection<PolicyDto>> GetPolicyEvaluationAsync(Guid scanId)
         {
             Ensure.NotNull(nameof(scanId), scanId);
-            var result = await _policyManagementServiceClient.GetPolicyEvaluationAsync(scanId);
-            return result;
+            return await _policyManagementServiceClient.GetPolicyEvaluationAsync(scanId);
         }
         
         private async Task<Guid> GetRiskReportIdAsync(Guid scanId)
         {
             Ensure.NotNull(nameof(scanId), scanId);
-            var result = await  _riskManagementServiceClient.GetRiskReportIdAsync(scanId);
-            return result;
+            return await  _riskManagementServiceClient.GetRiskReportIdAsync(scanId);
         }
 
         /// <summary>
@@ -138,8 +132,7 @@ namespace ScaAppClient
             var maxRetries = _scaAppConfiguration.ScanReportMaxRetires;
             // If attempts run out, the result is the last status seen, which may still be
             // unfinished.
-            var result = await action.RunPeriodicUntilAsync(timeout, maxAttemptsCount: maxRetries, isFinished: finishedPredicate);
-            return result;
+            return await action.RunPeriodicUntilAsync(timeout, maxAttemptsCount: maxRetries, isFinished: finishedPredicate);
         }
     }
 }
