@@ -48,18 +48,14 @@ namespace ScaAppClient.ServiceClients.RiskReport
         {
             IMicroserviceRestClientState restClient = await _restClientService.CreateRestClient();
 
-            RiskReportSummaryDto result = await restClient.Get<RiskReportSummaryDto>(_baseUrl, $"riskReports/{riskReportId}/summary");
-
-            return result;
+            return await restClient.Get<RiskReportSummaryDto>(_baseUrl, $"riskReports/{riskReportId}/summary");
         }
 
         public async Task<IReadOnlyCollection<RiskReportWarningDto>> GetRiskReportWarningsAsync(Guid riskReportId)
         {
             IMicroserviceRestClientState restClient = await _restClientService.CreateRestClient();
 
-            List<RiskReportWarningDto> result = await restClient.Get<List<RiskReportWarningDto>>(_baseUrl, $"riskReports/{riskReportId}/warnings");
-
-            return result;
+            return await restClient.Get<List<RiskReportWarningDto>>(_baseUrl, $"riskReports/{riskReportId}/warnings");
         }
 
         public async Task<ScanStatusCode> GetScanStatusAsync(Guid scanId)
