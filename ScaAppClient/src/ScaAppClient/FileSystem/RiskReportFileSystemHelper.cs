@@ -14,19 +14,15 @@ namespace ScaAppClient.FileSystem
         {
             // A fully qualified path is used as is, without the project name; a relative one is
             // placed under the executable's folder with the project name appended.
-            string fullPath = Path.IsPathFullyQualified(path)
+            return Path.IsPathFullyQualified(path)
                 ? path
                 : Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule?.FileName) ?? string.Empty, path, projectName);
-
-            return fullPath;
         }
 
         public string ResolveReportName(Guid scanId, ReportType reportType, ReportExtension reportExtension)
         {
             // For example, Risk and Pdf give "SCA_RiskReport_{scanId}.pdf".
-            string reportName = $"SCA_{reportType}Report_{scanId}.{ResolveExtension(reportExtension)}";
-
-            return reportName;
+            return $"SCA_{reportType}Report_{scanId}.{ResolveExtension(reportExtension)}";
         }
 
         public void CreateFolder(string outputPath)
