@@ -139,12 +139,11 @@ namespace ScaAppClient.ServiceClients.ScanService
         private static Dictionary<string, byte[]> CreateZipContent(SourceResolverResult sourceResolverResult, string sastResult)
         {
             // Both entries are UTF-8-encoded; a null SAST result is left out of the archive.
-            var zipContent = new Dictionary<string, byte[]>
+            return new Dictionary<string, byte[]>
             {
                 [ScaResolver.ManifestFileName] = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(sourceResolverResult)),
                 [".cxsca-sast-results.json"] = sastResult == null ? null : Encoding.UTF8.GetBytes(sastResult)
             };
-            return zipContent;
         }
     }
 }
