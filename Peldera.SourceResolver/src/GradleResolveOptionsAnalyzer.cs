@@ -60,7 +60,7 @@ namespace Peldera.SourceResolver
                 // name prefix (for example "app" and "app2") is not treated as a sub project. A root
                 // at the top level has an empty directory, so every other build file counts as its
                 // sub project.
-                var subProjects = gradleFiles.Where(e => e != mainBuildGradle).Where(e => IsInDirectory(Path.GetDirectoryName(e) ?? string.Empty, Path.GetDirectoryName(mainBuildGradle) ?? string.Empty)).ToList();
+                var subProjects = gradleFiles.Where(e => e != mainBuildGradle).Where(e => PathUtil.IsSameOrSubDirectory(Path.GetDirectoryName(e) ?? string.Empty, Path.GetDirectoryName(mainBuildGradle) ?? string.Empty)).ToList();
                 if (subProjects.Any())
                 {
                     Logger.Debug($"Found sub projects: {string.Join(", ", subProjects)}");
@@ -255,14 +255,6 @@ namespace Peldera.SourceResolver
             {
                 modules.Remove(moduleToIgnore);
             });
-        }
-
-        private static bool IsInDirectory(string directory, string rootDirectory)
-        {
-            return rootDirectory.Length == 0
-                || directory == rootDirectory
-                || directory.StartsWith(rootDirectory + Path.DirectorySeparatorChar)
-                || directory.StartsWith(rootDirectory + Path.AltDirectorySeparatorChar);
         }
 
         /// <summary>

@@ -75,7 +75,7 @@ namespace Peldera.SourceResolver
                     {
                         var childrenFileToIgnore = packageJsonPaths
                             .Where(e => !e.EqualsIgnoreCase(currentPackageJson))
-                            .Where(e => IsSameOrSubDirectory(Path.GetDirectoryName(e) ?? string.Empty, Path.GetDirectoryName(currentPackageJson) ?? string.Empty))
+                            .Where(e => PathUtil.IsSameOrSubDirectory(Path.GetDirectoryName(e) ?? string.Empty, Path.GetDirectoryName(currentPackageJson) ?? string.Empty))
                             .ToList();
 
                         result.IgnoreFiles.AddRange(childrenFileToIgnore);
@@ -145,13 +145,6 @@ namespace Peldera.SourceResolver
             // An empty relative directory matches files at the scan root, because
             // Path.GetDirectoryName returns an empty string for a bare file name.
             return relativeFilePaths.Any(e => Path.GetFileName(e).EqualsIgnoreCase(fileName) && Path.GetDirectoryName(e).EqualsIgnoreCase(relativeDirectory));
-        }
-
-        private static bool IsSameOrSubDirectory(string directory, string parentDirectory)
-        {
-            return parentDirectory.Length == 0
-                || directory == parentDirectory
-                || directory.StartsWith(parentDirectory + Path.DirectorySeparatorChar);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Peldera.SourceResolver
                 string nugetFileDirectory = Path.GetDirectoryName(nugetFile) ?? string.Empty;
                 // A manifest matches when it lies in this directory or below it. A settings file at
                 // the root has an empty directory and matches every manifest.
-                IEnumerable<string> manifests = GetManifests(relativeFilePaths).Where(e => IsUnderDirectory(e, nugetFileDirectory));
+                IEnumerable<string> manifests = GetManifests(relativeFilePaths).Where(e => PathUtil.IsSameOrSubDirectory(Path.GetDirectoryName(e) ?? string.Empty, nugetFileDirectory));
                 string fullFilePath = Path.Combine(baseDirectory, nugetFile);
 
                 foreach (string manifest in manifests)
@@ -58,14 +58,6 @@ namespace Peldera.SourceResolver
             }
 
             return resolveOptions;
-        }
-
-        private static bool IsUnderDirectory(string filePath, string directory)
-        {
-            string fileDirectory = Path.GetDirectoryName(filePath) ?? string.Empty;
-            return directory.Length == 0
-                || fileDirectory == directory
-                || fileDirectory.StartsWith(directory + Path.DirectorySeparatorChar);
         }
 
         private static IEnumerable<string> GetManifests(IReadOnlyCollection<string> relativeFilePaths)

@@ -101,23 +101,15 @@ namespace Peldera.SourceResolver
         public IScanMetadataCollectionScope StartNewScope(string name)
         {
             Ensure.NotNullOrWhitespace(nameof(name), name);
-            var scopeName = name;
-            var newScope = new ScanMetadataCollectionScope(scopeName, null, null);
-
-            while (!_childScopes.TryAdd(scopeName, newScope))
-            {
-                scopeName = $"{scopeName}_{DateTime.Now.Millisecond}";
-                newScope = new ScanMetadataCollectionScope(scopeName, null, null);
-            }
-
-            newScope._parent = this;
-            return newScope;
+            // The attached scope is returned, which is a renamed copy when the name was taken.
+            return AttachChild(new ScanMetadataCollectionScope(name, null, null));
         }
 
         /// <summary>
-        /// Attaches a child scope to this scope, renaming it when its name is already taken.
+        /// Attaches a child scope to this scope, renaming it when its name is already taken, and
+        /// returns the scope that was attached.
         /// </summary>
-        private void AttachChild(ScanMetadataCollectionScope childScope)
+        private ScanMetadataCollectionScope AttachChild(ScanMetadataCollectionScope childScope)
         {
             var scopeName = childScope.ScopeName;
 
@@ -126,13 +118,14 @@ namespace Peldera.SourceResolver
             while (!_childScopes.TryAdd(scopeName, childScope))
             {
                 scopeName = $"{scopeName}_{DateTime.Now.Millisecond}";
-                // The rebuilt scope shares the old one's value dictionary but gets a new timer.
+                // The rebuilt scope gets a copy of the old one's values and a new timer.
                 childScope = new ScanMetadataCollectionScope(scopeName, childScope._scanMetadataCollection, childScope._childScopes);
             }
 
             childScope._parent = this;
             // Already added by the loop above, so this TryAdd does nothing more.
             _childScopes.TryAdd(childScope.ScopeName, childScope);
+            return childScope;
         }
 
         /// <summary>
