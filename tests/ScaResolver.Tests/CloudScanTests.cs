@@ -106,26 +106,13 @@ namespace ScaResolver.Tests
             var folder = ProgramRun.NewFolder();
             var uploadsBefore = _cloud.Get("/stand-in/scans")!.Count();
 
-            var (exitCode, output) = ProgramRun.Run(folder, CloudArgs("online", "demo")
-                .Concat(new[] {"-s", ".", "-l", "--save-evidence-path", "evidence.json", "-c", _cloud.WriteConfiguration(folder)}).ToArray());
+            var (exitCode, output) = ProgramRun.Run(folder, "online", "-n", "demo", "-a", "acct", "-u", "user", "--server-url", _cloud.Url,
+                "--authentication-server-url", _cloud.Url, "-s", ".", "-l", "--save-evidence-path", "./evidence.json", "-c", _cloud.WriteConfiguration(folder));
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Resolved packages were not analyzed in the cloud", output);
             Assert.True(File.Exists(Path.Combine(folder, "evidence.json")));
             Assert.Equal(uploadsBefore, _cloud.Get("/stand-in/scans")!.Count());
-        }
-
-        [Fact]
-        public void WithoutCloudAnalysisNoPasswordIsNeededAndTheEvidenceGoesToTheFileNamed()
-        {
-            var folder = ProgramRun.NewFolder();
-            var evidence = Path.Combine(folder, "evidence.json");
-
-            var (exitCode, _) = ProgramRun.Run(folder, "online", "-n", "demo", "-a", "acct", "-u", "user", "--server-url", _cloud.Url,
-                "--authentication-server-url", _cloud.Url, "-s", ".", "-l", "--save-evidence-path", evidence, "-c", _cloud.WriteConfiguration(folder));
-
-            Assert.Equal(0, exitCode);
-            Assert.True(File.Exists(evidence));
         }
 
         [Fact]
