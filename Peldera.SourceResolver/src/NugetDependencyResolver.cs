@@ -164,9 +164,9 @@ namespace Peldera.SourceResolver
                             // Relationships are linked only after every framework is collected,
                             // because a child may first appear in a later framework.
                             CreateRelationshipBetweenResolvedDependenciesV2(allDependencies);
-                            // This repeats the earlier FullResults, so the V2 path never takes the
-                            // lock file's status as the V1 path does.
-                            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
+                            // The lock file's own status replaces FullResults only when target
+                            // frameworks were found, as in the V1 path.
+                            _dependencyResolutionService.SetDependencyResolverStatus(lockFile.Value.DependencyResolverStatus);
                         }
                         else
                         {
