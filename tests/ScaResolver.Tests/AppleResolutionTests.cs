@@ -66,6 +66,8 @@ namespace ScaResolver.Tests
             ProgramRun.Write(folder, "project/app/Cartfile.resolved", "github \"sample/Networking\" \"v1.0.0\"\ngithub \"sample/TestKit\" \"main\"\n");
             ProgramRun.Write(folder, "project/latest/Cartfile", "github \"sample/TestKit\"\n");
             ProgramRun.Write(folder, "project/broken/Cartfile", "github \"sample/Networking\" ~> one\n");
+            ProgramRun.Write(folder, "project/major/Cartfile", "github \"sample/Formatting\" ~> 2\ngit \"https://example.com/kit.git\" \"1.0\"\n");
+            ProgramRun.Write(folder, "project/patch/Cartfile", "github \"sample/Formatting\" ~> 2.0.5\n");
 
             var results = ProgramRun.Scan(folder, "project", "apple");
 
@@ -75,6 +77,11 @@ namespace ScaResolver.Tests
             var (status, message) = ProgramRun.Status(results["broken/Cartfile"]);
             Assert.Equal("FailedToResolve", status);
             Assert.StartsWith("CarthageAnalyzer failed - ", message);
+            // Formatting's lowest release at or above the constraint is v2.1.0, whose Cartfile names Logging, though v1.0.1 was published last.
+            Assert.Equal(new[] {"https:::example.com:kit.git@1.0 direct []", "sample:Formatting@2 direct [sample:Logging]", "sample:Logging@1.0  []"},
+                JavascriptManagersTests.Dependencies(results["major/Cartfile"]));
+            Assert.Equal("PartialResults", (string) results["major/Cartfile"]["DependencyResolverStatus"]);
+            Assert.Equal(new[] {"sample:Formatting@2.0.5 direct [sample:Logging]", "sample:Logging@1.0  []"}, JavascriptManagersTests.Dependencies(results["patch/Cartfile"]));
         }
 
         [Fact]

@@ -141,9 +141,10 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage
                     new CarthageProjectFilesContent(projectPath, cartfileContentTask.Result,
                         privateCartfileContentTask.Result, resolvedFileContentTask.Result);
                 _carthageHierarchyBuilder.BuildHierarchy(_dependencyResolutionService, filesContent);
-                // Sets FullResults after building, which replaces any PartialResults set while
-                // building for sources outside GitHub.
-                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
+                // Sets FullResults after building, unless PartialResults was set while building
+                // for sources outside GitHub.
+                if (_dependencyResolutionService.GetDependencyResolverStatus() != DependencyResolverStatus.PartialResults)
+                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FullResults);
             }
             catch (Exception e)
             {

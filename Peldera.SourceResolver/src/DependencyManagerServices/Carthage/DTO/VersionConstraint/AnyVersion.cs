@@ -4,8 +4,8 @@ using System;
 namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO.VersionConstraint
 {
     /// <summary>
-    /// The constraint with no version. Any two instances compare as equal, and it sorts before any
-    /// other constraint.
+    /// The constraint with no version. Any two instances compare as equal, and, as the other
+    /// constraints order kinds from the last to the first, it sorts after any other constraint.
     /// </summary>
     public sealed class AnyVersion : IVersionConstraint, IComparable
     {
@@ -30,7 +30,7 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.DTO.VersionC
                 return 0;
             }
 
-            return -1;
+            return 1;
         }
     }
 }

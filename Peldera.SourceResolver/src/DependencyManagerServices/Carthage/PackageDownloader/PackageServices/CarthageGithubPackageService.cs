@@ -152,9 +152,9 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
         }
 
         /// <summary>
-        /// Picks the lowest release whose version is still at or above the requested one, walking a
-        /// list assumed sorted newest first. With releases v3.0, v2.1, v2.0 and request 2.0.5, it
-        /// stops before v2.0 and returns v2.1.
+        /// Picks the lowest release whose version is still at or above the requested one, whatever
+        /// order the releases were published in. With releases v3.0, v2.1, v2.0 and request 2.0.5,
+        /// it returns v2.1.
         /// </summary>
         private static bool TryGetReleaseTagInBetweenExistingVersions(string                              originalCommitHash,
                                                                       IReadOnlyList<Release>              allReleasesDescendingOrdered,
@@ -167,13 +167,13 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Carthage.PackageDownl
             if (match.Success)
             {
                 string versionString = match.Groups["version"].Value;
-                var version = new Version(versionString);
+                // Version needs a minor part, so a bare major number such as "2" is read as "2.0".
+                var version = new Version(match.Groups["minor"].Success ? versionString : versionString + ".0");
 
-                // TakeWhile stops at the first tag that fails to parse, so a non-numeric tag ends
-                // the search early.
-                var closest = allReleasesDescendingOrdered.TakeWhile(
+                // Tags that fail to parse are skipped.
+                var closest = allReleasesDescendingOrdered.Where(
                                    tag => Version.TryParse(tag.TagName.TrimStart('v'), out var thisVersion) && thisVersion >= version)
-                                   .LastOrDefault();
+                                   .MinBy(tag => Version.Parse(tag.TagName.TrimStart('v')));
 
                 if (closest != null)
                 {
