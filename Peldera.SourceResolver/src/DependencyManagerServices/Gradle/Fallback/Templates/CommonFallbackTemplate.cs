@@ -106,6 +106,9 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Gradle.Fallback.Templ
             var filteredDependencies = _dependenciesCleaner.RemoveDependenciesWithUndefinedVariables(inputDependencies, variablesPair);
 
             newFileContent = ReplaceRootPlaceholders(inputApplyPlugins, filteredDependencies, inputDefVars, inputExtVars, newFileContent);
+            // No buildscript block is read here, so the template's inner placeholders are removed.
+            foreach (string placeholder in new[] { "@innerDependencies", "@innerDefinitions", "@innerVariables" })
+                newFileContent = Replace(newFileContent, placeholder, Enumerable.Empty<string>());
 
             File.WriteAllText(buildFile, newFileContent);
         }
