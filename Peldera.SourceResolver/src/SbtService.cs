@@ -156,9 +156,10 @@ namespace Peldera.SourceResolver
                 actualContent = actualContent.Replace("-Dsbt.coursier=true", "-Dsbt.coursier=false");
                 sw.Write(actualContent);
             }
-            else if (string.IsNullOrEmpty(contentSbtOpts))
+            else
             {
-                //If there was no previous content then we need to write the new values.
+                // Any previous content is kept, and the new values are written after it.
+                if (!string.IsNullOrEmpty(contentSbtOpts)) sw.WriteLine(contentSbtOpts.TrimEnd());
                 sw.WriteLine("-Dsbt.ivy=true");
                 sw.WriteLine("-Dsbt.coursier=false");
             }
