@@ -46,9 +46,10 @@ namespace ScaResolver.Tests
         public void FromLinesGiveTheExternalImageOfEachStage()
         {
             var images = new ImageExtractor().GetImageNames(
-                "FROM debian:12 AS build\nRUN make\nfrom build as test\n# FROM commented:1\nFROM alpine\nFROM build\n");
+                "FROM debian:12 AS build\nRUN make\nfrom build as test\n# FROM commented:1\nFROM alpine\nFROM build\n" +
+                "FROM --platform=linux/amd64 node:20 AS web\nFROM web\nFROM localhost:5000/team/app:1.2\n");
 
-            Assert.Equal(new[] {"debian:12 build", "alpine:latest "}, images.Select(i => $"{i.ImageName}:{i.Tag} {i.Alias}"));
+            Assert.Equal(new[] {"debian:12 build", "alpine:latest ", "node:20 web", "localhost:5000/team/app:1.2 "}, images.Select(i => $"{i.ImageName}:{i.Tag} {i.Alias}"));
         }
 
         [Fact]

@@ -12,10 +12,11 @@ namespace Peldera.SourceResolver.DependencyManagerServices.Docker.ImageExtractor
 
         /// <summary>
         /// Matches FROM lines at line start, case-insensitively, with optional ":tag" and "AS
-        /// alias". "FROM node:14 AS build" gives image "node", version "14", alias "build".
+        /// alias". "FROM node:14 AS build" gives image "node", version "14", alias "build". Flags
+        /// such as "--platform=..." are skipped, and a registry's "host:port/" stays in the image.
         /// </summary>
         private static readonly Regex ImageCommandRegex = new (
-            @"^[#]{0}FROM\s+(?<image>[^\s:]+)(:(?<version>[^\s]+))?(\s+AS\s+(?<alias>(.*)))?",
+            @"^[#]{0}FROM\s+(--\S+\s+)*(?<image>([^\s:/]+:\d+/)?[^\s:]+)(:(?<version>[^\s]+))?(\s+AS\s+(?<alias>(.*)))?",
             RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         public IEnumerable<ResolvedContainerImage> GetImageNames(string fileContent)
