@@ -16,7 +16,7 @@ using Peldera.Logging.Autofac.Extensions;
 using Peldera.Logging.Logger;
 using Peldera.SastCorrelationInfra;
 using Peldera.ScaAppClient;
-using Peldera.ScaResolver.ScanExecutor;
+using Peldera.ScaResolver.ScanExecutors;
 using Peldera.SourceResolver;
 using Peldera.SourceResolver.UserManagement;
 using RestSharp.Extensions;

@@ -12,7 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace Peldera.ScaResolver.ScanExecutor
+namespace Peldera.ScaResolver.ScanExecutors
 {
     /// <summary>
     /// Runs a dependency scan and either keeps it local or drives the cloud flow: project, scan,

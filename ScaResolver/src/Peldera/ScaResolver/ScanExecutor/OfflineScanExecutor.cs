@@ -6,7 +6,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 
-namespace Peldera.ScaResolver.ScanExecutor
+namespace Peldera.ScaResolver.ScanExecutors
 {
     /// <summary>
     /// Runs the dependency scan with no cloud calls and can write the result to a file.
